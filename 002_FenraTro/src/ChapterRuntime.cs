@@ -83,7 +83,7 @@ namespace FenraTro
             if (StoryRules.Unlocked(State.Story, "rb_05_share_burden"))
                 foreach (var worker in ValheimNpc.VikingNpc.All.Where(n =>
                     n != null && n.NetView.IsValid() && n.IsHired() &&
-                    n.HasJob(ValheimNpc.VikingJob.Lumberjack) && !n.IsTrader()))
+                    n.HasJob(ValheimNpc.VikingJob.Woodcutting) && !n.IsTrader()))
                     if (WorkerReadiness(worker) == null)
                     {
                         var evidence = Evidence(worker);
@@ -436,7 +436,7 @@ namespace FenraTro
         internal IEnumerable<ValheimNpc.VikingNpc> OwnedWoodcutters() =>
             ValheimNpc.VikingNpc.All.Where(n => n != null && n.NetView.IsValid() && n.IsHired() &&
                 n.GetOwnerId() == Player.m_localPlayer.GetPlayerID() &&
-                n.HasJob(ValheimNpc.VikingJob.Lumberjack) && !n.IsTrader());
+                n.HasJob(ValheimNpc.VikingJob.Woodcutting) && !n.IsTrader());
         /// <summary>
         /// Checks run in order and return the first unmet requirement. null means the worker is
         /// ready.
@@ -521,7 +521,7 @@ namespace FenraTro
             if (owner == 0L) owner = Player.m_localPlayer?.GetPlayerID() ?? 0L;
             var npc = ValheimNpc.VikingNpc.All.FirstOrDefault(n =>
                 n != null && n.NetView.IsValid() && n.IsHired() && n.GetOwnerId() == owner &&
-                n.HasJob(ValheimNpc.VikingJob.Lumberjack) && !n.IsTrader());
+                n.HasJob(ValheimNpc.VikingJob.Woodcutting) && !n.IsTrader());
             var workers = State.Workers.Values.Where(w => w.Owner == owner).ToArray();
             var evidence = workers.Where(w => w.Qualified && w.WorkerUid != 0L)
                 .OrderByDescending(w => Math.Min(10, w.DepositedWood) +

@@ -243,7 +243,7 @@ namespace FenraTro
         }
         private static Container Treasury(long owner,Vector3 position)
         {
-            foreach(var npc in VikingNpc.All.Where(n=>n!=null && n.NetView.IsValid() && n.IsHired() && n.GetOwnerId()==owner && n.HasJob(VikingJob.WORKER) && !n.IsTrader()))
+            foreach(var npc in VikingNpc.All.Where(n=>n!=null && n.NetView.IsValid() && n.IsHired() && n.GetOwnerId()==owner && n.HasJob(VikingJob.Woodcutting) && !n.IsTrader()))
             {
                 var list=(System.Collections.Generic.List<Container>)ChapterRuntime.Call(npc,"MyTreasury");
                 var match=list.FirstOrDefault(c=>c!=null && Vector3.Distance(position,c.transform.position)<=60f); if(match!=null) return match;

@@ -295,7 +295,7 @@ namespace FenraTro
                 if (nearby.GetComponentInParent<Piece>()) return false;
                 ZNetView view = nearby.GetComponentInParent<ZNetView>();
                 if (view && (view.GetZDO()?.GetLong(ZDOVars.s_creator, 0L) ?? 0L) != 0L) return false;
-                Component resource = (Component)nearby.GetComponentInParent<TreeBase>() ?? nearby.GetComponentInParent<TreeLog>() ?? nearby.GetComponentInParent<MineRock>() ?? nearby.GetComponentInParent<MineRock5>() ?? nearby.GetComponentInParent<Destructible>();
+                Component resource = (Component)nearby.GetComponentInParent<TreeBase>() ?? nearby.GetComponentInParent<TreeLog>() ?? nearby.GetComponentInParent<MineRock>() ?? (Component)nearby.GetComponentInParent<MineRock5>() ?? nearby.GetComponentInParent<Destructible>();
                 if (resource) objects.Add(resource);
                 // Never remove an enclosing cave/settlement/terrain component to make space.
                 else

@@ -118,7 +118,7 @@ internal static class GreenwardWoodlot
             // The outer value is saved here and restored in Finalizer, so a nested FindTaskFor
             // call or an exception cannot leave a plot set or cleared for the caller.
             __state = jobPlot;
-            jobPlot = job == VikingJob.Cut ? MarkerFor(__instance) : default;
+            jobPlot = job == VikingJob.Woodcutting ? MarkerFor(__instance) : default;
         }
 
         private static void Postfix(VikingNpc __instance, object __result)
@@ -221,11 +221,11 @@ internal static class GreenwardWoodlot
             if (!depositPlot.HasValue)
                 return;
             long employer = __instance.GetOwnerId();
-            // A chest qualifies only if it is in the plot, built by the employer, assigned to Cut,
+            // A chest qualifies only if it is in the plot, built by the employer, assigned to Woodcutting,
             // accepts the item and has room for it.
             var plot = chests.FindAll(c => c && InPlot(depositPlot.Value, c.transform.position) &&
                 c.GetComponent<Piece>()?.GetCreator() == employer &&
-                ChestJobs(c)?.Contains(VikingJob.Cut) == true && AcceptsItem(c, item) &&
+                ChestJobs(c)?.Contains(VikingJob.Woodcutting) == true && AcceptsItem(c, item) &&
                 c.GetInventory().CanAddItem(item));
             // If no chest in the plot qualifies, the original list is kept so timber can still be
             // delivered.
@@ -298,9 +298,9 @@ internal static class GreenwardWoodlot
     }
 
     /// <summary>
-    /// A worker counts as logging when Cut is its active job, or when Cut is its only job.
+    /// A worker counts as logging when Woodcutting is its active job, or when Woodcutting is its only job.
     /// </summary>
     private static bool Logging(VikingNpc npc) =>
-        ActiveJob(npc) == VikingJob.Cut ||
-        (npc.GetJob() == VikingJob.Cut && npc.GetJobs().Count == 1);
+        ActiveJob(npc) == VikingJob.Woodcutting ||
+        (npc.GetJob() == VikingJob.Woodcutting && npc.GetJobs().Count == 1);
 }

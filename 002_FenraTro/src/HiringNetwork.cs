@@ -403,10 +403,10 @@ namespace FenraTro
             {
                 if (!worker.IsHired()) ChapterRuntime.Call(worker, "RPC_Hire", ZDOMan.GetSessionID(), character, name, 0, 0L);
                 if (!worker.IsHired() || worker.GetOwnerId() != character) throw new InvalidOperationException("The woodcutter has not accepted the hire yet.");
-                if (!worker.HasJob(VikingJob.Woodcut) || worker.GetJobs().Count != 1)
-                    ChapterRuntime.Call(worker, "RPC_SetJobs", ZDOMan.GetSessionID(), character, ((int)VikingJob.Woodcut).ToString());
+                if (!worker.HasJob(VikingJob.Woodcutting) || worker.GetJobs().Count != 1)
+                    ChapterRuntime.Call(worker, "RPC_SetJobs", ZDOMan.GetSessionID(), character, ((int)VikingJob.Woodcutting).ToString());
             });
-            if (!worker.IsWorker() || !worker.HasJob(VikingJob.Woodcut) || worker.GetJobs().Count != 1) throw new InvalidOperationException("Waiting for the woodcutting assignment.");
+            if (!worker.IsWorker() || !worker.HasJob(VikingJob.Woodcutting) || worker.GetJobs().Count != 1) throw new InvalidOperationException("Waiting for the woodcutting assignment.");
             zdo.Set(ReceiptKey, id);
         }
 

@@ -119,9 +119,9 @@ internal static class SpecialistJobsPatch {
   static bool Prefix(ValheimNpc.VikingNpc __instance, Player player, List<ValheimNpc.VikingJob> jobs) {
     if (!Plugin.Tagged(__instance)) return true;
     // An empty list counts as apprentice because All is true on no items; null never does, and any
-    // job other than Builder fails.
+    // job other than Woodcutting fails.
     bool apprentice = jobs != null && jobs.Count <= 1 &&
-      jobs.All(j => j == ValheimNpc.VikingJob.Builder);
+      jobs.All(j => j == ValheimNpc.VikingJob.Woodcutting);
     return HiringNetwork.WorkOrder(__instance, player, apprentice);
   }
 }

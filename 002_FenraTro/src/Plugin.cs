@@ -318,9 +318,9 @@ namespace FenraTro {
     // routed over the network. Its effect is checked on the next line rather than assumed.
     AccessTools.Method(typeof(ValheimNpc.VikingNpc),"RPC_Hire").Invoke(npc,new object[]{ZDOMan.GetSessionID(),player.GetPlayerID(),player.GetPlayerName(),0,0L});
     if(!npc.IsHired()||npc.GetOwnerId()!=player.GetPlayerID())throw new System.InvalidOperationException("Recruit did not acquire the expected owner.");
-    // The job set is not decoded here. Success is judged only by HasJob(WoodCutter) below.
+    // The job set is not decoded here. Success is judged only by HasJob(Woodcutting) below.
     AccessTools.Method(typeof(ValheimNpc.VikingNpc),"RPC_SetJobs").Invoke(npc,new object[]{ZDOMan.GetSessionID(),player.GetPlayerID(),"1"});
-    if(!npc.HasJob(ValheimNpc.VikingJob.WoodCutter))throw new System.InvalidOperationException("Worker assignment failed; contact the guildmaster before retrying.");
+    if(!npc.HasJob(ValheimNpc.VikingJob.Woodcutting))throw new System.InvalidOperationException("Worker assignment failed; contact the guildmaster before retrying.");
     Audit("hire",new{worker=npc.NetView.GetZDO().m_uid.ToString(),player=player.GetPlayerID(),price=750});
     // The price named here and in the audit entry must match the 750 debited above.
     message="Greenward woodcutter hired for "+(750)+" Coins. Assign a home, give them an axe, and fund wages at the treasury.";Say(player,message);return true;

@@ -34,7 +34,7 @@ namespace FenraTro
             if (!Plugin.VersionsValid || !Plugin.TestWorld || !__instance.NetView || !__instance.NetView.IsOwner() || !__instance.IsHired() || !__instance.IsWorker() || !___m_ai)
                 return;
             VikingJob job = __instance.GetJob();
-            if (job != VikingJob.Chopper && job != VikingJob.Miner)
+            if (job != VikingJob.Woodcutting && job != VikingJob.Mining)
                 return;
 
             Vector3 from = __instance.transform.position;

@@ -29,11 +29,11 @@ namespace FenraTro
 
         private static bool Employed(VikingNpc worker) =>
             worker && worker.NetView && worker.NetView.IsValid() && worker.IsHired() && !worker.IsTrader()
-                   && worker.HasJob(VikingJob.Chopper) && worker.GetOwnerId() != 0L;
+                   && worker.HasJob(VikingJob.Woodcutting) && worker.GetOwnerId() != 0L;
 
         /// <summary>
         /// Returns evidence only for a non-trader with nonzero uid and owner, stored evidence that
-        /// is qualified and matches both, and a job list that includes Chopper.
+        /// is qualified and matches both, and a job list that includes Woodcutting.
         /// </summary>
         private static WorkerEvidence Qualified(ZDO zdo)
         {
@@ -43,7 +43,7 @@ namespace FenraTro
             if (uid == 0L || owner == 0L || !runtime.State.Workers.TryGetValue(ChapterRules.WorkerKey(uid, owner), out WorkerEvidence evidence) || !evidence.Qualified || evidence.Owner != owner || evidence.WorkerUid != uid) return null;
             List<VikingJob> jobs = (List<VikingJob>)AccessTools.Method(typeof(VikingNpc), "ParseJobs")
                 .Invoke(null, new object[] { zdo.GetString("vnpc_jobs", ""), zdo.GetInt("vnpc_job", 0) });
-            if (!jobs.Contains(VikingJob.Chopper)) return null;
+            if (!jobs.Contains(VikingJob.Woodcutting)) return null;
             // The first qualifying sight opens the order. Its start day is the current native paid
             // day, and Apply only counts a payday after it.
             if (String.IsNullOrEmpty(evidence.OrderId))
