@@ -6,7 +6,6 @@ namespace UnityEngine
 {
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
     public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
-    public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime }
     public enum HumanBodyBones
     {
         Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head, LeftShoulder, RightShoulder,
@@ -17,17 +16,14 @@ namespace UnityEngine
     {
         public string name = "";
         public AnimatorControllerParameterType type;
-        public float defaultFloat; public int defaultInt; public bool defaultBool;
-        public int nameHash => Animator.StringToHash(name);
     }
-    public class Motion : Object { }
-    public sealed class AnimationClip : Motion
+    public sealed class AnimationClip : Object
     {
-        public float length = 1f, frameRate = 30f;
+        public float length = 1f;
         public AnimationClip() { m_name = ""; }
     }
     public class RuntimeAnimatorController : Object { public AnimationClip[] animationClips = System.Array.Empty<AnimationClip>(); }
-    public sealed class Avatar : Object { public bool isHuman { get; set; } public bool isValid => true; }
+    public sealed class Avatar : Object { public bool isHuman { get; set; } }
     public struct AnimatorClipInfo
     {
         internal AnimationClip m_clip; internal float m_weight;
@@ -37,15 +33,9 @@ namespace UnityEngine
     }
     public struct AnimatorStateInfo
     {
-        internal int m_fullPath, m_name; internal float m_time, m_length, m_speed;
+        internal int m_fullPath; internal float m_time;
         public int fullPathHash => m_fullPath;
-        public int shortNameHash => m_name;
-        public int nameHash => m_fullPath;
         public float normalizedTime => m_time;
-        public float length => m_length;
-        public float speed => m_speed;
-        public bool loop => true;
-        public bool IsName(string name) => Animator.StringToHash(name) == m_fullPath || Animator.StringToHash(name) == m_name;
     }
 
     public class Animator : Behaviour
@@ -57,12 +47,9 @@ namespace UnityEngine
         public RuntimeAnimatorController runtimeAnimatorController;
         public Avatar avatar;
         public float speed = 1f;
-        public bool applyRootMotion, fireEvents = true, keepAnimatorStateOnDisable, logWarnings = true;
+        public bool applyRootMotion, fireEvents = true;
         public AnimatorCullingMode cullingMode;
-        public AnimatorUpdateMode updateMode;
-        public int layerCount => 1;
         public bool isHuman => avatar is not null ? avatar.isHuman : m_bones.Count > 0;
-        public bool isInitialized => true;
         // Clips the current state plays on layer 0 (set by the game stand-in).
         public List<AnimatorClipInfo> currentClips = new();
 
@@ -71,7 +58,6 @@ namespace UnityEngine
             unchecked { uint h = 2166136261; foreach (char c in name ?? "") h = (h ^ c) * 16777619; return (int)h; }
         }
         public AnimatorControllerParameter[] parameters => m_params.Values.ToArray();
-        public int parameterCount => m_params.Count;
         private void Set(string name, AnimatorControllerParameterType type, object value)
         {
             if (!m_params.ContainsKey(name)) m_params[name] = new AnimatorControllerParameter { name = name, type = type };
@@ -81,7 +67,6 @@ namespace UnityEngine
         private string Name(int hash) => m_params.Keys.FirstOrDefault(k => StringToHash(k) == hash) ?? hash.ToString();
         public void SetFloat(string name, float value) => Set(name, AnimatorControllerParameterType.Float, value);
         public void SetFloat(int id, float value) => SetFloat(Name(id), value);
-        public void SetFloat(string name, float value, float dampTime, float deltaTime) => SetFloat(name, value);
         public float GetFloat(string name) => Get<float>(name);
         public float GetFloat(int id) => GetFloat(Name(id));
         public void SetBool(string name, bool value) => Set(name, AnimatorControllerParameterType.Bool, value);
@@ -103,18 +88,13 @@ namespace UnityEngine
 
         public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) => Play(StringToHash(stateName), layer, normalizedTime);
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity) { m_state = stateNameHash; if (!float.IsNegativeInfinity(normalizedTime)) m_time = normalizedTime; }
-        public void CrossFade(string stateName, float duration) => Play(stateName, -1, 0f);
-        public void Rebind() { m_time = 0; }
         public void Update(float deltaTime)
         {
             float len = currentClips.Count > 0 && currentClips[0].clip is not null ? Mathf.Max(currentClips[0].clip.length, 1E-3f) : 1f;
             m_time += deltaTime * speed / len;
         }
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => new() { m_fullPath = m_state, m_name = m_state, m_time = m_time, m_length = currentClips.Count > 0 ? currentClips[0].clip?.length ?? 1f : 1f, m_speed = speed };
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => new() { m_fullPath = m_state, m_time = m_time };
         public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex) => currentClips.ToArray();
         public void GetCurrentAnimatorClipInfo(int layerIndex, List<AnimatorClipInfo> clips) { clips.Clear(); clips.AddRange(currentClips); }
-        public bool IsInTransition(int layerIndex) => false;
-        public float GetLayerWeight(int layerIndex) => 1f;
-        public void SetLayerWeight(int layerIndex, float weight) { }
     }
 }

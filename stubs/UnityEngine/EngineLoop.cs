@@ -22,8 +22,6 @@ namespace UnityEngine
         internal float m_until;
     }
     public sealed class WaitForSeconds : YieldInstruction { internal float m_Seconds; public WaitForSeconds(float seconds) { m_Seconds = seconds; } }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -38,8 +36,6 @@ namespace UnityEngine
         public WaitForSecondsRealtime(float time) { waitTime = time; m_until = Time.realtimeSinceStartup + time; }
         public override bool keepWaiting => Time.realtimeSinceStartup < m_until;
     }
-    public sealed class WaitUntil : CustomYieldInstruction { private readonly Func<bool> m_p; public WaitUntil(Func<bool> predicate) { m_p = predicate; } public override bool keepWaiting => !m_p(); }
-    public sealed class WaitWhile : CustomYieldInstruction { private readonly Func<bool> m_p; public WaitWhile(Func<bool> predicate) { m_p = predicate; } public override bool keepWaiting => m_p(); }
 
     public static class Time
     {
@@ -72,8 +68,6 @@ namespace UnityEngine
         internal static readonly List<MonoBehaviour> s_behaviours = new();
         internal static readonly List<Coroutine> s_coroutines = new();
         internal static readonly List<(Object obj, float at)> s_destroy = new();
-        internal static readonly List<Invocation> s_invokes = new();
-        internal sealed class Invocation { public MonoBehaviour owner; public string method; public float at, repeat; }
         private static readonly Dictionary<Type, MethodInfo[]> s_messages = new();
         private static readonly Dictionary<Type, int> s_order = new();
         private static float s_fixedAccumulator;
@@ -107,7 +101,6 @@ namespace UnityEngine
             }
             if (steps >= 5) s_fixedAccumulator = 0;
             foreach (MonoBehaviour b in all) if (b.m_started && b.isActiveAndEnabled) Call(b, Msg.Update);
-            RunInvokes();
             StepCoroutines();
             foreach (MonoBehaviour b in all) if (b.m_started && b.isActiveAndEnabled) Call(b, Msg.LateUpdate);
             FlushDestroy();
@@ -117,7 +110,7 @@ namespace UnityEngine
         public static void Reset()
         {
             foreach (GameObject g in s_objects.ToArray()) if (!g.m_dead && g.m_transform.m_parent is null) DestroyNow(g);
-            s_objects.Clear(); s_behaviours.Clear(); s_created.Clear(); s_coroutines.Clear(); s_destroy.Clear(); s_invokes.Clear(); Physics.s_colliders.Clear();
+            s_objects.Clear(); s_behaviours.Clear(); s_created.Clear(); s_coroutines.Clear(); s_destroy.Clear(); Physics.s_colliders.Clear();
             Time.time = Time.deltaTime = Time.unscaledTime = Time.unscaledDeltaTime = Time.realtimeSinceStartup = Time.fixedTime = 0f; Time.frameCount = 0; Time.timeScale = 1f;
             s_fixedAccumulator = 0f; QuitRequested = false;
         }
@@ -246,20 +239,8 @@ namespace UnityEngine
         private static void Kill(Component c)
         {
             c.m_dead = true;
-            if (c is MonoBehaviour mb) { s_behaviours.Remove(mb); s_created.Remove(mb); s_invokes.RemoveAll(i => i.owner == mb); }
+            if (c is MonoBehaviour mb) { s_behaviours.Remove(mb); s_created.Remove(mb); }
             if (c is Collider col) Physics.s_colliders.Remove(col);
-        }
-
-        private static void RunInvokes()
-        {
-            foreach (Invocation i in s_invokes.ToArray())
-            {
-                if (i.at > Time.time || !s_invokes.Contains(i)) continue;
-                if (i.repeat > 0) i.at += i.repeat; else s_invokes.Remove(i);
-                if (!i.owner.isActiveAndEnabled && i.repeat > 0) continue;
-                MethodInfo m = i.owner.GetType().GetMethod(i.method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-                try { m?.Invoke(i.owner, null); } catch (TargetInvocationException e) { LogException(e.InnerException ?? e); }
-            }
         }
 
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
@@ -334,7 +315,7 @@ namespace UnityEngine
             var pairs = new List<(Component src, Component dst)>();
             foreach (GameObject s in sources)
             {
-                var d = new GameObject(s.m_name, false) { layer = s.layer, tag = s.tag, m_activeSelf = s.m_activeSelf, isStatic = s.isStatic, hideFlags = s.hideFlags };
+                var d = new GameObject(s.m_name, false) { layer = s.layer, tag = s.tag, m_activeSelf = s.m_activeSelf };
                 map[s] = d;
                 foreach (Component c in s.m_components)
                 {
@@ -375,7 +356,7 @@ namespace UnityEngine
             for (Type t = type; t is not null && t != typeof(object); t = t.BaseType)
                 foreach (FieldInfo x in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (x.DeclaringType == typeof(Object) && x.Name != nameof(Object.m_name) && x.Name != nameof(Object.hideFlags)) continue;
+                    if (x.DeclaringType == typeof(Object) && x.Name != nameof(Object.m_name)) continue;
                     if (x.DeclaringType.Assembly == s_engine ? !typeof(Delegate).IsAssignableFrom(x.FieldType) && !typeof(Events.UnityEventBase).IsAssignableFrom(x.FieldType) : Serialized(x)) l.Add(x);
                 }
             return s_fields[type] = l.ToArray();

@@ -28,8 +28,8 @@ namespace UnityEngine
         public static float Min(params float[] v) { float m = v[0]; foreach (float f in v) m = Math.Min(m, f); return m; }
         public static float Max(params float[] v) { float m = v[0]; foreach (float f in v) m = Math.Max(m, f); return m; }
         public static float Floor(float f) => (float)Math.Floor(f);
-        public static float Ceil(float f) => (float)Math.Ceiling(f);
         public static float Round(float f) => (float)Math.Round(f, MidpointRounding.ToEven);
+        public static float Ceil(float f) => (float)Math.Ceiling(f);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
         public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
@@ -41,12 +41,6 @@ namespace UnityEngine
         public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
         public static float MoveTowards(float c, float t, float d) => Abs(t - c) <= d ? t : c + Sign(t - c) * d;
         public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = -2f * t * t * t + 3f * t * t; return to * t + from * (1f - t); }
-        public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
-        public static float DeltaAngle(float c, float t) { float d = Repeat(t - c, 360f); return d > 180f ? d - 360f : d; }
-        public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
-        public static float MoveTowardsAngle(float c, float t, float d) { float da = DeltaAngle(c, t); return -d < da && da < d ? t : MoveTowards(c, c + da, d); }
-        public static bool Approximately(float a, float b) => Abs(b - a) < Max(1E-06f * Max(Abs(a), Abs(b)), Epsilon * 8f);
-        public static float PingPong(float t, float length) { t = Repeat(t, length * 2f); return length - Abs(t - length); }
     }
 
     internal static class Fmt
@@ -134,7 +128,6 @@ namespace UnityEngine
         public static Vector3 forward => new(0, 0, 1);
         public static Vector3 back => new(0, 0, -1);
         public static Vector3 positiveInfinity => new(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
-        public static Vector3 negativeInfinity => new(float.NegativeInfinity, float.NegativeInfinity, float.NegativeInfinity);
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => Mathf.Sqrt(sqrMagnitude);
         public Vector3 normalized => Normalize(this);
@@ -144,8 +137,6 @@ namespace UnityEngine
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-        public static float Magnitude(Vector3 v) => v.magnitude;
-        public static float SqrMagnitude(Vector3 v) => v.sqrMagnitude;
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
         public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => a + (b - a) * t;
         public static Vector3 MoveTowards(Vector3 c, Vector3 t, float d) { Vector3 v = t - c; float m = v.magnitude; return m <= d || m == 0f ? t : c + v / m * d; }
@@ -154,18 +145,9 @@ namespace UnityEngine
         public static Vector3 Project(Vector3 v, Vector3 n) { float d = Dot(n, n); return d < Mathf.Epsilon ? zero : n * (Dot(v, n) / d); }
         public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) { float d = Dot(n, n); return d < Mathf.Epsilon ? v : v - n * (Dot(v, n) / d); }
         public static float Angle(Vector3 a, Vector3 b) { float d = Mathf.Sqrt(a.sqrMagnitude * b.sqrMagnitude); return d < 1E-15f ? 0f : (float)Math.Acos(Mathf.Clamp(Dot(a, b) / d, -1f, 1f)) * Mathf.Rad2Deg; }
-        public static float SignedAngle(Vector3 a, Vector3 b, Vector3 axis) { float u = Angle(a, b); return Dot(axis, Cross(a, b)) < 0 ? -u : u; }
         public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
         public static Vector3 Min(Vector3 a, Vector3 b) => new(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new(Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y), Mathf.Max(a.z, b.z));
-        public static Vector3 Slerp(Vector3 a, Vector3 b, float t)
-        {
-            float ma = a.magnitude, mb = b.magnitude; t = Mathf.Clamp01(t);
-            if (ma < 1E-6f || mb < 1E-6f) return Lerp(a, b, t);
-            Vector3 axis = Cross(a, b); float angle = Angle(a, b);
-            if (axis.sqrMagnitude < 1E-12f) return Lerp(a, b, t);
-            return Quaternion.AngleAxis(angle * t, axis) * (a / ma) * Mathf.Lerp(ma, mb, t);
-        }
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
@@ -233,12 +215,6 @@ namespace UnityEngine
             if (axis.sqrMagnitude < 1E-12f) return identity;
             axis = axis.normalized; float h = angle * Mathf.Deg2Rad * 0.5f, s = Mathf.Sin(h);
             return new(axis.x * s, axis.y * s, axis.z * s, Mathf.Cos(h));
-        }
-        public void ToAngleAxis(out float angle, out Vector3 axis)
-        {
-            Quaternion q = Normalize(this); if (q.w < 0) q = new(-q.x, -q.y, -q.z, -q.w);
-            angle = 2f * Mathf.Acos(Mathf.Clamp(q.w, -1f, 1f)) * Mathf.Rad2Deg; float s = Mathf.Sqrt(1f - q.w * q.w);
-            axis = s < 1E-6f ? Vector3.right : new Vector3(q.x / s, q.y / s, q.z / s);
         }
         public static Quaternion Euler(float x, float y, float z) => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
         public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
@@ -328,9 +304,7 @@ namespace UnityEngine
         public static Matrix4x4 zero => default;
         public static Matrix4x4 identity => new() { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
         public Vector4 GetColumn(int i) => new(this[0, i], this[1, i], this[2, i], this[3, i]);
-        public Vector4 GetRow(int i) => new(this[i, 0], this[i, 1], this[i, 2], this[i, 3]);
         public void SetColumn(int i, Vector4 c) { this[0, i] = c.x; this[1, i] = c.y; this[2, i] = c.z; this[3, i] = c.w; }
-        public void SetRow(int i, Vector4 r) { this[i, 0] = r.x; this[i, 1] = r.y; this[i, 2] = r.z; this[i, 3] = r.w; }
         public Vector3 GetPosition() => new(m03, m13, m23);
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
@@ -367,7 +341,6 @@ namespace UnityEngine
             m.m00 *= s.x; m.m10 *= s.x; m.m20 *= s.x; m.m01 *= s.y; m.m11 *= s.y; m.m21 *= s.y; m.m02 *= s.z; m.m12 *= s.z; m.m22 *= s.z;
             m.m03 = pos.x; m.m13 = pos.y; m.m23 = pos.z; return m;
         }
-        public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) => this = TRS(pos, q, s);
         public Matrix4x4 transpose { get { Matrix4x4 r = default; for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) r[i, j] = this[j, i]; return r; } }
         public Matrix4x4 inverse => Inverse(this);
         public static Matrix4x4 Inverse(Matrix4x4 m)
@@ -407,7 +380,6 @@ namespace UnityEngine
             }
         }
         public Vector3 lossyScale => new(new Vector3(m00, m10, m20).magnitude, new Vector3(m01, m11, m21).magnitude, new Vector3(m02, m12, m22).magnitude);
-        public bool isIdentity => this == identity;
         public bool Equals(Matrix4x4 o) { for (int i = 0; i < 16; i++) if (this[i] != o[i]) return false; return true; }
         public override bool Equals(object o) => o is Matrix4x4 m && Equals(m);
         public override int GetHashCode() => HashCode.Combine(GetColumn(0), GetColumn(1), GetColumn(2), GetColumn(3));
@@ -422,21 +394,11 @@ namespace UnityEngine
         public static Color white => new(1, 1, 1, 1);
         public static Color black => new(0, 0, 0, 1);
         public static Color clear => new(0, 0, 0, 0);
-        public static Color red => new(1, 0, 0, 1);
-        public static Color green => new(0, 1, 0, 1);
         public static Color blue => new(0, 0, 1, 1);
         public static Color yellow => new(1, 0.92156863f, 0.015686275f, 1);
-        public static Color cyan => new(0, 1, 1, 1);
-        public static Color magenta => new(1, 0, 1, 1);
-        public static Color gray => new(0.5f, 0.5f, 0.5f, 1);
-        public static Color grey => gray;
         public float this[int i] { get => i switch { 0 => r, 1 => g, 2 => b, 3 => a, _ => throw new IndexOutOfRangeException() }; set { switch (i) { case 0: r = value; break; case 1: g = value; break; case 2: b = value; break; case 3: a = value; break; default: throw new IndexOutOfRangeException(); } } }
         private static float ToGamma(float v) => v <= 0f ? 0f : v <= 0.0031308f ? v * 12.92f : v < 1f ? 1.055f * Mathf.Pow(v, 1f / 2.4f) - 0.055f : Mathf.Pow(v, 0.45454545f);
-        private static float ToLinear(float v) => v <= 0f ? 0f : v <= 0.04045f ? v / 12.92f : v < 1f ? Mathf.Pow((v + 0.055f) / 1.055f, 2.4f) : Mathf.Pow(v, 2.2f);
         public Color gamma => new(ToGamma(r), ToGamma(g), ToGamma(b), a);
-        public Color linear => new(ToLinear(r), ToLinear(g), ToLinear(b), a);
-        public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
-        public float maxColorComponent => Mathf.Max(Mathf.Max(r, g), b);
         public static Color Lerp(Color x, Color y, float t) { t = Mathf.Clamp01(t); return new(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t); }
         public static Color operator +(Color x, Color y) => new(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
         public static Color operator -(Color x, Color y) => new(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
@@ -502,18 +464,7 @@ namespace UnityEngine
         public Vector2 position => new(x, y);
         public Vector2 size => new(width, height);
         public Vector2 center => new(x + width / 2f, y + height / 2f);
-        public float xMin => x; public float yMin => y; public float xMax => x + width; public float yMax => y + height;
-        public bool Contains(Vector2 p) => p.x >= x && p.x < x + width && p.y >= y && p.y < y + height;
         public override string ToString() => $"(x:{Fmt.F(x)}, y:{Fmt.F(y)}, width:{Fmt.F(width)}, height:{Fmt.F(height)})";
-    }
-
-    public struct Ray
-    {
-        private Vector3 m_origin, m_direction;
-        public Ray(Vector3 origin, Vector3 direction) { m_origin = origin; m_direction = direction.normalized; }
-        public Vector3 origin { get => m_origin; set => m_origin = value; }
-        public Vector3 direction { get => m_direction; set => m_direction = value.normalized; }
-        public Vector3 GetPoint(float d) => m_origin + m_direction * d;
     }
 
     public struct LayerMask

@@ -8,10 +8,7 @@ using System.Reflection;
 namespace UnityEngine
 {
     public enum FindObjectsSortMode { None, InstanceID }
-    public enum FindObjectsInactive { Exclude, Include }
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-    public enum Space { World, Self }
 
     [AttributeUsage(AttributeTargets.Class)] public sealed class DefaultExecutionOrder : Attribute { public int order { get; } public DefaultExecutionOrder(int order) { this.order = order; } }
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
@@ -24,7 +21,6 @@ namespace UnityEngine
         internal static int NextId() => ++s_nextId;
         internal bool m_dead;
         internal string m_name = "";
-        public HideFlags hideFlags;
 
         public string name
         {
@@ -50,6 +46,7 @@ namespace UnityEngine
         public static void Destroy(Object obj, float t) { if (obj is not null && !obj.m_dead) EngineLoop.MarkDestroy(obj, t); }
         public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
         public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) { if (obj is not null && !obj.m_dead) EngineLoop.DestroyNow(obj); }
+
         public static void DontDestroyOnLoad(Object target) { }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Clone.Instantiate(original, null, false, null, null);
@@ -64,7 +61,6 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Find<T>(includeInactive).ToArray();
         public static T FindObjectOfType<T>() where T : Object => Find<T>(false).FirstOrDefault();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Find<T>(false).ToArray();
-        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object => Find<T>(inactive == FindObjectsInactive.Include).ToArray();
         public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => Find<Object>(false).Where(type.IsInstanceOfType).ToArray();
         public static Object[] FindObjectsOfType(Type type) => Find<Object>(false).Where(type.IsInstanceOfType).ToArray();
         public static T FindFirstObjectByType<T>() where T : Object => Find<T>(false).FirstOrDefault();
@@ -106,8 +102,6 @@ namespace UnityEngine
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => m_activeSelf && (m_transform?.m_parent is null || m_transform.m_parent.m_go.activeInHierarchy);
         internal bool IsAsset { get { Transform t = m_transform; while (t?.m_parent is not null) t = t.m_parent; return t?.m_go.m_asset ?? m_asset; } }
-        public bool isStatic { get; set; }
-        public bool CompareTag(string t) => tag == t;
 
         public void SetActive(bool value)
         {
@@ -202,7 +196,6 @@ namespace UnityEngine
         public GameObject gameObject => m_go;
         public Transform transform => m_go?.m_transform;
         public string tag { get => m_go.tag; set => m_go.tag = value; }
-        public bool CompareTag(string t) => m_go.tag == t;
         public T GetComponent<T>() => m_go.GetComponent<T>();
         public Component GetComponent(Type type) => m_go.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => m_go.TryGetComponent(out component);
@@ -238,23 +231,15 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        public bool useGUILayout = true;
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine is null) throw new NullReferenceException("routine is null");
             if (m_go is null || !m_go.activeInHierarchy || m_dead) { Console.Error.WriteLine($"Coroutine couldn't be started because the the game object '{name}' is inactive!"); return null; }
             return EngineLoop.Start(this, routine);
         }
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine((IEnumerator)GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null).Invoke(this, null));
         public void StopCoroutine(Coroutine routine) { if (routine is not null) routine.m_done = true; }
         public void StopCoroutine(IEnumerator routine) { foreach (Coroutine c in EngineLoop.s_coroutines) if (c.m_owner == this && c.m_root == routine) c.m_done = true; }
         public void StopAllCoroutines() { foreach (Coroutine c in EngineLoop.s_coroutines) if (c.m_owner == this) c.m_done = true; }
-        public void Invoke(string methodName, float time) => EngineLoop.s_invokes.Add(new EngineLoop.Invocation { owner = this, method = methodName, at = Time.time + time, repeat = -1 });
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => EngineLoop.s_invokes.Add(new EngineLoop.Invocation { owner = this, method = methodName, at = Time.time + time, repeat = repeatRate });
-        public void CancelInvoke() => EngineLoop.s_invokes.RemoveAll(i => i.owner == this);
-        public void CancelInvoke(string methodName) => EngineLoop.s_invokes.RemoveAll(i => i.owner == this && i.method == methodName);
-        public bool IsInvoking(string methodName) => EngineLoop.s_invokes.Any(i => i.owner == this && i.method == methodName);
-        public static void print(object message) => Console.WriteLine(message);
     }
 
     public class ScriptableObject : Object

@@ -6,8 +6,6 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
-    public enum RigidbodyConstraints { None = 0, FreezeRotation = 112, FreezeAll = 126 }
 
     public struct RaycastHit
     {
@@ -17,22 +15,13 @@ namespace UnityEngine
         public float distance { get; set; }
         public Collider collider => m_collider;
         public Transform transform => m_collider?.transform;
-        public Rigidbody rigidbody => m_collider?.attachedRigidbody;
     }
 
     public class Rigidbody : Component
     {
-        public Vector3 velocity, angularVelocity;
-        public bool isKinematic, useGravity = true, detectCollisions = true;
-        public float mass = 1f, drag, angularDrag = 0.05f;
-        public RigidbodyConstraints constraints;
+        public bool isKinematic;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void MovePosition(Vector3 p) => transform.position = p;
-        public void MoveRotation(Quaternion r) => transform.rotation = r;
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) { }
-        public void Sleep() { }
-        public void WakeUp() { }
     }
 
     public class Collider : Component
@@ -40,7 +29,6 @@ namespace UnityEngine
         internal bool m_enabled = true;
         public bool enabled { get => m_enabled; set => m_enabled = value; }
         public bool isTrigger;
-        public PhysicMaterial sharedMaterial, material;
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         internal virtual Bounds LocalBounds => new(Vector3.zero, Vector3.zero);
         public Bounds bounds
@@ -55,11 +43,7 @@ namespace UnityEngine
             }
         }
         internal virtual Physics.Box WorldBox { get { Bounds b = bounds; return new Physics.Box(b.center, Quaternion.identity, b.extents); } }
-        public Vector3 ClosestPoint(Vector3 p) => WorldBox.Closest(p);
-        public Vector3 ClosestPointOnBounds(Vector3 p) => bounds.ClosestPoint(p);
-        public bool Raycast(Ray ray, out RaycastHit hit, float maxDistance) => Physics.Cast(this, ray.origin, ray.direction, maxDistance, out hit);
     }
-    public class PhysicMaterial : Object { public float staticFriction, dynamicFriction; }
 
     public class BoxCollider : Collider
     {
@@ -86,17 +70,15 @@ namespace UnityEngine
     }
     public class MeshCollider : Collider
     {
-        public Mesh sharedMesh; public bool convex;
+        public Mesh sharedMesh;
         internal override Bounds LocalBounds => sharedMesh?.bounds ?? default;
     }
 
     public static class Physics
     {
         internal static readonly List<Collider> s_colliders = new();
-        public const int DefaultRaycastLayers = -5, AllLayers = -1, IgnoreRaycastLayer = 4;
-        public static Vector3 gravity { get; set; } = new(0, -9.81f, 0);
+        public const int DefaultRaycastLayers = -5, AllLayers = -1;
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool autoSyncTransforms { get; set; }
         public static void SyncTransforms() { }
 
         internal readonly struct Box
@@ -169,12 +151,8 @@ namespace UnityEngine
             foreach (RaycastHit h in Hits(origin, direction, maxDistance, layerMask, queryTriggerInteraction)) if (!any || h.distance < hitInfo.distance) { hitInfo = h; any = true; }
             return any;
         }
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Hits(origin, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Linecast(start, end, out _, layerMask, queryTriggerInteraction);
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)

@@ -7,8 +7,6 @@ using UnityEngine.Rendering;
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume = 4, CustomProvided }
-    public enum IndexFormat { UInt16, UInt32 }
     public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
 }
 
@@ -28,25 +26,20 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         private Vector3[] m_vertices = Array.Empty<Vector3>(), m_normals = Array.Empty<Vector3>();
-        private Vector4[] m_tangents = Array.Empty<Vector4>();
-        private Vector2[] m_uv = Array.Empty<Vector2>(), m_uv2 = Array.Empty<Vector2>();
+        private Vector2[] m_uv = Array.Empty<Vector2>();
         private Color[] m_colors = Array.Empty<Color>();
         private BoneWeight[] m_boneWeights = Array.Empty<BoneWeight>();
         private Matrix4x4[] m_bindposes = Array.Empty<Matrix4x4>();
         private List<int[]> m_submeshes = new() { Array.Empty<int>() };
         public Bounds bounds { get; set; }
         public bool isReadable => true;
-        public IndexFormat indexFormat { get; set; }
 
         public Mesh() { m_name = ""; }
         private static T[] C<T>(T[] a) => a is null ? Array.Empty<T>() : (T[])a.Clone();
         public Vector3[] vertices { get => C(m_vertices); set => m_vertices = C(value); }
         public Vector3[] normals { get => C(m_normals); set => m_normals = C(value); }
-        public Vector4[] tangents { get => C(m_tangents); set => m_tangents = C(value); }
         public Vector2[] uv { get => C(m_uv); set => m_uv = C(value); }
-        public Vector2[] uv2 { get => C(m_uv2); set => m_uv2 = C(value); }
         public Color[] colors { get => C(m_colors); set => m_colors = C(value); }
-        public Color32[] colors32 { get => m_colors.Select(c => (Color32)c).ToArray(); set => m_colors = value?.Select(c => (Color)c).ToArray() ?? Array.Empty<Color>(); }
         public BoneWeight[] boneWeights { get => C(m_boneWeights); set => m_boneWeights = C(value); }
         public Matrix4x4[] bindposes { get => C(m_bindposes); set => m_bindposes = C(value); }
         public int vertexCount => m_vertices.Length;
@@ -61,7 +54,6 @@ namespace UnityEngine
             set { m_submeshes = new List<int[]> { C(value) }; RecalculateBounds(); }
         }
         public int[] GetTriangles(int submesh) => C(m_submeshes[submesh]);
-        public int[] GetIndices(int submesh) => GetTriangles(submesh);
         public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true);
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds)
         {
@@ -76,18 +68,13 @@ namespace UnityEngine
         public void SetColors(List<Color> v) => m_colors = v.ToArray();
         public void SetColors(Color[] v) => m_colors = C(v);
         public void SetColors(List<Color32> v) => m_colors = v.Select(c => (Color)c).ToArray();
-        public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) m_uv = uvs.ToArray(); else if (channel == 1) m_uv2 = uvs.ToArray(); }
-        public void SetUVs(int channel, Vector2[] uvs) { if (channel == 0) m_uv = C(uvs); else if (channel == 1) m_uv2 = C(uvs); }
-        public void GetVertices(List<Vector3> v) { v.Clear(); v.AddRange(m_vertices); }
-        public void GetNormals(List<Vector3> v) { v.Clear(); v.AddRange(m_normals); }
-        public void GetUVs(int channel, List<Vector2> v) { v.Clear(); v.AddRange(channel == 0 ? m_uv : channel == 1 ? m_uv2 : Array.Empty<Vector2>()); }
+        public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) m_uv = uvs.ToArray(); }
+        public void SetUVs(int channel, Vector2[] uvs) { if (channel == 0) m_uv = C(uvs); }
         public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
-        public void RecalculateTangents() { }
         public void Clear() => Clear(true);
         public void Clear(bool keepVertexLayout)
         {
-            m_vertices = Array.Empty<Vector3>(); m_normals = Array.Empty<Vector3>(); m_tangents = Array.Empty<Vector4>(); m_uv = Array.Empty<Vector2>(); m_uv2 = Array.Empty<Vector2>();
+            m_vertices = Array.Empty<Vector3>(); m_normals = Array.Empty<Vector3>(); m_uv = Array.Empty<Vector2>();
             m_colors = Array.Empty<Color>(); m_boneWeights = Array.Empty<BoneWeight>(); m_submeshes = new List<int[]> { Array.Empty<int>() }; bounds = default;
         }
         public void RecalculateBounds()
@@ -113,14 +100,14 @@ namespace UnityEngine
         {
             var m = new Mesh
             {
-                m_name = m_name + "(Clone)", m_vertices = C(m_vertices), m_normals = C(m_normals), m_tangents = C(m_tangents), m_uv = C(m_uv), m_uv2 = C(m_uv2), m_colors = C(m_colors),
-                m_boneWeights = C(m_boneWeights), m_bindposes = C(m_bindposes), m_submeshes = m_submeshes.Select(C).ToList(), bounds = bounds, indexFormat = indexFormat
+                m_name = m_name + "(Clone)", m_vertices = C(m_vertices), m_normals = C(m_normals), m_uv = C(m_uv), m_colors = C(m_colors),
+                m_boneWeights = C(m_boneWeights), m_bindposes = C(m_bindposes), m_submeshes = m_submeshes.Select(C).ToList(), bounds = bounds
             };
             return m;
         }
         internal void CopyTopology(Mesh from)
         {
-            m_uv = C(from.m_uv); m_uv2 = C(from.m_uv2); m_colors = C(from.m_colors); m_tangents = C(from.m_tangents);
+            m_uv = C(from.m_uv); m_colors = C(from.m_colors);
             m_submeshes = from.m_submeshes.Select(C).ToList(); m_boneWeights = Array.Empty<BoneWeight>(); m_bindposes = Array.Empty<Matrix4x4>();
         }
         internal static Mesh Primitive(PrimitiveType type)
@@ -162,9 +149,7 @@ namespace UnityEngine
         public bool forceRenderingOff { get; set; }
         public bool receiveShadows { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public int sortingOrder { get; set; }
-        public bool isVisible => enabled && m_go.activeInHierarchy;
         public Material sharedMaterial
         {
             get => m_materials.Length > 0 ? m_materials[0] : null;
@@ -180,7 +165,6 @@ namespace UnityEngine
         }
         private MaterialPropertyBlock m_block;
         public void SetPropertyBlock(MaterialPropertyBlock properties) => m_block = properties;
-        public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.Clear(); if (m_block is not null) foreach (var kv in m_block.m_values) dest.m_values[kv.Key] = kv.Value; }
         internal virtual Bounds LocalSpaceBounds => default;
         internal virtual Transform BoundsSpace => transform;
         public Bounds bounds
@@ -220,9 +204,6 @@ namespace UnityEngine
         public Bounds localBounds { get => m_localBounds ?? sharedMesh?.bounds ?? default; set => m_localBounds = value; }
         internal override Bounds LocalSpaceBounds => localBounds;
         internal override Transform BoundsSpace => rootBone is not null && !rootBone.m_dead ? rootBone : transform;
-        private readonly Dictionary<int, float> m_blend = new();
-        public float GetBlendShapeWeight(int index) => m_blend.TryGetValue(index, out float w) ? w : 0f;
-        public void SetBlendShapeWeight(int index, float value) => m_blend[index] = value;
         public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
         public void BakeMesh(Mesh mesh, bool useScale)
         {
@@ -257,13 +238,10 @@ namespace UnityEngine
     {
         internal readonly Dictionary<string, object> m_values = new();
         public void Clear() => m_values.Clear();
-        public bool isEmpty => m_values.Count == 0;
         public void SetColor(string name, Color value) => m_values[name] = value;
         public void SetFloat(string name, float value) => m_values[name] = value;
         public void SetTexture(string name, Texture value) => m_values[name] = value;
         public void SetVector(string name, Vector4 value) => m_values[name] = value;
-        public Color GetColor(string name) => m_values.TryGetValue(name, out object v) && v is Color c ? c : default;
-        public float GetFloat(string name) => m_values.TryGetValue(name, out object v) && v is float f ? f : 0f;
     }
 
     public sealed class Shader : Object
@@ -274,7 +252,6 @@ namespace UnityEngine
         public int GetPropertyCount() => Common.Length;
         public string GetPropertyName(int propertyIndex) => Common[propertyIndex];
         public ShaderPropertyType GetPropertyType(int propertyIndex) => s_types[propertyIndex];
-        public int FindPropertyIndex(string propertyName) => System.Array.IndexOf(Common, propertyName);
         private Shader(string name) { m_name = name; }
         public static Shader Find(string name)
         {
@@ -282,7 +259,6 @@ namespace UnityEngine
             if (!s_shaders.TryGetValue(name, out Shader s) || s.m_dead) s_shaders[name] = s = new Shader(name);
             return s;
         }
-        public static int PropertyToID(string name) => name.GetHashCode();
         public int renderQueue = 2000;
     }
 
@@ -301,32 +277,21 @@ namespace UnityEngine
         }
         public Shader shader { get => m_shader; set => m_shader = value; }
         public int renderQueue { get => m_queue >= 0 ? m_queue : m_shader?.renderQueue ?? 2000; set => m_queue = value; }
-        public string[] shaderKeywords { get => m_keywords.ToArray(); set { m_keywords.Clear(); if (value is not null) m_keywords.UnionWith(value); } }
-        public bool enableInstancing { get; set; }
         public bool HasProperty(string name) => m_props.ContainsKey(name) || Array.IndexOf(Shader.Common, name) >= 0;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
-        public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
         private T Get<T>(string name, T fallback) => m_props.TryGetValue(name, out object v) && v is T t ? t : fallback;
         public Color GetColor(string name) => Get(name, name == "_Color" ? Color.white : default);
         public void SetColor(string name, Color value) => m_props[name] = value;
         public float GetFloat(string name) => Get(name, 0f);
         public void SetFloat(string name, float value) => m_props[name] = value;
         public int GetInt(string name) => (int)Get(name, 0f);
-        public void SetInt(string name, int value) => m_props[name] = (float)value;
-        public Vector4 GetVector(string name) => Get(name, Vector4.zero);
-        public void SetVector(string name, Vector4 value) => m_props[name] = value;
         public Texture GetTexture(string name) => Get<Texture>(name, null);
         public void SetTexture(string name, Texture value) => m_props[name] = value;
-        public Vector2 GetTextureScale(string name) => Get(name + "_ST.scale", Vector2.one);
         public void SetTextureScale(string name, Vector2 value) => m_props[name + "_ST.scale"] = value;
-        public Vector2 GetTextureOffset(string name) => Get(name + "_ST.offset", Vector2.zero);
         public void SetTextureOffset(string name, Vector2 value) => m_props[name + "_ST.offset"] = value;
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
-        public void CopyPropertiesFromMaterial(Material mat) { foreach (var kv in mat.m_props) m_props[kv.Key] = kv.Value; m_keywords.UnionWith(mat.m_keywords); }
     }
 
     public class Texture : Object
@@ -335,33 +300,25 @@ namespace UnityEngine
         public virtual int height { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
-        public int anisoLevel { get; set; } = 1;
     }
 
     public sealed class Texture2D : Texture
     {
         internal Color32[] m_pixels;
         private int m_w, m_h;
-        public TextureFormat format { get; private set; }
         public bool isReadable => true;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) { m_name = ""; format = textureFormat; Reinitialize(width, height); }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) { m_name = ""; Reinitialize(width, height); }
         public override int width { get => m_w; set { } }
         public override int height { get => m_h; set { } }
         public bool Reinitialize(int width, int height) { m_w = width; m_h = height; m_pixels = new Color32[Math.Max(0, width * height)]; return true; }
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap) { this.format = format; return Reinitialize(width, height); }
-        public Color GetPixel(int x, int y) => m_pixels[Mathf.Clamp(y, 0, m_h - 1) * m_w + Mathf.Clamp(x, 0, m_w - 1)];
-        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < m_w && y < m_h) m_pixels[y * m_w + x] = c; }
         public Color[] GetPixels() => m_pixels.Select(p => (Color)p).ToArray();
-        public Color32[] GetPixels32() => (Color32[])m_pixels.Clone();
         public void SetPixels(Color[] colors) { for (int i = 0; i < m_pixels.Length && i < colors.Length; i++) m_pixels[i] = colors[i]; }
-        public void SetPixels32(Color32[] colors) { for (int i = 0; i < m_pixels.Length && i < colors.Length; i++) m_pixels[i] = colors[i]; }
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
-        private static Texture2D s_white, s_black;
+        private static Texture2D s_white;
         public static Texture2D whiteTexture { get { if (s_white is null) { s_white = new Texture2D(4, 4) { name = "UnityWhite" }; s_white.SetPixels(Enumerable.Repeat(Color.white, 16).ToArray()); } return s_white; } }
-        public static Texture2D blackTexture { get { if (s_black is null) { s_black = new Texture2D(4, 4) { name = "UnityBlack" }; s_black.SetPixels(Enumerable.Repeat(Color.black, 16).ToArray()); } return s_black; } }
     }
 
     public static class ImageConversion
@@ -398,15 +355,8 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.CompareTag("MainCamera") && c.enabled);
+        public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.gameObject.tag == "MainCamera" && c.enabled);
         public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f, aspect = 16f / 9f;
-        public int cullingMask = -1;
-        public Color backgroundColor;
-        public Ray ScreenPointToRay(Vector3 p)
-        {
-            float h = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad), x = (p.x / Screen.width * 2f - 1f) * h * aspect, y = (p.y / Screen.height * 2f - 1f) * h;
-            return new Ray(transform.position, transform.TransformDirection(new Vector3(x, y, 1f)));
-        }
         public Vector3 WorldToViewportPoint(Vector3 p) { Vector3 s = WorldToScreenPoint(p); return new Vector3(s.x / Screen.width, s.y / Screen.height, s.z); }
         public Vector3 WorldToScreenPoint(Vector3 p)
         {
@@ -414,11 +364,6 @@ namespace UnityEngine
             if (Mathf.Abs(l.z) < 1E-6f) return new Vector3(0, 0, l.z);
             return new Vector3((l.x / (l.z * h * aspect) + 1f) * 0.5f * Screen.width, (l.y / (l.z * h) + 1f) * 0.5f * Screen.height, l.z);
         }
-    }
-
-    public sealed class Light : Behaviour
-    {
-        public Color color = Color.white; public float intensity = 1f, range = 10f;
     }
 
     public static class Screen

@@ -10,11 +10,10 @@ namespace UnityEngine
         internal Quaternion m_localRotation = Quaternion.identity;
         internal Transform m_parent;
         internal List<Transform> m_children = new();
-        public bool hasChanged { get; set; }
 
-        public Vector3 localPosition { get => m_localPosition; set { m_localPosition = value; hasChanged = true; } }
-        public Quaternion localRotation { get => m_localRotation; set { m_localRotation = value.normalized; hasChanged = true; } }
-        public Vector3 localScale { get => m_localScale; set { m_localScale = value; hasChanged = true; } }
+        public Vector3 localPosition { get => m_localPosition; set { m_localPosition = value; } }
+        public Quaternion localRotation { get => m_localRotation; set { m_localRotation = value.normalized; } }
+        public Vector3 localScale { get => m_localScale; set { m_localScale = value; } }
         public Vector3 localEulerAngles { get => m_localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 position
         {
@@ -42,16 +41,7 @@ namespace UnityEngine
         public int childCount => m_children.Count;
         public Transform GetChild(int index) => m_children[index];
         public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
-        public int GetSiblingIndex() => m_parent is null ? 0 : m_parent.m_children.IndexOf(this);
-        public void SetSiblingIndex(int index)
-        {
-            if (m_parent is null) return;
-            List<Transform> l = m_parent.m_children; l.Remove(this); l.Insert(Mathf.Clamp(index, 0, l.Count), this);
-        }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public bool IsChildOf(Transform p) { for (Transform t = this; t is not null; t = t.m_parent) if (ReferenceEquals(t, p)) return true; return false; }
-        public void DetachChildren() { foreach (Transform c in m_children.ToArray()) c.SetParent(null, true); }
 
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
@@ -69,7 +59,7 @@ namespace UnityEngine
                 Vector3 ps = p is null ? Vector3.one : p.lossyScale;
                 m_localScale = new Vector3(ps.x != 0 ? scale.x / ps.x : scale.x, ps.y != 0 ? scale.y / ps.y : scale.y, ps.z != 0 ? scale.z / ps.z : scale.z);
             }
-            hasChanged = true;
+           
             if (was != m_go.activeInHierarchy) EngineLoop.ActiveChanged(m_go, !was);
         }
 
@@ -87,46 +77,18 @@ namespace UnityEngine
         }
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
-        public void GetPositionAndRotation(out Vector3 p, out Quaternion r) { p = position; r = rotation; }
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-        public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
-        public void Translate(Vector3 t) => Translate(t, Space.Self);
-        public void Translate(Vector3 t, Space relativeTo) => position += relativeTo == Space.World ? t : TransformDirection(t);
-        public void Rotate(Vector3 euler) => Rotate(euler, Space.Self);
-        public void Rotate(Vector3 euler, Space relativeTo)
-        {
-            Quaternion q = Quaternion.Euler(euler);
-            if (relativeTo == Space.Self) localRotation = m_localRotation * q; else rotation = q * rotation;
-        }
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z), Space.Self);
-        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
-        public void Rotate(Vector3 axis, float angle, Space relativeTo)
-        {
-            if (relativeTo == Space.Self) localRotation = m_localRotation * Quaternion.AngleAxis(angle, axis); else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion q = Quaternion.AngleAxis(angle, axis); position = point + q * (position - point); rotation = q * rotation;
-        }
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp) { Vector3 d = worldPosition - position; if (d.sqrMagnitude > 1E-12f) rotation = Quaternion.LookRotation(d, worldUp); }
     }
 
     public sealed class RectTransform : Transform
     {
         public Vector2 anchorMin = new(0.5f, 0.5f), anchorMax = new(0.5f, 0.5f), pivot = new(0.5f, 0.5f), sizeDelta = new(100, 100);
         public Vector2 anchoredPosition { get => m_localPosition; set => localPosition = new Vector3(value.x, value.y, m_localPosition.z); }
-        public Vector3 anchoredPosition3D { get => m_localPosition; set => localPosition = value; }
         public Vector2 offsetMin
         {
             get => anchoredPosition - Vector2.Scale(sizeDelta, pivot);
@@ -145,18 +107,6 @@ namespace UnityEngine
                 Vector2 size = sizeDelta + Vector2.Scale(anchorMax - anchorMin, ps);
                 return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
             }
-        }
-        public enum Axis { Horizontal, Vertical }
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            Vector2 ps = (m_parent as RectTransform)?.rect.size ?? Vector2.zero; int i = (int)axis;
-            Vector2 s = sizeDelta; s[i] = size - ps[i] * (anchorMax[i] - anchorMin[i]); sizeDelta = s;
-        }
-        public void GetWorldCorners(Vector3[] corners)
-        {
-            Rect r = rect; Matrix4x4 m = localToWorldMatrix;
-            corners[0] = m.MultiplyPoint(new Vector3(r.x, r.y)); corners[1] = m.MultiplyPoint(new Vector3(r.x, r.yMax));
-            corners[2] = m.MultiplyPoint(new Vector3(r.xMax, r.yMax)); corners[3] = m.MultiplyPoint(new Vector3(r.xMax, r.y));
         }
     }
 }

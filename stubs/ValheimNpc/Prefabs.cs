@@ -19,6 +19,8 @@ namespace ValheimNpc
             s_post ??= Piece(GuardMarker.PrefabName, typeof(GuardMarker));
             foreach (var prefab in new[] { s_viking, s_banner, s_post })
                 if (!scene.m_prefabs.Contains(prefab)) scene.m_prefabs.Add(prefab);
+            // Looking one up re-indexes the scene, so records saved before this moment load too.
+            scene.GetPrefab(VikingNpc.PrefabName);
         }
 
         private static GameObject Asset(string name)

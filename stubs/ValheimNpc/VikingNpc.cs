@@ -806,7 +806,7 @@ namespace ValheimNpc
 
         private void FollowEmployer(float dt)
         {
-            var employer = Player.GetAllPlayers().FirstOrDefault(p => p && p.GetPlayerID() == GetOwnerId());
+            var employer = Player.GetPlayer(GetOwnerId());
             if (employer && Utils.DistanceXZ(employer.transform.position, transform.position) > 3f)
                 Approach(employer.transform.position, employer.transform.position, 3f, Time.deltaTime, employer, 2f);
         }
@@ -1103,6 +1103,11 @@ namespace ValheimNpc
             {
                 var z = Zdo;
                 if (z == null) return null;
+                if (IsCompanion() && GetMode() == VikingMode.Follow)
+                {
+                    var employer = Player.GetPlayer(GetOwnerId());
+                    if (employer) return employer.transform.position;
+                }
                 if (IsWorker() && HasDestination()) return WorkCenter;
                 var home = z.GetVec3(HomeKey, Vector3.zero);
                 return home != Vector3.zero ? home : (Vector3?)null;
@@ -1328,7 +1333,7 @@ namespace ValheimNpc
 
         private VikingNpc Npc => m_npc ? m_npc : m_npc = GetComponent<VikingNpc>();
 
-        public override bool UpdateAI(float dt) => Npc && Npc.Steering || base.UpdateAI(dt);
+        public override bool UpdateAI(float dt) => Npc && (Npc.Steering || Npc.IsSleeping()) || base.UpdateAI(dt);
 
         protected override void IdleMovement(float dt)
         {
