@@ -170,8 +170,8 @@ internal static class NpcVisuals
         Probe(profile);var root=Visual(Find(profile));var renderer=root.GetComponentsInChildren<SkinnedMeshRenderer>(true).First(r=>r.name=="body"&&r.bones.Length==r.sharedMesh.bindposes.Length);var toRoot=root.transform.worldToLocalMatrix*renderer.transform.localToWorldMatrix;
         // boneBindToVisual is the bone's bind-time transform in visual-root space.
         var data=new{engine=Application.unityVersion,profile,units="metres",axes="Unity Y up / Z forward",matrices="row-major; boneBindToVisual = rendererToVisual * inverse(mesh.bindpose)",mesh=renderer.sharedMesh.name,human=renderer.GetComponentInParent<Animator>().isHuman,rendererToVisual=Matrix(toRoot),bones=renderer.bones.Select((b,i)=>new{path=Path(b,root.transform),parent=Path(b.parent,root.transform),bindpose=Matrix(renderer.sharedMesh.bindposes[i]),boneBindToVisual=Matrix(toRoot*renderer.sharedMesh.bindposes[i].inverse)}).ToArray()};
-        // WriteAllText does not create the FenraTro folder, so it must already exist.
-        var path=System.IO.Path.Combine(BepInEx.Paths.ConfigPath,"FenraTro",profile=="rpg_supply"?"n02-rig-reference.json":"n01-rig-reference.json");File.WriteAllText(path,Newtonsoft.Json.JsonConvert.SerializeObject(data,Newtonsoft.Json.Formatting.Indented));return new{file=path,bones=renderer.bones.Length,human=data.human,mesh=data.mesh,note="Technical binding metadata only; no game mesh, texture or animation exported."};
+        // WriteAllText does not create the FenraTro folder, so it is created first.
+        var path=System.IO.Path.Combine(BepInEx.Paths.ConfigPath,"FenraTro",profile=="rpg_supply"?"n02-rig-reference.json":"n01-rig-reference.json");Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));File.WriteAllText(path,Newtonsoft.Json.JsonConvert.SerializeObject(data,Newtonsoft.Json.Formatting.Indented));return new{file=path,bones=renderer.bones.Length,human=data.human,mesh=data.mesh,note="Technical binding metadata only; no game mesh, texture or animation exported."};
     }
     internal static NpcComponent Edda()=>Find("rpg_quartermaster");
     /// <summary>

@@ -609,10 +609,10 @@ namespace FenraTro
                 // The grove buttons read as confirmations while their branch waits for the second
                 // click.
                 body.transform.Find("RB Town action " + SetGrove)
-                    .GetComponentInChildren<Text>().text = pendingGrove == "preserve" ?
+                    .GetComponentInChildren<Text>(true).text = pendingGrove == "preserve" ?
                     "Confirm protection · 30 Wood" : "Protect grove: 30 Wood";
                 body.transform.Find("RB Town action " + ReplantGrove)
-                    .GetComponentInChildren<Text>().text = pendingGrove == "replant" ?
+                    .GetComponentInChildren<Text>(true).text = pendingGrove == "replant" ?
                     "Confirm replanting · 20 Wood" : "Replant: 20 Wood";
             }
         }

@@ -185,6 +185,7 @@ public sealed class GameHost : IDisposable
         WorldStarted = true;
         Record($"[Info   :      Host] World {world.m_name} {(fresh ? "created" : "loaded with " + ZDOMan.instance.NrOfObjects() + " objects")} ({world.GetDBPath()})");
         Jotunn.Managers.PrefabManager.InvokeOnVanillaPrefabsAvailable();
+        Jotunn.Managers.NetworkManager.RegisterWithGame();
         m_freshWorld = fresh;
     }
 

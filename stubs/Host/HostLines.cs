@@ -21,10 +21,22 @@ public static class HostLines
         ["wait"] = ("wait <seconds>: let game time pass", Wait),
         ["goto"] = ("goto <name> | goto <x> <z>: walk up to an object or a place", Goto),
         ["interact"] = ("interact <name>: use (E) the nearest object of that name within 5 m", Interact),
+        ["altinteract"] = ("altinteract <name>: alternate use (Shift+E) of the nearest object of that name within 5 m", AltInteract),
         ["press"] = ("press <label>: click a button of the open panel", Press),
         ["use"] = ("use <item>: use or equip an inventory item (prefab name)", Use),
         ["place"] = ("place <piece> [x z [yaw]]: build a piece, 2 m ahead or at a place", Place),
         ["take"] = ("take <item> [amount]: pick up drops or take from the nearest chest within 5 m", Take),
+        ["spawnitem"] = ("spawnitem <item> [amount]: drop items 1 m ahead (the game's dev spawn of an item)", SpawnItem),
+        ["write"] = ("write <text>: type text into the open text input (a sign's) and press Enter", Write),
+        ["look"] = ("look <name>: the hover text of the nearest object of that name within 5 m", Look),
+        ["panel"] = ("panel: the texts of the open panel", Panel),
+        ["type"] = ("type <text>: type text into the open window's text box (replacing its text)", Type),
+        ["read"] = ("read: the texts shown on the open window (the top canvas that takes clicks)", Read),
+        ["spawnnear"] = ("spawnnear <creature> <name>: a creature 1 m beyond the nearest object of that name, seen from the player", SpawnNear),
+        ["spawn"] = ("spawn <prefab> [x z]: the game's dev spawn of a world object, 2 m ahead or at a place", Spawn),
+        ["strike"] = ("strike <name>: hit the nearest object or creature of that name within 5 m with a killing blow", Strike),
+        ["join"] = ("join <name> [x z]: a second player joins as a client peer, beside the player or at a place", Join),
+        ["peer"] = ("peer <name> <rpc> <hex>: the client peer sends a package (its bytes in hex, a leading \"world\" for the world id) to the server; prints the replies it got", PeerSend),
         ["where"] = ("where: the player's position and what is near", Where),
         ["help"] = ("help: the host lines", (h, a) => string.Join("\n", Lines.Values.Select(l => l.usage))),
     };
@@ -80,14 +92,17 @@ public static class HostLines
         return "At " + at;
     }
 
-    private static string Interact(GameHost host, string[] a)
+    private static string Interact(GameHost host, string[] a) => UseNamed(a, false);
+    private static string AltInteract(GameHost host, string[] a) => UseNamed(a, true);
+
+    private static string UseNamed(string[] a, bool alt)
     {
         string name = string.Join(" ", a);
         GameObject target = Nearest(name, UseRange) ?? throw new InvalidOperationException("nothing named " + name + " within " + UseRange + " m");
         foreach (MonoBehaviour c in target.GetComponents<MonoBehaviour>())
         {
             MethodInfo use = c.GetType().GetMethod("Interact", new[] { typeof(Humanoid), typeof(bool), typeof(bool) });
-            if (use != null) return $"{Utils.GetPrefabName(target)}: {use.Invoke(c, new object[] { Me, false, false })}";
+            if (use != null) return $"{Utils.GetPrefabName(target)}: {use.Invoke(c, new object[] { Me, false, alt })}";
         }
         throw new InvalidOperationException(name + " cannot be used");
     }
@@ -100,6 +115,9 @@ public static class HostLines
             if (b.GetComponentInChildren<UnityEngine.UI.Text>() is { } t && Same(t.text.Trim(' ', '>', '<'), label)) { b.onClick.Invoke(); return "Pressed " + label; }
         throw new InvalidOperationException("no open button " + label);
     }
+
+    private static string Panel(GameHost host, string[] a) =>
+        string.Join("\n", new[] { GameObject.Find("TSN_DialoguePanel"), GameObject.Find("TSN_NpcPanel") }.Where(w => w).SelectMany(w => w.GetComponentsInChildren<UnityEngine.UI.Text>()).Select(t => t.text)) is { Length: > 0 } text ? text : "no open panel";
 
     private static ItemDrop.ItemData Item(string name) =>
         Me.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && Same(i.m_dropPrefab.name, name) || Same(i.m_shared.m_name, name))
@@ -122,6 +140,17 @@ public static class HostLines
         Quaternion rot = a.Length >= 4 ? Quaternion.Euler(0f, Number(a[3]), 0f) : Me.transform.rotation;
         bool placed = Me.PlacePiece(piece, at, rot, false, false);
         return placed ? $"Placed {a[0]} at {at}" : $"Could not place {a[0]}";
+    }
+
+    private static string SpawnItem(GameHost host, string[] a)
+    {
+        GameObject prefab = a.Length > 0 ? ObjectDB.instance.GetItemPrefab(a[0]) : null;
+        if (!prefab) throw new InvalidOperationException("no item " + (a.Length > 0 ? a[0] : ""));
+        ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_dropPrefab = prefab;
+        int amount = a.Length > 1 ? int.Parse(a[1], CultureInfo.InvariantCulture) : 1;
+        ItemDrop.DropItem(item, amount, Me.transform.position + Me.transform.forward, Quaternion.identity);
+        return $"Spawned {amount} {a[0]}";
     }
 
     private static string Take(GameHost host, string[] a)
@@ -147,6 +176,106 @@ public static class HostLines
                 got += amount;
             }
         return $"Took {got} {a[0]}";
+    }
+
+    private static string Write(GameHost host, string[] a)
+    {
+        if (!TextInput.IsVisible()) throw new InvalidOperationException("no open text input");
+        TextInput.instance.OnEnter(string.Join(" ", a));
+        return "Entered " + string.Join(" ", a);
+    }
+
+    private static string Look(GameHost host, string[] a)
+    {
+        string name = string.Join(" ", a);
+        GameObject target = Nearest(name, UseRange) ?? throw new InvalidOperationException("nothing named " + name + " within " + UseRange + " m");
+        return string.Join("\n", target.GetComponents<Hoverable>().Select(h => h.GetHoverText()));
+    }
+
+    private static string Type(GameHost host, string[] a)
+    {
+        UnityEngine.UI.InputField box = Object.FindObjectsByType<UnityEngine.UI.InputField>(FindObjectsSortMode.None).FirstOrDefault(f => f.isActiveAndEnabled) ?? throw new InvalidOperationException("no open text box");
+        box.text = string.Join(" ", a);
+        return "Typed " + box.text;
+    }
+
+    private static string Read(GameHost host, string[] a)
+    {
+        Canvas top = Object.FindObjectsByType<Canvas>(FindObjectsSortMode.None).Where(c => c.isActiveAndEnabled && c.GetComponent<UnityEngine.UI.GraphicRaycaster>()).OrderByDescending(c => c.sortingOrder).FirstOrDefault() ?? throw new InvalidOperationException("no open window");
+        return string.Join("\n", top.GetComponentsInChildren<UnityEngine.UI.Text>().Where(t => !string.IsNullOrEmpty(t.text)).Select(t => t.text));
+    }
+
+    private static string SpawnNear(GameHost host, string[] a)
+    {
+        GameObject prefab = ZNetScene.instance.GetPrefab(a.Length > 1 ? a[0] : "");
+        if (!prefab || !prefab.GetComponent<Character>()) throw new InvalidOperationException("spawnnear <creature> <name>: no creature " + (a.Length > 0 ? a[0] : ""));
+        string name = string.Join(" ", a.Skip(1));
+        Vector3 me = Me.transform.position, near = (Nearest(name) ?? throw new InvalidOperationException("nothing named " + name)).transform.position;
+        Vector3 away = near - me; away.y = 0f;
+        Vector3 at = near + (away.sqrMagnitude > 0.01f ? away.normalized : Vector3.forward);
+        at.y = ZoneSystem.instance.GetGroundHeight(at);
+        GameObject go = Object.Instantiate(prefab, at, Quaternion.LookRotation(new Vector3(me.x - at.x, 0f, me.z - at.z).normalized));
+        return $"Spawned {a[0]} at {go.transform.position}";
+    }
+
+    private static string Spawn(GameHost host, string[] a)
+    {
+        GameObject prefab = ZNetScene.instance.GetPrefab(a.Length > 0 ? a[0] : "") ?? throw new InvalidOperationException("no prefab " + (a.Length > 0 ? a[0] : ""));
+        Vector3 at = a.Length >= 3 ? new Vector3(Number(a[1]), 0f, Number(a[2])) : Me.transform.position + Me.transform.forward * 2f;
+        at.y = ZoneSystem.instance.GetGroundHeight(at);
+        return $"Spawned {a[0]} at {Object.Instantiate(prefab, at, Quaternion.identity).transform.position}";
+    }
+
+    private static string Strike(GameHost host, string[] a)
+    {
+        string name = string.Join(" ", a);
+        GameObject target = Nearest(name, UseRange) ?? throw new InvalidOperationException("nothing named " + name + " within " + UseRange + " m");
+        IDestructible hit = target.GetComponent<IDestructible>() ?? throw new InvalidOperationException(name + " cannot be hit");
+        var blow = new HitData { m_point = target.transform.position, m_dir = (target.transform.position - Me.transform.position).normalized, m_toolTier = 4 };
+        blow.m_damage.m_slash = blow.m_damage.m_chop = blow.m_damage.m_pickaxe = 1000f;
+        blow.SetAttacker(Me);
+        hit.Damage(blow);
+        return "Struck " + Utils.GetPrefabName(target);
+    }
+
+    private static ZNetPeer PeerNamed(string name) => ZNet.instance.GetPeers().FirstOrDefault(p => Same(p.m_playerName, name)) ?? throw new InvalidOperationException("no peer " + name);
+
+    private static string Join(GameHost host, string[] a)
+    {
+        if (a.Length == 0) throw new InvalidOperationException("join who?");
+        Vector3 at = a.Length >= 3 ? new Vector3(Number(a[1]), 0f, Number(a[2])) : Me.transform.position + Me.transform.right * 1.5f;
+        at.y = ZoneSystem.instance.GetGroundHeight(at);
+        var peer = new ZNetPeer(a[0].GetStableHashCode() & 0x7fffffffL | 1L << 40, a[0]);
+        ZDO character = ZDOMan.instance.CreateNewZDO(at, "Player".GetStableHashCode());
+        character.Persistent = false;
+        character.Set("playerID", peer.m_uid + 1);
+        character.SetOwner(peer.m_uid);
+        peer.m_characterID = character.m_uid; peer.m_refPos = at;
+        ZNet.instance.AddPeer(peer);
+        return $"{a[0]} joined as peer {peer.m_uid} at {at}";
+    }
+
+    private static string PeerSend(GameHost host, string[] a)
+    {
+        if (a.Length < 3) throw new InvalidOperationException("peer <name> <rpc> <hex>");
+        ZNetPeer peer = PeerNamed(a[0]);
+        // A leading "world" stands for the world id's 8 bytes, as a package written with ZPackage.Write(long) holds it.
+        string hex = a[2].StartsWith("world", StringComparison.OrdinalIgnoreCase) ? Convert.ToHexString(BitConverter.GetBytes(ZNet.instance.GetWorldUID())) + a[2][5..] : a[2];
+        var inner = new ZPackage(Convert.FromHexString(hex));
+        var data = new ZRoutedRpc.RoutedRPCData { m_senderPeerID = peer.m_uid, m_targetPeerID = ZNet.GetUID(), m_methodHash = a[1].GetStableHashCode() };
+        data.m_parameters.Write(inner);
+        int seen = peer.m_sent.Count;
+        ZRoutedRpc.instance.HandleRoutedRPC(data);
+        host.Wait(0.1f);
+        var replies = peer.m_sent.Skip(seen).Where(r => r.m_methodHash == data.m_methodHash).Select(r =>
+        {
+            r.m_parameters.SetPos(0);
+            var reply = r.m_parameters.ReadPackage();
+            if (reply.Size() < 9) return reply.Size() + " bytes";
+            reply.ReadLong();
+            return reply.Size() + " bytes: " + reply.ReadString();
+        });
+        return $"{a[0]} sent {a[1]} ({inner.Size()} bytes); replies: " + string.Join(" | ", replies);
     }
 
     private static string Where(GameHost host, string[] a)

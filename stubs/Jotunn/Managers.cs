@@ -216,6 +216,9 @@ public class NetworkManager
 
     public CustomRPC GetRPC(string name) => rpcs.TryGetValue(name, out var rpc) ? rpc : null;
 
+    // Jotunn registers every RPC with the game's router when the game starts (its Game.Start hook); the host calls this then.
+    public static void RegisterWithGame() => Instance.Route();
+
     // Registers every RPC name with the game's current router, once per router instance.
     private ZRoutedRpc Route()
     {

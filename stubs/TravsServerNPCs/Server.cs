@@ -189,7 +189,8 @@ namespace TravsServerNPCs.Server
             if (!server) { if (Running) Stop(); return; }
             if (!Running) Start();
             if (!Running) return;
-            if (Time.unscaledTime >= _nextScan) { _nextScan = Time.unscaledTime + 2f; Registry.Scan(); BroadcastNpcs(); PushState(Resolve(ZNet.GetUID())); }
+            // A player who has just joined gets the state at once, as on connecting.
+            if (Time.unscaledTime >= _nextScan || QuestClient.State == null && Player.m_localPlayer != null) { _nextScan = Time.unscaledTime + 2f; Registry.Scan(); BroadcastNpcs(); PushState(Resolve(ZNet.GetUID())); }
             if (Store.Dirty && Time.unscaledTime >= _nextSave) { _nextSave = Time.unscaledTime + 30f; Store.Save(); }
         }
 

@@ -106,12 +106,13 @@ namespace UnityEngine
             FlushDestroy();
         }
 
-        // Destroys every object and restarts the clock (a fresh game in the same process).
+        // Destroys every object and restarts the game clock (a fresh game in the same process); the unscaled
+        // clock runs on for the process, as the plugins' static timers expect.
         public static void Reset()
         {
             foreach (GameObject g in s_objects.ToArray()) if (!g.m_dead && g.m_transform.m_parent is null) DestroyNow(g);
             s_objects.Clear(); s_behaviours.Clear(); s_created.Clear(); s_coroutines.Clear(); s_destroy.Clear(); Physics.s_colliders.Clear();
-            Time.time = Time.deltaTime = Time.unscaledTime = Time.unscaledDeltaTime = Time.realtimeSinceStartup = Time.fixedTime = 0f; Time.frameCount = 0; Time.timeScale = 1f;
+            Time.time = Time.deltaTime = Time.unscaledDeltaTime = Time.fixedTime = 0f; Time.frameCount = 0; Time.timeScale = 1f;
             s_fixedAccumulator = 0f; QuitRequested = false;
         }
 

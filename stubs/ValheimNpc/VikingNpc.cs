@@ -137,7 +137,7 @@ namespace ValheimNpc
             m_backpack = GetComponentInChildren<Container>();
             if (Zdo == null) return;
             All.Add(this);
-            if (m_nview.IsOwner()) EnsureUid();
+            if (m_nview.IsOwner()) InitAppearance();
             m_wageAt = Time.time + WageInterval;
         }
 
@@ -546,7 +546,7 @@ namespace ValheimNpc
         private string Status()
         {
             string role = IsWorker() ? "Worker" + (GetJobs().Count > 0 ? " (" + string.Join(", ", GetJobs()) + ")" : "") : "Companion";
-            string state = IsSleeping() ? "sleeping" : IsWorking() ? "working" : IsFleeing() ? "fleeing" : "idle";
+            string state = IsSleeping() ? "sleeping" : IsWorking() ? "working" : IsFleeing() ? "fleeing" : m_ai && m_ai.GetTargetCreature() ? "fighting" : "idle";
             int arrears = WageArrears();
             return role + ", " + state + (arrears > 0 ? ", owed " + arrears * Plugin.Wage + " Coins" : "");
         }
@@ -757,10 +757,10 @@ namespace ValheimNpc
         {
             float dt = Time.deltaTime;
             if (!IsHired()) { StopWork(); return; }
-            var threat = FindWorkerThreat();
-            if (threat && IsTimidWorker() && (!m_sleeping || !SleepThroughDanger()))
+            // Asleep, a worker notices danger only when it is hurt (WatchHealth).
+            var threat = m_sleeping ? null : FindWorkerThreat();
+            if (threat && IsTimidWorker())
             {
-                m_sleeping = false;
                 m_fleeUntil = Time.time + 5f;
                 StopWork();
             }

@@ -1,0 +1,88 @@
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+// Story chapters (J4): setup, the status views, the story fixture and rb_01 played through Edda's panel.
+[Collection("host")]
+public class StoryChapterTests
+{
+    // A placed chapter whose story snapshot has reached the host's own view (polled every 3 s).
+    private static Host.GameHost Placed(TestGame game)
+    {
+        var host = game.Start();
+        host.Run("place vnpc_settlement_banner");
+        Assert.Contains("SHARED WORLD STORY: 0 / 8", host.Run("rb_guild setup"));
+        host.Wait(4f);
+        return host;
+    }
+
+    // Opens Edda's panel on one tab.
+    private static void OpenEdda(Host.GameHost host, string tab)
+    {
+        host.Run("goto rpg_quartermaster");
+        host.Run("interact rpg_quartermaster");
+        host.Run("press Continue");
+        host.Run("press " + tab);
+    }
+
+    [Fact]
+    public void ChapterSetupThenStatusPrintsTheSummary()
+    {
+        using var game = new TestGame();
+        var host = Placed(game);
+        string status = host.Run("rb_guild chapter-status");
+        Assert.Contains("COMMUNAL BUNKHOUSE · 0 / 200 pieces built", status);
+        Assert.Contains("0 / 385 Wood, 0 / 63 Stone, 0 / 1 Coal", status);
+        Assert.Empty(host.Errors);
+    }
+
+    [Fact]
+    public void StoryStatusPrintsTheSnapshot()
+    {
+        using var game = new TestGame();
+        var snapshot = JObject.Parse(Placed(game).Run("rb_guild story-status"));
+        Assert.Equal(0, (int)snapshot["Completed"]);
+        Assert.Equal(8, ((JArray)snapshot["Pages"]).Count);
+        Assert.Contains("0 / 130 pieces built", (string)snapshot["TradingPost"]);
+    }
+
+    [Fact]
+    public void StorySelftestPassesEveryCheck()
+    {
+        using var game = new TestGame();
+        var result = JObject.Parse(Placed(game).Run("rb_guild story-selftest"));
+        Assert.Equal(25, ((JArray)result["passed"]).Count);
+    }
+
+    [Fact]
+    public void ArrivalsAcceptedWitnessedAndTurnedInUnlocksTheRoof()
+    {
+        using var game = new TestGame();
+        var host = Placed(game);
+        OpenEdda(host, "Quests");
+        Assert.Contains("HUD: Quest accepted.", host.Run("press Accept"));
+        foreach (string witness in new[] { "rb_sigrid", "rb_torvald" }) { host.Run("goto " + witness); host.Run("interact " + witness); }
+        OpenEdda(host, "In progress");
+        Assert.Contains("(1/1)", host.Run("panel"));
+        Assert.Contains("HUD: Quest completed.", host.Run("press Turn in"));
+        Assert.Contains("HUD: Those Who Came Through is complete. World story: 1 / 8.", host.Run("wait 4"));
+        Assert.Equal(10, (int)JObject.Parse(host.Run("rb_guild status"))["coins"]);
+        Assert.Equal(1, (int)JObject.Parse(host.Run("rb_guild story-status"))["Completed"]);
+        host.Run("press Quests");
+        string offers = host.Run("panel");
+        Assert.DoesNotContain("Those Who Came Through", offers);
+        Assert.Contains("A Roof Before Rain\nBuild the shared bunkhouse through Town, then return to Edda.\nReward: 10 Coins\nAccept", offers);
+    }
+
+    [Fact]
+    public void TurnInBeforeTheWitnessesIsRefused()
+    {
+        using var game = new TestGame();
+        var host = Placed(game);
+        OpenEdda(host, "Quests");
+        host.Run("press Accept");
+        host.Run("press In progress");
+        Assert.Contains("HUD: The shared objective is not finished. Check Notebook > Campaign / Town.", host.Run("press Turn in"));
+        Assert.Equal(0, (int)JObject.Parse(host.Run("rb_guild status"))["coins"]);
+        Assert.Contains("Those Who Came Through", host.Run("panel"));
+    }
+}
