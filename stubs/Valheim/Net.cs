@@ -196,10 +196,6 @@ public class ZRoutedRpc
     public void Register(string name, Action<long> f) => Add(name, f);
     public void Register<T>(string name, Action<long, T> f) => Add(name, f);
     public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, f);
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, f);
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => Add(name, f);
-    public void Register<T, U, V, B, K>(string name, Action<long, T, U, V, B, K> f) => Add(name, f);
-    public void Register<T, U, V, B, K, M>(string name, Action<long, T, U, V, B, K, M> f) => Add(name, f);
     public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
     private void Add(string name, Delegate f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
 
@@ -406,10 +402,6 @@ public class ZNetView : MonoBehaviour
     public void Register(string name, Action<long> f) => Add(name, f);
     public void Register<T>(string name, Action<long, T> f) => Add(name, f);
     public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, f);
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, f);
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => Add(name, f);
-    public void Register<T, U, V, B, K>(string name, Action<long, T, U, V, B, K> f) => Add(name, f);
-    public void Register<T, U, V, B, K, M>(string name, Action<long, T, U, V, B, K, M> f) => Add(name, f);
     public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
     private void Add(string name, Delegate f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
 
