@@ -12,7 +12,8 @@ public static class VanillaPrefabs
     {
         "wood_floor", "wood_beam", "wood_pole", "wood_pole2", "wood_wall_half", "wood_wall_roof_a", "wood_roof", "wood_roof_45", "wood_stair",
         "wood_door", "stone_floor_2x2", "sign", "piece_chest_wood", "piece_workbench", "bed", "piece_bench01", "piece_bench_runed",
-        "piece_blackwood_bench", "piece_blackwood_bench01", "piece_blackmarble_bench", "piece_groundtorch_wood", "hearth", "fire_pit"
+        "piece_blackwood_bench", "piece_blackwood_bench01", "piece_blackmarble_bench", "piece_groundtorch_wood", "hearth", "fire_pit",
+        "piece_cartographytable", "iron_grate"
     };
 
     private sealed class Catalog
@@ -198,10 +199,10 @@ public static class VanillaPrefabs
         const WearNTear.MaterialType wood = WearNTear.MaterialType.Wood;
         Piece bench = Build(c, "piece_workbench", "$piece_workbench", new Vector3(2f, 1f, 1f), 1000f, wood, ("Wood", 10));
         var workbench = bench.gameObject.AddComponent<CraftingStation>();
-        workbench.m_name = "$piece_workbench"; workbench.m_rangeBuild = 20f;
+        workbench.m_name = "$piece_workbench"; workbench.m_rangeBuild = 20f; workbench.m_craftRequireFire = false;
         bench.m_category = Piece.PieceCategory.Crafting;
         Piece At(Piece p) { p.m_craftingStation = workbench; return p; }
-        At(Build(c, "wood_floor", "$piece_woodfloor", new Vector3(2f, 0.5f, 2f), 400f, wood, ("Wood", 2)));
+        At(Build(c, "wood_floor", "$piece_woodfloor", new Vector3(2f, 0.1f, 2f), 400f, wood, ("Wood", 2)));
         At(Build(c, "wood_beam", "$piece_woodbeam", new Vector3(2f, 0.25f, 0.25f), 400f, wood, ("Wood", 2)));
         At(Build(c, "wood_pole", "$piece_woodpole", new Vector3(0.25f, 1f, 0.25f), 400f, wood, ("Wood", 1)));
         At(Build(c, "wood_pole2", "$piece_woodpole2", new Vector3(0.25f, 2f, 0.25f), 400f, wood, ("Wood", 2)));
@@ -213,6 +214,8 @@ public static class VanillaPrefabs
         At(Build(c, "stone_floor_2x2", "$piece_stonefloor2x2", new Vector3(2f, 0.5f, 2f), 1500f, WearNTear.MaterialType.Stone, ("Stone", 6)));
         Piece door = At(Build(c, "wood_door", "$piece_wooddoor", new Vector3(1.5f, 2f, 0.2f), 400f, wood, ("Wood", 4)));
         door.gameObject.AddComponent<Door>().m_name = "$piece_wooddoor";
+        At(Build(c, "iron_grate", "$piece_irongrate", new Vector3(2f, 2f, 0.1f), 1000f, WearNTear.MaterialType.Iron, ("Bronze", 2)));
+        At(Build(c, "piece_cartographytable", "$piece_cartographytable", new Vector3(2f, 1f, 1f), 400f, wood, ("Wood", 10))).gameObject.AddComponent<MapTable>();
         Piece sign = At(Build(c, "sign", "$piece_sign", new Vector3(1f, 0.5f, 0.1f), 100f, wood, ("FineWood", 1), ("Coal", 1)));
         var text = Child(sign.transform, "Text", new Vector3(0f, 0.25f, 0.06f)).AddComponent<TextMeshPro>();
         var signComponent = sign.gameObject.AddComponent<Sign>();
