@@ -36,7 +36,7 @@ namespace FenraTro
    var p=Player.m_localPlayer;
    // The inventory is saved and the receipt written before RemoveAll further down. Reversing this
    // order would lose the player's real items.
-   var bytes=new ZPackage();p.GetInventory().Save(bytes);
+   var bytes=new ZPackage();p.GetInventory().Save(bytes);Directory.CreateDirectory(Path.GetDirectoryName(Receipt));
    File.WriteAllText(Receipt,JsonConvert.SerializeObject(new InventoryReceipt{player=p.GetPlayerID(),bytes=Convert.ToBase64String(bytes.GetArray()),workers=Workers()}));
    // Only the first three story steps not yet done are completed, so existing completion times are
    // kept.

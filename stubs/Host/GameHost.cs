@@ -16,7 +16,9 @@ public sealed class GameHost : IDisposable
     public const float FrameTime = 1f / 30f;
     // Plugin assemblies, loaded from the build output beside the host: the two mods, then the project's parts.
     private static readonly string[] PluginAssemblies = { "TravsServerNPCs", "ValheimNpc", "FenraTro", "FenraTroWorkerDefense", "FenraTroWardrobes" };
-    // The campaign cast: Trav NPC profiles placed once per world around the spawn, at (x, z) from it.
+    // The campaign cast: Trav NPC profiles placed once per world at the landing, at (x, z) from it; the landing lies
+    // 150 m east of the spawn (the start stones), as in a player's world where buildings keep 100 m from the stones.
+    public static readonly Vector3 Landing = new Vector3(150f, 0f, 0f);
     private static readonly (string profile, float x, float z)[] Cast =
         { ("rb_yrsa", 6f, 0f), ("rpg_quartermaster", 4f, 6f), ("rpg_supply", -4f, 6f), ("rb_sigrid", -6f, 0f), ("rb_torvald", 0f, -6f) };
 
@@ -48,9 +50,9 @@ public sealed class GameHost : IDisposable
     private GameObject m_manager, m_main;
     private Terminal m_console;
     private int m_messagesSeen;
-    private bool m_stopped, m_freshWorld;
+    private bool m_stopped, m_freshWorld, m_pilotWorld;
 
-    // Host options: --world NAME, --player NAME, --game DIR; every argument also reaches the game's command line.
+    // Host options: --world NAME, --player NAME, --game DIR, --pilot-world; every argument also reaches the game's command line.
     public static GameHost Start(params string[] args)
     {
         if (Current != null) throw new InvalidOperationException("A game is already running in this process; stop it first.");
@@ -72,6 +74,7 @@ public sealed class GameHost : IDisposable
                 case "--player": PlayerName = args[++i]; break;
                 case "--game": game = args[++i]; break;
             }
+        m_pilotWorld = Array.IndexOf(args, "--pilot-world") >= 0;
         int saveDir = Array.IndexOf(args, "-savedir");
         GameFolder = Path.GetFullPath(game);
         SaveFolder = saveDir >= 0 && saveDir + 1 < args.Length ? Path.GetFullPath(args[saveDir + 1]) : Path.Combine(GameFolder, "saves");
@@ -182,6 +185,7 @@ public sealed class GameHost : IDisposable
         bool fresh = ZDOMan.instance.NrOfObjects() == 0;
         SpawnPoint = new Vector3(0f, ZoneSystem.instance.GetGroundHeight(Vector3.zero), 0f);
         ZoneSystem.instance.AddLocation("StartTemple", SpawnPoint);
+        foreach (Vector3 at in new[] { SpawnPoint, SpawnPoint + Landing }) Heightmap.FindHeightmap(at); // ground tiles (with colliders) of the start and the landing
         WorldStarted = true;
         Record($"[Info   :      Host] World {world.m_name} {(fresh ? "created" : "loaded with " + ZDOMan.instance.NrOfObjects() + " objects")} ({world.GetDBPath()})");
         Jotunn.Managers.PrefabManager.InvokeOnVanillaPrefabsAvailable();
@@ -189,11 +193,12 @@ public sealed class GameHost : IDisposable
         m_freshWorld = fresh;
     }
 
-    // The local player: the profile's character, spawned at the start temple.
+    // The local player: the profile's character, spawned where it left this world, else at the start temple.
     private void SpawnPlayer()
     {
         PlayerProfile profile = Game.instance.GetPlayerProfile();
-        GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), SpawnPoint + new Vector3(0f, 0f, 2f), Quaternion.identity);
+        Vector3 at = profile.HaveLogoutPoint() ? profile.GetLogoutPoint() : SpawnPoint + new Vector3(0f, 0f, 2f);
+        GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), at, Quaternion.identity);
         var player = go.GetComponent<Player>();
         player.SetLocalPlayer();
         player.SetPlayerID(profile.GetPlayerID(), profile.GetName());
@@ -204,14 +209,15 @@ public sealed class GameHost : IDisposable
     // The campaign cast (each profile once per world, persistent records) and, in a new world, a few free workers.
     private void PlaceCast()
     {
+        if (m_freshWorld && m_pilotWorld) PlacePilot();
         var npcs = ZDOMan.instance.GetAllZDOsWithPrefab("TSN_NPC");
         foreach (var (profile, x, z) in Cast)
         {
-            if (npcs.Any(n => n.GetString("tsn_profile") == profile)) continue;
-            Vector3 at = SpawnPoint + new Vector3(x, 0f, z);
+            if (npcs.Any(n => n.GetString("tsn_profile") == profile || profile == "rb_yrsa" && n.GetString("tsn_profile") == "rb_yrsa_hiring")) continue;
+            Vector3 at = SpawnPoint + Landing + new Vector3(x, 0f, z);
             ZDO zdo = ZDOMan.instance.CreateNewZDO(at, "TSN_NPC".GetStableHashCode());
             zdo.Persistent = true;
-            zdo.SetRotation(Quaternion.LookRotation(SpawnPoint - at));
+            zdo.SetRotation(Quaternion.LookRotation(SpawnPoint + Landing - at));
             zdo.Set("tsn_profile", profile);
             zdo.Set("tsn_rev", 1);
         }
@@ -219,6 +225,19 @@ public sealed class GameHost : IDisposable
         GameObject viking = ZNetScene.instance.GetPrefab("VNPC_Viking");
         if (viking == null) { Record("[Warning:      Host] No VNPC_Viking prefab: no free workers placed"); return; }
         for (int i = 0; i < 3; i++) Object.Instantiate(viking, SpawnPoint + new Vector3(-10f, 0f, -2f + 2f * i), Quaternion.Euler(0f, 90f, 0f));
+    }
+
+    // A world from the guild's hiring pilot (--pilot-world, new worlds): the pilot's setup (its `rb_guild setup`, still in the
+    // plugin as Diagnostics.Setup) put Yrsa Greenhand (rb_yrsa_hiring) and a tagged Greenward Woodcutter either side of the
+    // settlement banner at the landing; the chapter's setup later adopts that Yrsa as rb_yrsa.
+    private void PlacePilot()
+    {
+        Vector3 at = SpawnPoint + Landing + new Vector3(0f, 0f, 4f);
+        at.y = ZoneSystem.instance.GetGroundHeight(at);
+        Object.Instantiate(ZNetScene.instance.GetPrefab("vnpc_settlement_banner"), at, Quaternion.identity);
+        Type diagnostics = Plugins.Select(p => p.GetType().Assembly.GetType("FenraTro.Diagnostics")).First(t => t != null);
+        try { diagnostics.GetMethod("Setup", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null); }
+        catch (TargetInvocationException e) { Record("[Warning:      Host] The hiring pilot's setup failed: " + e.InnerException.Message); }
     }
 
     public void Frame()

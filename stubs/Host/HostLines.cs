@@ -19,12 +19,14 @@ public static class HostLines
     public static readonly Dictionary<string, (string usage, Func<GameHost, string[], string> run)> Lines = new(StringComparer.OrdinalIgnoreCase)
     {
         ["wait"] = ("wait <seconds>: let game time pass", Wait),
+        ["skiptime"] = ("skiptime <seconds>: the game's dev command: move the world clock on (days pass)", (h, a) => { ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + Number(a.Length > 0 ? a[0] : "0")); return $"Day {EnvMan.instance.GetDay()}"; }),
         ["goto"] = ("goto <name> | goto <x> <z>: walk up to an object or a place", Goto),
         ["interact"] = ("interact <name>: use (E) the nearest object of that name within 5 m", Interact),
         ["altinteract"] = ("altinteract <name>: alternate use (Shift+E) of the nearest object of that name within 5 m", AltInteract),
         ["press"] = ("press <label>: click a button of the open panel", Press),
         ["use"] = ("use <item>: use or equip an inventory item (prefab name)", Use),
-        ["place"] = ("place <piece> [x z [yaw]]: build a piece, 2 m ahead or at a place", Place),
+        ["place"] = ("place <piece> [x z [yaw [height]]]: build a piece, 2 m ahead or at a place (height above the ground)", Place),
+        ["rule"] = ("rule <Any|Treasury|Jobs|Ignore> [jobs]: answer the open chest-rules dialog (of altinteract on a chest)", (h, a) => { if (!ValheimNpc.ChestTags.IsOpen) throw new InvalidOperationException("no chest-rules dialog open"); ValheimNpc.ChestTags.Answer(Enum.Parse<ValheimNpc.ChestMode>(a.Length > 0 ? a[0] : "", true), a.Length > 1 ? a[1] : ""); return "Chest rule " + a[0]; }),
         ["take"] = ("take <item> [amount]: pick up drops or take from the nearest chest within 5 m", Take),
         ["spawnitem"] = ("spawnitem <item> [amount]: drop items 1 m ahead (the game's dev spawn of an item)", SpawnItem),
         ["write"] = ("write <text>: type text into the open text input (a sign's) and press Enter", Write),
@@ -38,6 +40,7 @@ public static class HostLines
         ["join"] = ("join <name> [x z]: a second player joins as a client peer, beside the player or at a place", Join),
         ["peer"] = ("peer <name> <rpc> <hex>: the client peer sends a package (its bytes in hex, a leading \"world\" for the world id) to the server; prints the replies it got", PeerSend),
         ["where"] = ("where: the player's position and what is near", Where),
+        ["renderers"] = ("renderers <name>: the renderers under the nearest object of that name (path, on/off, type; skinned: mesh, bones, lowest world y)", Renderers),
         ["help"] = ("help: the host lines", (h, a) => string.Join("\n", Lines.Values.Select(l => l.usage))),
     };
 
@@ -136,8 +139,9 @@ public static class HostLines
         Piece piece = prefab ? prefab.GetComponent<Piece>() : null;
         if (!piece) throw new InvalidOperationException("no piece " + (a.Length > 0 ? a[0] : ""));
         Vector3 at = a.Length >= 3 ? new Vector3(Number(a[1]), 0f, Number(a[2])) : Me.transform.position + Me.transform.forward * 2f;
-        at.y = ZoneSystem.instance.GetGroundHeight(at);
+        at.y = ZoneSystem.instance.GetGroundHeight(at) + (a.Length >= 5 ? Number(a[4]) : 0f);
         Quaternion rot = a.Length >= 4 ? Quaternion.Euler(0f, Number(a[3]), 0f) : Me.transform.rotation;
+        if (!Me.HaveRequirements(piece)) { Me.Message(MessageHud.MessageType.Center, "$msg_missingrequirement"); return $"Could not place {a[0]}"; }
         bool placed = Me.PlacePiece(piece, at, rot, false, false);
         return placed ? $"Placed {a[0]} at {at}" : $"Could not place {a[0]}";
     }
@@ -234,7 +238,12 @@ public static class HostLines
         var blow = new HitData { m_point = target.transform.position, m_dir = (target.transform.position - Me.transform.position).normalized, m_toolTier = 4 };
         blow.m_damage.m_slash = blow.m_damage.m_chop = blow.m_damage.m_pickaxe = 1000f;
         blow.SetAttacker(Me);
+        ZDO record = target.GetComponent<ZNetView>()?.GetZDO();
+        Character creature = target.GetComponent<Character>();
         hit.Damage(blow);
+        // A creature a client peer owns dies on that peer, which removes its record; the server hears of the removal.
+        if (record != null && record.IsValid() && creature is not null && creature.IsDead() && ZNet.instance.GetPeers().Any(p => p.m_uid == record.GetOwner()))
+            typeof(ZDOMan).GetMethod("HandleDestroyedZDO", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ZDOMan.instance, new object[] { record.m_uid });
         return "Struck " + Utils.GetPrefabName(target);
     }
 
@@ -276,6 +285,16 @@ public static class HostLines
             return reply.Size() + " bytes: " + reply.ReadString();
         });
         return $"{a[0]} sent {a[1]} ({inner.Size()} bytes); replies: " + string.Join(" | ", replies);
+    }
+
+    private static string Renderers(GameHost host, string[] a)
+    {
+        string name = string.Join(" ", a);
+        GameObject target = Nearest(name) ?? throw new InvalidOperationException("nothing named " + name);
+        static string PathOf(Transform t, Transform root) => t == root ? root.name : PathOf(t.parent, root) + "/" + t.name;
+        string Low(SkinnedMeshRenderer s) { var baked = new Mesh(); s.BakeMesh(baked, true); return baked.vertexCount == 0 ? "-" : baked.vertices.Min(v => s.transform.TransformPoint(v).y).ToString("0.###", CultureInfo.InvariantCulture); }
+        return string.Join("\n", target.GetComponentsInChildren<Renderer>(true).Select(r => $"{PathOf(r.transform, target.transform)} {(r.enabled && !r.forceRenderingOff && r.gameObject.activeInHierarchy ? "on" : "off")} {r.GetType().Name}"
+            + (r is SkinnedMeshRenderer s ? $" mesh={s.sharedMesh?.name} bones={s.bones.Length} low={Low(s)}" : "")));
     }
 
     private static string Where(GameHost host, string[] a)

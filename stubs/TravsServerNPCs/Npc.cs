@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace TravsServerNPCs.Npc
 {
-    // Registers the TSN_NPC prefab (a persistent ZNetView, a body collider and NpcComponent) with the scene.
+    // Registers the TSN_NPC prefab (a persistent ZNetView, a body collider, a Piece and NpcComponent) with the scene.
     public static class NpcPrefab
     {
         public const string Name = NpcRegistry.Prefab;
@@ -26,6 +26,8 @@ namespace TravsServerNPCs.Npc
                 CapsuleCollider body = _prefab.AddComponent<CapsuleCollider>();
                 body.center = new Vector3(0f, 0.9f, 0f); body.height = 1.8f; body.radius = 0.4f;
                 _prefab.AddComponent<NpcComponent>();
+                // The NPC is placed like a building piece: the project's plot checks find its ZDO through GetComponentInParent<Piece>().
+                _prefab.AddComponent<Piece>().m_canBeRemoved = false;
             }
             scene.m_prefabs.Add(_prefab);
             scene.m_namedPrefabs[Name.GetStableHashCode()] = _prefab;
@@ -110,6 +112,9 @@ namespace TravsServerNPCs.Npc
                 equipment.m_backTool = Deep(root.transform, template.m_backTool);
                 equipment.m_backAtgeir = Deep(root.transform, template.m_backAtgeir);
                 equipment.SetModel(Mathf.Max(0, Profile?.Model ?? 0));
+                // The profile's hair and beard (item prefab names), worn like the player's.
+                if (!string.IsNullOrEmpty(Profile?.Hair)) equipment.SetHairItem(Profile.Hair.GetStableHashCode());
+                if (!string.IsNullOrEmpty(Profile?.Beard)) equipment.SetBeardItem(Profile.Beard.GetStableHashCode());
             }
             _visual = new NpcVisual { Root = root, ProfileId = ProfileId };
         }

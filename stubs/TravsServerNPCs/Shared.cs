@@ -83,6 +83,7 @@ namespace TravsServerNPCs.Shared
         public string Name = "";
         public string Greeting = "";
         public int Model;
+        public string Hair = "", Beard = "";
         public List<TradeEntry> Trades = new List<TradeEntry>();
     }
 

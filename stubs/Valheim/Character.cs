@@ -621,8 +621,8 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack, bool cheat)
     {
+        // Places and takes what it can; the requirement check belongs to the build input (the host's place line).
         if (piece == null || IsDead()) return false;
-        if (!cheat && !HaveRequirements(piece)) { Message(MessageHud.MessageType.Center, "$msg_missingrequirement"); return false; }
         var instance = Instantiate(piece.gameObject, pos, rot);
         var placed = instance.GetComponent<Piece>();
         if (placed != null)

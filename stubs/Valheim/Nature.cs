@@ -86,6 +86,17 @@ public class Destructible : MonoBehaviour, IDestructible
         m_onDestroyed?.Invoke();
         WorldDrops.Remove(gameObject, m_nview);
     }
+
+    // Mine rocks: drops spread around the rock, then the rock goes.
+    protected void BreakInto(DropTable drops, float spread, bool remove)
+    {
+        if (m_destroyed) return;
+        m_destroyed = true;
+        m_destroyedEffect?.Create(transform.position, transform.rotation);
+        WorldDrops.Drop(drops, transform.position, spread);
+        m_onDestroyed?.Invoke();
+        if (remove) WorldDrops.Remove(gameObject, m_nview);
+    }
 }
 
 public class TreeBase : MonoBehaviour, IDestructible
@@ -180,15 +191,7 @@ public class MineRock : Destructible, Hoverable
 
     public MineRock() { m_health = 2f; }
 
-    protected override void Break(HitData hit)
-    {
-        if (m_destroyed) return;
-        m_destroyed = true;
-        m_destroyedEffect?.Create(transform.position, transform.rotation);
-        WorldDrops.Drop(m_dropItems, transform.position, 1f);
-        m_onDestroyed?.Invoke();
-        if (m_removeWhenDestroyed) WorldDrops.Remove(gameObject, m_nview);
-    }
+    protected override void Break(HitData hit) => BreakInto(m_dropItems, 1f, m_removeWhenDestroyed);
 
     public string GetHoverText() => m_name;
     public string GetHoverName() => m_name;
@@ -201,15 +204,7 @@ public class MineRock5 : Destructible, Hoverable
 
     public MineRock5() { m_health = 2f; }
 
-    protected override void Break(HitData hit)
-    {
-        if (m_destroyed) return;
-        m_destroyed = true;
-        m_destroyedEffect?.Create(transform.position, transform.rotation);
-        WorldDrops.Drop(m_dropItems, transform.position, 1.5f);
-        m_onDestroyed?.Invoke();
-        WorldDrops.Remove(gameObject, m_nview);
-    }
+    protected override void Break(HitData hit) => BreakInto(m_dropItems, 1.5f, true);
 
     public string GetHoverText() => m_name;
     public string GetHoverName() => m_name;

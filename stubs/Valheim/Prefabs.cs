@@ -162,6 +162,7 @@ public static class VanillaPrefabs
         }
         foreach (var (name, type) in new[] { ("ArmorLeatherChest", ItemDrop.ItemData.ItemType.Chest), ("ArmorLeatherLegs", ItemDrop.ItemData.ItemType.Legs) })
             Item(c, name, "$item_" + name.ToLowerInvariant(), type, 1, 5f, "attach_skin").m_armor = 2f;
+        Item(c, "HelmetLeather", "$item_helmet_leather", ItemDrop.ItemData.ItemType.Helmet, 1, 1f, "attach").m_armor = 2f;
         foreach (string name in new[] { "Hair1", "Beard1" })
             Item(c, name, "$customization_" + name.ToLowerInvariant(), ItemDrop.ItemData.ItemType.Customization, 1, 0f, "attach");
     }
@@ -215,7 +216,9 @@ public static class VanillaPrefabs
         Piece door = At(Build(c, "wood_door", "$piece_wooddoor", new Vector3(1.5f, 2f, 0.2f), 400f, wood, ("Wood", 4)));
         door.gameObject.AddComponent<Door>().m_name = "$piece_wooddoor";
         At(Build(c, "iron_grate", "$piece_irongrate", new Vector3(2f, 2f, 0.1f), 1000f, WearNTear.MaterialType.Iron, ("Bronze", 2)));
-        At(Build(c, "piece_cartographytable", "$piece_cartographytable", new Vector3(2f, 1f, 1f), 400f, wood, ("Wood", 10))).gameObject.AddComponent<MapTable>();
+        var mapTable = At(Build(c, "piece_cartographytable", "$piece_cartographytable", new Vector3(2f, 1f, 1f), 400f, wood, ("Wood", 10))).gameObject.AddComponent<MapTable>();
+        mapTable.m_readSwitch = Child(mapTable.transform, "ReadMap", new Vector3(-0.5f, 1f, 0f)).AddComponent<Switch>();
+        mapTable.m_writeSwitch = Child(mapTable.transform, "WriteMap", new Vector3(0.5f, 1f, 0f)).AddComponent<Switch>();
         Piece sign = At(Build(c, "sign", "$piece_sign", new Vector3(1f, 0.5f, 0.1f), 100f, wood, ("FineWood", 1), ("Coal", 1)));
         var text = Child(sign.transform, "Text", new Vector3(0f, 0.25f, 0.06f)).AddComponent<TextMeshPro>();
         var signComponent = sign.gameObject.AddComponent<Sign>();
@@ -242,6 +245,7 @@ public static class VanillaPrefabs
             var place = fire.gameObject.AddComponent<Fireplace>();
             place.m_name = "$" + name; place.m_fuelItem = c.Drop(fuel); place.m_maxFuel = max; place.m_startFuel = max / 2f;
             place.m_enabledObject = Child(fire.transform, "_enabled", new Vector3(0f, size.y, 0f));
+            if (fuel == "Wood") place.m_smokeSpawner = Child(fire.transform, "SmokeSpawner", new Vector3(0f, size.y + 0.6f, 0f)).AddComponent<SmokeSpawner>();
         }
         PieceTable hammer = c.Drop("Hammer").m_itemData.m_shared.m_buildPieces;
         foreach (string name in BuildPieces) hammer.m_pieces.Add(c[name]);
@@ -258,7 +262,7 @@ public static class VanillaPrefabs
         GameObject half = Asset(c, "beech_log_half", "static_solid");
         Net(half, true);
         var halfLog = half.AddComponent<TreeLog>();
-        halfLog.m_dropWhenDestroyed = Drops(c, "Wood", 5, 5);
+        halfLog.m_dropWhenDestroyed = Drops(c, "Wood", 10, 10); // a half log gives ten Wood
         Model(c, half.transform, "log", Vector3.zero, new Vector3(0.5f, 0.5f, 4f), bark);
         GameObject whole = Asset(c, "beech_log", "static_solid");
         Net(whole, true);
@@ -334,10 +338,22 @@ public static class VanillaPrefabs
         ("LeftForeArm", "LeftArm", -0.28f, 0f, 0f, HumanBodyBones.LeftLowerArm), ("LeftHand", "LeftForeArm", -0.25f, 0f, 0f, HumanBodyBones.LeftHand),
         ("RightShoulder", "Spine2", 0.08f, 0.1f, 0f, HumanBodyBones.RightShoulder), ("RightArm", "RightShoulder", 0.12f, 0f, 0f, HumanBodyBones.RightUpperArm),
         ("RightForeArm", "RightArm", 0.28f, 0f, 0f, HumanBodyBones.RightLowerArm), ("RightHand", "RightForeArm", 0.25f, 0f, 0f, HumanBodyBones.RightHand),
-        ("LeftUpLeg", "Hips", -0.1f, -0.05f, 0f, HumanBodyBones.LeftUpperLeg), ("LeftLeg", "LeftUpLeg", 0f, -0.45f, 0f, HumanBodyBones.LeftLowerLeg),
-        ("LeftFoot", "LeftLeg", 0f, -0.42f, 0f, HumanBodyBones.LeftFoot), ("LeftToeBase", "LeftFoot", 0f, -0.06f, 0.12f, HumanBodyBones.LeftToes),
-        ("RightUpLeg", "Hips", 0.1f, -0.05f, 0f, HumanBodyBones.RightUpperLeg), ("RightLeg", "RightUpLeg", 0f, -0.45f, 0f, HumanBodyBones.RightLowerLeg),
-        ("RightFoot", "RightLeg", 0f, -0.42f, 0f, HumanBodyBones.RightFoot), ("RightToeBase", "RightFoot", 0f, -0.06f, 0.12f, HumanBodyBones.RightToes),
+        ("LeftUpLeg", "Hips", -0.1f, -0.05f, 0f, HumanBodyBones.LeftUpperLeg), ("LeftLeg", "LeftUpLeg", 0f, -0.45f, 0.01f, HumanBodyBones.LeftLowerLeg),
+        ("LeftFoot", "LeftLeg", 0f, -0.42f, -0.01f, HumanBodyBones.LeftFoot), ("LeftToeBase", "LeftFoot", 0f, -0.06f, 0.12f, HumanBodyBones.LeftToes),
+        ("RightUpLeg", "Hips", 0.1f, -0.05f, 0f, HumanBodyBones.RightUpperLeg), ("RightLeg", "RightUpLeg", 0f, -0.45f, 0.01f, HumanBodyBones.RightLowerLeg),
+        ("RightFoot", "RightLeg", 0f, -0.42f, -0.01f, HumanBodyBones.RightFoot), ("RightToeBase", "RightFoot", 0f, -0.06f, 0.12f, HumanBodyBones.RightToes),
+        // The knees bend a little forward; the jaw and three joints per finger make the game's 53 skinned bones.
+        ("Jaw", "Head", 0f, -0.05f, 0.05f, HumanBodyBones.Jaw),
+        ("LeftThumb1", "LeftHand", -0.03f, 0f, 0.04f, null), ("LeftThumb2", "LeftThumb1", -0.03f, 0f, 0.02f, null), ("LeftThumb3", "LeftThumb2", -0.025f, 0f, 0f, null),
+        ("LeftIndex1", "LeftHand", -0.09f, 0f, 0.03f, null), ("LeftIndex2", "LeftIndex1", -0.04f, 0f, 0f, null), ("LeftIndex3", "LeftIndex2", -0.03f, 0f, 0f, null),
+        ("LeftMiddle1", "LeftHand", -0.09f, 0f, 0.01f, null), ("LeftMiddle2", "LeftMiddle1", -0.045f, 0f, 0f, null), ("LeftMiddle3", "LeftMiddle2", -0.03f, 0f, 0f, null),
+        ("LeftRing1", "LeftHand", -0.085f, 0f, -0.01f, null), ("LeftRing2", "LeftRing1", -0.04f, 0f, 0f, null), ("LeftRing3", "LeftRing2", -0.03f, 0f, 0f, null),
+        ("LeftPinky1", "LeftHand", -0.08f, 0f, -0.03f, null), ("LeftPinky2", "LeftPinky1", -0.03f, 0f, 0f, null), ("LeftPinky3", "LeftPinky2", -0.02f, 0f, 0f, null),
+        ("RightThumb1", "RightHand", 0.03f, 0f, 0.04f, null), ("RightThumb2", "RightThumb1", 0.03f, 0f, 0.02f, null), ("RightThumb3", "RightThumb2", 0.025f, 0f, 0f, null),
+        ("RightIndex1", "RightHand", 0.09f, 0f, 0.03f, null), ("RightIndex2", "RightIndex1", 0.04f, 0f, 0f, null), ("RightIndex3", "RightIndex2", 0.03f, 0f, 0f, null),
+        ("RightMiddle1", "RightHand", 0.09f, 0f, 0.01f, null), ("RightMiddle2", "RightMiddle1", 0.045f, 0f, 0f, null), ("RightMiddle3", "RightMiddle2", 0.03f, 0f, 0f, null),
+        ("RightRing1", "RightHand", 0.085f, 0f, -0.01f, null), ("RightRing2", "RightRing1", 0.04f, 0f, 0f, null), ("RightRing3", "RightRing2", 0.03f, 0f, 0f, null),
+        ("RightPinky1", "RightHand", 0.08f, 0f, -0.03f, null), ("RightPinky2", "RightPinky1", 0.03f, 0f, 0f, null), ("RightPinky3", "RightPinky2", 0.02f, 0f, 0f, null),
     };
 
     private static readonly (string name, string bone, float x, float y, float z)[] Sockets =
@@ -362,8 +378,8 @@ public static class VanillaPrefabs
         GameObject visual = Child(go.transform, "Visual", Vector3.zero);
         var animator = visual.AddComponent<Animator>();
         animator.avatar = new Avatar { name = "PlayerAvatar", isHuman = true };
-        animator.runtimeAnimatorController = new RuntimeAnimatorController { name = "player" };
-        animator.currentClips.Add(new AnimatorClipInfo(new AnimationClip { name = "Idle" }, 1f));
+        animator.runtimeAnimatorController = PlayerAnimations.Controller;
+        animator.currentClips.Add(new AnimatorClipInfo(PlayerAnimations.Controller.animationClips[0], 1f));
         Transform armature = Child(visual.transform, "Armature", Vector3.zero).transform;
         var bones = new Dictionary<string, Transform>();
         foreach (var b in Skeleton)
@@ -377,7 +393,7 @@ public static class VanillaPrefabs
         var body = bodyGo.AddComponent<SkinnedMeshRenderer>();
         Transform[] skin = Skeleton.Select(b => bones[b.name]).ToArray();
         body.bones = skin; body.rootBone = bones["Hips"];
-        Mesh male = Body(skin, bodyGo.transform, 1f, "body_male"), female = Body(skin, bodyGo.transform, 0.9f, "body_female");
+        Mesh male = Body(skin, bodyGo.transform, 1f, "body_male"), female = Body(skin, bodyGo.transform, 0.9f, "bodyfem");
         Material skinMat = Mat(c, "PlayerMaterial", "Custom/Player");
         body.sharedMesh = male; body.sharedMaterial = new Material(skinMat) { name = "PlayerMaterial" };
         var equipment = go.AddComponent<VisEquipment>();
@@ -397,10 +413,20 @@ public static class VanillaPrefabs
         for (int i = 0; i < bones.Length; i++)
         {
             string n = bones[i].name;
-            float half = (n.StartsWith("Spine") || n == "Hips" || n == "Head" ? 0.12f : 0.05f) * scale;
+            float half = (n.StartsWith("Spine") || n == "Hips" || n == "Head" ? 0.12f : char.IsDigit(n[^1]) ? 0.015f : 0.05f) * scale;
             Vector3 at = toBody.MultiplyPoint3x4(bones[i].position);
             AddBox(vertices, triangles, at, new Vector3(half, half, half));
             while (weights.Count < vertices.Count) weights.Add(new BoneWeight { boneIndex0 = i, weight0 = 1f });
+        }
+        // The eyes: a quad per side just in front of the head box, on the head bone, sharing no vertex with the skin.
+        int head = Array.FindIndex(bones, b => b.name == "Head");
+        Vector3 face = toBody.MultiplyPoint3x4(bones[head].position);
+        foreach (float side in new[] { -1f, 1f })
+        {
+            int first = vertices.Count;
+            foreach (var (x, y) in new[] { (0.03f, -0.009f), (0.045f, -0.009f), (0.03f, -0.004f), (0.045f, -0.004f) }) vertices.Add(face + new Vector3(side * x, y, 0.125f));
+            triangles.AddRange(new[] { 0, 2, 1, 1, 2, 3 }.Select(k => first + k));
+            while (weights.Count < vertices.Count) weights.Add(new BoneWeight { boneIndex0 = head, weight0 = 1f });
         }
         var mesh = new Mesh { name = name };
         mesh.vertices = vertices.ToArray(); mesh.triangles = triangles.ToArray(); mesh.boneWeights = weights.ToArray();

@@ -104,6 +104,7 @@ public class PlayerProfile
     private string m_playerName = "";
     private long m_playerID;
     private byte[] m_playerData;
+    private readonly Dictionary<long, Vector3> m_logoutPoints = new Dictionary<long, Vector3>();
     public int m_saveCount;
 
     public PlayerProfile(string filename = null, FileHelpers.FileSource fileSource = FileHelpers.FileSource.Local)
@@ -138,11 +139,17 @@ public class PlayerProfile
         load.Invoke(player, new object[] { new ZPackage(m_playerData) });
     }
 
+    // Where the character left each world (by world id); the next join spawns there.
+    public void SaveLogoutPoint() { if (Player.m_localPlayer && ZNet.instance) m_logoutPoints[ZNet.instance.GetWorldUID()] = Player.m_localPlayer.transform.position; }
+    public bool HaveLogoutPoint() => ZNet.instance && m_logoutPoints.ContainsKey(ZNet.instance.GetWorldUID());
+    public Vector3 GetLogoutPoint() => ZNet.instance && m_logoutPoints.TryGetValue(ZNet.instance.GetWorldUID(), out Vector3 point) ? point : Vector3.zero;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Save()
     {
         var pkg = new ZPackage();
         pkg.Write(m_playerName); pkg.Write(m_playerID); pkg.Write(m_playerData != null); if (m_playerData != null) pkg.Write(m_playerData);
+        pkg.Write(m_logoutPoints.Count); foreach (var point in m_logoutPoints) { pkg.Write(point.Key); pkg.Write(point.Value); }
         try { SaveSystem.Write(GetPath(), pkg.GetArray()); }
         catch (IOException e) { ZLog.LogError("Profile save failed: " + e.Message); return false; }
         m_saveCount++;
@@ -156,6 +163,8 @@ public class PlayerProfile
         var pkg = new ZPackage(data);
         m_playerName = pkg.ReadString(); m_playerID = pkg.ReadLong();
         m_playerData = pkg.ReadBool() ? pkg.ReadByteArray() : null;
+        m_logoutPoints.Clear();
+        for (int i = pkg.GetPos() < pkg.Size() ? pkg.ReadInt() : 0; i > 0; i--) m_logoutPoints[pkg.ReadLong()] = pkg.ReadVector3();
         return true;
     }
 }
@@ -189,6 +198,7 @@ public class Game : MonoBehaviour
     public void SavePlayerProfile(bool setLogoutPoint, bool waitForNextFrame = false)
     {
         if (Player.m_localPlayer) m_playerProfile.SavePlayerData(Player.m_localPlayer);
+        if (setLogoutPoint) m_playerProfile.SaveLogoutPoint();
         m_playerProfile.Save();
     }
 }

@@ -43,6 +43,11 @@ public class Heightmap : MonoBehaviour
         go.transform.position = ZoneSystem.GetZonePos(ZoneSystem.GetZone(point));
         Heightmap made = go.AddComponent<Heightmap>();
         made.m_width = (int)ZoneSystem.c_ZoneSize;
+        // The ground's collider on the terrain layer: a slab whose top is the flat ground height.
+        go.layer = LayerMask.NameToLayer("terrain");
+        var ground = go.AddComponent<BoxCollider>();
+        ground.size = new Vector3(made.m_width, 1f, made.m_width);
+        ground.center = new Vector3(0f, zones.GetGroundHeight(point) - go.transform.position.y - 0.5f, 0f);
         made.Regenerate();
         return made;
     }

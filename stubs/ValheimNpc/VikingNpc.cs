@@ -402,7 +402,7 @@ namespace ValheimNpc
             z.Set(OwnerIdKey, playerId);
             z.Set(OwnerNameKey, playerName ?? "");
             z.Set(HiredAtKey, Math.Max(1L, ZNet.instance ? ZNet.instance.GetTime().Ticks : DateTime.UtcNow.Ticks));
-            z.Set(PaidDayKey, Today());
+            z.Set(PaidDayKey, Math.Max(0, Today() - 1)); // paid through yesterday: the hiring day's wage falls due
             z.Set(WorkerKey, worker);
             z.Set(HermitKey, false);
             z.Set(LeaveNowKey, false);

@@ -25,25 +25,24 @@ public class HiringTests
         Assert.Empty(host.Errors);
     }
 
-    // The greenward trial through Yrsa's panel, then 500 more Coins: 820 in all.
-    private static void EarnTheTrial(GameHost host)
+    // A world from the guild's hiring pilot (its banner, Yrsa and the pilot's Greenward Woodcutter at the landing);
+    // the greenward trial through Yrsa's panel, then 500 more Coins: 820 in all.
+    private static GameHost EarnTheTrial(TestGame game)
     {
-        foreach (string line in new[] { "place vnpc_settlement_banner", "rb_guild setup", "goto rb_yrsa", "interact rb_yrsa", "press Continue", "press Accept",
+        var host = game.Start("--pilot-world");
+        foreach (string line in new[] { "goto vnpc_settlement_banner", "rb_guild setup", "goto rb_yrsa", "interact rb_yrsa", "press Continue", "press Accept",
             "spawnitem Wood 20", "take Wood", "interact rb_yrsa", "press Continue", "press In progress", "press Turn in", "spawnitem Coins 500", "take Coins" })
             host.Run(line);
+        return host;
     }
 
     [Fact]
     public void UsingAFreeGuildWorkerHiresItOnceAsTheWoodcutter()
     {
         using var game = new TestGame();
-        var host = game.Start();
-        EarnTheTrial(host);
+        var host = EarnTheTrial(game);
         Assert.Equal(820, (int)JObject.Parse(host.Run("rb_guild status"))["coins"]);
-        Vector3 me = Player.m_localPlayer.transform.position;
-        VikingNpc worker = VikingNpc.All.Where(n => !n.IsHired()).OrderBy(n => Vector3.Distance(n.transform.position, me)).First();
-        GuildRecruitment.Tag(worker);
-        Player.m_localPlayer.TeleportTo(worker.transform.position + Vector3.forward, Quaternion.identity, false);
+        host.Run("goto Greenward Woodcutter");
         string hire = host.Run("interact Greenward Woodcutter") + host.Run("wait 2");
         Assert.Contains("HUD: Greenward woodcutter hired for 750 Coins.", hire);
         var status = JObject.Parse(host.Run("rb_guild status"));
@@ -59,13 +58,11 @@ public class HiringTests
     public void HiresWithoutCoinsMiningAndAnotherPlayersRehireAreRefused()
     {
         using var game = new TestGame();
-        var host = game.Start();
-        EarnTheTrial(host);
+        var host = EarnTheTrial(game);
         Player me = Player.m_localPlayer;
         Plugin.SetCoins(me, 700);
-        VikingNpc worker = VikingNpc.All.Where(n => !n.IsHired()).OrderBy(n => Vector3.Distance(n.transform.position, me.transform.position)).First();
-        GuildRecruitment.Tag(worker);
-        me.TeleportTo(worker.transform.position + Vector3.forward, Quaternion.identity, false);
+        VikingNpc worker = VikingNpc.All.Single(Plugin.Tagged);
+        host.Run("goto Greenward Woodcutter");
         Assert.Contains("HUD: Bring 750 Coins to hire.", host.Run("interact Greenward Woodcutter"));
         Assert.False(worker.IsHired());
         Plugin.SetCoins(me, 750);

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -84,5 +85,23 @@ public class StoryChapterTests
         Assert.Contains("HUD: The shared objective is not finished. Check Notebook > Campaign / Town.", host.Run("press Turn in"));
         Assert.Equal(0, (int)JObject.Parse(host.Run("rb_guild status"))["coins"]);
         Assert.Contains("Those Who Came Through", host.Run("panel"));
+    }
+    // A player's world at the landing (150 m from the stones) on day 2: a treasury chest by the banner and a roofed bed
+    // (walls of two half-wall rows, a floor roof) beside a campfire; then the whole chapter fixture passes.
+    [Fact]
+    public void ChapterSelftestPassesEveryCheck()
+    {
+        using var game = new TestGame();
+        var host = game.Start();
+        var lines = new List<string> { "goto 150 0", "place vnpc_settlement_banner", "rb_guild setup", "wait 3", "skiptime 3000",
+            "spawnitem Wood 60", "take Wood", "spawnitem Resin 1", "take Resin", "spawnitem Stone 2", "take Stone",
+            "place RB_CommunalReserveChest 153 -2", "goto 153 -4", "altinteract RB_CommunalReserveChest", "rule Treasury", "place bed 140 -20", "place fire_pit 144 -20" };
+        foreach (int h in new[] { 0, 1 }) foreach (int d in new[] { -1, 1 }) foreach (int e in new[] { -1, 1 })
+            lines.AddRange(new[] { $"place wood_wall_half {140 + 2 * d} {-20 + e} 90 {h}", $"place wood_wall_half {140 + e} {-20 + 2 * d} 0 {h}" });
+        foreach (int x in new[] { 139, 141 }) foreach (int z in new[] { -21, -19 }) lines.Add($"place wood_floor {x} {z} 0 2");
+        foreach (string line in lines) Assert.DoesNotContain("Could not", host.Run(line));
+        var result = JObject.Parse(host.Run("rb_guild chapter-selftest").Split('\n')[0]);
+        Assert.Equal(52, ((JArray)result["passed"]).Count);
+        Assert.Empty(host.Errors);
     }
 }

@@ -1,4 +1,8 @@
+using System;
 using System.Linq;
+using TravsServerNPCs.Server;
+using TravsServerNPCs.Server.Services;
+using UnityEngine;
 using Host;
 using Xunit;
 
@@ -34,19 +38,49 @@ public class TownSquareWatchTests
         Assert.Empty(host.Errors);
     }
 
-    // The story to Marks Beneath the Bark was not reached here; this covers the watch requests of a client peer.
+    // A client peer's square request travels as its 12-byte package; a package of another size is ignored.
     [Fact]
-    public void ClientPeerWatchRequestsTravelAsTheirPackages()
+    public void ClientPeerSquareRequestTravelsAsItsPackage()
     {
         using var game = new TestGame();
         var host = game.Start();
         Arrivals(host);
         host.Run("join Ulla");
-        Assert.EndsWith("replies: 76 bytes: Accept Marks Beneath the Bark from Yrsa before beginning the watch.", host.Run("peer Ulla RB_ClearingWatch_v1 world"));
-        Assert.EndsWith("replies: ", host.Run("peer Ulla RB_ClearingWatch_v1 world00"));
         Assert.EndsWith("replies: ", host.Run("peer Ulla RB_TownSquare_v1 world00"));
         Assert.Contains("Edda: Clear us a square", host.Run("peer Ulla RB_TownSquare_v1 world00000000"));
         Assert.True(FenraTro.ChapterRuntime.Current.State.Square.Offered);
+        Assert.Empty(host.Errors);
+    }
+
+    // Quests 2 to 5 are marked done for both players and the world (their play belongs to other jobs). Ulla, a client
+    // peer, begins the watch; the Greylings she owns are struck and her 53-byte death reports count each once.
+    [Fact]
+    public void ClientPeerWatchCountsEachReportedDeathOnce()
+    {
+        using var game = new TestGame();
+        var host = game.Start();
+        Arrivals(host);
+        var chapter = FenraTro.ChapterRuntime.Current;
+        var site = chapter.Site;
+        host.Run(FormattableString.Invariant($"join Ulla {site.x + 3} {site.z}"));
+        long ulla = ZNet.instance.GetPeers().Single().m_uid;
+        foreach (var ctx in new[] { ServerHost.Resolve(ZNet.GetUID()), ServerHost.Resolve(ulla) })
+            foreach (var id in FenraTro.StoryRules.Ids.Take(5)) ctx.Data.CompletedQuests[id] = DateTime.UtcNow;
+        foreach (var id in FenraTro.StoryRules.Ids.Skip(1).Take(4)) FenraTro.StoryRules.Mission(chapter.State.Story, id).CompletedUtc = DateTime.UtcNow;
+        Assert.True(QuestService.AcceptInternal(ServerHost.Resolve(ulla), FenraTro.ChapterRuntime.GetQuest("rb_06_marks"), null, out _));
+        Assert.Contains("Go within 15 m of the marked clearing", Play(host, "wait 2", "goto rb_yrsa", "interact rb_yrsa", "press Continue", "press Accept", "press Close", "rb_guild town", "press Begin clearing watch"));
+        Assert.EndsWith("replies: ", host.Run("peer Ulla RB_ClearingWatch_v1 world00"));
+        Assert.EndsWith("The marks brighten. Two shapes move through the trees.", host.Run("peer Ulla RB_ClearingWatch_v1 world"));
+        var wave = ZDOMan.instance.GetAllZDOs().Where(z => z.GetBool("rb_clearing_enemy")).ToList();
+        Assert.All(wave, z => Assert.True(z.GetOwner() == ulla && Vector3.Distance(z.GetPosition(), site) < 10f));
+        // World id, run id, object id: 8 + 33 + 12 bytes.
+        var reports = wave.Select(z => "peer Ulla RB_WatchDeath_v1 world20" + Convert.ToHexString(System.Text.Encoding.ASCII.GetBytes(z.GetString("rb_watch_run")))
+            + Convert.ToHexString(BitConverter.GetBytes(z.m_uid.UserID)) + Convert.ToHexString(BitConverter.GetBytes(z.m_uid.ID))).ToList();
+        Play(host, "goto Greyling", "strike Greyling", "goto Greyling", "strike Greyling", reports[0] + "00", reports[1] + "00", reports[0], reports[0], "wait 2");
+        Assert.DoesNotContain("Greydwarf", host.Run("where"));
+        Assert.Contains("A larger shape moves beyond the grove.", Play(host, reports[1], "wait 2"));
+        Assert.Contains("The clearing falls quiet.", Play(host, "goto Greydwarf", "strike Greydwarf", "wait 2"));
+        Assert.True(FenraTro.StoryService.WorldObjective("rb_06_marks"));
         Assert.Empty(host.Errors);
     }
 }
