@@ -20,6 +20,7 @@ public static class HostLines
     {
         ["wait"] = ("wait <seconds>: let game time pass", Wait),
         ["skiptime"] = ("skiptime <seconds>: the game's dev command: move the world clock on (days pass)", (h, a) => { ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + Number(a.Length > 0 ? a[0] : "0")); return $"Day {EnvMan.instance.GetDay()}"; }),
+        ["event"] = ("event <name>: the game's dev command: start a random event (a raid) at the player", (h, a) => { var events = RandEventSystem.instance; var raid = events.m_events.FirstOrDefault(e => Same(e.m_name, a.Length > 0 ? a[0] : "")) ?? new RandomEvent { m_name = a.Length > 0 ? a[0] : "army_eikthyr" }; events.SetRandomEvent(raid, Me.transform.position); return $"Event {raid.m_name} at {raid.m_pos}"; }),
         ["goto"] = ("goto <name> | goto <x> <z>: walk up to an object or a place", Goto),
         ["interact"] = ("interact <name>: use (E) the nearest object of that name within 5 m", Interact),
         ["altinteract"] = ("altinteract <name>: alternate use (Shift+E) of the nearest object of that name within 5 m", AltInteract),
@@ -27,6 +28,11 @@ public static class HostLines
         ["use"] = ("use <item>: use or equip an inventory item (prefab name)", Use),
         ["place"] = ("place <piece> [x z [yaw [height]]]: build a piece, 2 m ahead or at a place (height above the ground)", Place),
         ["rule"] = ("rule <Any|Treasury|Jobs|Ignore> [jobs]: answer the open chest-rules dialog (of altinteract on a chest)", (h, a) => { if (!ValheimNpc.ChestTags.IsOpen) throw new InvalidOperationException("no chest-rules dialog open"); ValheimNpc.ChestTags.Answer(Enum.Parse<ValheimNpc.ChestMode>(a.Length > 0 ? a[0] : "", true), a.Length > 1 ? a[1] : ""); return "Chest rule " + a[0]; }),
+        ["jobs"] = ("jobs <name> <Job,Job>: tick these jobs in a hired worker's job menu (within 5 m) and press its Set button", Jobs),
+        ["base"] = ("base <name>: a hired worker's menu (within 5 m): Set settlement at the nearest banner", (h, a) => { var npc = Worker(a); var banner = Nearest(ValheimNpc.SettlementBanner.PrefabName)?.GetComponent<ValheimNpc.SettlementBanner>() ?? throw new InvalidOperationException("no settlement banner"); npc.SetBase(Me, banner); return $"{npc.GetDisplayName()} based: {!npc.GetSettlementId().IsNone()}"; }),
+        ["bed"] = ("bed <name>: a hired worker's menu (within 5 m): Set bed at the nearest bed", (h, a) => { var npc = Worker(a); var bed = Object.FindObjectsByType<Bed>(FindObjectsSortMode.None).OrderBy(b => Vector3.Distance(b.transform.position, Me.transform.position)).FirstOrDefault() ?? throw new InvalidOperationException("no bed"); npc.SetBed(Me, bed); return $"{npc.GetDisplayName()} bed at {bed.transform.position}"; }),
+        ["give"] = ("give <item> <name>: use an inventory item on the nearest object of that name within 5 m (hand it over)", (h, a) => { var to = Nearest(string.Join(" ", a.Skip(1)), UseRange)?.GetComponent<Interactable>() ?? throw new InvalidOperationException("nothing to give to within " + UseRange + " m"); return $"Gave {a[0]}: {to.UseItem(Me, Item(a[0]))}"; }),
+        ["store"] = ("store <item> [amount]: put items from the inventory into the nearest chest within 5 m", Store),
         ["take"] = ("take <item> [amount]: pick up drops or take from the nearest chest within 5 m", Take),
         ["spawnitem"] = ("spawnitem <item> [amount]: drop items 1 m ahead (the game's dev spawn of an item)", SpawnItem),
         ["write"] = ("write <text>: type text into the open text input (a sign's) and press Enter", Write),
@@ -97,6 +103,22 @@ public static class HostLines
 
     private static string Interact(GameHost host, string[] a) => UseNamed(a, false);
     private static string AltInteract(GameHost host, string[] a) => UseNamed(a, true);
+
+    // The worker mod's job menu sends the ticked jobs through the worker's SetJobs (its RPC_SetJobs), as its button does.
+    private static string Jobs(GameHost host, string[] a)
+    {
+        if (a.Length < 2) throw new InvalidOperationException("jobs <name> <Job,Job>");
+        var npc = Worker(a[..^1]);
+        var jobs = a[^1].Split(',', StringSplitOptions.RemoveEmptyEntries).Select(j => Enum.Parse<ValheimNpc.VikingJob>(j, true)).ToList();
+        npc.SetJobs(Me, jobs);
+        return $"{npc.GetDisplayName()} jobs: {string.Join(",", npc.GetJobs())}";
+    }
+
+    private static ValheimNpc.VikingNpc Worker(string[] a)
+    {
+        string name = string.Join(" ", a);
+        return Nearest(name, UseRange)?.GetComponent<ValheimNpc.VikingNpc>() ?? throw new InvalidOperationException("no worker named " + name + " within " + UseRange + " m");
+    }
 
     private static string UseNamed(string[] a, bool alt)
     {
@@ -180,6 +202,18 @@ public static class HostLines
                 got += amount;
             }
         return $"Took {got} {a[0]}";
+    }
+
+    private static string Store(GameHost host, string[] a)
+    {
+        ItemDrop.ItemData item = Item(a.Length > 0 ? a[0] : "");
+        Vector3 me = Me.transform.position;
+        Container chest = Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Where(c => Vector3.Distance(c.transform.position, me) <= UseRange && !c.GetComponentInParent<Character>())
+            .OrderBy(c => Vector3.Distance(c.transform.position, me)).FirstOrDefault() ?? throw new InvalidOperationException("no chest within " + UseRange + " m");
+        ItemDrop.ItemData moved = item.Clone(); moved.m_stack = Math.Min(item.m_stack, a.Length > 1 ? int.Parse(a[1], CultureInfo.InvariantCulture) : item.m_stack);
+        if (!chest.GetInventory().AddItem(moved)) return $"Stored 0 {a[0]}";
+        Me.GetInventory().RemoveItem(item, moved.m_stack);
+        return $"Stored {moved.m_stack} {a[0]}";
     }
 
     private static string Write(GameHost host, string[] a)
@@ -281,6 +315,9 @@ public static class HostLines
             r.m_parameters.SetPos(0);
             var reply = r.m_parameters.ReadPackage();
             if (reply.Size() < 9) return reply.Size() + " bytes";
+            // A reply of one JSON string (the hiring answer) is shown whole; the others start with the world id.
+            try { string json = reply.ReadString(); if (reply.GetPos() == reply.Size() && json.StartsWith('{')) return reply.Size() + " bytes: " + json; } catch (Exception) { }
+            reply.SetPos(0);
             reply.ReadLong();
             return reply.Size() + " bytes: " + reply.ReadString();
         });

@@ -113,7 +113,7 @@ namespace UnityEngine
             foreach (GameObject g in s_objects.ToArray()) if (!g.m_dead && g.m_transform.m_parent is null) DestroyNow(g);
             s_objects.Clear(); s_behaviours.Clear(); s_created.Clear(); s_coroutines.Clear(); s_destroy.Clear(); Physics.s_colliders.Clear();
             Time.time = Time.deltaTime = Time.unscaledDeltaTime = Time.fixedTime = 0f; Time.frameCount = 0; Time.timeScale = 1f;
-            s_fixedAccumulator = 0f; QuitRequested = false;
+            s_fixedAccumulator = 0f; QuitRequested = false; Random.Reseed();
         }
 
         public static void FlushDestroy()

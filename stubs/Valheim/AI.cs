@@ -122,7 +122,7 @@ public class BaseAI : MonoBehaviour
         if (m_randomMoveUpdateTimer > m_randomMoveInterval)
         {
             m_randomMoveUpdateTimer = 0f;
-            Vector2 offset = Rng.insideUnitCircle * m_randomMoveRange;
+            Vector2 offset = UnityEngine.Random.insideUnitCircle * m_randomMoveRange;
             m_randomMoveTarget = centerPoint + new Vector3(offset.x, 0f, offset.y);
             if (snapToGround && ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(m_randomMoveTarget, out float h)) m_randomMoveTarget.y = h;
         }
@@ -430,8 +430,8 @@ public class CharacterDrop : MonoBehaviour
         int level = m_character != null ? m_character.GetLevel() : 1;
         foreach (var drop in m_drops)
         {
-            if (drop.m_prefab == null || Rng.value > drop.m_chance) continue;
-            int amount = Rng.Range(drop.m_amountMin, Math.Max(drop.m_amountMin, drop.m_amountMax) + 1);
+            if (drop.m_prefab == null || UnityEngine.Random.value > drop.m_chance) continue;
+            int amount = UnityEngine.Random.Range(drop.m_amountMin, Math.Max(drop.m_amountMin, drop.m_amountMax) + 1);
             if (drop.m_levelMultiplier) amount *= level;
             if (drop.m_onePerPlayer) amount = Player.s_players.Count;
             if (amount > 0) list.Add(new KeyValuePair<GameObject, int>(drop.m_prefab, amount));
@@ -444,7 +444,7 @@ public class CharacterDrop : MonoBehaviour
         foreach (var drop in drops)
             for (int i = 0; i < drop.Value; i++)
             {
-                Vector2 offset = Rng.insideUnitCircle * dropArea;
+                Vector2 offset = UnityEngine.Random.insideUnitCircle * dropArea;
                 var go = Instantiate(drop.Key, centerPos + new Vector3(offset.x, 0.5f, offset.y), Quaternion.identity);
                 var item = go.GetComponent<ItemDrop>();
                 if (item != null) ItemDrop.OnCreateNew(item, false);

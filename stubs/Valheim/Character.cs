@@ -254,7 +254,7 @@ public class Humanoid : Character
         m_defaultItemsGiven = true;
         foreach (var prefab in m_defaultItems.Where(p => p != null)) GiveDefaultItem(prefab);
         foreach (var set in new[] { m_randomWeapon, m_randomArmor, m_randomShield })
-            if (set != null && set.Length > 0) GiveDefaultItem(set[Rng.Range(0, set.Length)]);
+            if (set != null && set.Length > 0) GiveDefaultItem(set[UnityEngine.Random.Range(0, set.Length)]);
     }
 
     private void GiveDefaultItem(GameObject prefab)

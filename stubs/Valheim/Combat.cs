@@ -4,16 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-// Random numbers for drops and wandering (Unity's Random semantics: int max exclusive, float max inclusive).
-internal static class Rng
-{
-    private static readonly System.Random s_random = new System.Random();
-    public static float value => (float)s_random.NextDouble();
-    public static int Range(int min, int max) => max <= min ? min : s_random.Next(min, max);
-    public static float Range(float min, float max) => min + (max - min) * value;
-    public static Vector2 insideUnitCircle { get { float a = Range(0f, Mathf.PI * 2f), r = Mathf.Sqrt(value); return new Vector2(Mathf.Cos(a) * r, Mathf.Sin(a) * r); } }
-}
-
 public interface IDestructible
 {
     void Damage(HitData hit);
@@ -291,7 +281,7 @@ public class EffectList
         foreach (var effect in m_effectPrefabs)
         {
             if (effect == null || !effect.m_enabled || effect.m_prefab == null || (effect.m_variant >= 0 && variant >= 0 && effect.m_variant != variant)) continue;
-            var rot = effect.m_randomRotation ? Quaternion.Euler(0f, Rng.Range(0f, 360f), 0f) : (effect.m_inheritParentRotation ? baseRot : Quaternion.identity);
+            var rot = effect.m_randomRotation ? Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f) : (effect.m_inheritParentRotation ? baseRot : Quaternion.identity);
             var go = UnityEngine.Object.Instantiate(effect.m_prefab, basePos, rot);
             if (effect.m_scale) go.transform.localScale = Vector3.one * scale;
             if ((effect.m_attach || effect.m_follow) && baseParent != null) go.transform.SetParent(baseParent, true);

@@ -22,7 +22,9 @@ public class VisEquipment : MonoBehaviour
     public PlayerModel[] m_models = new PlayerModel[0];
     public bool m_isPlayer, m_useAllTrails;
 
-    private Texture m_emptyBodyTexture, m_emptyLegsTexture, m_emptyBodyBumpTexture, m_emptyLegsBumpTexture;
+    // The bare-skin textures the body shows where no chest or legs item paints it (shared blank assets).
+    private static readonly Texture s_emptyBody = new Texture2D(2, 2) { name = "EmptyBody" }, s_emptyLegs = new Texture2D(2, 2) { name = "EmptyLegs" }, s_emptyBump = new Texture2D(2, 2) { name = "EmptyBump" };
+    private Texture m_emptyBodyTexture = s_emptyBody, m_emptyLegsTexture = s_emptyLegs, m_emptyBodyBumpTexture = s_emptyBump, m_emptyLegsBumpTexture = s_emptyBump;
 
     private int m_leftItem, m_rightItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_beardItem, m_hairItem;
     private int m_leftBackItem, m_rightBackItem;

@@ -618,7 +618,7 @@ public class DropTable
     public bool IsEmpty() => m_drops == null || m_drops.Count == 0;
     public DropTable Clone() { var copy = (DropTable)MemberwiseClone(); copy.m_drops = new List<DropData>(m_drops); return copy; }
 
-    public List<GameObject> GetDropList() => GetDropList(Rng.Range(m_dropMin, m_dropMax + 1));
+    public List<GameObject> GetDropList() => GetDropList(UnityEngine.Random.Range(m_dropMin, m_dropMax + 1));
 
     public List<GameObject> GetDropList(int amount)
     {
@@ -631,7 +631,7 @@ public class DropTable
     public List<ItemDrop.ItemData> GetDropListItems()
     {
         var result = new List<ItemDrop.ItemData>();
-        foreach (var (prefab, stack) in Roll(Rng.Range(m_dropMin, m_dropMax + 1)))
+        foreach (var (prefab, stack) in Roll(UnityEngine.Random.Range(m_dropMin, m_dropMax + 1)))
         {
             var drop = prefab.GetComponent<ItemDrop>();
             if (drop == null) continue;
@@ -646,15 +646,15 @@ public class DropTable
     private List<(GameObject, int)> Roll(int amount)
     {
         var result = new List<(GameObject, int)>();
-        if (IsEmpty() || Rng.value > m_dropChance) return result;
+        if (IsEmpty() || UnityEngine.Random.value > m_dropChance) return result;
         var pool = m_drops.Where(d => d.m_item != null).ToList();
         for (int i = 0; i < amount && pool.Count > 0; i++)
         {
-            float total = pool.Sum(d => d.m_weight > 0f ? d.m_weight : 1f), pick = Rng.Range(0f, total);
+            float total = pool.Sum(d => d.m_weight > 0f ? d.m_weight : 1f), pick = UnityEngine.Random.Range(0f, total);
             var chosen = pool[pool.Count - 1];
             foreach (var d in pool) { pick -= d.m_weight > 0f ? d.m_weight : 1f; if (pick <= 0f) { chosen = d; break; } }
             int min = Math.Max(1, chosen.m_stackMin), max = Math.Max(min, chosen.m_stackMax);
-            result.Add((chosen.m_item, Rng.Range(min, max + 1)));
+            result.Add((chosen.m_item, UnityEngine.Random.Range(min, max + 1)));
             if (m_oneOfEach) pool.Remove(chosen);
         }
         return result;

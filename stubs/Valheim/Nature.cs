@@ -19,8 +19,8 @@ internal static class WorldDrops
         if (table == null || table.IsEmpty()) return;
         foreach (var prefab in table.GetDropList())
         {
-            Vector2 offset = Rng.insideUnitCircle * spread;
-            var go = UnityEngine.Object.Instantiate(prefab, center + new Vector3(offset.x, 0.3f, offset.y), Quaternion.Euler(0f, Rng.Range(0f, 360f), 0f));
+            Vector2 offset = UnityEngine.Random.insideUnitCircle * spread;
+            var go = UnityEngine.Object.Instantiate(prefab, center + new Vector3(offset.x, 0.3f, offset.y), Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));
             var item = go.GetComponent<ItemDrop>();
             if (item != null) ItemDrop.OnCreateNew(item, false);
         }
@@ -137,8 +137,13 @@ public class TreeBase : MonoBehaviour, IDestructible
         WorldDrops.Drop(m_dropWhenDestroyed, transform.position, 0.5f);
         if (m_logPrefab != null)
         {
+            // The trunk topples the way the blow went and the log comes to rest on the ground, as far out as it stood high.
             var at = m_logSpawnPoint != null ? m_logSpawnPoint : m_trunk != null ? m_trunk.transform : transform;
-            Instantiate(m_logPrefab, at.position, at.rotation);
+            var fall = hit?.m_dir ?? Vector3.zero; fall.y = 0f;
+            fall = fall.sqrMagnitude > 0.01f ? fall.normalized : transform.forward;
+            var rest = transform.position + fall * Mathf.Max(0f, at.position.y - transform.position.y);
+            if (ZoneSystem.instance) rest.y = ZoneSystem.instance.GetGroundHeight(rest) + 0.3f;
+            Instantiate(m_logPrefab, rest, Quaternion.LookRotation(fall));
         }
         if (m_stubPrefab != null) Instantiate(m_stubPrefab, transform.position, transform.rotation);
         WorldDrops.Remove(gameObject, m_nview);
@@ -170,7 +175,7 @@ public class TreeLog : Destructible
             {
                 float along = drops.Count > 1 ? (i / (float)(drops.Count - 1) - 0.5f) * m_spawnDistance : 0f;
                 var pos = transform.position + transform.up * along + Vector3.up * 0.3f;
-                var go = Instantiate(drops[i], pos, Quaternion.Euler(0f, Rng.Range(0f, 360f), 0f));
+                var go = Instantiate(drops[i], pos, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));
                 var item = go.GetComponent<ItemDrop>();
                 if (item != null) ItemDrop.OnCreateNew(item, false);
             }
@@ -295,7 +300,7 @@ public class Plant : MonoBehaviour, Hoverable
         var zdo = WorldDrops.Zdo(m_nview);
         if (zdo == null) return;
         if (zdo.GetLong(ZDOVars.s_plantTime, 0L) == 0L) zdo.Set(ZDOVars.s_plantTime, (ZNet.instance != null ? ZNet.instance.GetTime() : DateTime.UtcNow).Ticks);
-        if (zdo.GetInt(ZDOVars.s_seed, 0) == 0) zdo.Set(ZDOVars.s_seed, Rng.Range(1, int.MaxValue));
+        if (zdo.GetInt(ZDOVars.s_seed, 0) == 0) zdo.Set(ZDOVars.s_seed, UnityEngine.Random.Range(1, int.MaxValue));
     }
 
     public double TimeSincePlanted()
@@ -322,11 +327,11 @@ public class Plant : MonoBehaviour, Hoverable
 
     public void Grow()
     {
-        var prefab = m_grownPrefabs[Rng.Range(0, m_grownPrefabs.Length)];
+        var prefab = m_grownPrefabs[UnityEngine.Random.Range(0, m_grownPrefabs.Length)];
         if (prefab == null) return;
         m_growEffect?.Create(transform.position, transform.rotation);
         var grown = Instantiate(prefab, transform.position, transform.rotation);
-        grown.transform.localScale = Vector3.one * Rng.Range(m_minScale, m_maxScale);
+        grown.transform.localScale = Vector3.one * UnityEngine.Random.Range(m_minScale, m_maxScale);
         WorldDrops.Remove(gameObject, m_nview);
     }
 

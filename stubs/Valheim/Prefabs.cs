@@ -245,6 +245,8 @@ public static class VanillaPrefabs
             var place = fire.gameObject.AddComponent<Fireplace>();
             place.m_name = "$" + name; place.m_fuelItem = c.Drop(fuel); place.m_maxFuel = max; place.m_startFuel = max / 2f;
             place.m_enabledObject = Child(fire.transform, "_enabled", new Vector3(0f, size.y, 0f));
+            // A burning fire warms what lies within the 10 m the campaign counts as "near a fire".
+            var heat = place.m_enabledObject.AddComponent<EffectArea>(); heat.m_type = EffectArea.Type.Heat; heat.m_radius = 10f;
             if (fuel == "Wood") place.m_smokeSpawner = Child(fire.transform, "SmokeSpawner", new Vector3(0f, size.y + 0.6f, 0f)).AddComponent<SmokeSpawner>();
         }
         PieceTable hammer = c.Drop("Hammer").m_itemData.m_shared.m_buildPieces;
@@ -395,6 +397,9 @@ public static class VanillaPrefabs
         body.bones = skin; body.rootBone = bones["Hips"];
         Mesh male = Body(skin, bodyGo.transform, 1f, "body_male"), female = Body(skin, bodyGo.transform, 0.9f, "bodyfem");
         Material skinMat = Mat(c, "PlayerMaterial", "Custom/Player");
+        // The player shader's armour slots painted onto the skin, and its skin tone.
+        foreach (string slot in new[] { "_ChestTex", "_ChestBumpMap", "_ChestMetal", "_LegsTex", "_LegsBumpMap", "_LegsMetal" }) skinMat.SetTexture(slot, null);
+        skinMat.SetColor("_SkinColor", Color.white);
         body.sharedMesh = male; body.sharedMaterial = new Material(skinMat) { name = "PlayerMaterial" };
         var equipment = go.AddComponent<VisEquipment>();
         equipment.m_isPlayer = true; equipment.m_bodyModel = body;

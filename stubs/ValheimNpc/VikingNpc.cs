@@ -63,7 +63,6 @@ namespace ValheimNpc
         private static readonly HashSet<string> TimberItems = new HashSet<string> { "Wood", "FineWood", "RoundLog", "ElderBark", "Blackwood", "YggdrasilWood", "Resin", "BeechSeeds", "BirchSeeds", "PineCone", "FirCone", "Acorn", "Feathers" };
         private static readonly HashSet<string> OreItems = new HashSet<string> { "Stone", "Flint", "CopperOre", "TinOre", "CopperScrap", "IronScrap", "SilverOre", "BlackMetalScrap", "Obsidian" };
         private static readonly Dictionary<string, string> Saplings = new Dictionary<string, string> { ["BeechSeeds"] = "Beech_Sapling", ["PineCone"] = "PineTree_Sapling", ["FirCone"] = "FirTree_Sapling", ["BirchSeeds"] = "Birch_Sapling", ["Acorn"] = "Oak_Sapling" };
-        private static readonly System.Random s_random = new System.Random();
         private static readonly Dictionary<Container, HashSet<VikingJob>> s_chestLabels = new Dictionary<Container, HashSet<VikingJob>>();
         private static readonly FieldInfo TargetField = FieldOf(typeof(MonsterAI), "m_targetCreature");
         private static readonly FieldInfo LastHitField = FieldOf(typeof(global::Character), "m_lastHit");
@@ -159,6 +158,7 @@ namespace ValheimNpc
                 }
                 UpdateTavernSchedule();
                 UpdateRaid();
+                UpdateHostility();
                 UpdateOrders();
             }
             catch (Exception e)
@@ -346,7 +346,14 @@ namespace ValheimNpc
             return SavedVikings().Count(z => z.GetLong(OwnerIdKey, 0L) == id && !z.GetBool(TraderKey, false));
         }
 
-        public static bool AreEnemies(global::Character a, global::Character b) => a && b && a != b && BaseAI.IsEnemy(a, b);
+        public static bool AreEnemies(global::Character a, global::Character b) => a && b && a != b && (HostileTo(a, b) || HostileTo(b, a) || BaseAI.IsEnemy(a, b));
+
+        // A Viking hostile to a player is the enemy of that player and of the Vikings in their service.
+        private static bool HostileTo(global::Character a, global::Character b)
+        {
+            long foe = TryGet(a, out var npc) ? npc.Zdo?.GetLong(HostileToKey, 0L) ?? 0L : 0L;
+            return foe != 0L && (b is Player player ? player.GetPlayerID() == foe : TryGet(b, out var other) && other.GetOwnerId() == foe);
+        }
 
         // ---- hiring, roles and jobs ------------------------------------------------------------
 
@@ -553,6 +560,23 @@ namespace ValheimNpc
 
         // ---- settlement, home and bed ----------------------------------------------------------
 
+        // The worker menu's settlement and bed buttons: the employer picks a banner or a bed.
+        public void SetBase(Player player, SettlementBanner banner)
+        {
+            var view = banner ? banner.GetComponent<ZNetView>() : null;
+            if (!IsOwnedBy(player) || !view || !view.IsValid()) return;
+            m_nview.ClaimOwnership();
+            RPC_SetBase(ZDOMan.GetSessionID(), player.GetPlayerID(), view.GetZDO().m_uid, banner.transform.position, "Settlement");
+        }
+
+        public void SetBed(Player player, Bed bed)
+        {
+            var view = bed ? bed.GetComponent<ZNetView>() : null;
+            if (!IsOwnedBy(player) || !view || !view.IsValid()) return;
+            m_nview.ClaimOwnership();
+            RPC_SetBed(ZDOMan.GetSessionID(), player.GetPlayerID(), view.GetZDO().m_uid, bed.GetSpawnPoint(), bed.m_spawnPoint ? bed.m_spawnPoint.rotation : bed.transform.rotation);
+        }
+
         private void RPC_SetBase(long sender, long playerId, ZDOID banner, Vector3 point, string name)
         {
             var z = Zdo;
@@ -635,13 +659,6 @@ namespace ValheimNpc
             return employer && Vector3.Distance(employer.transform.position, transform.position) <= 30f ? employer : null;
         }
 
-        private int Funds()
-        {
-            int coins = MyTreasury().Sum(c => c.GetInventory().CountItems("$item_coins"));
-            var employer = IsCompanion() ? NearEmployer() : null;
-            return coins + (employer ? employer.GetInventory().CountItems("$item_coins") : 0);
-        }
-
         // Takes up to want Coins from the settlement treasury, then from a companion's employer nearby.
         private int TakeWage(int want)
         {
@@ -673,9 +690,7 @@ namespace ValheimNpc
             m_wageAt = Time.time + WageInterval;
             int rate = Plugin.Wage, arrears = WageArrears();
             if (!PaysWage() || arrears <= 0 || rate <= 0) return;
-            int days = Math.Min(arrears, Funds() / rate);
-            if (days <= 0) return;
-            int paidDays = TakeWage(days * rate) / rate;
+            int paidDays = TakeWage(arrears * rate) / rate;
             if (paidDays > 0) z.Set(PaidDayKey, z.GetInt(PaidDayKey, Today()) + paidDays);
         }
 
@@ -1036,7 +1051,7 @@ namespace ValheimNpc
             var prefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab(sapling) : null;
             if (seed == null || !prefab) return;
             bag.RemoveItem(seed.m_shared.m_name, 1);
-            UnityEngine.Object.Instantiate(prefab, task.Point, Quaternion.Euler(0f, (float)(s_random.NextDouble() * 360.0), 0f));
+            UnityEngine.Object.Instantiate(prefab, task.Point, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));
         }
 
         private void StopWork()
@@ -1183,6 +1198,7 @@ namespace ValheimNpc
 
         private bool IsTimidWorker() => IsWorker() && !HasJob(VikingJob.Guard) && !HasJob(VikingJob.Hunter);
 
+        // The creatures that scare a worker; a hostile Viking is not one of them.
         private global::Character FindWorkerThreat()
         {
             if (!m_character) return null;
@@ -1190,13 +1206,30 @@ namespace ValheimNpc
             float best = 8f;
             foreach (var other in global::Character.GetAllCharacters())
             {
-                if (!other || other == m_character || other.IsDead() || other.IsPlayer() || other.IsTamed() || !AreEnemies(m_character, other)) continue;
+                if (!other || other == m_character || other.IsDead() || other.IsPlayer() || other.IsTamed() || !BaseAI.IsEnemy(m_character, other)) continue;
                 float distance = Vector3.Distance(other.transform.position, transform.position);
                 if (distance >= best) continue;
                 nearest = other;
                 best = distance;
             }
             return nearest;
+        }
+
+        // An unhired Viking hostile to a player goes after the nearest of that player's people it senses.
+        private void UpdateHostility()
+        {
+            if (IsHired() || !IsHostile() || !m_ai || !m_character || m_ai.GetTargetCreature()) return;
+            global::Character nearest = null;
+            float best = float.MaxValue;
+            foreach (var other in global::Character.GetAllCharacters())
+            {
+                if (!other || other.IsDead() || !HostileTo(m_character, other) || !m_ai.CanSenseTarget(other)) continue;
+                float distance = Vector3.Distance(other.transform.position, transform.position);
+                if (distance >= best) continue;
+                nearest = other;
+                best = distance;
+            }
+            if (nearest) AimAiAt(nearest);
         }
 
         private bool IsOnGuardDuty() => IsWorker() && HasJob(VikingJob.Guard) && !IsDowned() && !m_sleeping;
@@ -1304,8 +1337,8 @@ namespace ValheimNpc
 
         private void AimAiAt(global::Character target)
         {
-            if (!m_ai || TargetField == null) return;
-            TargetField.SetValue(m_ai, target);
+            // SetTarget also marks where the target was last seen, so a target beyond the senses is still chased.
+            if (m_ai) m_ai.SetTarget(target);
         }
 
         private void DropTarget()

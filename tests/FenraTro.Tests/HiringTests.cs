@@ -2,10 +2,8 @@ using System.Linq;
 using FenraTro;
 using Host;
 using Newtonsoft.Json.Linq;
-using UnityEngine;
 using ValheimNpc;
 using Xunit;
-using Object = UnityEngine.Object;
 using Plugin = FenraTro.Plugin;
 
 [Collection("host")]
@@ -70,18 +68,14 @@ public class HiringTests
         host.Run("wait 2");
         Assert.Equal(me.GetPlayerID(), worker.GetOwnerId());
 
-        worker.SetJobs(me, [VikingJob.Mining]);
-        Assert.Contains("HUD: Greenward specialists can woodcut or take a work break", host.Run("wait 0.1"));
+        Assert.Contains("HUD: Greenward specialists can woodcut or take a work break", host.Run("jobs Greenward Woodcutter Mining") + host.Run("wait 0.1"));
         Assert.True(worker.HasJob(VikingJob.Woodcutting) && !worker.HasJob(VikingJob.Mining));
 
-        Player other = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), worker.transform.position + Vector3.back, Quaternion.identity).GetComponent<Player>();
-        Plugin.SetCoins(other, 800);
-        other.SetLocalPlayer();
-        Assert.Equal("VNPC_Viking: False", host.Run("interact Greenward Woodcutter"));
-        worker.Hire(other, false);
-        Assert.Contains("HUD: This worker has already been hired.", host.Run("wait 2"));
-        me.SetLocalPlayer();
+        // Ulla joins beside the worker and her client asks the server to reserve it (the request package of her hire).
+        host.Run("join Ulla");
+        var request = new ZPackage();
+        request.Write($"{{\"World\":{ZNet.instance.GetWorldUID()},\"Worker\":{worker.NetView.GetZDO().GetLong("vnpc_uid")},\"Id\":\"{System.Guid.NewGuid():N}\",\"Op\":\"reserve\"}}");
+        Assert.Contains("\"Message\":\"This worker has already been hired.\"", host.Run("peer Ulla RB_Hiring_v1 " + System.Convert.ToHexString(request.GetArray())));
         Assert.Equal(me.GetPlayerID(), worker.GetOwnerId());
-        Assert.Equal(800, other.GetInventory().CountItems("$item_coins"));
     }
 }

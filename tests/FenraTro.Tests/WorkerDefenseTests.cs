@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using FenraTro;
+using Host;
 using UnityEngine;
 using ValheimNpc;
 using Xunit;
@@ -38,5 +40,93 @@ public class WorkerDefenseTests
         if (!defends) return;
         host.Run("wait 10");
         Assert.True(!greyling ? worker.IsSleeping() : worker.IsFleeing() && worker.Character.GetHealthPercentage() <= 0.25f);
+    }
+
+    // Hires the three free Vikings (on promise), gives the first the jobs, waits for the night and sets a Greyling on it.
+    private static (GameHost host, VikingNpc worker, Character greyling) NightAttack(TestGame game, params VikingJob[] jobs)
+    {
+        var host = game.Start("--world", "RPGTest");
+        foreach (var viking in VikingNpc.All.ToList())
+        {
+            host.Run(FormattableString.Invariant($"goto {viking.transform.position.x} {viking.transform.position.z}"));
+            host.Run("altinteract VNPC_Viking");
+        }
+        var worker = VikingNpc.All[0];
+        worker.SetJobs(Player.m_localPlayer, jobs.ToList());
+        host.Run("wait 800");
+        Vector3 at = worker.transform.position + (worker.transform.position - VikingNpc.All[1].transform.position).normalized * 2f;
+        host.Run(FormattableString.Invariant($"goto {at.x} {at.z}"));
+        host.Run("spawnnear Greyling VNPC_Viking");
+        host.Run("wait 2");
+        return (host, worker, Character.GetAllCharacters().Single(c => c.name.StartsWith("Greyling")));
+    }
+
+    // A guard is left to the worker mod: no response, so it keeps fighting below a quarter of its health instead of fleeing.
+    [Fact]
+    public void SleepingGuardFightsOnAsTheWorkerModHasIt()
+    {
+        using var game = new TestGame();
+        var (host, guard, _) = NightAttack(game, VikingJob.Guard);
+        Assert.Contains("Worker (Guard), fighting", guard.GetHoverText());
+        host.Run("wait 2");
+        Assert.True(guard.Character.GetHealthPercentage() <= 0.25f && !guard.IsFleeing());
+        Assert.DoesNotContain(host.Log, l => l.Contains("defending against"));
+    }
+
+    // Once the attacker is gone the response ends and the defender (a timid worker again) goes back to sleep.
+    [Fact]
+    public void DefenderGoesBackToSleepOnceTheAttackerIsGone()
+    {
+        using var game = new TestGame();
+        var (host, worker, greyling) = NightAttack(game, VikingJob.Medic);
+        Assert.Contains("Worker (Medic), fighting", worker.GetHoverText());
+        Assert.Contains(host.Log, l => l.Contains("defending against Greyling"));
+        host.Run("strike Greyling");
+        host.Run("wait 3");
+        Assert.False(greyling);
+        Assert.True(worker.IsSleeping() && !worker.IsFleeing());
+        Assert.Null(worker.GetComponent<MonsterAI>().GetTargetCreature());
+    }
+
+    // An unhired Viking hostile to the employer, armed and going for a worker 7 m off, with a guard just in its way: the worker calls the guards.
+    [Fact]
+    public void WorkerCallsAGuardAgainstAHostileViking()
+    {
+        using var game = new TestGame();
+        var host = game.Start("--world", "RPGTest");
+        // The worker is led 7 m off (as a companion) and made a worker again; the free Viking farthest from it turns hostile.
+        foreach (string line in new[] { "goto -10 -2", "altinteract VNPC_Viking", "altinteract VNPC_Viking", "goto -10 -10", "wait 4", "altinteract VNPC_Viking" }) host.Run(line);
+        var worker = VikingNpc.All.Single(v => v.IsHired());
+        var (guard, hostile) = VikingNpc.All.Where(v => !v.IsHired()).ToArray() is [var a, var b] ? (a, b) : default;
+        // The free Vikings stand in a line from the worker: the guard-to-be 5 m off, the hostile one 10 m.
+        Vector3 away = (worker.transform.position - Player.m_localPlayer.transform.position).normalized;
+        guard.transform.position = worker.transform.position + away * 5f;
+        hostile.transform.position = worker.transform.position + away * 10f;
+        hostile.NetView.GetZDO().Set("vnpc_hostile_to", Player.m_localPlayer.GetPlayerID());
+        var club = ObjectDB.instance.GetItemPrefab("Club").GetComponent<ItemDrop>().m_itemData.Clone();
+        hostile.Character.GetInventory().AddItem(club);
+        hostile.Character.EquipItem(club);
+        host.Run("wait 0.1");
+        Assert.Same(worker.Character, hostile.GetComponent<MonsterAI>().GetTargetCreature());
+        // The other free Viking, hired as a guard, stands between them.
+        host.Run(FormattableString.Invariant($"goto {guard.transform.position.x} {guard.transform.position.z}"));
+        foreach (string line in new[] { "altinteract VNPC_Viking", "jobs VNPC_Viking Guard", "wait 0.2" }) host.Run(line);
+        Assert.Same(hostile.Character, guard.GetComponent<MonsterAI>().GetTargetCreature());
+    }
+
+    // A raid near its settlement: a posted guard ignores a raider far beyond its post in RPGTest; elsewhere it goes after it, as the worker mod has it.
+    [Theory]
+    [InlineData("RPGTest", false)]
+    [InlineData("Elsewhere", true)]
+    public void PostedGuardHoldsItsLineInARaid(string world, bool chases)
+    {
+        using var game = new TestGame();
+        var host = game.Start("--world", world);
+        foreach (string line in new[] { "place vnpc_settlement_banner -10 -8", "place vnpc_guard_post_plain -10 -5", "goto -10 -2", "altinteract VNPC_Viking", "jobs VNPC_Viking Guard", "base VNPC_Viking" }) host.Run(line);
+        var guard = VikingNpc.All.Single(v => v.IsHired());
+        foreach (string line in new[] { "goto -10 -4", "interact vnpc_guard_post_plain", "wait 3", "goto -10 -30", "event army_eikthyr", "spawn Greyling -10 -32", "goto 5 10", "wait 2" }) host.Run(line);
+        Assert.True(guard.IsDefending());
+        Assert.Equal(chases, guard.GetComponent<MonsterAI>().GetTargetCreature() is { } target && target.name.StartsWith("Greyling"));
+        Assert.Equal(chases, Vector3.Distance(guard.transform.position, UnityEngine.Object.FindObjectsByType<GuardMarker>(FindObjectsSortMode.None).Single().transform.position) > 3f);
     }
 }
