@@ -785,8 +785,8 @@ namespace ValheimNpc
             if (IsBedTime())
             {
                 StopWork();
-                if (NeedsTravel(out var anchor, out float arrive)) { m_sleeping = false; Approach(anchor, anchor, arrive, dt, HomeKey, 1.5f); }
-                else m_sleeping = true;
+                // It lies down once within the arrival radius of the anchor NeedsTravel gives.
+                m_sleeping = !NeedsTravel(out var anchor, out float arrive) || Approach(anchor, anchor, arrive, dt, HomeKey, 1.5f);
                 return;
             }
             m_sleeping = false;

@@ -50,11 +50,7 @@ public class ConstructionTests
     {
         using var game = new TestGame();
         var host = game.Start();
-        foreach (string line in new[] { "goto 150 0", "place vnpc_settlement_banner", "rb_guild setup", "wait 4",
-            "goto rpg_quartermaster", "interact rpg_quartermaster", "press Continue", "press Quests", "press Accept",
-            "goto rb_sigrid", "interact rb_sigrid", "goto rb_torvald", "interact rb_torvald",
-            "goto rpg_quartermaster", "interact rpg_quartermaster", "press Continue", "press In progress", "press Turn in", "wait 4",
-            "press Quests", "press Accept", "press Close", "rb_guild town" })
+        foreach (string line in TestGame.RoofAccepted.Concat(new[] { "rb_guild town" }))
             host.Run(line);
         const string give = "press Bunkhouse: give Wood (up to 500)";
         int Wood() => Player.m_localPlayer.GetInventory().CountItems("$item_wood");

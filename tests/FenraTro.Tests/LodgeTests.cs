@@ -57,12 +57,8 @@ public class LodgeTests
     {
         using var game = new TestGame();
         var host = game.Start();
-        foreach (string line in new[] { "goto 150 0", "place vnpc_settlement_banner", "rb_guild setup", "wait 4",
-            "goto rpg_quartermaster", "interact rpg_quartermaster", "press Continue", "press Quests", "press Accept",
-            "goto rb_sigrid", "interact rb_sigrid", "goto rb_torvald", "interact rb_torvald",
-            "goto rpg_quartermaster", "interact rpg_quartermaster", "press Continue", "press In progress", "press Turn in", "wait 4",
-            "press Quests", "press Accept", "press Close", "spawnitem Wood 385", "take Wood", "spawnitem Stone 63", "take Stone", "spawnitem Coal", "take Coal",
-            "rb_guild town", "press Bunkhouse: give Wood (up to 500)", "wait 3", "press Bunkhouse: give Stone (up to 250)", "wait 3", "press Bunkhouse: give Coal (1)", "wait 3" })
+        foreach (string line in TestGame.RoofAccepted.Concat(new[] { "spawnitem Wood 385", "take Wood", "spawnitem Stone 63", "take Stone", "spawnitem Coal", "take Coal",
+            "rb_guild town", "press Bunkhouse: give Wood (up to 500)", "wait 3", "press Bunkhouse: give Stone (up to 250)", "wait 3", "press Bunkhouse: give Coal (1)", "wait 3" }))
             host.Run(line);
         Assert.Contains("COMMUNAL BUNKHOUSE · Complete — supply firewood and assign beds.", host.Run("rb_guild chapter-status"));
         // Each bunk is claimed by its own worker (three free ones and one more).

@@ -13,6 +13,13 @@ public sealed class TestGame : IDisposable
     public string Folder { get; } = Path.Combine(Path.GetTempPath(), "fenratro-test-" + Guid.NewGuid().ToString("N"));
     public GameHost Host { get; private set; }
 
+    // Banner 150 m from the stones, Those Who Came Through accepted at Edda, witnessed and turned in, then the roof quest accepted.
+    public static readonly string[] RoofAccepted = { "goto 150 0", "place vnpc_settlement_banner", "rb_guild setup", "wait 4",
+        "goto rpg_quartermaster", "interact rpg_quartermaster", "press Continue", "press Quests", "press Accept",
+        "goto rb_sigrid", "interact rb_sigrid", "goto rb_torvald", "interact rb_torvald",
+        "goto rpg_quartermaster", "interact rpg_quartermaster", "press Continue", "press In progress", "press Turn in", "wait 4",
+        "press Quests", "press Accept", "press Close" };
+
     public GameHost Start(params string[] args)
     {
         Host?.Stop();
