@@ -129,29 +129,29 @@ public class WorkerDefenseTests
         Assert.Equal(chases, guard.GetComponent<MonsterAI>().GetTargetCreature() is { } target && target.name.StartsWith("Greyling"));
         Assert.Equal(chases, Vector3.Distance(guard.transform.position, UnityEngine.Object.FindObjectsByType<GuardMarker>(FindObjectsSortMode.None).Single().transform.position) > 3f);
     }
-    // A raid by day near the settlement: a worker with a bunk in the built bunkhouse walks back to it and shelters there
-    // when the settlement's raid policy asks for it (nothing in the worker stand-in sets it, so it is set on the banner's record).
+
+    // A raid by day near the settlement: a worker with a bunk in the built bunkhouse (B04) walks back to it and sleeps beside it
+    // when the settlement's raid policy asks for it (the stand-ins give no way to set it, so it is set on the banner's record).
     [Theory]
     [InlineData(1, true)]
     [InlineData(0, false)]
-    public void WorkerShelterInItsBunkDuringARaid(int policy, bool shelters)
+    public void WorkerSheltersInItsBunkDuringARaid(int policy, bool shelters)
     {
         using var game = new TestGame();
         System.IO.File.WriteAllText(game.Config("B04Prototype", "ISOLATED-COPY.txt"), "");
         var host = game.Start("--world", "RPGTestB04Construction", "-rb-b04-prototype");
         foreach (string line in new[] { "place vnpc_settlement_banner 150 0", "rb_guild setup", "rb_guild construction-test-start" }
-            .Concat(Enumerable.Repeat("rb_guild construction-test-wood", 8)).Concat(Enumerable.Repeat("rb_guild construction-test-stone", 7))
-            .Concat(new[] { "rb_guild construction-test-coal", "goto VNPC_Viking", "altinteract VNPC_Viking", "altinteract VNPC_Viking", "goto bed", "wait 60",
-                "altinteract VNPC_Viking", "bed VNPC_Viking", "base VNPC_Viking", "altinteract VNPC_Viking", "goto 150 -10", "wait 20", "altinteract VNPC_Viking" }))
+            .Concat(Enumerable.Repeat("rb_guild construction-test-wood", 8)).Concat(Enumerable.Repeat("rb_guild construction-test-stone", 7)))
+            host.Run(line);
+        // Hired, led as a companion to a bunk, given it and the settlement as a worker, then led 30 m off and left there as a worker.
+        foreach (string line in new[] { "rb_guild construction-test-coal", "goto VNPC_Viking", "altinteract VNPC_Viking", "altinteract VNPC_Viking", "goto bed", "wait 60",
+            "altinteract VNPC_Viking", "bed VNPC_Viking", "base VNPC_Viking", "altinteract VNPC_Viking", "goto 150 -10", "wait 20", "altinteract VNPC_Viking" })
             host.Run(line);
         var worker = VikingNpc.All.Single(v => v.IsHired());
-        var bunk = BunkhouseBedRoute.ClaimedBunk(worker);
-        System.IO.File.AppendAllText("/tmp/h5c/dbg.txt", host.Run("where") + "\n");
-        System.IO.File.AppendAllText("/tmp/h5c/dbg.txt", $"{worker.transform.position} {bunk?.GetPosition()} {worker.GetHoverText()} {worker.GetMode()}" + "\n");
         ZDOMan.instance.GetZDO(worker.GetSettlementId()).Set("vnpc_raid_policy", policy);
-        System.IO.File.AppendAllText("/tmp/h5c/dbg.txt", host.Run("event army_eikthyr") + "\n");
-        System.IO.File.AppendAllText("/tmp/h5c/dbg.txt", host.Run("wait 30") + "\n");
-        System.IO.File.AppendAllText("/tmp/h5c/dbg.txt", $"{worker.transform.position} {bunk?.GetPosition()} {worker.GetHoverText()} {worker.IsSleeping()} {worker.NeedsTravel(out var an, out var ar)} {an} {ar} {bunk.GetRotation().eulerAngles}" + "\n");
+        host.Run("event army_eikthyr");
+        host.Run("wait 30");
         Assert.Equal(shelters, worker.IsSleeping());
+        Assert.Equal(shelters, Vector3.Distance(worker.transform.position, BunkhouseBedRoute.ClaimedBunk(worker).GetPosition()) < 2f);
     }
 }
