@@ -54,41 +54,6 @@ public abstract class AcceptableValueBase
     public abstract string ToDescriptionString();
 }
 
-public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
-{
-    public T MinValue { get; }
-    public T MaxValue { get; }
-    public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
-    {
-        if (maxValue == null) throw new ArgumentNullException(nameof(maxValue));
-        if (minValue == null) throw new ArgumentNullException(nameof(minValue));
-        if (minValue.CompareTo(maxValue) >= 0) throw new ArgumentException("minValue has to be lower than maxValue");
-        MinValue = minValue; MaxValue = maxValue;
-    }
-    public override object Clamp(object value)
-    {
-        if (MinValue.CompareTo(value) > 0) return MinValue;
-        if (MaxValue.CompareTo(value) < 0) return MaxValue;
-        return value;
-    }
-    public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-    public override string ToDescriptionString() => "# Acceptable value range: From " + TomlTypeConverter.ConvertToString(MinValue, typeof(T)) + " to " + TomlTypeConverter.ConvertToString(MaxValue, typeof(T));
-}
-
-public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-{
-    public virtual T[] AcceptableValues { get; }
-    public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
-    {
-        if (acceptableValues == null) throw new ArgumentNullException(nameof(acceptableValues));
-        if (acceptableValues.Length == 0) throw new ArgumentException("At least one acceptable value is needed", nameof(acceptableValues));
-        AcceptableValues = acceptableValues;
-    }
-    public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-    public override bool IsValid(object value) => value is T v && AcceptableValues.Any(x => x.Equals(v));
-    public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(x => TomlTypeConverter.ConvertToString(x, typeof(T))));
-}
-
 public abstract class ConfigEntryBase
 {
     public ConfigFile ConfigFile { get; }
@@ -321,14 +286,6 @@ public static class TomlTypeConverter
         ConvertToObject = (s, t) => Enum.Parse(t, s, true)
     };
 
-    public static bool AddConverter(Type type, TypeConverter converter)
-    {
-        if (type == null) throw new ArgumentNullException(nameof(type));
-        if (converter == null) throw new ArgumentNullException(nameof(converter));
-        if (CanConvert(type)) return false;
-        converters.Add(type, converter);
-        return true;
-    }
     public static TypeConverter GetConverter(Type valueType)
     {
         if (valueType == null) throw new ArgumentNullException(nameof(valueType));

@@ -39,10 +39,6 @@ public struct KeyboardShortcut : IEquatable<KeyboardShortcut>
 
     // True on the frame the main key goes down while every modifier is held.
     public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld();
-    // True while the main key and every modifier are held.
-    public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
-    // True on the frame the main key is released while every modifier is held.
-    public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld();
     private bool ModifiersHeld() => Modifiers.All(k => Input.GetKey(k));
 
     public bool Equals(KeyboardShortcut other) => MainKey == other.MainKey && Modifiers.SequenceEqual(other.Modifiers);

@@ -82,12 +82,8 @@ namespace BepInEx
     public static class Paths
     {
         private static string gameRoot, root, config, plugins;
-        public static string GameRootPath { get { Ensure(); return gameRoot; } }
         public static string BepInExRootPath { get { Ensure(); return root; } }
         public static string ConfigPath { get { Ensure(); return config; } }
-        public static string PluginPath { get { Ensure(); return plugins; } }
-        public static string BepInExConfigPath => Path.Combine(ConfigPath, "BepInEx.cfg");
-        public static string CachePath => Path.Combine(BepInExRootPath, "cache");
 
         // The host sets the game folder; everything else lies under <game>/BepInEx, and those folders are created.
         // Without a call the current directory is the game folder (nothing is created until a file is saved).

@@ -45,7 +45,6 @@ public class PieceConfig
     public string Category { get; set; } = "";
     public string CraftingStation { get; set; } = "";
     public RequirementConfig[] Requirements { get; set; } = Array.Empty<RequirementConfig>();
-    public void AddRequirement(RequirementConfig requirement) => Requirements = Requirements.Append(requirement).ToArray();
 
     // Writes the settings onto the piece; false when a requirement or station can't be resolved yet.
     public bool Apply(GameObject prefab)
@@ -78,7 +77,6 @@ public class ItemConfig
     public int MinStationLevel { get; set; } = 1;
     public Sprite[] Icons { get; set; }
     public RequirementConfig[] Requirements { get; set; } = Array.Empty<RequirementConfig>();
-    public void AddRequirement(RequirementConfig requirement) => Requirements = Requirements.Append(requirement).ToArray();
 
     public void Apply(GameObject prefab)
     {

@@ -16,8 +16,6 @@ public class GUIManager
 
     // The roots exist in every scene; they are made on first use and again after being destroyed.
     public static GameObject CustomGUIFront => Root(ref front, "CustomGUIFront", 1);
-    public static GameObject CustomGUIBack => Root(ref back, "CustomGUIBack", 0);
-    public static bool IsInputBlocked => inputBlocks > 0;
     // Calls nest: input stays blocked until every block is released.
     public static void BlockInput(bool state) => inputBlocks = Math.Max(0, inputBlocks + (state ? 1 : -1));
 

@@ -78,13 +78,6 @@ public class PrefabManager
     private static readonly System.Reflection.MethodInfo memberwise = typeof(object).GetMethod("MemberwiseClone", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
     private static object MemberwiseCopy(object value) => memberwise.Invoke(value, null);
 
-    public void AddPrefab(GameObject prefab)
-    {
-        if (!prefab) return;
-        prefabs[prefab.name] = prefab;
-        RegisterToZNetScene(prefab);
-    }
-
     internal void Remember(GameObject prefab) { if (prefab) prefabs[prefab.name] = prefab; }
 
     internal static void RegisterToZNetScene(GameObject prefab)
@@ -213,8 +206,6 @@ public class NetworkManager
         Route();
         return rpc;
     }
-
-    public CustomRPC GetRPC(string name) => rpcs.TryGetValue(name, out var rpc) ? rpc : null;
 
     // Jotunn registers every RPC with the game's router when the game starts (its Game.Start hook); the host calls this then.
     public static void RegisterWithGame() => Instance.Route();

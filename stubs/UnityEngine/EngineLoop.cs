@@ -48,15 +48,11 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static double timeAsDouble => time;
     }
 
     public static class Application
     {
         public static string unityVersion => "2022.3.62f1";
-        public static bool isPlaying => true;
-        public static bool isBatchMode => true;
-        public static bool isFocused => true;
         public static void Quit() => Quit(0);
         public static void Quit(int exitCode) { EngineLoop.RequestQuit(); }
     }

@@ -59,12 +59,9 @@ namespace UnityEngine
 
         public static T[] FindObjectsOfType<T>() where T : Object => Find<T>(false).ToArray();
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Find<T>(includeInactive).ToArray();
-        public static T FindObjectOfType<T>() where T : Object => Find<T>(false).FirstOrDefault();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Find<T>(false).ToArray();
         public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => Find<Object>(false).Where(type.IsInstanceOfType).ToArray();
         public static Object[] FindObjectsOfType(Type type) => Find<Object>(false).Where(type.IsInstanceOfType).ToArray();
-        public static T FindFirstObjectByType<T>() where T : Object => Find<T>(false).FirstOrDefault();
-        public static T FindAnyObjectByType<T>() where T : Object => Find<T>(false).FirstOrDefault();
         internal static IEnumerable<T> Find<T>(bool includeInactive)
         {
             foreach (GameObject go in EngineLoop.s_objects.ToArray())

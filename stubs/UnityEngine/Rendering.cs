@@ -191,7 +191,7 @@ namespace UnityEngine
     }
     public sealed class SpriteRenderer : Renderer
     {
-        public Sprite sprite; public Color color = Color.white; public bool flipX, flipY;
+        public Sprite sprite; public Color color = Color.white; public bool flipX;
     }
     public class SkinnedMeshRenderer : Renderer
     {
@@ -200,7 +200,7 @@ namespace UnityEngine
         public Transform rootBone;
         public Mesh sharedMesh;
         public SkinQuality quality;
-        public bool updateWhenOffscreen, skinnedMotionVectors = true;
+        public bool updateWhenOffscreen;
         public Bounds localBounds { get => m_localBounds ?? sharedMesh?.bounds ?? default; set => m_localBounds = value; }
         internal override Bounds LocalSpaceBounds => localBounds;
         internal override Transform BoundsSpace => rootBone is not null && !rootBone.m_dead ? rootBone : transform;
@@ -241,7 +241,6 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => m_values[name] = value;
         public void SetFloat(string name, float value) => m_values[name] = value;
         public void SetTexture(string name, Texture value) => m_values[name] = value;
-        public void SetVector(string name, Vector4 value) => m_values[name] = value;
     }
 
     public sealed class Shader : Object
@@ -290,7 +289,6 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) => m_props[name] = value;
         public void SetTextureScale(string name, Vector2 value) => m_props[name + "_ST.scale"] = value;
         public void SetTextureOffset(string name, Vector2 value) => m_props[name + "_ST.offset"] = value;
-        public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
     }
 
@@ -313,7 +311,6 @@ namespace UnityEngine
         public override int width { get => m_w; set { } }
         public override int height { get => m_h; set { } }
         public bool Reinitialize(int width, int height) { m_w = width; m_h = height; m_pixels = new Color32[Math.Max(0, width * height)]; return true; }
-        public Color[] GetPixels() => m_pixels.Select(p => (Color)p).ToArray();
         public void SetPixels(Color[] colors) { for (int i = 0; i < m_pixels.Length && i < colors.Length; i++) m_pixels[i] = colors[i]; }
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
@@ -356,7 +353,7 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.gameObject.tag == "MainCamera" && c.enabled);
-        public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f, aspect = 16f / 9f;
+        public float fieldOfView = 60f, aspect = 16f / 9f;
         public Vector3 WorldToViewportPoint(Vector3 p) { Vector3 s = WorldToScreenPoint(p); return new Vector3(s.x / Screen.width, s.y / Screen.height, s.z); }
         public Vector3 WorldToScreenPoint(Vector3 p)
         {

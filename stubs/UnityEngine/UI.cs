@@ -50,7 +50,6 @@ namespace UnityEngine
         public static void Press(KeyCode key) => s_pending.Add(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
         public static bool GetKey(KeyCode key) => s_down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => false;
     }
 }
 
@@ -68,7 +67,7 @@ namespace UnityEngine.UI
         public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
         public ScaleMode uiScaleMode;
         public Vector2 referenceResolution = new(800, 600);
-        public float matchWidthOrHeight, scaleFactor = 1f, referencePixelsPerUnit = 100f;
+        public float matchWidthOrHeight, scaleFactor = 1f;
     }
     public class GraphicRaycaster : UIBehaviour { }
 
@@ -106,7 +105,6 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class Selectable : UIBehaviour
     {
-        public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
         public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
         public virtual void Select() { }
@@ -116,25 +114,15 @@ namespace UnityEngine.UI
         public class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new();
     }
-    public class Toggle : Selectable
-    {
-        public class ToggleEvent : UnityEvent<bool> { }
-        private bool m_isOn;
-        public ToggleEvent onValueChanged { get; set; } = new();
-        public Graphic graphic;
-        public bool isOn { get => m_isOn; set { if (m_isOn == value) return; m_isOn = value; onValueChanged.Invoke(value); } }
-    }
     public class InputField : Selectable
     {
         public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
-        public class SubmitEvent : UnityEvent<string> { }
         public class OnChangeEvent : UnityEvent<string> { }
         private string m_text = "";
         public LineType lineType { get; set; }
         public Text textComponent { get; set; }
         public Graphic placeholder { get; set; }
         public int characterLimit { get; set; }
-        public SubmitEvent onEndEdit { get; set; } = new();
         public OnChangeEvent onValueChanged { get; set; } = new();
         public string text
         {
@@ -173,5 +161,4 @@ namespace TMPro
         public void SetText(string value) => text = value;
     }
     public class TextMeshPro : TMP_Text { }
-    public class TextMeshProUGUI : TMP_Text { }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the game's creature AI: BaseAI (senses, movement, idle wandering), MonsterAI (targets, chase, attack, follow), AnimalAI, Tameable, CharacterDrop.
+// Stand-in for the game's creature AI: BaseAI (senses, movement, idle wandering), MonsterAI (targets, chase, attack, follow), CharacterDrop.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,16 +9,10 @@ public class BaseAI : MonoBehaviour
 {
     private static readonly List<BaseAI> s_instances = new List<BaseAI>();
 
-    public float m_viewRange = 50f, m_viewAngle = 90f, m_hearRange = 9999f;
-    public bool m_mistVision;
-    public float m_idleSoundInterval = 5f, m_idleSoundChance = 0.5f;
-    public float m_moveMinAngle = 10f;
-    public bool m_smoothMovement = true, m_serpentMovement;
-    public float m_jumpInterval;
-    public float m_randomCircleInterval = 2f, m_randomMoveInterval = 5f, m_randomMoveRange = 4f;
-    public bool m_randomFly, m_avoidFire, m_afraidOfFire, m_avoidWater = true, m_aggravatable, m_passiveAggresive;
-    public string m_spawnMessage = "", m_deathMessage = "", m_alertedMessage = "";
-    public EffectList m_alertedEffects = new EffectList(), m_idleSound = new EffectList();
+    public float m_viewRange = 50f, m_hearRange = 9999f;
+    public float m_randomMoveInterval = 5f, m_randomMoveRange = 4f;
+    public bool m_aggravatable;
+    public EffectList m_alertedEffects = new EffectList();
     public Action<float, Character> m_onDamaged;
 
     protected Character m_character;
@@ -77,8 +71,6 @@ public class BaseAI : MonoBehaviour
         UpdateAI(Time.deltaTime);
     }
 
-    public static List<BaseAI> GetAllInstances() => s_instances;
-    public static List<BaseAI> BaseAIInstances => s_instances;
 
     public virtual bool UpdateAI(float dt)
     {
@@ -89,9 +81,7 @@ public class BaseAI : MonoBehaviour
     public virtual Character GetTargetCreature() => null;
     public bool IsAlerted() => m_alerted;
     public bool IsEventCreature() => m_eventCreature;
-    public void SetEventCreature(bool value) => m_eventCreature = value;
     public Vector3 GetSpawnPoint() => m_spawnPoint;
-    public float GetTimeSinceHurt() => m_timeSinceHurt;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected void SetAlerted(bool alert)
@@ -168,7 +158,6 @@ public class BaseAI : MonoBehaviour
         m_character.SetLookDir(dir);
     }
 
-    public bool IsLookingAt(Vector3 point, float minAngle) => Vector3.Angle(transform.forward, new Vector3(point.x, transform.position.y, point.z) - transform.position) <= minAngle;
 
     public void StopMoving()
     {
@@ -176,17 +165,8 @@ public class BaseAI : MonoBehaviour
         m_character.SetMoveDir(Vector3.zero);
     }
 
-    public bool HavePath(Vector3 target) => true;
 
     public bool CanSenseTarget(Character target) => target != null && Vector3.Distance(target.transform.position, transform.position) < Mathf.Max(m_viewRange, Mathf.Min(m_hearRange, m_viewRange * 2f));
-
-    public bool CanSeeTarget(Character target)
-    {
-        if (target == null || m_character == null) return false;
-        Vector3 to = target.transform.position - transform.position;
-        if (to.magnitude > m_viewRange) return false;
-        return m_alerted || m_viewAngle >= 180f || Vector3.Angle(transform.forward, to) <= m_viewAngle;
-    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected Character FindEnemy()
@@ -228,25 +208,13 @@ public class BaseAI : MonoBehaviour
 
 public class MonsterAI : BaseAI
 {
-    public float m_alertRange = 9999f;
-    public bool m_fleeIfHurtWhenTargetCantBeReached = true;
-    public float m_fleeUnreachableSinceAttacking = 30f, m_fleeUnreachableSinceHurt = 20f;
-    public bool m_fleeIfNotAlerted;
-    public float m_fleeIfLowHealth, m_fleeTimeSinceHurt = 20f;
-    public bool m_circulateWhileCharging, m_circulateWhileChargingFlying;
-    public bool m_enableHuntPlayer, m_attackPlayerObjects = true;
-    public int m_privateAreaTriggerTreshold = 4;
-    public float m_interceptTimeMax, m_interceptTimeMin, m_maxChaseDistance;
+    public bool m_enableHuntPlayer;
+    public float m_maxChaseDistance;
     public float m_minAttackInterval;
-    public float m_circleTargetInterval, m_circleTargetDuration = 5f, m_circleTargetDistance = 10f;
     public bool m_sleeping;
-    public float m_wakeupRange = 5f;
-    public bool m_noiseWakeup;
     public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
-    public float m_consumeRange = 2f, m_consumeSearchRange = 5f, m_consumeSearchInterval = 10f;
 
     private Character m_targetCreature;
-    private Piece m_targetStatic;
     private GameObject m_follow;
     private Vector3 m_lastKnownTargetPos = Vector3.zero;
     private float m_timeSinceSensedTargetCreature;
@@ -296,13 +264,10 @@ public class MonsterAI : BaseAI
     }
 
     public override Character GetTargetCreature() => m_targetCreature;
-    public Piece GetStaticTarget() => m_targetStatic;
     public void SetTarget(Character attacker) { m_targetCreature = attacker; if (attacker != null) { m_lastKnownTargetPos = attacker.transform.position; SetAlerted(true); } }
-    public void ClearTargets() { m_targetCreature = null; m_targetStatic = null; }
     public void SetFollowTarget(GameObject go) => m_follow = go;
     public GameObject GetFollowTarget() => m_follow;
     public bool IsSleeping() => m_sleeping;
-    public void Wakeup() => m_sleeping = false;
 
     protected void Follow(GameObject go, float dt)
     {
@@ -318,80 +283,6 @@ public class MonsterAI : BaseAI
         SetAlerted(true);
         if (attacker != null && m_targetCreature == null && IsEnemy(attacker)) SetTarget(attacker);
     }
-}
-
-public class AnimalAI : BaseAI
-{
-    public float m_timeToSafe = 4f;
-    private Character m_threat;
-    private float m_inDangerTimer;
-
-    public override bool UpdateAI(float dt)
-    {
-        if (m_threat == null || !m_threat || m_threat.IsDead()) m_threat = FindEnemy();
-        if (m_threat != null && Vector3.Distance(m_threat.transform.position, transform.position) < m_viewRange)
-        {
-            m_inDangerTimer = 0f;
-            SetAlerted(true);
-            Vector3 away = transform.position - m_threat.transform.position; away.y = 0f;
-            MoveTowards(away.normalized, true);
-            return true;
-        }
-        m_inDangerTimer += dt;
-        if (m_inDangerTimer > m_timeToSafe) { SetAlerted(false); m_threat = null; }
-        IdleMovement(dt);
-        return true;
-    }
-
-    public override void OnDamaged(float damage, Character attacker)
-    {
-        base.OnDamaged(damage, attacker);
-        if (attacker != null) m_threat = attacker;
-    }
-}
-
-public class Tameable : MonoBehaviour, Interactable
-{
-    public float m_fedDuration = 30f, m_tamingTime = 1800f;
-    public bool m_startsTamed, m_commandable;
-    public EffectList m_tamedEffect = new EffectList(), m_petEffect = new EffectList();
-    public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
-
-    private Character m_character;
-    private MonsterAI m_monsterAI;
-    private ZNetView m_nview;
-
-    protected virtual void Awake()
-    {
-        m_nview = GetComponent<ZNetView>();
-        m_character = GetComponent<Character>();
-        m_monsterAI = GetComponent<MonsterAI>();
-        if (m_startsTamed && m_character != null) m_character.SetTamed(true);
-    }
-
-    public bool IsTamed() => m_character != null && m_character.IsTamed();
-
-    public void Tame()
-    {
-        if (m_character == null || IsTamed()) return;
-        m_character.SetTamed(true);
-        m_monsterAI?.ClearTargets();
-        m_tamedEffect?.Create(transform.position, transform.rotation);
-    }
-
-    public string GetName() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString(ZDOVars.s_tamedName, "") : "";
-    public void SetName(string name) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_tamedName, name ?? ""); }
-
-    public bool Interact(Humanoid user, bool hold, bool alt)
-    {
-        if (hold || !IsTamed() || user == null) return false;
-        m_petEffect?.Create(transform.position, transform.rotation);
-        if (m_commandable && m_monsterAI != null)
-            m_monsterAI.SetFollowTarget(m_monsterAI.GetFollowTarget() == user.gameObject ? null : user.gameObject);
-        return true;
-    }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 public class CharacterDrop : MonoBehaviour
@@ -416,7 +307,6 @@ public class CharacterDrop : MonoBehaviour
         if (m_character != null) m_character.m_onDeath += OnDeath;
     }
 
-    public void SetDropsEnabled(bool enabled) => m_dropsEnabled = enabled;
 
     private void OnDeath()
     {

@@ -14,8 +14,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public string m_name = "";
     public string m_group = "";
     public Faction m_faction = Faction.AnimalsVeg;
-    public bool m_boss;
-    public bool m_tameable;
     public bool m_aiCannotTargetOthers;
     public float m_health = 10f;
     public float m_walkSpeed = 1.6f, m_speed = 4f, m_runSpeed = 7f, m_turnSpeed = 300f;
@@ -77,18 +75,10 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     public static List<Character> GetAllCharacters() => s_characters;
 
-    public static void GetCharactersInRange(Vector3 point, float radius, List<Character> characters)
-    {
-        foreach (var c in s_characters)
-            if (c && Vector3.Distance(c.transform.position, point) < radius) characters.Add(c);
-    }
-
     public virtual bool IsPlayer() => false;
-    public bool IsBoss() => m_boss;
     public virtual Faction GetFaction() => m_faction;
     public string GetGroup() => m_group;
     public BaseAI GetBaseAI() => m_baseAI != null ? m_baseAI : m_baseAI = GetComponent<BaseAI>();
-    public SEMan GetSEMan() => m_seman;
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
     public bool IsOwner() => m_nview != null && m_nview.IsValid() && m_nview.IsOwner();
 
@@ -169,7 +159,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     protected virtual bool CanBeDamaged() => true;
 
-    public HitData GetLastHit() => m_lastHit;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected virtual void OnDeath()
@@ -188,16 +177,11 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
 
-    public Vector3 GetMoveDir() => m_moveDir;
     public void SetLookDir(Vector3 dir, float transitionTime = 0f) { if (dir.sqrMagnitude > 1e-6f) m_lookDir = dir.normalized; }
-    public Vector3 GetLookDir() => m_lookDir;
     public void SetRun(bool run) => m_run = run;
-    public void SetWalk(bool walk) => m_walk = walk;
-    public bool IsRunning() => m_run;
     public float GetRadius() => 0.5f;
     public virtual Vector3 GetEyePoint() => m_eye != null ? m_eye.position : transform.position + Vector3.up * 1.6f;
     public Vector3 GetCenterPoint() => transform.position + Vector3.up * 1f;
-    public Vector3 GetVelocity() => m_moveDir * m_speed;
 
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
 
@@ -217,7 +201,6 @@ public class Humanoid : Character
     protected Inventory m_inventory;
     protected VisEquipment m_visEquipment;
     protected ItemDrop.ItemData m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_ammoItem;
-    protected ItemDrop.ItemData m_hiddenRightItem, m_hiddenLeftItem;
     protected float m_attackTimer;
     private bool m_defaultItemsGiven;
 
@@ -266,8 +249,6 @@ public class Humanoid : Character
         if (m_inventory.AddItem(item) && item.IsEquipable() && m_inventory.ContainsItem(item)) EquipItem(item, false);
     }
 
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
 
     public ItemDrop.ItemData GetCurrentWeapon()
     {
@@ -338,21 +319,6 @@ public class Humanoid : Character
     {
         foreach (var item in new[] { m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_ammoItem })
             UnequipItem(item, false);
-    }
-
-    public void HideHandItems()
-    {
-        if (m_rightItem == null && m_leftItem == null) return;
-        m_hiddenRightItem = m_rightItem; m_hiddenLeftItem = m_leftItem;
-        UnequipItem(m_rightItem, false); UnequipItem(m_leftItem, false);
-    }
-
-    public void ShowHandItems()
-    {
-        var right = m_hiddenRightItem; var left = m_hiddenLeftItem;
-        m_hiddenRightItem = m_hiddenLeftItem = null;
-        if (right != null && m_inventory.ContainsItem(right)) EquipItem(right, false);
-        if (left != null && m_inventory.ContainsItem(left)) EquipItem(left, false);
     }
 
     protected void SetupEquipment()
@@ -429,7 +395,6 @@ public class Humanoid : Character
         return true;
     }
 
-    public bool InAttack() => m_attackTimer > 0f;
 }
 
 public class Player : Humanoid
@@ -473,25 +438,6 @@ public class Player : Humanoid
     public override bool IsPlayer() => true;
     public static List<Player> GetAllPlayers() => s_players;
 
-    public static void GetPlayersInRange(Vector3 point, float range, List<Player> players)
-    {
-        foreach (var p in s_players)
-            if (p && Vector3.Distance(p.transform.position, point) < range) players.Add(p);
-    }
-
-    public static bool IsPlayerInRange(Vector3 point, float range) => s_players.Any(p => p && Vector3.Distance(p.transform.position, point) < range);
-
-    public static Player GetClosestPlayer(Vector3 point, float maxRange)
-    {
-        Player best = null; float bestDistance = maxRange;
-        foreach (var p in s_players)
-        {
-            if (!p) continue;
-            float d = Vector3.Distance(p.transform.position, point);
-            if (d < bestDistance) { best = p; bestDistance = d; }
-        }
-        return best;
-    }
 
     public static Player GetPlayer(long playerID) => s_players.FirstOrDefault(p => p && p.GetPlayerID() == playerID);
 
@@ -507,7 +453,6 @@ public class Player : Humanoid
     public long GetPlayerID() => Zdo != null ? Zdo.GetLong(ZDOVars.s_playerID, m_playerID) : m_playerID;
     public string GetPlayerName() => Zdo != null ? Zdo.GetString(ZDOVars.s_playerName, m_playerName) : m_playerName;
     public override string GetHoverName() => GetPlayerName();
-    public Skills GetSkills() => m_skills;
 
     public override float GetMaxHealth() => Zdo != null ? Zdo.GetFloat(ZDOVars.s_maxHealth, m_baseHP) : base.GetMaxHealth();
 
@@ -571,11 +516,6 @@ public class Player : Humanoid
     }
 
     public void SetGodMode(bool godMode) => m_godMode = godMode;
-    public bool InGodMode() => m_godMode;
-    public void SetGhostMode(bool ghostmode) => m_ghostMode = ghostmode;
-    public bool InGhostMode() => m_ghostMode;
-    public void SetNoPlacementCost(bool value) => m_noPlacementCost = value;
-    public bool NoCostCheat() => m_noPlacementCost;
     public bool IsTeleporting() => m_teleporting;
 
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
@@ -596,10 +536,6 @@ public class Player : Humanoid
         MessageHud.instance.ShowMessage(type, msg, amount, icon);
     }
 
-    public void AddKnownRecipe(Recipe recipe) { if (recipe?.m_item != null) m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name); }
-    public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
-    public void AddKnownItem(ItemDrop.ItemData item) { if (item != null) m_knownMaterial.Add(item.m_shared.m_name); }
-    public bool IsKnownMaterial(string name) => m_knownMaterial.Contains(name);
 
     public bool HaveRequirements(Piece piece)
     {

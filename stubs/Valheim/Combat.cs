@@ -42,7 +42,6 @@ public class HitData
 
         public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
         public float GetTotalPhysicalDamage() => m_blunt + m_slash + m_pierce;
-        public float GetTotalElementalDamage() => m_fire + m_frost + m_lightning;
         public DamageTypes Clone() => this;
 
         public void Modify(float multiplier)
@@ -61,14 +60,11 @@ public class HitData
     }
 
     public DamageTypes m_damage;
-    public bool m_dodgeable, m_blockable, m_ranged, m_ignorePVP;
     public short m_toolTier;
-    public float m_pushForce, m_backstabBonus = 1f, m_staggerMultiplier = 1f, m_skillLevel, m_healthReturn;
+    public float m_backstabBonus = 1f, m_staggerMultiplier = 1f;
     public Vector3 m_point = Vector3.zero, m_dir = Vector3.zero;
-    public int m_statusEffectHash;
     public ZDOID m_attacker = ZDOID.None;
     public Skills.SkillType m_skill;
-    public Collider m_hitCollider;
     public HitType m_hitType;
     private Character m_attackerCharacter;
 
@@ -94,7 +90,6 @@ public class HitData
 
     public float GetTotalDamage() => m_damage.GetTotalDamage();
     public float GetTotalPhysicalDamage() => m_damage.GetTotalPhysicalDamage();
-    public void ApplyModifier(float multiplier) => m_damage.Modify(multiplier);
 }
 
 [Serializable]
@@ -106,16 +101,10 @@ public class Attack
     public string m_attackAnimation = "";
     public int m_attackRandomAnimations;
     public int m_attackChainLevels;
-    public bool m_loopingAttack, m_consumeItem;
-    public float m_attackStamina = 20f, m_attackEitr, m_attackHealth;
-    public float m_speedFactor = 0.2f, m_speedFactorRotation = 0.2f;
-    public float m_attackStartNoise = 10f, m_attackHitNoise = 30f;
-    public float m_damageMultiplier = 1f, m_forceMultiplier = 1f, m_staggerMultiplier = 1f;
-    public float m_attackRange = 1.5f, m_attackHeight = 0.6f, m_attackAngle = 90f, m_attackRayWidth;
+    public float m_damageMultiplier = 1f, m_staggerMultiplier = 1f;
+    public float m_attackRange = 1.5f;
     public float m_attackAnimationTime = 1f;
-    public GameObject m_attackProjectile;
-    public float m_projectileVel = 10f;
-    public EffectList m_hitEffect = new EffectList(), m_startEffect = new EffectList(), m_triggerEffect = new EffectList();
+    public EffectList m_hitEffect = new EffectList();
 
     public Attack Clone() => (Attack)MemberwiseClone();
 }
@@ -152,10 +141,7 @@ public class SEMan
     }
 
     public bool RemoveStatusEffect(StatusEffect se, bool quiet = false) => se != null && RemoveStatusEffect(se.NameHash(), quiet);
-    public void RemoveAllStatusEffects(bool quiet = false) { foreach (var se in m_statusEffects) se.Stop(); m_statusEffects.Clear(); }
-    public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
     public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.FirstOrDefault(se => se.NameHash() == nameHash);
-    public List<StatusEffect> GetStatusEffects() => m_statusEffects;
 
     public void Update(float dt)
     {
@@ -170,18 +156,12 @@ public class SEMan
 
 public class StatusEffect : ScriptableObject
 {
-    public enum StatusAttribute { None = 0, ColdResistance = 1, DoubleImpactDamage = 2, SailingPower = 4 }
-
     public string m_name = "";
     public string m_category = "";
     public Sprite m_icon;
-    public bool m_flashIcon, m_cooldownIcon;
-    public string m_tooltip = "";
-    public StatusAttribute m_attributes;
-    public string m_startMessage = "", m_stopMessage = "", m_repeatMessage = "";
+    public string m_startMessage = "";
     public MessageHud.MessageType m_startMessageType = MessageHud.MessageType.TopLeft;
     public float m_ttl;
-    public EffectList m_startEffects = new EffectList(), m_stopEffects = new EffectList();
 
     protected Character m_character;
     protected float m_time;
@@ -199,9 +179,6 @@ public class StatusEffect : ScriptableObject
     public virtual bool IsDone() => m_ttl > 0f && m_time > m_ttl;
     public virtual void Stop() { }
     public virtual void ResetTime() => m_time = 0f;
-    public float GetRemaningTime() => m_ttl - m_time;
-    public float GetDuration() => m_time;
-    public Character GetCharacter() => m_character;
 }
 
 public class Skills : MonoBehaviour
@@ -211,25 +188,6 @@ public class Skills : MonoBehaviour
     private readonly Dictionary<SkillType, float> m_levels = new Dictionary<SkillType, float>();
     private readonly Dictionary<SkillType, float> m_accumulators = new Dictionary<SkillType, float>();
 
-    public float GetSkillLevel(SkillType skillType) => m_levels.TryGetValue(skillType, out var level) ? level : 0f;
-    public float GetSkillFactor(SkillType skillType) => Mathf.Clamp01(GetSkillLevel(skillType) / 100f);
-
-    public void RaiseSkill(SkillType skillType, float factor = 1f)
-    {
-        if (skillType == SkillType.None) return;
-        float level = GetSkillLevel(skillType);
-        if (level >= 100f) return;
-        m_accumulators.TryGetValue(skillType, out var acc);
-        acc += factor;
-        float needed = Mathf.Pow(level + 1f, 1.5f) * 0.5f + 0.5f;
-        if (acc >= needed) { acc = 0f; m_levels[skillType] = Mathf.Min(100f, Mathf.Floor(level) + 1f); }
-        m_accumulators[skillType] = acc;
-    }
-
-    public void CheatRaiseSkill(string name, float value, bool showMessage = true)
-    {
-        if (Enum.TryParse<SkillType>(name, true, out var type)) m_levels[type] = Mathf.Clamp(GetSkillLevel(type) + value, 0f, 100f);
-    }
 
     public void Save(ZPackage pkg)
     {
@@ -266,13 +224,11 @@ public class EffectList
         public GameObject m_prefab;
         public bool m_enabled = true;
         public int m_variant = -1;
-        public bool m_attach, m_follow, m_inheritParentRotation, m_inheritParentScale, m_multiplyParentVisualScale, m_randomRotation, m_scale;
-        public string m_childTransform = "";
+        public bool m_attach, m_follow, m_inheritParentRotation, m_randomRotation, m_scale;
     }
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
 
-    public bool HasEffects() => m_effectPrefabs != null && m_effectPrefabs.Any(e => e != null && e.m_enabled && e.m_prefab != null);
 
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
     {
@@ -291,36 +247,15 @@ public class EffectList
     }
 }
 
-public class Ragdoll : MonoBehaviour
-{
-    public float m_ttl = 8f;
-    public EffectList m_removeEffect = new EffectList();
-    public GameObject m_lootSpawnJoint;
-    private float m_age;
-    private Action m_onRemoved;
-
-    public void Setup(Vector3 velocity, float hue, float saturation, float value, Action onRemoved = null) => m_onRemoved = onRemoved;
-
-    protected virtual void Update()
-    {
-        m_age += Time.deltaTime;
-        if (m_age < m_ttl) return;
-        m_removeEffect?.Create(transform.position, transform.rotation);
-        m_onRemoved?.Invoke();
-        if (ZNetScene.instance != null && GetComponent<ZNetView>() != null) ZNetScene.instance.Destroy(gameObject); else Destroy(gameObject);
-    }
-}
-
 public class LevelEffects : MonoBehaviour
 {
     [Serializable]
     public class LevelSetup
     {
-        public float m_scale = 1f, m_hue, m_saturation, m_value;
+        public float m_scale = 1f, m_value;
         public GameObject m_enableObject;
     }
 
-    public Renderer m_mainRender;
     public GameObject m_baseEnableObject;
     public List<LevelSetup> m_levelSetups = new List<LevelSetup>();
     private Character m_character;

@@ -18,9 +18,6 @@ public class ConsoleEventArgs
 
     public int Length => Args.Length;
     public string this[int i] => Args[i];
-    public bool HasArgumentAnywhere(string value) { foreach (string a in Args) if (a == value) return true; return false; }
-    public int TryParameterInt(int parameterIndex, int defaultValue = 1) => Args.Length > parameterIndex && int.TryParse(Args[parameterIndex], out int v) ? v : defaultValue;
-    public float TryParameterFloat(int parameterIndex, float defaultValue = 1f) => Args.Length > parameterIndex && float.TryParse(Args[parameterIndex], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float v) ? v : defaultValue;
 }
 
 public class Terminal : MonoBehaviour
@@ -85,8 +82,6 @@ public class Console : Terminal
     private void OnDestroy() { if (s_instance == this) s_instance = null; }
 
     public static bool IsVisible() => s_instance && s_visible;
-    public void SetVisible(bool visible) => s_visible = visible;
-    public void Print(string text) => AddString(text);
 }
 
 public class Chat : Terminal
@@ -99,5 +94,4 @@ public class Chat : Terminal
     private void OnDestroy() { if (s_instance == this) s_instance = null; }
 
     public bool HasFocus() => m_hasFocus;
-    public void SetFocus(bool focus) => m_hasFocus = focus;
 }

@@ -18,9 +18,8 @@ public class VisEquipment : MonoBehaviour
     public ZNetView m_nViewOverride;
     public Transform m_leftHand, m_rightHand, m_helmet;
     public Transform m_backShield, m_backMelee, m_backTwohandedMelee, m_backBow, m_backTool, m_backAtgeir;
-    public CapsuleCollider[] m_clothColliders = new CapsuleCollider[0];
     public PlayerModel[] m_models = new PlayerModel[0];
-    public bool m_isPlayer, m_useAllTrails;
+    public bool m_isPlayer;
 
     // The bare-skin textures the body shows where no chest or legs item paints it (shared blank assets).
     private static readonly Texture s_emptyBody = new Texture2D(2, 2) { name = "EmptyBody" }, s_emptyLegs = new Texture2D(2, 2) { name = "EmptyLegs" }, s_emptyBump = new Texture2D(2, 2) { name = "EmptyBump" };
@@ -35,7 +34,6 @@ public class VisEquipment : MonoBehaviour
     private int m_currentLeftBackItemHash, m_currentRightBackItemHash;
     private int m_currentLeftItemVariant, m_currentShoulderItemVariant;
     private int m_modelIndex, m_currentModelIndex;
-    private Vector3 m_skinColor = Vector3.one, m_hairColor = Vector3.one;
 
     private GameObject m_leftItemInstance, m_rightItemInstance, m_helmetItemInstance, m_beardItemInstance, m_hairItemInstance;
     private GameObject m_leftBackItemInstance, m_rightBackItemInstance;
@@ -66,10 +64,7 @@ public class VisEquipment : MonoBehaviour
         Store("ModelIndex", index);
     }
 
-    public int GetModelIndex() => Zdo?.GetInt("ModelIndex", m_modelIndex) ?? m_modelIndex;
 
-    public void SetSkinColor(Vector3 color) { m_skinColor = color; Zdo?.Set("SkinColor", color); }
-    public void SetHairColor(Vector3 color) { m_hairColor = color; Zdo?.Set("HairColor", color); }
 
     public void SetLeftItem(int hash, int variant, int quality)
     {
@@ -83,8 +78,6 @@ public class VisEquipment : MonoBehaviour
         Store("RightItem", hash); Store("RightItemQuality", quality);
     }
 
-    public void SetLeftBackItem(int hash, int variant) { m_leftBackItem = hash; m_leftBackItemVariant = variant; Store("LeftBackItem", hash); Store("LeftBackItemVariant", variant); }
-    public void SetRightBackItem(int hash) { m_rightBackItem = hash; Store("RightBackItem", hash); }
     public void SetChestItem(int hash) { m_chestItem = hash; Store("ChestItem", hash); }
     public void SetLegItem(int hash) { m_legItem = hash; Store("LegItem", hash); }
     public void SetHelmetItem(int hash) { m_helmetItem = hash; Store("HelmetItem", hash); }
@@ -93,8 +86,6 @@ public class VisEquipment : MonoBehaviour
     public void SetBeardItem(int hash) { m_beardItem = hash; Store("BeardItem", hash); }
     public void SetHairItem(int hash) { m_hairItem = hash; Store("HairItem", hash); }
 
-    public GameObject GetRightItemInstance() => m_rightItemInstance;
-    public GameObject GetLeftItemInstance() => m_leftItemInstance;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateVisuals()

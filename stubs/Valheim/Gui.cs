@@ -9,7 +9,6 @@ using UnityEngine;
 public class Minimap : MonoBehaviour
 {
     public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea, Hildir1, Hildir2, Hildir3 }
-    public enum MapMode { None, Small, Large }
 
     public class PinData
     {
@@ -17,16 +16,14 @@ public class Minimap : MonoBehaviour
         public PinType m_type;
         public Sprite m_icon;
         public Vector3 m_pos;
-        public bool m_save, m_checked, m_doubleSize, m_animate;
+        public bool m_save, m_checked;
         public long m_ownerID;
         public PlatformUserID m_author;
-        public float m_worldSize;
     }
 
     public static Minimap instance;
 
     private readonly List<PinData> m_pins = new List<PinData>();
-    private MapMode m_mode = MapMode.Small;
 
     protected virtual void Awake() => instance = this;
     protected virtual void OnDestroy() { if (instance == this) instance = null; }
@@ -54,9 +51,6 @@ public class Minimap : MonoBehaviour
     public bool HaveSimilarPin(Vector3 pos, PinType type, string name, bool save) =>
         m_pins.Any(p => p.m_name == name && p.m_type == type && p.m_save == save && Utils.DistanceXZ(p.m_pos, pos) < 1f);
 
-    public List<PinData> GetPins() => m_pins;
-    public void SetMapMode(MapMode mode) => m_mode = mode;
-    public MapMode GetMapMode() => m_mode;
 
     public byte[] GetSharedMapData(byte[] oldMapData)
     {
@@ -107,18 +101,11 @@ public class Minimap : MonoBehaviour
 public class InventoryGrid : MonoBehaviour
 {
     public Action<InventoryGrid, ItemDrop.ItemData, Vector2i> m_onRightClick;
-    public Action<InventoryGrid, ItemDrop.ItemData, Vector2i, int> m_onSelected;
     private Inventory m_inventory;
 
     public void UpdateInventory(Inventory inventory, Player player, ItemDrop.ItemData dragItem) => m_inventory = inventory;
     public Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetItem(Vector2i pos) => m_inventory?.GetItemAt(pos.x, pos.y);
-
-    public void RightClick(Vector2i pos)
-    {
-        var item = GetItem(pos);
-        m_onRightClick?.Invoke(this, item, pos);
-    }
 }
 
 public class InventoryGui : MonoBehaviour
@@ -167,10 +154,6 @@ public class InventoryGui : MonoBehaviour
         m_currentStation = null;
     }
 
-    public bool IsContainerOpen() => m_currentContainer != null;
-    public Container GetCurrentContainer() => m_currentContainer;
-    public CraftingStation GetCurrentCraftingStation() => m_currentStation;
-    public int GetActiveGroup() => m_activeGroup;
 
     public void CloseContainer()
     {
@@ -205,19 +188,14 @@ public class StoreGui : MonoBehaviour
 
 public class TextViewer : MonoBehaviour
 {
-    public enum Style { Rune, Intro, Raven }
-
     public static TextViewer instance;
     private bool m_visible;
     private string m_topic = "", m_text = "";
 
     protected virtual void Awake() => instance = this;
-    public static bool IsShowingIntro() => false;
     public bool IsVisible() => m_visible;
-    public void ShowText(Style style, string topic, string text, bool autoHide) { m_topic = topic ?? ""; m_text = text ?? ""; m_visible = true; }
     public void Hide() => m_visible = false;
     public string GetText() => m_text;
-    public string GetTopic() => m_topic;
 }
 
 public class TextInput : MonoBehaviour

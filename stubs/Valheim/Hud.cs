@@ -34,7 +34,6 @@ public class MessageHud : MonoBehaviour
         if (widget) widget.text = text;
     }
 
-    public string GetLastMessage() => m_messages.Count == 0 ? null : m_messages[m_messages.Count - 1].m_text;
 }
 
 public class Hud : MonoBehaviour
@@ -50,7 +49,6 @@ public class Hud : MonoBehaviour
 
     public bool IsVisible() => m_visible;
     public static bool IsUserHidden() => s_userHidden;
-    public static void SetUserHidden(bool hidden) => s_userHidden = hidden;
 }
 
 public class Menu : MonoBehaviour
@@ -84,7 +82,6 @@ public class GameCamera : MonoBehaviour
     public static bool InFreeFly() => s_instance && s_instance.m_freeFly;
     public void ToggleFreeFly() => m_freeFly = !m_freeFly;
     public void SetFreeFlySmoothness(float smooth) => m_freeFlySmooth = Mathf.Clamp01(smooth);
-    public float GetFreeFlySmoothness() => m_freeFlySmooth;
 }
 
 // "$word" tokens are replaced by the words added; unknown tokens stay as written.
@@ -96,7 +93,6 @@ public class Localization
 
     public static Localization instance => s_instance ??= new Localization();
 
-    public void AddWord(string key, string value) => m_translations[key.TrimStart('$')] = value;
     public string Translate(string word) => m_translations.TryGetValue(word.TrimStart('$'), out string value) ? value : word;
 
     public string Localize(string text)
@@ -122,9 +118,5 @@ public static class ZInput
 
     public static bool IsGamepadActive() => s_gamepadActive;
     public static bool IsNonClassicFunctionality() => false;
-    public static bool GetButtonDown(string name) => s_down.Contains(name);
-    public static bool GetButton(string name) => s_held.Contains(name) || s_down.Contains(name);
-    public static bool GetButtonUp(string name) => false;
-    public static void SetButton(string name, bool down, bool held = false) { if (down) s_down.Add(name); else s_down.Remove(name); if (held) s_held.Add(name); else s_held.Remove(name); }
     public static void ClearDown() => s_down.Clear();
 }

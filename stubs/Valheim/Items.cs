@@ -20,37 +20,23 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public string m_dlc = "";
             public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = new Sprite[0];
-            public ItemType m_attachOverride;
             public string m_description = "";
             public int m_maxStackSize = 1;
-            public bool m_autoStack = true;
             public int m_maxQuality = 1;
-            public float m_scaleByQuality, m_scaleWeightByQuality;
             public float m_weight = 1f;
             public int m_value;
-            public bool m_teleportable = true;
-            public bool m_questItem;
-            public float m_equipDuration = 1f;
-            public int m_variants;
-            public float m_armor, m_armorPerLevel = 1f;
-            public float m_maxDurability = 100f, m_durabilityPerLevel = 50f, m_useDurabilityDrain = 1f;
-            public bool m_useDurability, m_canBeReparied = true, m_destroyBroken = true;
-            public string m_setName = "";
-            public int m_setSize;
-            public float m_movementModifier;
-            public float m_food, m_foodStamina, m_foodEitr, m_foodBurnTime, m_foodRegen;
+            public float m_armor;
+            public float m_maxDurability = 100f, m_durabilityPerLevel = 50f;
+            public bool m_useDurability;
+            public float m_food, m_foodStamina, m_foodBurnTime;
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
             public AnimationState m_animationState = AnimationState.OneHanded;
             public int m_toolTier;
             public HitData.DamageTypes m_damages;
             public HitData.DamageTypes m_damagesPerLevel;
-            public float m_attackForce = 30f, m_backstabBonus = 4f;
+            public float m_backstabBonus = 4f;
             public Attack m_attack = new Attack();
-            public Attack m_secondaryAttack = new Attack();
-            public StatusEffect m_equipStatusEffect, m_setStatusEffect, m_attackStatusEffect, m_consumeStatusEffect;
-            public float m_blockPower = 10f, m_deflectionForce;
-            public float m_timedBlockBonus = 1.5f;
-            public ItemDrop m_ammoType;
+            public StatusEffect m_consumeStatusEffect;
             public PieceTable m_buildPieces;
         }
 
@@ -67,7 +53,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         [NonSerialized] public Vector2i m_gridPos = Vector2i.zero;
         [NonSerialized] public bool m_equipped;
         [NonSerialized] public GameObject m_dropPrefab;
-        [NonSerialized] public float m_lastAttackTime;
 
         public ItemData Clone()
         {
@@ -85,12 +70,9 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 
         public bool IsWeapon() => m_shared.m_itemType is ItemType.OneHandedWeapon or ItemType.Bow or ItemType.TwoHandedWeapon or ItemType.TwoHandedWeaponLeft or ItemType.Torch or ItemType.Tool;
         public bool IsTwoHanded() => m_shared.m_itemType is ItemType.TwoHandedWeapon or ItemType.TwoHandedWeaponLeft or ItemType.Bow;
-        public bool HavePrimaryAttack() => m_shared.m_attack != null && !string.IsNullOrEmpty(m_shared.m_attack.m_attackAnimation);
-        public float GetWeight() => m_shared.m_weight * m_stack;
         public float GetMaxDurability() => GetMaxDurability(m_quality);
         public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Math.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
         public int GetValue() => m_shared.m_value * m_stack;
-        public float GetArmor() => m_shared.m_armor + Math.Max(0, m_quality - 1) * m_shared.m_armorPerLevel;
         public Sprite GetIcon() => m_shared.m_icons != null && m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
 
         public HitData.DamageTypes GetDamage()
@@ -100,13 +82,10 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             return damage;
         }
 
-        public string GetTooltip() => m_shared.m_description;
     }
 
     public static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
 
-    public bool m_autoPickup = true;
-    public bool m_autoDestroy = true;
     public ItemData m_itemData = new ItemData();
 
     private ZNetView m_nview;
@@ -213,15 +192,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         Save();
     }
 
-    public bool RemoveOne()
-    {
-        if (m_itemData.m_stack > 1) { SetStack(m_itemData.m_stack - 1); return true; }
-        if (ZNetScene.instance != null && m_nview != null && m_nview.IsValid()) ZNetScene.instance.Destroy(gameObject); else Destroy(gameObject);
-        return true;
-    }
-
     public bool CanPickup(bool autoPickupDelay = true) => !autoPickupDelay || Time.time - m_spawnTime > 0.5f;
-    public bool IsPiece() => false;
     public void Pickup(Humanoid character) => character?.Pickup(gameObject, true, false);
 
     public bool Interact(Humanoid character, bool repeat, bool alt)
@@ -255,19 +226,12 @@ public class Inventory
     }
 
     public string GetName() => m_name;
-    public Sprite GetBkg() => m_bkg;
-    public int GetWidth() => m_width;
     public int GetHeight() => m_height;
-    public void SetSize(int w, int h) { m_width = w; m_height = h; Changed(); }
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public void GetAllItems(string name, List<ItemDrop.ItemData> items) => items.AddRange(m_inventory.Where(i => i.m_shared.m_name == name));
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public int NrOfItems() => m_inventory.Count;
-    public int NrOfItemsIncludingStacks() => m_inventory.Sum(i => i.m_stack);
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
-    public bool HaveEmptySlot() => GetEmptySlots() > 0;
-    public float GetTotalWeight() => m_inventory.Sum(i => i.GetWeight());
-    public bool IsTeleportable() => m_inventory.All(i => i.m_shared.m_teleportable);
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
 
     public void Changed() => m_onChanged?.Invoke();
@@ -315,9 +279,6 @@ public class Inventory
     }
 
     private static bool TopFirst(ItemDrop.ItemData item) => item.IsWeapon() || item.m_shared.m_itemType is ItemDrop.ItemData.ItemType.Tool or ItemDrop.ItemData.ItemType.Shield or ItemDrop.ItemData.ItemType.Utility or ItemDrop.ItemData.ItemType.Misc;
-
-    public ItemDrop.ItemData FindFreeStackItem(string name, int quality, float worldLevel) =>
-        m_inventory.FirstOrDefault(i => Same(i, name, quality, (int)worldLevel) && i.m_stack < i.m_shared.m_maxStackSize);
 
     public bool AddItem(ItemDrop.ItemData item)
     {
@@ -471,11 +432,6 @@ public class Inventory
         return AddItem(item);
     }
 
-    public void MoveAll(Inventory fromInventory)
-    {
-        foreach (var item in fromInventory.GetAllItems().ToList()) MoveItemToThis(fromInventory, item);
-    }
-
     public void Save(ZPackage pkg)
     {
         pkg.Write(106);
@@ -586,16 +542,10 @@ public class Recipe : ScriptableObject
     public ItemDrop m_item;
     public int m_amount = 1;
     public bool m_enabled = true;
-    public float m_qualityResultAmountMultiplier = 1f;
-    public int m_listSortWeight = 100;
     public CraftingStation m_craftingStation;
-    public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
-    public bool m_requireOnlyOneIngredient;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 
-    public int GetRequiredStationLevel(int quality) => Math.Max(1, m_minStationLevel) + (quality - 1);
-    public CraftingStation GetRequiredStation(int quality) => m_craftingStation;
 }
 
 [Serializable]

@@ -1,4 +1,4 @@
-// Stand-in for the game's world resources: Destructible (and the TreeLog/MineRock/MineRock5 built on it), DropOnDestroyed, TreeBase, Pickable, Plant, SmokeSpawner, EffectArea.
+// Stand-in for the game's world resources: Destructible (and the TreeLog/MineRock/MineRock5 built on it), DropOnDestroyed, TreeBase, Plant, SmokeSpawner, EffectArea.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -47,7 +47,6 @@ public class Destructible : MonoBehaviour, IDestructible
     public int m_minToolTier;
     public GameObject m_spawnWhenDestroyed;
     public EffectList m_destroyedEffect = new EffectList(), m_hitEffect = new EffectList();
-    public bool m_autoCreateFragments;
     public Action m_onDestroyed;
     public Action m_onDamaged;
 
@@ -107,7 +106,7 @@ public class TreeBase : MonoBehaviour, IDestructible
     public GameObject m_stubPrefab, m_logPrefab;
     public Transform m_logSpawnPoint;
     public DropTable m_dropWhenDestroyed = new DropTable();
-    public EffectList m_destroyedEffect = new EffectList(), m_hitEffect = new EffectList(), m_respawnEffect = new EffectList();
+    public EffectList m_destroyedEffect = new EffectList(), m_hitEffect = new EffectList();
 
     private ZNetView m_nview;
     private bool m_destroyed;
@@ -155,7 +154,6 @@ public class TreeLog : Destructible
     public DropTable m_dropWhenDestroyed = new DropTable();
     public GameObject m_subLogPrefab;
     public Transform[] m_subLogPoints = new Transform[0];
-    public bool m_useMaxInstances = true;
     public float m_spawnDistance = 2f;
 
     public TreeLog() { m_health = 60f; m_destructibleType = DestructibleType.Tree; }
@@ -215,73 +213,12 @@ public class MineRock5 : Destructible, Hoverable
     public string GetHoverName() => m_name;
 }
 
-public class Pickable : MonoBehaviour, Hoverable, Interactable
-{
-    public GameObject m_hideWhenPicked;
-    public GameObject m_itemPrefab;
-    public int m_amount = 1;
-    public DropTable m_extraDrops = new DropTable();
-    public string m_overrideName = "";
-    public int m_respawnTimeMinutes;
-    public float m_spawnOffset = 0.5f;
-    public EffectList m_pickEffector = new EffectList();
-
-    private ZNetView m_nview;
-
-    protected virtual void Awake() => m_nview = GetComponent<ZNetView>();
-
-    protected virtual void Update()
-    {
-        var zdo = WorldDrops.Zdo(m_nview);
-        if (zdo == null) return;
-        bool picked = zdo.GetBool(ZDOVars.s_picked, false);
-        if (picked && m_respawnTimeMinutes > 0 && ZNet.instance != null && m_nview.IsOwner())
-        {
-            long pickedAt = zdo.GetLong(ZDOVars.s_pickedTime, 0L);
-            if ((ZNet.instance.GetTime() - new DateTime(pickedAt)).TotalMinutes > m_respawnTimeMinutes) { zdo.Set(ZDOVars.s_picked, false); picked = false; }
-        }
-        if (m_hideWhenPicked != null && m_hideWhenPicked.activeSelf == picked) m_hideWhenPicked.SetActive(!picked);
-    }
-
-    public bool IsPicked() => WorldDrops.Zdo(m_nview)?.GetBool(ZDOVars.s_picked, false) ?? false;
-
-    public bool Interact(Humanoid character, bool repeat, bool alt)
-    {
-        var zdo = WorldDrops.Zdo(m_nview);
-        if (repeat || zdo == null || IsPicked()) return false;
-        zdo.Set(ZDOVars.s_picked, true);
-        if (ZNet.instance != null) zdo.Set(ZDOVars.s_pickedTime, ZNet.instance.GetTime().Ticks);
-        m_pickEffector?.Create(transform.position, Quaternion.identity);
-        for (int i = 0; i < m_amount && m_itemPrefab != null; i++)
-        {
-            var go = Instantiate(m_itemPrefab, transform.position + Vector3.up * m_spawnOffset, Quaternion.identity);
-            var item = go.GetComponent<ItemDrop>();
-            if (item != null) ItemDrop.OnCreateNew(item, false);
-        }
-        WorldDrops.Drop(m_extraDrops, transform.position + Vector3.up * m_spawnOffset, 0.2f);
-        if (m_respawnTimeMinutes <= 0) WorldDrops.Remove(gameObject, m_nview);
-        return true;
-    }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-    public string GetHoverText() => IsPicked() ? "" : GetHoverName() + "\n[$KEY_Use] $inventory_pickup";
-
-    public string GetHoverName()
-    {
-        if (!string.IsNullOrEmpty(m_overrideName)) return m_overrideName;
-        var drop = m_itemPrefab != null ? m_itemPrefab.GetComponent<ItemDrop>() : null;
-        return drop != null ? drop.m_itemData.m_shared.m_name : name;
-    }
-}
-
 public class Plant : MonoBehaviour, Hoverable
 {
     public string m_name = "Plant";
     public float m_growTime = 10f, m_growTimeMax = 2000f;
     public GameObject[] m_grownPrefabs = new GameObject[0];
     public float m_minScale = 1f, m_maxScale = 1f;
-    public float m_growRadius = 1f;
-    public bool m_needCultivatedGround, m_destroyIfCantGrow, m_tolerateHeat, m_tolerateCold;
     public EffectList m_growEffect = new EffectList();
 
     private ZNetView m_nview;
@@ -341,8 +278,7 @@ public class Plant : MonoBehaviour, Hoverable
 
 public class SmokeSpawner : MonoBehaviour
 {
-    public GameObject m_smokePrefab;
-    public float m_interval = 0.5f, m_testRadius = 0.5f;
+    public float m_testRadius = 0.5f;
     public LayerMask m_testMask;
 
     public bool IsBlocked()
@@ -360,7 +296,6 @@ public class EffectArea : MonoBehaviour
     private static readonly List<EffectArea> s_allAreas = new List<EffectArea>();
 
     public Type m_type = Type.None;
-    public string m_statusEffect = "";
     public float m_radius = 3f;
 
     protected virtual void Awake() { if (!s_allAreas.Contains(this)) s_allAreas.Add(this); }
@@ -376,5 +311,4 @@ public class EffectArea : MonoBehaviour
     public static EffectArea IsPointInsideArea(Vector3 p, Type type, float radius = 0f) =>
         s_allAreas.FirstOrDefault(a => a && a.isActiveAndEnabled && (a.m_type & type) != 0 && a.Contains(p, radius));
 
-    public static int GetBaseValue(Vector3 p, float radius) => s_allAreas.Count(a => a && (a.m_type & Type.PlayerBase) != 0 && a.Contains(p, radius));
 }

@@ -9,7 +9,6 @@ using UnityEngine;
 public struct CrossNetworkUserInfo
 {
     public PlatformUserID m_id;
-    public string m_displayName;
 }
 
 public class ZNetPeer
@@ -39,7 +38,6 @@ public class ZNet : MonoBehaviour
         public string m_host;
         public ZDOID m_characterID;
         public CrossNetworkUserInfo m_userInfo;
-        public bool m_publicPosition;
         public Vector3 m_position;
     }
 
@@ -94,11 +92,9 @@ public class ZNet : MonoBehaviour
     public void SetNetTime(double time) => m_netTime = time;
 
     public void SetCharacterID(ZDOID id) => m_characterID = id;
-    public ZDOID GetCharacterID() => m_characterID;
 
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
-    public int GetNrOfPlayers() => m_peers.Count + (m_isDedicated ? 0 : 1);
     public void AddPeer(ZNetPeer peer) { m_peers.Add(peer); m_routedRpc.AddPeer(peer); }
     public void RemovePeer(ZNetPeer peer) { m_peers.Remove(peer); m_routedRpc.RemovePeer(peer); }
 
@@ -396,7 +392,6 @@ public class ZNetView : MonoBehaviour
     public void ClaimOwnership() { if (IsValid() && !m_zdo.IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     public string GetPrefabName() => Utils.GetPrefabName(gameObject);
     public void SetPersistent(bool persistent) { m_persistent = persistent; if (m_zdo != null) m_zdo.Persistent = persistent; }
-    public void SetLocalScale(Vector3 scale) { transform.localScale = scale; if (IsValid() && m_zdo.IsOwner()) m_zdo.Set("scale", scale); }
     public void Destroy() { if (ZNetScene.instance) ZNetScene.instance.Destroy(gameObject); else UnityEngine.Object.Destroy(gameObject); }
 
     public void Register(string name, Action<long> f) => Add(name, f);
@@ -467,8 +462,6 @@ public class ZNetScene : MonoBehaviour
         return m_namedPrefabs.TryGetValue(hash, out prefab) && prefab ? prefab : null;
     }
 
-    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
-    public List<string> GetPrefabNames() { var names = new List<string>(); foreach (GameObject p in m_namedPrefabs.Values) if (p) names.Add(p.name); return names; }
 
     public void AddInstance(ZDO zdo, ZNetView nview) => m_instances[zdo] = nview;
     public void RemoveInstance(ZDO zdo, ZNetView nview) { if (m_instances.TryGetValue(zdo, out ZNetView known) && known == nview) m_instances.Remove(zdo); }

@@ -50,11 +50,7 @@ public class ZPackage
     public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
     public byte[] ReadByteArray(int num) => m_reader.ReadBytes(num);
     public byte ReadByte() => m_reader.ReadByte();
-    public sbyte ReadSByte() => m_reader.ReadSByte();
-    public char ReadChar() => m_reader.ReadChar();
     public bool ReadBool() => m_reader.ReadBoolean();
-    public short ReadShort() => m_reader.ReadInt16();
-    public ushort ReadUShort() => m_reader.ReadUInt16();
     public int ReadInt() => m_reader.ReadInt32();
     public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
@@ -65,14 +61,11 @@ public class ZPackage
     public string ReadString() => m_reader.ReadString();
     public ZDOID ReadZDOID() { long user = m_reader.ReadInt64(); return new ZDOID(user, m_reader.ReadUInt32()); }
     public Vector3 ReadVector3() { float x = m_reader.ReadSingle(), y = m_reader.ReadSingle(), z = m_reader.ReadSingle(); return new Vector3(x, y, z); }
-    public Vector2i ReadVector2i() { int x = m_reader.ReadInt32(); return new Vector2i(x, m_reader.ReadInt32()); }
     public Quaternion ReadQuaternion() { float x = m_reader.ReadSingle(), y = m_reader.ReadSingle(), z = m_reader.ReadSingle(), w = m_reader.ReadSingle(); return new Quaternion(x, y, z, w); }
     public void ReadStringList(List<string> list) { int n = m_reader.ReadInt32(); for (int i = 0; i < n; i++) list.Add(m_reader.ReadString()); }
 
-    public string GetBase64() => Convert.ToBase64String(GetArray());
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
     public int Size() { m_writer.Flush(); return (int)m_stream.Length; }
     public int GetPos() => (int)m_stream.Position;
     public void SetPos(int pos) { m_writer.Flush(); m_stream.Position = pos; }
-    public void SetReader(ZPackage pkg) => Load(pkg.GetArray());
 }

@@ -17,7 +17,6 @@ public class Piece : MonoBehaviour
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_extraAmountOnlyOneIngredient;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
 
@@ -31,14 +30,10 @@ public class Piece : MonoBehaviour
     public Sprite m_icon;
     public bool m_enabled = true;
     public PieceCategory m_category;
-    public bool m_isUpgrade;
     public int m_comfort;
     public ComfortGroup m_comfortGroup;
-    public bool m_groundPiece, m_allowAltGroundPlacement, m_groundOnly, m_cultivatedGroundOnly, m_waterPiece, m_clipGround, m_clipEverything, m_noInWater, m_notOnWood;
-    public bool m_canBeRemoved = true, m_allowRotatedOverlap, m_vegetationGroundOnly;
-    public float m_spaceRequirement;
-    public bool m_repairPiece, m_canRotate = true;
-    public bool m_targetNonPlayerBuilt = true, m_primaryTarget, m_randomTarget = true;
+    public bool m_groundOnly;
+    public bool m_canBeRemoved = true;
     public CraftingStation m_craftingStation;
     public string m_dlc = "";
     public EffectList m_placeEffect = new EffectList();
@@ -56,12 +51,6 @@ public class Piece : MonoBehaviour
 
     protected virtual void OnDestroy() => s_allPieces.Remove(this);
 
-    public static void GetAllPiecesInRadius(Vector3 p, float radius, List<Piece> pieces)
-    {
-        foreach (var piece in s_allPieces)
-            if (piece && Vector3.Distance(p, piece.transform.position) < radius) pieces.Add(piece);
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetCreator(long uid, PlatformUserID creatorPlatformUserID = default)
     {
@@ -72,12 +61,6 @@ public class Piece : MonoBehaviour
     }
 
     public long GetCreator() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_creator, m_creator) : m_creator;
-    public bool IsCreator() => Player.m_localPlayer != null && GetCreator() == Player.m_localPlayer.GetPlayerID();
-    public bool IsPlacedByPlayer() => GetCreator() != 0L;
-    public bool CanBeRemoved() => m_canBeRemoved;
-    public bool IsPriorityTarget() => m_primaryTarget;
-    public bool IsRandomTarget() => m_randomTarget;
-    public int GetComfort() => m_comfort;
 
     public void DropResources()
     {
@@ -100,12 +83,9 @@ public class Piece : MonoBehaviour
 public class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
-    public bool m_useCategories = true, m_canRemovePieces = true, m_canRemoveFeasts;
     public List<Piece.PieceCategory> m_categories = new List<Piece.PieceCategory>();
     public List<string> m_categoryLabels = new List<string>();
-    public int m_selectedPiece;
 
-    public Piece GetSelectedPiece() => m_selectedPiece >= 0 && m_selectedPiece < m_pieces.Count ? m_pieces[m_selectedPiece]?.GetComponent<Piece>() : null;
     public GameObject GetPiece(string name) => m_pieces.FirstOrDefault(p => p != null && p.name == name);
 }
 
@@ -115,12 +95,11 @@ public class WearNTear : MonoBehaviour, IDestructible
 
     public static readonly List<WearNTear> s_allInstances = new List<WearNTear>();
 
-    public GameObject m_new, m_worn, m_broken, m_wet;
-    public bool m_noRoofWear = true, m_noSupportWear = true, m_supports = true, m_triggerPrivateArea;
+    public GameObject m_new, m_worn, m_broken;
+    public bool m_supports = true;
     public MaterialType m_materialType;
     public float m_health = 100f;
-    public float m_hitNoise, m_destroyNoise;
-    public EffectList m_destroyedEffect = new EffectList(), m_hitEffect = new EffectList(), m_switchEffect = new EffectList();
+    public EffectList m_destroyedEffect = new EffectList(), m_hitEffect = new EffectList();
     public Action m_onDestroyed;
     public Action m_onDamaged;
 
@@ -232,7 +211,6 @@ public class WearNTear : MonoBehaviour, IDestructible
 
     private bool HaveSupport() => GetSupport() >= GetMinSupport();
 
-    public bool IsUnderWater() => false;
 
     public float GetHealth() => Zdo != null ? Zdo.GetFloat(ZDOVars.s_health, m_health) : (m_localHealth < 0f ? m_health : m_localHealth);
 
@@ -297,7 +275,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public Sprite m_bkg;
     public int m_width = 3, m_height = 2;
     public PrivacySetting m_privacy = PrivacySetting.Public;
-    public bool m_checkGuardStone, m_autoDestroyEmpty;
+    public bool m_checkGuardStone;
     public DropTable m_defaultItems = new DropTable();
     public GameObject m_open, m_closed;
     public EffectList m_openEffects = new EffectList(), m_closeEffects = new EffectList();
@@ -424,7 +402,6 @@ public class Sign : MonoBehaviour, Hoverable, Interactable, TextReceiver
     public TMP_Text m_textWidget;
     public string m_name = "Sign";
     public string m_defaultText = "Sign";
-    public string m_writtenBy = "Written by";
     public int m_characterLimit = 50;
 
     private ZNetView m_nview;
@@ -510,7 +487,6 @@ public class Sign : MonoBehaviour, Hoverable, Interactable, TextReceiver
 public class Bed : MonoBehaviour, Hoverable, Interactable
 {
     public Transform m_spawnPoint;
-    public float m_monsterCheckRadius = 20f;
 
     private ZNetView m_nview;
 
@@ -521,7 +497,6 @@ public class Bed : MonoBehaviour, Hoverable, Interactable
     public Vector3 GetSpawnPoint() => m_spawnPoint != null ? m_spawnPoint.position : transform.position + Vector3.up * 0.5f;
     public long GetOwner() => Zdo?.GetLong(ZDOVars.s_owner, 0L) ?? 0L;
     public string GetOwnerName() => Zdo?.GetString(ZDOVars.s_ownerName, "") ?? "";
-    public bool IsMine() => Player.m_localPlayer != null && GetOwner() == Player.m_localPlayer.GetPlayerID();
 
     public void SetOwner(long uid, string name)
     {
@@ -608,10 +583,10 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "Fire";
     public float m_startFuel = 3f, m_maxFuel = 10f, m_secPerFuel = 3f;
-    public bool m_infiniteFuel, m_canTurnOff, m_canRefill = true;
+    public bool m_infiniteFuel, m_canRefill = true;
     public ItemDrop m_fuelItem;
     public SmokeSpawner m_smokeSpawner;
-    public GameObject m_enabledObject, m_enabledObjectLow, m_enabledObjectHigh;
+    public GameObject m_enabledObject;
     public EffectList m_fuelAddedEffects = new EffectList();
 
     private ZNetView m_nview;
@@ -688,19 +663,13 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
 
     public string m_name = "";
     public Sprite m_icon;
-    public float m_discoverRange = 4f, m_rangeBuild = 10f, m_useDistance = 2f;
-    public bool m_craftRequireRoof = true, m_craftRequireFire = true, m_showBasicRecipies;
-    public int m_useAnimation;
-    public EffectList m_craftItemEffects = new EffectList(), m_craftItemDoneEffects = new EffectList(), m_repairItemDoneEffects = new EffectList();
+    public float m_rangeBuild = 10f, m_useDistance = 2f;
+    public bool m_craftRequireRoof = true, m_craftRequireFire = true;
 
     protected virtual void Awake() { if (!m_allStations.Contains(this)) m_allStations.Add(this); }
     protected virtual void OnDestroy() => m_allStations.Remove(this);
 
-    public static CraftingStation HaveBuildStationInRange(string name, Vector3 point) =>
-        m_allStations.FirstOrDefault(s => s && s.m_name == name && Vector3.Distance(s.transform.position, point) < s.m_rangeBuild);
-
     public int GetLevel() => 1;
-    public float GetStationBuildRange() => m_rangeBuild;
     public bool InUseDistance(Humanoid human) => human != null && Vector3.Distance(human.transform.position, transform.position) < m_useDistance;
 
     public bool CheckUsable(Player player, bool showMessage)
@@ -808,7 +777,6 @@ public class PrivateArea : MonoBehaviour, Hoverable, Interactable
         return ok;
     }
 
-    public static bool InsideFactionArea(Vector3 point, Character.Faction faction) => false;
 
     public bool Interact(Humanoid human, bool hold, bool alt)
     {
@@ -907,11 +875,5 @@ public static class Cover
             if (Physics.Raycast(startPos + dir * offset, dir, out _, 30f - offset, s_mask)) hits++;
         coverPercentage = s_rays.Length == 0 ? 0f : hits / (float)s_rays.Length;
         underRoof = Physics.Raycast(startPos + Vector3.up * offset, Vector3.up, out _, 30f, s_mask);
-    }
-
-    public static bool IsUnderRoof(Vector3 startPos)
-    {
-        GetCoverForPoint(startPos, out _, out bool roof);
-        return roof;
     }
 }

@@ -119,7 +119,6 @@ public class PlayerProfile
     public void SetName(string name) => m_playerName = name;
     public long GetPlayerID() => m_playerID;
     public void SetPlayerID(long id) => m_playerID = id;
-    public byte[] GetPlayerData() => m_playerData;
     public string GetPath() => Path.Combine(Utils.GetSaveDataPath(m_fileSource) ?? "", "characters_local", m_filename + ".fch");
 
     // The player's own Save(ZPackage)/Load(ZPackage), where the player type has them, carries its state.
@@ -193,7 +192,6 @@ public class Game : MonoBehaviour
 
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
 
-    public static bool IsPaused() => false;
 
     public void SavePlayerProfile(bool setLogoutPoint, bool waitForNextFrame = false)
     {

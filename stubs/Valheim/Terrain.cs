@@ -1,4 +1,4 @@
-// Stand-in for the game's terrain (Heightmap, TerrainComp, TerrainModifier): flat tiles with a real paint mask.
+// Stand-in for the game's terrain (Heightmap, TerrainComp): flat tiles with a real paint mask.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -8,7 +8,6 @@ public class Heightmap : MonoBehaviour
 {
     private static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
     public static Color m_paintMaskDirt = new Color(1f, 0f, 0f, 1f);
-    public static Color m_paintMaskCultivated = new Color(0f, 1f, 0f, 1f);
     public static Color m_paintMaskNothing = new Color(0f, 0f, 0f, 1f);
 
     public int m_width = 64;
@@ -52,7 +51,6 @@ public class Heightmap : MonoBehaviour
         return made;
     }
 
-    public static List<Heightmap> GetAllHeightmaps() => s_heightmaps;
 
     public bool IsPointInside(Vector3 point, float radius = 0f)
     {
@@ -69,7 +67,6 @@ public class Heightmap : MonoBehaviour
         y = Mathf.FloorToInt(local.z / m_scale + m_width / 2f + 0.5f);
     }
 
-    public void WorldToVertex(Vector3 worldPos, out int x, out int y) => WorldToVertexMask(worldPos, out x, out y);
 
     public Color GetPaintMask(int x, int y)
     {
@@ -86,7 +83,6 @@ public class Heightmap : MonoBehaviour
     }
 
     public float GetHeight(int x, int y) => ZoneSystem.instance ? ZoneSystem.instance.m_groundHeight : transform.position.y;
-    public bool GetWorldHeight(Vector3 worldPos, out float height) { height = GetHeight(0, 0); return IsPointInside(worldPos); }
 
     public TerrainComp GetAndCreateTerrainCompiler() => TerrainComp.ForHeightmap(this, true);
 
@@ -213,16 +209,4 @@ public class TerrainComp : MonoBehaviour
             m_paintMask[i] = c; m_modifiedPaint[i] = true;
         }
     }
-}
-
-public class TerrainModifier : MonoBehaviour
-{
-    public int m_sortOrder;
-    public bool m_level;
-    public float m_levelRadius = 2f;
-    public float m_levelOffset;
-    public bool m_smooth;
-    public float m_smoothRadius = 2f;
-    public bool m_paintCleared = true;
-    public float m_paintRadius = 2f;
 }

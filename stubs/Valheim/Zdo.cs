@@ -130,11 +130,6 @@ public class ZDO
     public bool GetString(int hash, out string value) { value = null; return m_strings != null && m_strings.TryGetValue(hash, out value); }
     public bool GetVec3(int hash, out Vector3 value) { value = default; return m_vec3 != null && m_vec3.TryGetValue(hash, out value); }
 
-    public bool RemoveInt(int hash) => m_ints?.Remove(hash) ?? false;
-    public bool RemoveLong(int hash) => m_longs?.Remove(hash) ?? false;
-    public bool RemoveFloat(int hash) => m_floats?.Remove(hash) ?? false;
-    public bool RemoveVec3(int hash) => m_vec3?.Remove(hash) ?? false;
-    public bool RemoveString(int hash) => m_strings?.Remove(hash) ?? false;
 
     public void Save(ZPackage pkg)
     {
@@ -216,8 +211,6 @@ public static class ZDOVars
     public static readonly int s_crafterID = "crafterID".GetStableHashCode();
     public static readonly int s_crafterName = "crafterName".GetStableHashCode();
     public static readonly int s_level = "level".GetStableHashCode();
-    public static readonly int s_spawnTime = "spawnTime".GetStableHashCode();
-    public static readonly int s_lastTime = "lastTime".GetStableHashCode();
     public static readonly int s_picked = "picked".GetStableHashCode();
     public static readonly int s_pickedTime = "pickedTime".GetStableHashCode();
     public static readonly int s_support = "support".GetStableHashCode();
@@ -234,7 +227,6 @@ public class ZDOMan
 
     public static ZDOMan instance => s_instance;
     public static long GetSessionID() => s_sessionID;
-    public static void SetSessionID(long id) => s_sessionID = id;
 
     public ZDOMan() { s_instance = this; }
     public void ShutDown() { if (s_instance == this) s_instance = null; }

@@ -20,10 +20,8 @@ public class ZoneSystem : MonoBehaviour
 {
     public class ZoneLocation
     {
-        public bool m_enable = true;
         public string m_prefabName = "";
         public bool m_iconAlways;
-        public bool m_iconPlaced;
         public float m_exteriorRadius = 10f;
     }
 
@@ -56,7 +54,6 @@ public class ZoneSystem : MonoBehaviour
     public bool IsZoneLoaded(Vector3 point) => IsZoneLoaded(GetZone(point));
     public bool IsZoneLoaded(Vector2i zoneID) => !m_unloadedZones.Contains(zoneID);
     public bool IsZoneReadyForType(Vector2i zoneID, ZDO.ObjectType type) => IsZoneLoaded(zoneID);
-    public bool IsAreaReady(Vector3 point) => IsZoneLoaded(point);
 
     public float GetGroundHeight(Vector3 p) => m_groundHeight;
 
@@ -68,7 +65,6 @@ public class ZoneSystem : MonoBehaviour
         return false;
     }
 
-    public bool GetSolidHeight(Vector3 p, out float height) => GetGroundHeight(p, out height);
 
     public void AddLocation(string prefabName, Vector3 position, bool placed = true)
     {
@@ -82,19 +78,6 @@ public class ZoneSystem : MonoBehaviour
             if (li.m_location != null && li.m_location.m_prefabName == name) { pos = li.m_position; return true; }
         pos = Vector3.zero;
         return false;
-    }
-
-    public bool FindClosestLocation(string name, Vector3 point, out LocationInstance closest)
-    {
-        closest = default;
-        float best = float.MaxValue;
-        foreach (LocationInstance li in m_locationInstances.Values)
-        {
-            if (li.m_location == null || li.m_location.m_prefabName != name) continue;
-            float d = Vector3.Distance(li.m_position, point);
-            if (d < best) { best = d; closest = li; }
-        }
-        return best < float.MaxValue;
     }
 }
 
@@ -119,12 +102,6 @@ public class Location : MonoBehaviour
             if (location && location.m_noBuild && location.IsInside(point, 0f, true)) return true;
         return false;
     }
-
-    public static Location GetLocation(Vector3 point, bool checkDungeons = true)
-    {
-        foreach (Location location in s_allLocations) if (location && location.IsInside(point, 0f)) return location;
-        return null;
-    }
 }
 
 public class EnvMan : MonoBehaviour
@@ -142,9 +119,6 @@ public class EnvMan : MonoBehaviour
     public int GetDay(double time) => (int)(time / m_dayLengthSec);
     // 0 is midnight, 0.5 noon; the game's days start in the morning (0.25).
     public float GetDayFraction() => (float)((Now / m_dayLengthSec + 0.25) % 1.0);
-    public bool IsDay() { float f = GetDayFraction(); return f >= 0.25f && f <= 0.75f; }
-    public bool IsNight() => !IsDay();
-    public bool IsDaylight() => IsDay();
 }
 
 public class RandomEvent
@@ -170,7 +144,6 @@ public class RandEventSystem : MonoBehaviour
     private void OnDestroy() { if (s_instance == this) s_instance = null; }
 
     public RandomEvent GetCurrentRandomEvent() => m_randomEvent;
-    public RandomEvent GetActiveEvent() => m_randomEvent != null && m_randomEvent.m_active ? m_randomEvent : null;
 
     public void SetRandomEvent(RandomEvent ev, Vector3 pos)
     {
