@@ -133,13 +133,13 @@ namespace UnityEngine
             m_time += deltaTime * speed / len;
             if (m_play is null) return;
             float t = m_play.trigger is null ? m_time - Mathf.Floor(m_time) : Mathf.Min(m_time, 1f);
-            foreach (Transform bone in m_bones.Values)
+            foreach (var (id, bone) in m_bones)
             {
                 if (bone is null || !m_rest.TryGetValue(bone, out var rest)) continue;
                 Vector3 euler = Vector3.zero, move = Vector3.zero;
                 foreach (var c in m_play.clip.curves)
                 {
-                    if (!m_bones.TryGetValue(c.bone, out Transform b) || b != bone) continue;
+                    if (c.bone != id) continue;
                     float w = c.cycles == 0f ? 1f : Mathf.Sin(2f * Mathf.PI * c.cycles * t);
                     euler += c.euler * w; move += c.move * w;
                 }

@@ -9,7 +9,6 @@ using Xunit;
 [Collection("host")]
 public class ConstructionTests
 {
-    private static readonly string[] Lab = { "--world", "RPGTestB04Construction", "-rb-b04-prototype" };
 
     private static JObject Json(GameHost host, string action) => JObject.Parse(host.Run("rb_guild " + action).Split('\n')[0]);
 
@@ -17,8 +16,7 @@ public class ConstructionTests
     public void BunkhouseLabBuildsAllPiecesSurvivesAnInterruptAndPaysOnce()
     {
         using var game = new TestGame();
-        File.WriteAllText(game.Config("B04Prototype", "ISOLATED-COPY.txt"), "");
-        var host = game.Start(Lab);
+        var host = game.StartLab();
         foreach (string line in new[] { "place vnpc_settlement_banner 150 0", "rb_guild setup" }) host.Run(line);
         Assert.Equal(385, (int)Json(host, "construction-test-start")["inventory"]["Wood"]);
         Assert.True((bool)Json(host, "construction-test-block")["occupiedPlotRejectedBeforeDebit"]);
@@ -26,7 +24,7 @@ public class ConstructionTests
         var interrupt = Json(host, "construction-test-interrupt");
         Assert.False(host.Running);
 
-        host = game.Start(Lab);
+        host = game.StartLab();
         host.Wait(2f);
         var status = Json(host, "construction-status");
         Assert.Equal(((int)interrupt["placed"] + 1, 0, 50, 335), ((int)status["placed"], (int)status["pending"], (int)status["paid"]["Wood"], (int)status["inventory"]["Wood"]));

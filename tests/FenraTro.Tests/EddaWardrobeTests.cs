@@ -21,7 +21,6 @@ public class EddaWardrobeTests
     public void WardrobeMasksEddaLayersHerAndGivesBackHerNativeBody()
     {
         using var game = new TestGame();
-        File.WriteAllText(game.Config("B04Prototype", "ISOLATED-COPY.txt"), "");
         File.WriteAllText(game.Config("zalmevex.fenratro.cfg"), "[Cosmetics]\nEnableEddaWardrobe = true\n");
         // A tailored candidate: the embedded outfit less 24 underdress and 16 overdress triangles.
         var candidate = JObject.Parse(new StreamReader(typeof(FenraTro.Plugin).Assembly.GetManifestResourceStream("FenraTro.EddaWardrobe.json")).ReadToEnd());
@@ -32,7 +31,7 @@ public class EddaWardrobeTests
             g["triangles"] = (int)g["triangles"] - cut;
         }
         File.WriteAllText(game.Config("FenraTro", "edda-tailoring-candidate.private.json"), candidate.ToString());
-        var host = game.Start("--world", "RPGTestB04Construction", "-rb-b04-prototype");
+        var host = game.StartLab();
         host.Run("place vnpc_settlement_banner 150 0");
         host.Run("rb_guild setup");
         host.Wait(1f);

@@ -12,7 +12,6 @@ using Xunit;
 public class LodgeTests
 {
     private static readonly string[] Gifts = { "wood", "finewood", "bones", "bronze", "leather", "berries", "resin", "coal" };
-    private static readonly string[] Lab = { "--world", "RPGTestB04Construction", "-rb-b04-prototype" };
 
     private static JObject Json(GameHost host, string action) => JObject.Parse(host.Run("rb_guild " + action).Split('\n')[0]);
 
@@ -20,8 +19,7 @@ public class LodgeTests
     public void LodgeRisesFromContributionsSurvivesARestartAndFinishes()
     {
         using var game = new TestGame();
-        File.WriteAllText(game.Config("B04Prototype", "ISOLATED-COPY.txt"), "");
-        var host = game.Start(Lab);
+        var host = game.StartLab();
         foreach (string line in new[] { "goto 150 0", "place vnpc_settlement_banner", "rb_guild setup" }) host.Run(line);
         var anchor = (JArray)Json(host, "b05-start")["anchor"];
         Assert.True((bool)Json(host, "b05-survey")["found"]);
@@ -39,7 +37,7 @@ public class LodgeTests
         Assert.Equal((placed - 1, placed), ((int)cut["placed"], (int)cut["native"]));
         Assert.False(host.Running);
 
-        host = game.Start(Lab);
+        host = game.StartLab();
         var status = Json(host, "b05-status");
         // The piece cut off mid-build is found standing again: nothing is lost, spawned twice or paid twice.
         Assert.Equal((placed, placed, 50), ((int)status["pieces"], (int)status["placed"] + (int)status["pending"], (int)status["paid"]["Wood"]));

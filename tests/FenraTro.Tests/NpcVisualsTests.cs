@@ -10,8 +10,7 @@ public class NpcVisualsTests
 {
     private static GameHost Start(TestGame game)
     {
-        File.WriteAllText(game.Config("B04Prototype", "ISOLATED-COPY.txt"), "");
-        var host = game.Start("--world", "RPGTestB04Construction", "-rb-b04-prototype");
+        var host = game.StartLab();
         host.Wait(2f);
         return host;
     }

@@ -10,8 +10,7 @@ public class SignReadabilityTests
     public void SelftestPassesAndAPlayersSignKeepsItsStoredText()
     {
         using var game = new TestGame();
-        File.WriteAllText(game.Config("B04Prototype", "ISOLATED-COPY.txt"), "");
-        var host = game.Start("--world", "RPGTestB04Construction", "-rb-b04-prototype");
+        var host = game.StartLab();
         host.Run("place vnpc_settlement_banner");
         host.Run("rb_guild setup");
         Assert.Equal("""{"running":true}""", host.Run("rb_guild sign-readability-selftest"));

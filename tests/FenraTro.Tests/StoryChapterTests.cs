@@ -113,11 +113,10 @@ public class StoryChapterTests
     public void ChapterContinuationSelftestPassesEveryCheck()
     {
         using var game = new TestGame();
-        File.WriteAllText(game.Config("B04Prototype", "ISOLATED-COPY.txt"), "");
-        var host = game.Start("--world", "RPGTestB04Construction", "-rb-b04-prototype");
-        var lines = new List<string> { "goto 150 0", "place vnpc_settlement_banner", "rb_guild setup", "rb_guild construction-test-start" };
-        lines.AddRange(Enumerable.Repeat("rb_guild construction-test-wood", 8).Concat(Enumerable.Repeat("rb_guild construction-test-stone", 7)));
-        lines.AddRange(new[] { "rb_guild construction-test-coal", "rb_guild construction-test-fuel", "skiptime 3000", "spawnitem Wood 20", "take Wood",
+        var host = game.StartLab();
+        var lines = new List<string> { "goto 150 0", "place vnpc_settlement_banner", "rb_guild setup" };
+        lines.AddRange(TestGame.LabBunkhouse);
+        lines.AddRange(new[] { "rb_guild construction-test-fuel", "skiptime 3000", "spawnitem Wood 20", "take Wood",
             "spawnitem Resin 1", "take Resin", "place RB_CommunalReserveChest 153 -2", "goto 153 -4", "altinteract RB_CommunalReserveChest", "rule Treasury" });
         foreach (string line in lines) Assert.DoesNotContain("Could not", host.Run(line));
         var result = JObject.Parse(host.Run("rb_guild chapter-continuation-selftest").Split('\n')[0]);

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Host;
 using Xunit;
 
@@ -24,6 +25,17 @@ public sealed class TestGame : IDisposable
     {
         Host?.Stop();
         return Host = GameHost.Start(["--game", Folder, .. args]);
+    }
+
+    // The lab's bunkhouse built by its fixture: the start, then 8 Wood, 7 Stone and 1 Coal contributions.
+    public static readonly string[] LabBunkhouse = new[] { "rb_guild construction-test-start" }.Concat(Enumerable.Repeat("rb_guild construction-test-wood", 8))
+        .Concat(Enumerable.Repeat("rb_guild construction-test-stone", 7)).Append("rb_guild construction-test-coal").ToArray();
+
+    // The construction lab's world, an isolated copy as its marker file says (again on the same folder: a restart).
+    public GameHost StartLab()
+    {
+        File.WriteAllText(Config("B04Prototype", "ISOLATED-COPY.txt"), "");
+        return Start("--world", "RPGTestB04Construction", "-rb-b04-prototype");
     }
 
     // A path under the game's BepInEx/config folder, its folder created.

@@ -8,15 +8,13 @@ using Xunit;
 [Collection("host")]
 public class TradingPostTests
 {
-    private static GameHost Start(TestGame game) => game.Start("--world", "RPGTestB04Construction", "-rb-b04-prototype");
     private static JObject Run(GameHost host, string action) { var json = JObject.Parse(host.Run("rb_guild " + action).Split('\n')[0]); host.Wait(3f); return json; }
 
     [Fact]
     public void ContributionsBuildThePostMoveBrokkAndPutTheScalesOnTheCounter()
     {
         using var game = new TestGame();
-        File.WriteAllText(game.Config("B04Prototype", "ISOLATED-COPY.txt"), "");
-        var host = Start(game);
+        var host = game.StartLab();
         foreach (string line in new[] { "goto 150 0", "place vnpc_settlement_banner", "rb_guild setup", "wait 2" }) host.Run(line);
         Assert.Equal(250, (int)Run(host, "b03-start")["inventory"]["wood"]);
         Assert.True(File.Exists(game.Config("B04Prototype", "b03-original-inventory.json")));
@@ -24,7 +22,7 @@ public class TradingPostTests
         Assert.Equal(23, (int)Run(host, "b03-interrupt")["placed"]);
         Assert.True(host.QuitRequested);
 
-        host = Start(game);
+        host = game.StartLab();
         host.Wait(3f);
         var resumed = Run(host, "b03-status");
         Assert.Equal((24, 0), ((int)resumed["placed"], (int)resumed["pending"]));

@@ -138,13 +138,10 @@ public class WorkerDefenseTests
     public void WorkerSheltersInItsBunkDuringARaid(int policy, bool shelters)
     {
         using var game = new TestGame();
-        System.IO.File.WriteAllText(game.Config("B04Prototype", "ISOLATED-COPY.txt"), "");
-        var host = game.Start("--world", "RPGTestB04Construction", "-rb-b04-prototype");
-        foreach (string line in new[] { "place vnpc_settlement_banner 150 0", "rb_guild setup", "rb_guild construction-test-start" }
-            .Concat(Enumerable.Repeat("rb_guild construction-test-wood", 8)).Concat(Enumerable.Repeat("rb_guild construction-test-stone", 7)))
-            host.Run(line);
+        var host = game.StartLab();
+        foreach (string line in new[] { "place vnpc_settlement_banner 150 0", "rb_guild setup" }.Concat(TestGame.LabBunkhouse)) host.Run(line);
         // Hired, led as a companion to a bunk, given it and the settlement as a worker, then led 30 m off and left there as a worker.
-        foreach (string line in new[] { "rb_guild construction-test-coal", "goto VNPC_Viking", "altinteract VNPC_Viking", "altinteract VNPC_Viking", "goto bed", "wait 60",
+        foreach (string line in new[] { "goto VNPC_Viking", "altinteract VNPC_Viking", "altinteract VNPC_Viking", "goto bed", "wait 60",
             "altinteract VNPC_Viking", "bed VNPC_Viking", "base VNPC_Viking", "altinteract VNPC_Viking", "goto 150 -10", "wait 20", "altinteract VNPC_Viking" })
             host.Run(line);
         var worker = VikingNpc.All.Single(v => v.IsHired());

@@ -79,9 +79,7 @@ public class WorkerTests
     public void TheFixtureWorkerAndItsEvidenceOutliveARestartUntilCleanedUp()
     {
         using var game = new TestGame();
-        System.IO.File.WriteAllText(game.Config("B04Prototype", "ISOLATED-COPY.txt"), "");
-        string[] world = { "--world", "RPGTestB04Construction", "-rb-b04-prototype" };
-        var host = game.Start(world);
+        var host = game.StartLab();
         Vector3 landing = host.SpawnPoint + GameHost.Landing;
         host.Run($"goto {landing.x} {landing.z}");
         host.Run("place vnpc_settlement_banner");
@@ -89,10 +87,10 @@ public class WorkerTests
         var started = JObject.Parse(host.Run("rb_guild worker-persistence-start"));
         Assert.Equal((10, 1, 2), ((int)started["DepositedWood"], (int)started["PaidDays"], (int)started["ProducedBudget"]));
 
-        host = game.Start(world);
+        host = game.StartLab();
         Assert.Equal(started.ToString(), JObject.Parse(host.Run("rb_guild worker-persistence-status")).ToString());
         Assert.Contains("removedWorkerAndSyntheticEvidence", host.Run("rb_guild worker-persistence-cleanup"));
-        host = game.Start(world);
+        host = game.StartLab();
         Assert.Equal("Guild bridge: Sequence contains no matching element", host.Run("rb_guild worker-persistence-status"));
         Assert.DoesNotContain(ChapterRuntime.Current.State.Workers.Keys, k => k == (string)started["key"]);
         Assert.Empty(host.Errors);

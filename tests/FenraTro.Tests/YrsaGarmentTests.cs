@@ -13,9 +13,8 @@ public class YrsaGarmentTests
 {
     private static GameHost Start(TestGame game, string cfg = "")
     {
-        File.WriteAllText(game.Config("B04Prototype", "ISOLATED-COPY.txt"), "");
         File.WriteAllText(game.Config("zalmevex.fenratro.cfg"), cfg);
-        var host = game.Start("--world", "RPGTestB04Construction", "-rb-b04-prototype");
+        var host = game.StartLab();
         host.Run("place vnpc_settlement_banner 150 0");
         host.Run("rb_guild setup");
         host.Wait(1f);
