@@ -35,7 +35,7 @@ public static class HostLines
         ["store"] = ("store <item> [amount]: put items from the inventory into the nearest chest within 5 m", Store),
         ["take"] = ("take <item> [amount]: pick up drops or take from the nearest chest within 5 m", Take),
         ["spawnitem"] = ("spawnitem <item> [amount]: drop items 1 m ahead (the game's dev spawn of an item)", SpawnItem),
-        ["write"] = ("write <text>: type text into the open text input (a sign's) and press Enter", Write),
+        ["write"] = ("write <text>: type text into the open text input (a sign's) and press Enter; \\n is a line break", Write),
         ["look"] = ("look <name>: the hover text of the nearest object of that name within 5 m", Look),
         ["panel"] = ("panel: the texts of the open panel", Panel),
         ["type"] = ("type <text>: type text into the open window's text box (replacing its text)", Type),
@@ -137,7 +137,7 @@ public static class HostLines
         string label = string.Join(" ", a);
         if (DialoguePanel.Press(label) || NpcPanel.Press(label)) return "Pressed " + label;
         foreach (UnityEngine.UI.Button b in Object.FindObjectsByType<UnityEngine.UI.Button>(FindObjectsSortMode.None))
-            if (b.GetComponentInChildren<UnityEngine.UI.Text>() is { } t && Same(t.text.Trim(' ', '>', '<'), label)) { b.onClick.Invoke(); return "Pressed " + label; }
+            if (b.GetComponentInChildren<UnityEngine.UI.Text>() is { } t && (Same(t.text.Trim(' ', '>', '<'), label) || Same(t.text.Trim(), label))) { b.onClick.Invoke(); return "Pressed " + label; }
         throw new InvalidOperationException("no open button " + label);
     }
 
@@ -219,7 +219,7 @@ public static class HostLines
     private static string Write(GameHost host, string[] a)
     {
         if (!TextInput.IsVisible()) throw new InvalidOperationException("no open text input");
-        TextInput.instance.OnEnter(string.Join(" ", a));
+        TextInput.instance.OnEnter(string.Join(" ", a).Replace("\\n", "\n"));
         return "Entered " + string.Join(" ", a);
     }
 

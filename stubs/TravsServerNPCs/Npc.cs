@@ -115,6 +115,8 @@ namespace TravsServerNPCs.Npc
                 // The profile's hair and beard (item prefab names), worn like the player's.
                 if (!string.IsNullOrEmpty(Profile?.Hair)) equipment.SetHairItem(Profile.Hair.GetStableHashCode());
                 if (!string.IsNullOrEmpty(Profile?.Beard)) equipment.SetBeardItem(Profile.Beard.GetStableHashCode());
+                // Dressed at once, so the profile's own body is in place before anyone sees the visual.
+                HarmonyLib.AccessTools.Method(typeof(VisEquipment), "UpdateVisuals").Invoke(equipment, null);
             }
             _visual = new NpcVisual { Root = root, ProfileId = ProfileId };
         }

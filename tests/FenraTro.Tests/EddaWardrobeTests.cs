@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using HarmonyLib;
 using Host;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -39,6 +40,13 @@ public class EddaWardrobeTests
         var outfit = Run(host, "status")["instances"].Single();
         Assert.Equal(6568, outfit["garments"].Sum(g => (int)g["triangles"]));
         Assert.True((int)outfit["mask"]["removedTriangles"] > 0 && (bool)outfit["mask"]["sharedNativeMeshUnmodified"] && (bool)outfit["mask"]["actualMaskInstalled"]);
+        // Left on over a restart (the visuals' once-a-second timer due, as in a new process), it binds to her own body again.
+        AccessTools.Field(AccessTools.TypeByName("FenraTro.NpcVisuals"), "next").SetValue(null, 0f);
+        host = game.StartLab();
+        host.Wait(2f);
+        var restarted = Run(host, "status");
+        Assert.False((bool)restarted["failed"], restarted.ToString());
+        Assert.True((bool)Assert.Single(restarted["instances"])["mask"]["actualMaskInstalled"]);
         // Layer 4 is the wrap alone: the body goes back to its native mesh.
         var wrap = Run(host, "wrap")["instances"][0];
         Assert.Equal(new[] { false, false, true }, wrap["garments"].Select(g => (bool)g["active"]));

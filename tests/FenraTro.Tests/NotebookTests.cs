@@ -16,6 +16,8 @@ public class NotebookTests
         Assert.Contains("Greenward Fellowship\nStanding: Not joined", host.Run("read"));
         host.Run("rb_guild town");
         Assert.Contains("0 / 385 Wood, 0 / 63 Stone, 0 / 1 Coal", host.Run("read"));
+        Assert.Contains("Town projects 4 / 5", (host.Run("press >"), host.Run("read")).Item2);
+        Assert.Contains("0 / 385 Wood, 0 / 63 Stone, 0 / 1 Coal", (host.Run("press <"), host.Run("read")).Item2);
         host.Run("rb_guild story");
         Assert.Contains("World story: 0 / 8 complete", host.Run("read"));
         Assert.Contains("No hired crew yet", (host.Run("rb_guild crew"), host.Run("read")).Item2);

@@ -34,10 +34,11 @@ public class WorkerTests
         foreach (int x in new[] { -1, 1 }) foreach (int z in new[] { -13, -11 }) lines.Add($"place wood_floor {b.x + x} {b.z + z} 0 2");
         lines.AddRange(new[] { $"spawn RB_AssignmentChest {b.x + 3} {b.z - 3}", $"goto {b.x + 3} {b.z - 3}", "altinteract RB_AssignmentChest", "rule Jobs Woodcutting",
             $"spawn RB_AssignmentChest {b.x - 3} {b.z - 3}", $"goto {b.x - 3} {b.z - 3}", "altinteract RB_AssignmentChest", "rule Treasury",
-            "goto Greenward Woodcutter", "base Greenward Woodcutter", "bed Greenward Woodcutter" });
+            "goto Greenward Woodcutter", "base Greenward Woodcutter", "bed Greenward Woodcutter",
+            "spawnitem FineWood 1", "take FineWood", "spawnitem Coal 1", "take Coal", $"place sign {b.x + 12} {b.z + 1}", $"goto {b.x + 12} {b.z}", "interact sign", "write Greenward\\nWoodlot" });
         foreach (string line in lines) Assert.DoesNotContain("Could not", host.Run(line));
         // The story has reached Share the Burden (its first four quests marked done); Yrsa's briefing taken, a day's wage funded
-        // through Town, the runtime finds the worker ready and qualifies it; then two trees by the banner.
+        // through Town, the runtime finds the worker ready and qualifies it; then a tree in the woodlot its sign marks, and one outside.
         var chapter = ChapterRuntime.Current;
         foreach (var id in StoryRules.Ids.Take(4)) { StoryRules.Mission(chapter.State.Story, id).CompletedUtc = DateTime.UtcNow; ServerHost.Resolve(ZNet.GetUID()).Data.CompletedQuests[id] = DateTime.UtcNow; }
         foreach (string line in new[] { "wait 3", "goto rb_yrsa", "interact rb_yrsa", "press Continue", "press Accept", "press Close", "rb_guild town", "press Fund wages: up to 100 Coins", "wait 2",
@@ -49,6 +50,7 @@ public class WorkerTests
         // A tree felled, its log split and the Wood carried in: the order counts its first ten Wood once.
         Assert.True(Chest(3).GetInventory().CountItems("$item_wood") >= 10, "wood in the assignment chest");
         Assert.Equal(0, Chest(-3).GetInventory().CountItems("$item_wood"));
+        Assert.Contains(Object.FindObjectsByType<TreeBase>(FindObjectsSortMode.None), t => Vector3.Distance(t.transform.position, new Vector3(b.x - 10, t.transform.position.y, b.z + 8)) < 0.5f);
         WorkOrder order = WorkerWorkplace.For(worker);
         var journal = JObject.Parse(worker.NetView.GetZDO().GetString("rb_work_journal", ""));
         Assert.Equal((10, 10, 10, 10, 0), (order.Harvested, order.Delivered, (int)journal["Delivered"], evidence.DepositedWood, evidence.ProducedBudget));
