@@ -7,11 +7,32 @@ using UnityEngine;
 
 namespace ValheimNpc
 {
-    // A settlement banner: workers based here work, store and draw wages within its radius.
-    public class SettlementBanner : MonoBehaviour
+    // A settlement banner: workers based here work, store and draw wages within its radius. Its raid policy
+    // (vnpc_raid_policy, set at the banner) sends workers with a bunk to it during a raid.
+    public class SettlementBanner : MonoBehaviour, Hoverable, Interactable
     {
         public const string PrefabName = "vnpc_settlement_banner";
+        internal static readonly int RaidPolicyKey = "vnpc_raid_policy".GetStableHashCode();
         public float m_radius = 40f;
+
+        private ZNetView View => GetComponent<ZNetView>();
+        private string Policy => View && View.IsValid() && View.GetZDO().GetInt(RaidPolicyKey, 0) != 0 ? "shelter in their bunks" : "keep working";
+
+        public string GetHoverName() => "Settlement banner";
+
+        public string GetHoverText() => GetHoverName() + "\nIn a raid, workers " + Policy +
+                                        "\n[<color=yellow><b>$KEY_AltPlace + $KEY_Use</b></color>] Change raid policy";
+
+        public bool Interact(Humanoid user, bool hold, bool alt)
+        {
+            if (hold || !alt || !(user is Player player) || !View || !View.IsValid()) return false;
+            View.ClaimOwnership();
+            View.GetZDO().Set(RaidPolicyKey, View.GetZDO().GetInt(RaidPolicyKey, 0) != 0 ? 0 : 1);
+            player.Message(MessageHud.MessageType.Center, "In a raid, workers " + Policy + ".");
+            return true;
+        }
+
+        public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     }
 
     // A guard post banner; its guard stands a little in front of it.

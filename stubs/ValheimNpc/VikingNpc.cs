@@ -149,6 +149,7 @@ namespace ValheimNpc
             {
                 float dt = Time.deltaTime;
                 UpdateWages();
+                UpdatePromise();
                 if (IsDowned()) { StopWork(); return; }
                 WatchHealth();
                 if (Time.time >= m_leaveCheckAt)
@@ -520,6 +521,7 @@ namespace ValheimNpc
             }
             if (!IsHired()) { Hire(player, alt); return true; }
             if (!IsOwnedBy(player)) return false;
+            if (!alt && PayPromise(player)) return true;
             if (alt) SetRole(player, !IsWorker());
             player.Message(MessageHud.MessageType.Center, GetDisplayName() + ": " + Status());
             return true;
@@ -692,6 +694,34 @@ namespace ValheimNpc
             if (!PaysWage() || arrears <= 0 || rate <= 0) return;
             int paidDays = TakeWage(arrears * rate) / rate;
             if (paidDays > 0) z.Set(PaidDayKey, z.GetInt(PaidDayKey, Today()) + paidDays);
+        }
+
+        // The employer pays a promised fee when it has the coins.
+        private bool PayPromise(Player player)
+        {
+            int cost = GetHireCostFor(player);
+            var inventory = player.GetInventory();
+            if (Zdo.GetLong(PromiseKey, 0L) == 0L || inventory.CountItems("$item_coins") < cost) return false;
+            inventory.RemoveItem("$item_coins", cost);
+            m_nview.ClaimOwnership();
+            Zdo.Set(PromiseKey, 0L);
+            Zdo.Set(FeeKey, cost);
+            player.Message(MessageHud.MessageType.Center, GetDisplayName() + " is paid " + cost + " Coins.");
+            return true;
+        }
+
+        // A promise left unpaid past its hour ends the hire: the Viking turns on its employer and keeps what it holds.
+        private void UpdatePromise()
+        {
+            var z = Zdo;
+            long due = z.GetLong(PromiseKey, 0L), employer = GetOwnerId();
+            if (due == 0L || employer == 0L || !ZNet.instance || ZNet.instance.GetTime().Ticks < due) return;
+            z.Set(PromiseKey, 0L);
+            z.Set(OwnerIdKey, 0L);
+            z.Set(OwnerNameKey, "");
+            z.Set(HostileToKey, employer);
+            StopWork();
+            Plugin.Log(GetDisplayName() + " was never paid and turns on its employer.");
         }
 
         private static void GiveCoins(Inventory inventory, int amount)
@@ -1351,6 +1381,7 @@ namespace ValheimNpc
         private void CallGuards(global::Character attacker)
         {
             if (!attacker) return;
+            Plugin.Log(GetDisplayName() + " calls the guards against " + attacker.GetHoverName() + ".");
             long owner = GetOwnerId();
             foreach (var guard in All)
                 if (guard && guard != this && guard.GetOwnerId() == owner && guard.IsOnGuardDuty() && !guard.IsPassive() &&

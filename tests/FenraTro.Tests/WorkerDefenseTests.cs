@@ -88,30 +88,38 @@ public class WorkerDefenseTests
         Assert.Null(worker.GetComponent<MonsterAI>().GetTargetCreature());
     }
 
-    // An unhired Viking hostile to the employer, armed and going for a worker 7 m off, with a guard just in its way: the worker calls the guards.
+    // A Viking hired on a promise left unpaid turns on its employer; armed and going for a worker 10 m off, with a guard just
+    // in its way, it makes the worker call the guards.
     [Fact]
     public void WorkerCallsAGuardAgainstAHostileViking()
     {
         using var game = new TestGame();
         var host = game.Start("--world", "RPGTest");
-        // The worker is led 7 m off (as a companion) and made a worker again; the free Viking farthest from it turns hostile.
-        foreach (string line in new[] { "goto -10 -2", "altinteract VNPC_Viking", "altinteract VNPC_Viking", "goto -10 -10", "wait 4", "altinteract VNPC_Viking" }) host.Run(line);
+        // The worker is hired for its fee, led 7 m off (as a companion) and made a worker again; the free Viking farthest from it
+        // is hired on a promise.
+        foreach (string line in new[] { "spawnitem Coins 300", "take Coins", "goto -10 -2", "interact VNPC_Viking", "altinteract VNPC_Viking", "goto -10 -10", "wait 4", "altinteract VNPC_Viking" }) host.Run(line);
         var worker = VikingNpc.All.Single(v => v.IsHired());
         var (guard, hostile) = VikingNpc.All.Where(v => !v.IsHired()).ToArray() is [var a, var b] ? (a, b) : default;
-        // The free Vikings stand in a line from the worker: the guard-to-be 5 m off, the hostile one 10 m.
-        Vector3 away = (worker.transform.position - Player.m_localPlayer.transform.position).normalized;
-        guard.transform.position = worker.transform.position + away * 5f;
-        hostile.transform.position = worker.transform.position + away * 10f;
-        hostile.NetView.GetZDO().Set("vnpc_hostile_to", Player.m_localPlayer.GetPlayerID());
+        Vector3 me = Player.m_localPlayer.transform.position;
+        host.Run(FormattableString.Invariant($"goto {hostile.transform.position.x} {hostile.transform.position.z}"));
+        Assert.Contains("pay 300 Coins within the hour", host.Run("altinteract VNPC_Viking"));
         var club = ObjectDB.instance.GetItemPrefab("Club").GetComponent<ItemDrop>().m_itemData.Clone();
         hostile.Character.GetInventory().AddItem(club);
         hostile.Character.EquipItem(club);
+        // The two stand in a line from the worker: the guard-to-be 5 m off, the promised one 10 m; its hour passes.
+        host.Run(FormattableString.Invariant($"goto {me.x} {me.z}"));
+        Vector3 away = (worker.transform.position - me).normalized;
+        guard.transform.position = worker.transform.position + away * 5f;
+        hostile.transform.position = worker.transform.position + away * 10f;
+        host.Run("skiptime 3600");
         host.Run("wait 0.1");
+        Assert.True(!hostile.IsHired() && hostile.IsHostile());
         Assert.Same(worker.Character, hostile.GetComponent<MonsterAI>().GetTargetCreature());
         // The other free Viking, hired as a guard, stands between them.
         host.Run(FormattableString.Invariant($"goto {guard.transform.position.x} {guard.transform.position.z}"));
         foreach (string line in new[] { "altinteract VNPC_Viking", "jobs VNPC_Viking Guard", "wait 0.2" }) host.Run(line);
         Assert.Same(hostile.Character, guard.GetComponent<MonsterAI>().GetTargetCreature());
+        Assert.Contains(host.Log, l => l.EndsWith(worker.GetDisplayName() + " calls the guards against " + hostile.Character.GetHoverName() + "."));
     }
 
     // A raid near its settlement: a posted guard ignores a raider far beyond its post in RPGTest; elsewhere it goes after it, as the worker mod has it.
@@ -131,7 +139,7 @@ public class WorkerDefenseTests
     }
 
     // A raid by day near the settlement: a worker with a bunk in the built bunkhouse (B04) walks back to it and sleeps beside it
-    // when the settlement's raid policy asks for it (the stand-ins give no way to set it, so it is set on the banner's record).
+    // when the settlement's raid policy, set at the banner, asks for it.
     [Theory]
     [InlineData(1, true)]
     [InlineData(0, false)]
@@ -145,7 +153,7 @@ public class WorkerDefenseTests
             "altinteract VNPC_Viking", "bed VNPC_Viking", "base VNPC_Viking", "altinteract VNPC_Viking", "goto 150 -10", "wait 20", "altinteract VNPC_Viking" })
             host.Run(line);
         var worker = VikingNpc.All.Single(v => v.IsHired());
-        ZDOMan.instance.GetZDO(worker.GetSettlementId()).Set("vnpc_raid_policy", policy);
+        if (policy == 1) Assert.Contains("In a raid, workers shelter in their bunks.", (host.Run("goto vnpc_settlement_banner"), host.Run("altinteract vnpc_settlement_banner")).Item2);
         host.Run("event army_eikthyr");
         host.Run("wait 30");
         Assert.Equal(shelters, worker.IsSleeping());
