@@ -16,7 +16,8 @@ namespace ValheimNpc
         public float m_radius = 40f;
 
         private ZNetView View => GetComponent<ZNetView>();
-        private string Policy => View && View.IsValid() && View.GetZDO().GetInt(RaidPolicyKey, 0) != 0 ? "shelter in their bunks" : "keep working";
+        private bool Shelters => View && View.IsValid() && View.GetZDO().GetInt(RaidPolicyKey, 0) != 0;
+        private string Policy => Shelters ? "shelter in their bunks" : "keep working";
 
         public string GetHoverName() => "Settlement banner";
 
@@ -27,7 +28,7 @@ namespace ValheimNpc
         {
             if (hold || !alt || !(user is Player player) || !View || !View.IsValid()) return false;
             View.ClaimOwnership();
-            View.GetZDO().Set(RaidPolicyKey, View.GetZDO().GetInt(RaidPolicyKey, 0) != 0 ? 0 : 1);
+            View.GetZDO().Set(RaidPolicyKey, Shelters ? 0 : 1);
             player.Message(MessageHud.MessageType.Center, "In a raid, workers " + Policy + ".");
             return true;
         }
