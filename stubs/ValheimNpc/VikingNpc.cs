@@ -540,14 +540,16 @@ namespace ValheimNpc
 
         public string GetHoverName() => GetDisplayName();
 
-        // The employer hands a tool or goods to the Viking's backpack.
+        // The employer hands a tool or goods to the Viking's backpack; a melee weapon is held in its hand.
         public bool UseItem(Humanoid user, ItemDrop.ItemData item)
         {
-            var bag = Bag;
-            if (!(user is Player player) || item == null || bag == null || !IsOwnedBy(player) || !bag.CanAddItem(item, item.m_stack)) return false;
+            bool held = m_character && item != null && item.IsWeapon() && !IsTool(item) && item.m_shared.m_attack.m_attackType != Attack.AttackType.Projectile;
+            var into = held ? m_character.GetInventory() : Bag;
+            if (!(user is Player player) || item == null || into == null || !IsOwnedBy(player) || !into.CanAddItem(item, item.m_stack)) return false;
             var given = item.Clone();
             if (!user.GetInventory().RemoveItem(item)) return false;
-            bag.AddItem(given);
+            into.AddItem(given);
+            if (held) m_character.EquipItem(given);
             player.Message(MessageHud.MessageType.Center, GetDisplayName() + " takes " + item.m_shared.m_name + ".");
             return true;
         }

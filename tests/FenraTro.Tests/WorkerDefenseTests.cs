@@ -88,7 +88,7 @@ public class WorkerDefenseTests
         Assert.Null(worker.GetComponent<MonsterAI>().GetTargetCreature());
     }
 
-    // A Viking hired on a promise left unpaid turns on its employer; armed and going for a worker 10 m off, with a guard just
+    // A Viking hired on a promise and handed a Club, left unpaid, turns on its employer; armed and going for a worker 10 m off, with a guard just
     // in its way, it makes the worker call the guards.
     [Fact]
     public void WorkerCallsAGuardAgainstAHostileViking()
@@ -103,9 +103,7 @@ public class WorkerDefenseTests
         Vector3 me = Player.m_localPlayer.transform.position;
         host.Run(FormattableString.Invariant($"goto {hostile.transform.position.x} {hostile.transform.position.z}"));
         Assert.Contains("pay 300 Coins within the hour", host.Run("altinteract VNPC_Viking"));
-        var club = ObjectDB.instance.GetItemPrefab("Club").GetComponent<ItemDrop>().m_itemData.Clone();
-        hostile.Character.GetInventory().AddItem(club);
-        hostile.Character.EquipItem(club);
+        foreach (string line in new[] { "spawnitem Club", "take Club", "give Club VNPC_Viking" }) host.Run(line);
         // The two stand in a line from the worker: the guard-to-be 5 m off, the promised one 10 m; its hour passes.
         host.Run(FormattableString.Invariant($"goto {me.x} {me.z}"));
         Vector3 away = (worker.transform.position - me).normalized;
