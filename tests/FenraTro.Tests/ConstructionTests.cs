@@ -1,16 +1,15 @@
 using System.IO;
 using System.Linq;
 using Host;
-using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
+using static TestGame;
 
 // J6: contributions to the bunkhouse, through the construction lab and the notebook's town tab.
 [Collection("host")]
 public class ConstructionTests
 {
 
-    private static JObject Json(GameHost host, string action) => JObject.Parse(host.Run("rb_guild " + action).Split('\n')[0]);
 
     [Fact]
     public void BunkhouseLabBuildsAllPiecesSurvivesAnInterruptAndPaysOnce()
@@ -18,28 +17,28 @@ public class ConstructionTests
         using var game = new TestGame();
         var host = game.StartLab();
         foreach (string line in new[] { "place vnpc_settlement_banner 150 0", "rb_guild setup" }) host.Run(line);
-        Assert.Equal(385, (int)Json(host, "construction-test-start")["inventory"]["Wood"]);
-        Assert.True((bool)Json(host, "construction-test-block")["occupiedPlotRejectedBeforeDebit"]);
+        Assert.Equal(385, (int)Guild(host, "construction-test-start")["inventory"]["Wood"]);
+        Assert.True((bool)Guild(host, "construction-test-block")["occupiedPlotRejectedBeforeDebit"]);
         Assert.Contains("HUD: Contributed 50 Wood to the town project.", host.Run("rb_guild construction-test-wood"));
-        var interrupt = Json(host, "construction-test-interrupt");
+        var interrupt = Guild(host, "construction-test-interrupt");
         Assert.False(host.Running);
 
         host = game.StartLab();
         host.Wait(2f);
-        var status = Json(host, "construction-status");
+        var status = Guild(host, "construction-status");
         Assert.Equal(((int)interrupt["placed"] + 1, 0, 50, 335), ((int)status["placed"], (int)status["pending"], (int)status["paid"]["Wood"], (int)status["inventory"]["Wood"]));
         for (int i = 0; i < 7; i++) host.Run("rb_guild construction-test-wood");
         for (int i = 0; i < 7; i++) host.Run("rb_guild construction-test-stone");
         Assert.Contains("HUD: Contributed 1 Coal to the town project.", host.Run("rb_guild construction-test-coal"));
-        status = Json(host, "construction-status");
+        status = Guild(host, "construction-status");
         Assert.Equal((200, 200, true), ((int)status["placed"], (int)status["nativePieces"], (bool)status["completed"]));
         Assert.Equal((385, 63, 1), ((int)status["paid"]["Wood"], (int)status["paid"]["Stone"], (int)status["paid"]["Coal"]));
-        var turnin = Json(host, "construction-test-turnin");
+        var turnin = Guild(host, "construction-test-turnin");
         Assert.Equal((10, false, true), ((int)turnin["coins"], (bool)turnin["repeated"], (bool)turnin["worldDone"]));
-        Assert.Equal(3, (int)Json(host, "construction-test-fuel")["fixtureFirewoodConsumed"]);
-        Assert.True((bool)Json(host, "construction-status")["burning"]);
-        Assert.Equal(200, (int)Json(host, "construction-test-reset")["removed"]);
-        Assert.Equal(0, (int)Json(host, "construction-status")["nativePieces"]);
+        Assert.Equal(3, (int)Guild(host, "construction-test-fuel")["fixtureFirewoodConsumed"]);
+        Assert.True((bool)Guild(host, "construction-status")["burning"]);
+        Assert.Equal(200, (int)Guild(host, "construction-test-reset")["removed"]);
+        Assert.Equal(0, (int)Guild(host, "construction-status")["nativePieces"]);
         Assert.Empty(host.Errors);
     }
 

@@ -4,6 +4,7 @@ using Host;
 using Newtonsoft.Json.Linq;
 using ValheimNpc;
 using Xunit;
+using static TestGame;
 using Plugin = FenraTro.Plugin;
 
 [Collection("host")]
@@ -14,10 +15,10 @@ public class HiringTests
     {
         using var game = new TestGame();
         var host = game.Start();
-        var selftest = JObject.Parse(host.Run("rb_guild selftest").Split('\n')[0]);
+        var selftest = Guild(host, "selftest");
         Assert.Equal(11, ((JArray)selftest["passed"]).Count);
         string before = Newtonsoft.Json.JsonConvert.SerializeObject(TravBridge.Data());
-        var commission = JObject.Parse(host.Run("rb_guild commission-selftest"));
+        var commission = Guild(host, "commission-selftest");
         Assert.Equal(6, ((JArray)commission["passed"]).Count);
         Assert.Equal(before, Newtonsoft.Json.JsonConvert.SerializeObject(TravBridge.Data()));
         Assert.Empty(host.Errors);
@@ -39,17 +40,17 @@ public class HiringTests
     {
         using var game = new TestGame();
         var host = EarnTheTrial(game);
-        Assert.Equal(820, (int)JObject.Parse(host.Run("rb_guild status"))["coins"]);
+        Assert.Equal(820, (int)Guild(host, "status")["coins"]);
         host.Run("goto Greenward Woodcutter");
         string hire = host.Run("interact Greenward Woodcutter") + host.Run("wait 2");
         Assert.Contains("HUD: Greenward woodcutter hired for 750 Coins.", hire);
-        var status = JObject.Parse(host.Run("rb_guild status"));
+        var status = Guild(host, "status");
         Assert.Equal(70, (int)status["coins"]);
         var recruit = (JObject)((JArray)status["recruits"]).Single();
         Assert.True((bool)recruit["hired"]);
         Assert.Equal(new[] { "Woodcutting" }, recruit["jobs"].Select(j => (string)j));
         host.Run("interact Greenward Woodcutter");
-        Assert.Equal(70, (int)JObject.Parse(host.Run("rb_guild status"))["coins"]);
+        Assert.Equal(70, (int)Guild(host, "status")["coins"]);
     }
 
     [Fact]

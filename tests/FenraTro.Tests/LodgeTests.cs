@@ -6,6 +6,7 @@ using Newtonsoft.Json.Linq;
 using UnityEngine;
 using ValheimNpc;
 using Xunit;
+using static TestGame;
 
 // The Greenward lodge (B05) and the chapter's bunkhouse (B04), built from contributions (J8).
 [Collection("host")]
@@ -13,7 +14,6 @@ public class LodgeTests
 {
     private static readonly string[] Gifts = { "wood", "finewood", "bones", "bronze", "leather", "berries", "resin", "coal" };
 
-    private static JObject Json(GameHost host, string action) => JObject.Parse(host.Run("rb_guild " + action).Split('\n')[0]);
 
     [Fact]
     public void LodgeRisesFromContributionsSurvivesARestartAndFinishes()
@@ -21,8 +21,8 @@ public class LodgeTests
         using var game = new TestGame();
         var host = game.StartLab();
         foreach (string line in new[] { "goto 150 0", "place vnpc_settlement_banner", "rb_guild setup" }) host.Run(line);
-        var anchor = (JArray)Json(host, "b05-start")["anchor"];
-        Assert.True((bool)Json(host, "b05-survey")["found"]);
+        var anchor = (JArray)Guild(host, "b05-start")["anchor"];
+        Assert.True((bool)Guild(host, "b05-survey")["found"]);
         // A tree in the plot, then no Coal to give: both refused before anything is paid.
         host.Run($"spawn Beech1 {(float)anchor[0] - 1} {(float)anchor[2]}");
         Assert.Contains("HUD: Clear the trees, stumps or stones inside the Greenward lodge plot before contributing. No materials spent.", host.Run("rb_guild b05-wood"));
@@ -30,23 +30,23 @@ public class LodgeTests
         Player.m_localPlayer.GetInventory().RemoveItem("$item_coal", 3);
         Assert.Contains("HUD: No contribution is needed or you have no materials to offer.", host.Run("rb_guild b05-coal"));
         host.Run("spawnitem Coal 3"); host.Run("take Coal 3");
-        Assert.True((bool)Json(host, "b05-block")["occupiedPlotRejectedBeforeDebit"]);
+        Assert.True((bool)Guild(host, "b05-block")["occupiedPlotRejectedBeforeDebit"]);
         foreach (string gift in Gifts) host.Run("rb_guild b05-" + gift);
-        int placed = (int)Json(host, "b05-status")["placed"];
-        var cut = Json(host, "b05-interrupt");
+        int placed = (int)Guild(host, "b05-status")["placed"];
+        var cut = Guild(host, "b05-interrupt");
         Assert.Equal((placed - 1, placed), ((int)cut["placed"], (int)cut["native"]));
         Assert.False(host.Running);
 
         host = game.StartLab();
-        var status = Json(host, "b05-status");
+        var status = Guild(host, "b05-status");
         // The piece cut off mid-build is found standing again: nothing is lost, spawned twice or paid twice.
         Assert.Equal((placed, placed, 50), ((int)status["pieces"], (int)status["placed"] + (int)status["pending"], (int)status["paid"]["Wood"]));
-        for (int round = 0; round < 10 && !(bool)status["completed"]; round++) foreach (string gift in Gifts) status = Json(host, "b05-" + gift);
+        for (int round = 0; round < 10 && !(bool)status["completed"]; round++) foreach (string gift in Gifts) status = Guild(host, "b05-" + gift);
         Assert.Equal(200, (int)status["pieces"]);
-        Assert.Equal(16, ((JArray)Json(host, "b05-finish")["passed"]).Count);
-        Json(host, "b05-access"); host.Wait(4f);
-        Assert.True((bool)Json(host, "b05-access-status")["ok"]);
-        Assert.True((bool)Json(host, "b05-recruit")["reviewed"]);
+        Assert.Equal(16, ((JArray)Guild(host, "b05-finish")["passed"]).Count);
+        Guild(host, "b05-access"); host.Wait(4f);
+        Assert.True((bool)Guild(host, "b05-access-status")["ok"]);
+        Assert.True((bool)Guild(host, "b05-recruit")["reviewed"]);
         Assert.Empty(host.Errors);
     }
 

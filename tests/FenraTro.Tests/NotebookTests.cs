@@ -1,5 +1,6 @@
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static TestGame;
 
 [Collection("host")]
 public class NotebookTests
@@ -25,11 +26,11 @@ public class NotebookTests
         host.Run("type Brokk owes me two Wood");
         host.Run("press Save notes");
         host.Run("press Close");
-        Assert.False((bool)JObject.Parse(host.Run("rb_guild ui-status"))["open"]);
+        Assert.False((bool)Guild(host, "ui-status")["open"]);
         host.Run("spawnitem RB_SettlementNotebook");
         host.Run("take RB_SettlementNotebook");
         Assert.Equal("Used Settlement notebook", host.Run("use RB_SettlementNotebook"));
-        var status = JObject.Parse(host.Run("rb_guild ui-status"));
+        var status = Guild(host, "ui-status");
         Assert.True((bool)status["open"] && (bool)status["book"]);
         Assert.Equal("No hired crew yet", (string)status["roster"]);
         host.Run("rb_guild notes");
@@ -41,7 +42,7 @@ public class NotebookTests
     public void SelftestPassesEveryCheck()
     {
         using var game = new TestGame();
-        var result = JObject.Parse(game.Start().Run("rb_guild notebook-selftest"));
+        var result = Guild(game.Start(), "notebook-selftest");
         Assert.Equal(4, ((JArray)result["passed"]).Count);
         Assert.Empty(game.Host.Errors);
     }

@@ -3,6 +3,7 @@ using System.Linq;
 using Host;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static TestGame;
 
 // J12: Edda's and Brokk's accessories in the B04 prototype world.
 [Collection("host")]
@@ -15,7 +16,6 @@ public class NpcVisualsTests
         return host;
     }
 
-    private static JObject Run(GameHost host, string action) => JObject.Parse(host.Run("rb_guild " + action));
     private static int Edda(JObject status) => ((JArray)status["instances"]).Count;
     private static int Brokk(JObject status) => ((JArray)status["brokk"]["instances"]).Count;
 
@@ -23,7 +23,7 @@ public class NpcVisualsTests
     public void StatusListsTheLoadedPropsOnEddaAndBrokk()
     {
         using var game = new TestGame();
-        var status = Run(Start(game), "visual-status");
+        var status = Guild(Start(game), "visual-status");
         Assert.Equal(6, ((JArray)status["loaded"]).Count);
         Assert.Contains("RB_N02_CoinScales_v02", status["loaded"].Values<string>());
         var edda = status["instances"].Single();
@@ -40,7 +40,7 @@ public class NpcVisualsTests
         var host = Start(game);
         foreach (var (action, profile) in new[] { ("visual-probe", "rpg_quartermaster"), ("brokk-probe", "rpg_supply") })
         {
-            var probe = Run(host, action);
+            var probe = Guild(host, action);
             Assert.Equal(profile, (string)probe["profile"]);
             var body = probe["renderers"].Single(r => (string)r["name"] == "body");
             Assert.True((bool)body["human"]);
@@ -54,14 +54,14 @@ public class NpcVisualsTests
     {
         using var game = new TestGame();
         var host = Start(game);
-        string edda = (string)Run(host, "visual-review")["target"];
-        Assert.Equal(edda, (string)Run(host, "visual-review-side")["target"]);
-        Assert.True((bool)Run(host, "visual-review-keys")["opposite"]);
+        string edda = (string)Guild(host, "visual-review")["target"];
+        Assert.Equal(edda, (string)Guild(host, "visual-review-side")["target"]);
+        Assert.True((bool)Guild(host, "visual-review-keys")["opposite"]);
         Assert.True(GameCamera.InFreeFly());
         Assert.Equal("\"Normal player camera restored.\"", host.Run("rb_guild visual-review-reset"));
         Assert.False(GameCamera.InFreeFly());
-        Assert.NotEqual(edda, (string)Run(host, "brokk-review")["target"]);
-        Assert.True((bool)Run(host, "brokk-review-side")["side"]);
+        Assert.NotEqual(edda, (string)Guild(host, "brokk-review")["target"]);
+        Assert.True((bool)Guild(host, "brokk-review-side")["side"]);
     }
 
     [Fact]
@@ -72,7 +72,7 @@ public class NpcVisualsTests
         Assert.False(Directory.Exists(Path.Combine(game.Folder, "BepInEx", "config", "FenraTro")));
         foreach (var (action, file) in new[] { ("visual-export-rig", "n01-rig-reference.json"), ("brokk-export-rig", "n02-rig-reference.json") })
         {
-            var result = Run(host, action);
+            var result = Guild(host, action);
             Assert.EndsWith(file, (string)result["file"]);
             var rig = JObject.Parse(File.ReadAllText((string)result["file"]));
             Assert.Equal((int)result["bones"], ((JArray)rig["bones"]).Count);
@@ -85,12 +85,12 @@ public class NpcVisualsTests
     {
         using var game = new TestGame();
         var host = Start(game);
-        Assert.False((bool)Run(host, "visual-fixture-off")["enabled"]);
-        Assert.False((bool)Run(host, "brokk-fixture-off")["brokk"]["enabled"]);
-        var status = Run(host, "visual-status");
+        Assert.False((bool)Guild(host, "visual-fixture-off")["enabled"]);
+        Assert.False((bool)Guild(host, "brokk-fixture-off")["brokk"]["enabled"]);
+        var status = Guild(host, "visual-status");
         Assert.Equal((0, 0), (Edda(status), Brokk(status)));
-        Run(host, "visual-fixture-on");
-        status = Run(host, "brokk-fixture-on");
+        Guild(host, "visual-fixture-on");
+        status = Guild(host, "brokk-fixture-on");
         Assert.Equal((1, 1), (Edda(status), Brokk(status)));
     }
 
@@ -100,11 +100,11 @@ public class NpcVisualsTests
         using var game = new TestGame();
         var host = Start(game);
         host.Run("rb_guild visual-fixture-rebuild");
-        Assert.Equal(0, Edda(Run(host, "visual-status")));
+        Assert.Equal(0, Edda(Guild(host, "visual-status")));
         host.Run("rb_guild brokk-fixture-rebuild");
-        Assert.Equal(0, Brokk(Run(host, "visual-status")));
+        Assert.Equal(0, Brokk(Guild(host, "visual-status")));
         host.Wait(1.1f);
-        var status = Run(host, "visual-status");
+        var status = Guild(host, "visual-status");
         Assert.Equal((1, 1), (Edda(status), Brokk(status)));
     }
 
@@ -114,11 +114,11 @@ public class NpcVisualsTests
         using var game = new TestGame();
         var host = Start(game);
         host.Run("rb_guild visual-fixture-occupy-hand");
-        Assert.False((bool)Run(host, "visual-status")["instances"][0]["ledger"]["active"]);
+        Assert.False((bool)Guild(host, "visual-status")["instances"][0]["ledger"]["active"]);
         Assert.Contains("Expected an empty native hand socket", host.Run("rb_guild visual-fixture-occupy-hand"));
         host.Run("rb_guild visual-fixture-clear-hand");
         host.Frame(); // the fixture goes at the end of that frame; the marker shows the ledger in the next
-        var edda = Run(host, "visual-status")["instances"][0];
+        var edda = Guild(host, "visual-status")["instances"][0];
         Assert.True((bool)edda["ledger"]["active"] && (bool)edda["keys"]["active"]);
     }
 }

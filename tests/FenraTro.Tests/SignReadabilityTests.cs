@@ -2,6 +2,7 @@ using System.IO;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
+using static TestGame;
 
 [Collection("host")]
 public class SignReadabilityTests
@@ -15,7 +16,7 @@ public class SignReadabilityTests
         host.Run("rb_guild setup");
         Assert.Equal("""{"running":true}""", host.Run("rb_guild sign-readability-selftest"));
         host.Wait(3f);
-        var status = JObject.Parse(host.Run("rb_guild sign-readability-status"));
+        var status = Guild(host, "sign-readability-status");
         Assert.False((bool)status["running"]);
         Assert.True((bool)status["ok"], status.ToString());
         Assert.Equal(4, ((JArray)status["passed"]).Count);

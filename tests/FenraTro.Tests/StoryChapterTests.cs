@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static TestGame;
 
 // Story chapters (J4): setup, the status views, the story fixture and rb_01 played through Edda's panel.
 [Collection("host")]
@@ -42,7 +43,7 @@ public class StoryChapterTests
     public void StoryStatusPrintsTheSnapshot()
     {
         using var game = new TestGame();
-        var snapshot = JObject.Parse(Placed(game).Run("rb_guild story-status"));
+        var snapshot = Guild(Placed(game), "story-status");
         Assert.Equal(0, (int)snapshot["Completed"]);
         Assert.Equal(8, ((JArray)snapshot["Pages"]).Count);
         Assert.Contains("0 / 130 pieces built", (string)snapshot["TradingPost"]);
@@ -52,7 +53,7 @@ public class StoryChapterTests
     public void StorySelftestPassesEveryCheck()
     {
         using var game = new TestGame();
-        var result = JObject.Parse(Placed(game).Run("rb_guild story-selftest"));
+        var result = Guild(Placed(game), "story-selftest");
         Assert.Equal(25, ((JArray)result["passed"]).Count);
     }
 
@@ -68,8 +69,8 @@ public class StoryChapterTests
         Assert.Contains("(1/1)", host.Run("panel"));
         Assert.Contains("HUD: Quest completed.", host.Run("press Turn in"));
         Assert.Contains("HUD: Those Who Came Through is complete. World story: 1 / 8.", host.Run("wait 4"));
-        Assert.Equal(10, (int)JObject.Parse(host.Run("rb_guild status"))["coins"]);
-        Assert.Equal(1, (int)JObject.Parse(host.Run("rb_guild story-status"))["Completed"]);
+        Assert.Equal(10, (int)Guild(host, "status")["coins"]);
+        Assert.Equal(1, (int)Guild(host, "story-status")["Completed"]);
         host.Run("press Quests");
         string offers = host.Run("panel");
         Assert.DoesNotContain("Those Who Came Through", offers);
@@ -85,7 +86,7 @@ public class StoryChapterTests
         host.Run("press Accept");
         host.Run("press In progress");
         Assert.Contains("HUD: The shared objective is not finished. Check Notebook > Campaign / Town.", host.Run("press Turn in"));
-        Assert.Equal(0, (int)JObject.Parse(host.Run("rb_guild status"))["coins"]);
+        Assert.Equal(0, (int)Guild(host, "status")["coins"]);
         Assert.Contains("Those Who Came Through", host.Run("panel"));
     }
     // A player's world at the landing (150 m from the stones) on day 2: a treasury chest by the banner and a roofed bed
@@ -102,7 +103,7 @@ public class StoryChapterTests
             lines.AddRange(new[] { $"place wood_wall_half {140 + 2 * d} {-20 + e} 90 {h}", $"place wood_wall_half {140 + e} {-20 + 2 * d} 0 {h}" });
         foreach (int x in new[] { 139, 141 }) foreach (int z in new[] { -21, -19 }) lines.Add($"place wood_floor {x} {z} 0 2");
         foreach (string line in lines) Assert.DoesNotContain("Could not", host.Run(line));
-        var result = JObject.Parse(host.Run("rb_guild chapter-selftest").Split('\n')[0]);
+        var result = Guild(host, "chapter-selftest");
         Assert.Equal(52, ((JArray)result["passed"]).Count);
         Assert.Empty(host.Errors);
     }
@@ -119,7 +120,7 @@ public class StoryChapterTests
         lines.AddRange(new[] { "rb_guild construction-test-fuel", "skiptime 3000", "spawnitem Wood 20", "take Wood",
             "spawnitem Resin 1", "take Resin", "place RB_CommunalReserveChest 153 -2", "goto 153 -4", "altinteract RB_CommunalReserveChest", "rule Treasury" });
         foreach (string line in lines) Assert.DoesNotContain("Could not", host.Run(line));
-        var result = JObject.Parse(host.Run("rb_guild chapter-continuation-selftest").Split('\n')[0]);
+        var result = Guild(host, "chapter-continuation-selftest");
         Assert.Equal((true, 52), ((bool)result["continuation"], ((JArray)result["passed"]).Count));
         Assert.Empty(host.Errors);
     }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Host;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 // Tests that start the host share this collection: one game per process at a time, never in parallel.
@@ -37,6 +38,9 @@ public sealed class TestGame : IDisposable
         File.WriteAllText(Config("B04Prototype", "ISOLATED-COPY.txt"), "");
         return Start("--world", "RPGTestB04Construction", "-rb-b04-prototype");
     }
+
+    // What an rb_guild console action answers: its first line, the JSON before any HUD messages.
+    public static JObject Guild(GameHost host, string action) => JObject.Parse(host.Run("rb_guild " + action).Split('\n')[0]);
 
     // A path under the game's BepInEx/config folder, its folder created.
     public string Config(params string[] parts)

@@ -3,12 +3,13 @@ using System.Linq;
 using Host;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static TestGame;
 
 // J7: Brokk's trading post (B03) built from contributions in the B04 prototype world, through a quit and restart, to the scales.
 [Collection("host")]
 public class TradingPostTests
 {
-    private static JObject Run(GameHost host, string action) { var json = JObject.Parse(host.Run("rb_guild " + action).Split('\n')[0]); host.Wait(3f); return json; }
+    private static JObject Run(GameHost host, string action) { var json = Guild(host, action); host.Wait(3f); return json; }
 
     [Fact]
     public void ContributionsBuildThePostMoveBrokkAndPutTheScalesOnTheCounter()

@@ -9,6 +9,7 @@ using Newtonsoft.Json.Linq;
 using UnityEngine;
 using ValheimNpc;
 using Xunit;
+using static TestGame;
 using Object = UnityEngine.Object;
 
 [Collection("host")]
@@ -86,11 +87,11 @@ public class WorkerTests
         host.Run($"goto {landing.x} {landing.z}");
         host.Run("place vnpc_settlement_banner");
         host.Run("rb_guild setup");
-        var started = JObject.Parse(host.Run("rb_guild worker-persistence-start"));
+        var started = Guild(host, "worker-persistence-start");
         Assert.Equal((10, 1, 2), ((int)started["DepositedWood"], (int)started["PaidDays"], (int)started["ProducedBudget"]));
 
         host = game.StartLab();
-        Assert.Equal(started.ToString(), JObject.Parse(host.Run("rb_guild worker-persistence-status")).ToString());
+        Assert.Equal(started.ToString(), Guild(host, "worker-persistence-status").ToString());
         Assert.Contains("removedWorkerAndSyntheticEvidence", host.Run("rb_guild worker-persistence-cleanup"));
         host = game.StartLab();
         Assert.Equal("Guild bridge: Sequence contains no matching element", host.Run("rb_guild worker-persistence-status"));

@@ -6,6 +6,7 @@ using Host;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static TestGame;
 
 // J13: Yrsa's mantle and the fitting lab in the B04 prototype world.
 [Collection("host")]
@@ -21,14 +22,13 @@ public class YrsaGarmentTests
         return host;
     }
 
-    private static JToken Run(GameHost host, string action) => JToken.Parse(host.Run("rb_guild " + action));
 
     // A lab action runs over frames; its result is polled.
     private static JToken Finish(GameHost host, string action, string poll = "yrsa-fit-result")
     {
-        Run(host, action);
-        for (int i = 0; i < 40 && (bool)Run(host, poll)["running"]; i++) host.Wait(0.5f);
-        return Run(host, poll);
+        Guild(host, action);
+        for (int i = 0; i < 40 && (bool)Guild(host, poll)["running"]; i++) host.Wait(0.5f);
+        return Guild(host, poll);
     }
 
     [Fact]
@@ -36,17 +36,17 @@ public class YrsaGarmentTests
     {
         using var game = new TestGame();
         var host = Start(game, "[Cosmetics]\nEnableYrsaMantle = true\n");
-        var mantle = Run(host, "yrsa-skin-status")["cosmetic"]["instances"].Single();
+        var mantle = Guild(host, "yrsa-skin-status")["cosmetic"]["instances"].Single();
         Assert.Equal((692, 1284, 4), ((int)mantle["triangles"], (int)mantle["vertices"], ((JArray)mantle["bones"]).Count));
         var poses = Finish(host, "yrsa-skin-poses", "yrsa-skin-pose-status");
         Assert.True((bool)poses["ok"]);
         Assert.Equal(4, ((JArray)poses["passed"]).Count);
         Assert.True((float)poses["snapshots"][2]["maxChangeFromIdle"] > .001f);
-        Assert.False((bool)Run(host, "yrsa-skin-off")["enabled"]);
+        Assert.False((bool)Guild(host, "yrsa-skin-off")["enabled"]);
         host.Wait(1f);
-        Assert.Empty(Run(host, "yrsa-skin-status")["cosmetic"]["instances"]);
-        Assert.Single(Run(host, "yrsa-skin-on")["instances"]);
-        Assert.True(File.Exists((string)Run(host, "yrsa-skin-export")["file"]));
+        Assert.Empty(Guild(host, "yrsa-skin-status")["cosmetic"]["instances"]);
+        Assert.Single(Guild(host, "yrsa-skin-on")["instances"]);
+        Assert.True(File.Exists((string)Guild(host, "yrsa-skin-export")["file"]));
     }
 
     [Fact]
@@ -57,12 +57,12 @@ public class YrsaGarmentTests
         FittingFolder.Write(Path.GetDirectoryName(folder));
         var host = Start(game);
         Assert.True((bool)Finish(host, "yrsa-fit-boots")["ok"]);
-        var status = Run(host, "yrsa-fit-status");
+        var status = Guild(host, "yrsa-fit-status");
         Assert.Equal(4, ((JArray)status["garments"]).Count);
         var poses = Finish(host, "yrsa-fit-poses");
         Assert.True((bool)poses["ok"], poses.ToString());
         Assert.Contains(poses["snapshots"], s => (string)s["pose"] == "axe" && ((string)s["clips"][0]["name"]).Contains("Axe"));
-        Assert.All(Run(host, "yrsa-fit-ground")["samples"], s => Assert.True((bool)s["hit"]));
+        Assert.All(Guild(host, "yrsa-fit-ground")["samples"], s => Assert.True((bool)s["hit"]));
         Assert.True((bool)Finish(host, "yrsa-fit-foot-review")["ok"]);
         Assert.True((int)Finish(host, "yrsa-fit-foot-mask")["status"]["mask"]["removedTriangles"] > 0);
         Assert.True((bool)Finish(host, "yrsa-fit-restore")["restoredNativeReferences"]);
