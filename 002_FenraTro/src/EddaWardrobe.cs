@@ -86,7 +86,7 @@ internal static class EddaWardrobe
         }
         catch (Exception exception)
         {
-            failed = true; Clear();
+            failed = true; data = null; Clear();
             Plugin.Instance.LogWarning("Edda wardrobe disabled: " + exception.GetBaseException().Message);
         }
     }

@@ -86,7 +86,7 @@ namespace FenraTro
         /// The pose name "equipment" runs the equipment fixture; any other name runs poses. A name
         /// that matches no pose runs idle only and never holds.
         /// </summary>
-        internal static object Hold(string pose) { Lab(); if (busy) throw new InvalidOperationException("Edda fitting check is already running."); hold = pose; return Start(pose == "equipment" ? "equipment" : "poses"); }
+        internal static object Hold(string pose) { Lab(); if (busy) throw new InvalidOperationException("Edda fitting check is already running."); Outfit(); hold = pose; return Start(pose == "equipment" ? "equipment" : "poses"); }
         internal static object Release() { Lab(); release = true; return new { released = true }; }
         internal static object Start(string kind)
         {

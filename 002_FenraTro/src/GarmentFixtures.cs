@@ -262,7 +262,9 @@ namespace FenraTro
                 }
                 if (animator.avatar != avatar || animator.runtimeAnimatorController != controller || m.Body.sharedMesh != bodyMesh ||
                     npc.GetComponent<ZNetView>().GetZDO().m_uid != nativeId)
-                    throw new InvalidOperationException("Native identity/animation/body changed.");
+                {
+                        poseStatus = new { running = false, ok = false, stage = "identity", note = "Native identity/animation/body changed." }; yield break;
+                    }
                 passed.Add("native NPC identity, body mesh, avatar and controller retained");
                 poseStatus = new { running = false, ok = true, fixtureOnly = true, passed, snapshots,
                     note = "Stationary NPC sampled with native animator parameters; this is animation deformation, not walking navigation. No body mask applied." };

@@ -19,15 +19,15 @@ namespace FenraTro
         internal static readonly Vector3 HiringDeskOffset = new Vector3(1f, .15f, 3f);
         private static ConstructionPlan plan;
         internal static object SurveyReport;
-        internal static ConstructionPlan Plan { get { if (plan != null) return plan; using (var stream = typeof(Plugin).Assembly.GetManifestResourceStream("FenraTro.B05.json"))
-            using (var reader = new System.IO.StreamReader(stream)) plan = JsonConvert.DeserializeObject<ConstructionPlan>(reader.ReadToEnd());
+        internal static ConstructionPlan Plan { get { if (plan != null) return plan; ConstructionPlan loaded; using (var stream = typeof(Plugin).Assembly.GetManifestResourceStream("FenraTro.B05.json"))
+            using (var reader = new System.IO.StreamReader(stream)) loaded = JsonConvert.DeserializeObject<ConstructionPlan>(reader.ReadToEnd());
             // The blueprint must hold exactly 200 pieces with distinct ids, because Existing and
             // Placed key everything by id.
-            if (plan?.pieces?.Count != 200 || plan.pieces.Select(p => p.id).Distinct().Count() != 200) throw new System.IO.InvalidDataException("Greenward lodge blueprint identity validation failed.");
+            if (loaded?.pieces?.Count != 200 || loaded.pieces.Select(p => p.id).Distinct().Count() != 200) throw new System.IO.InvalidDataException("Greenward lodge blueprint identity validation failed.");
             // For each resource, the summed piece costs must equal the project ledger's
             // requirement, so paying the full bill funds exactly the whole lodge.
-            foreach (string resource in Resources) if (plan.pieces.Sum(p => p.Cost(resource)) != ChapterRules.Required(Project, resource)) throw new System.IO.InvalidDataException("Greenward lodge recipe bill disagrees with the project ledger.");
-            return plan; } }
+            foreach (string resource in Resources) if (loaded.pieces.Sum(p => p.Cost(resource)) != ChapterRules.Required(Project, resource)) throw new System.IO.InvalidDataException("Greenward lodge recipe bill disagrees with the project ledger.");
+            return plan = loaded; } }
         internal static Vector3 Anchor(ConstructionState s) => new Vector3(s.X, s.Y, s.Z);
         private static void UpgradeEntrance(ConstructionState lodge)
         {

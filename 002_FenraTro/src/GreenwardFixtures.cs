@@ -215,11 +215,12 @@ namespace FenraTro
    }
   static IEnumerator AccessRun()
   {
-   var lodge=new LodgeParts();var chapter=Lab();var p=Player.m_localPlayer;var origin=p.transform.position;lodge.parts=GreenwardConstruction.Existing();var review=new List<string>();
+   var lodge=new LodgeParts();var chapter=Lab();var p=Player.m_localPlayer;var origin=p.transform.position;lodge.parts=GreenwardConstruction.Existing();var review=new List<string>();var started=access;
+   Door[] doors={};int[] doorState={};
    // Door states are recorded first. Only closed doors (state 0) are opened, and the finally
    // toggles back any door whose state differs.
-   var doors=new[]{"front_door","yard_door"}.Select(lodge.DoorAt).ToArray();var doorState=doors.Select(d=>d.GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_state,0)).ToArray();
-   try{for(var i = 0; i < doors.Length; i++) if(doorState[i] == 0) { p.transform.position = doors[i].transform.position + Vector3.up * .1f; doors[i].Interact(p, false, false); }
+   try{doors=new[]{"front_door","yard_door"}.Select(lodge.DoorAt).ToArray();doorState=doors.Select(d=>d.GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_state,0)).ToArray();
+    for(var i = 0; i < doors.Length; i++) if(doorState[i] == 0) { p.transform.position = doors[i].transform.position + Vector3.up * .1f; doors[i].Interact(p, false, false); }
     // Waits for the doors to swing, then syncs colliders before the clearance tests.
     yield return new WaitForSeconds(2f);Physics.SyncTransforms();
     var a=GreenwardConstruction.Anchor(chapter.State.B05);
@@ -245,7 +246,9 @@ namespace FenraTro
     if(!map.m_writeSwitch.Interact(p,false,false)||lodge.Part("map_table").GetComponent<ZNetView>().GetZDO().GetByteArray(ZDOVars.s_data)==null){access=new{running=false,ok=false,station="map_table"};yield break;}
     map.m_readSwitch.Interact(p,false,false);review.Add("native map table writes shared map data and accepts reading");
     access=new{running=false,ok=true,fixtureOnly=true,passed=review,note="Native interactions and standing clearance. Not a normal worker pathfinding or multiplayer certification."};
-   }finally{InventoryGui.instance.Hide();p.transform.position=origin;for(var i=0;i<doors.Length;i++)if(doors[i]!=null&&doors[i].GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_state,0)!=doorState[i])doors[i].Interact(p,false,false);accessBusy=false;}
+   }finally{InventoryGui.instance.Hide();p.transform.position=origin;for(var i=0;i<doors.Length;i++)if(doors[i]!=null&&doors[i].GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_state,0)!=doorState[i])doors[i].Interact(p,false,false);accessBusy=false;
+    // A throw leaves the running status in place, so it is replaced with a failure.
+    if(access==started)access=new{running=false,ok=false,error="The access check stopped on an error; see the log."};}
   }
   static object access;static bool accessBusy;
   // Free-fly camera framing the lodge from outside or from inside the service area.

@@ -276,7 +276,7 @@ namespace FenraTro
                 Distance = Vector3.Distance(position, recruit.GetPosition()),
                 Rank = Rank(StoryService.Data(ctx).Factions),
                 HasCapacity = recovering || Capacity(ChapterRuntime.Current.State.Hires, owner, request.Worker),
-                Trusted = request.Trust >= 0,
+                Trusted = Trust(Player.GetPlayer(owner)) >= 0,
                 Coins = 750
             });
             if (rejection != null) throw new InvalidOperationException(rejection);

@@ -59,11 +59,11 @@ namespace FenraTro {
    // A request identical to the last one is ignored, so repeating an action needs changed file
    // content such as a new id. The check is in memory and resets when the game restarts.
    if(!System.IO.File.Exists(file))return; string text=System.IO.File.ReadAllText(file); if(text==lastRequest)return; lastRequest=text;
-   DiagnosticRequest r=Newtonsoft.Json.JsonConvert.DeserializeObject<DiagnosticRequest>(text);
+   DiagnosticRequest r=null;
    // Both success and failure write response.json with the request id, overwriting the previous
    // response.
-   try{object result=Run(r.action);System.IO.File.WriteAllText(System.IO.Path.Combine(dir,"response.json"),Newtonsoft.Json.JsonConvert.SerializeObject(new{id=r.id,ok=true,result},Newtonsoft.Json.Formatting.Indented));}
-   catch(System.Exception ex){Logger.LogError(ex);System.IO.File.WriteAllText(System.IO.Path.Combine(dir,"response.json"),Newtonsoft.Json.JsonConvert.SerializeObject(new{id=r.id,ok=false,error=ex.GetBaseException().ToString()},Newtonsoft.Json.Formatting.Indented));}
+   try{r=Newtonsoft.Json.JsonConvert.DeserializeObject<DiagnosticRequest>(text);object result=Run(r.action);System.IO.File.WriteAllText(System.IO.Path.Combine(dir,"response.json"),Newtonsoft.Json.JsonConvert.SerializeObject(new{id=r.id,ok=true,result},Newtonsoft.Json.Formatting.Indented));}
+   catch(System.Exception ex){Logger.LogError(ex);System.IO.File.WriteAllText(System.IO.Path.Combine(dir,"response.json"),Newtonsoft.Json.JsonConvert.SerializeObject(new{id=r?.id,ok=false,error=ex.GetBaseException().ToString()},Newtonsoft.Json.Formatting.Indented));}
   }
   internal static object Run(string action){
    // Every action, including the console's default "status", needs the local host in a test world.

@@ -124,12 +124,12 @@ internal static class TownSquare
         // A set, because several colliders of one object would otherwise be counted again.
         var objects = new HashSet<GameObject>();
         occupied = false;
-        // The second box is centred 6 m south with 2 m half extents, spanning z −8 to −4 from the
-        // centre.
+        // The second box is centred 8 m south with 2 m half extents, spanning the lane's z −10 to −6
+        // from the centre.
         foreach ((Vector3 origin, Vector3 half) in new[]
         {
             (centre, new Vector3(HalfSize, 4f, HalfSize)),
-            (centre + Vector3.back * (LaneHalf + LaneDepth), new Vector3(LaneHalf, 4f, LaneHalf))
+            (centre + Vector3.back * (HalfSize + LaneDepth / 2f), new Vector3(LaneHalf, 4f, LaneHalf))
         })
             foreach (var collider in ConstructionClearing.Overlap(Ground(origin) + Vector3.up, half))
             {
@@ -168,7 +168,7 @@ internal static class TownSquare
     {
         marks = new List<Vector3>();
         if (!CampaignBuildingSite.Allowed(centre, HalfSize, HalfSize) ||
-            !CampaignBuildingSite.Allowed(centre + Vector3.back * (LaneHalf + LaneDepth), LaneHalf, LaneHalf))
+            !CampaignBuildingSite.Allowed(centre + Vector3.back * (HalfSize + LaneDepth / 2f), LaneHalf, LaneHalf))
             return "Campaign buildings need a clear plot at least 100 m from the sacrificial stones. No new materials were spent.";
         // Overlaps ignores unsurveyed squares, so the candidate is marked surveyed.
         var proposed = new TownSquareState { Surveyed = true, X = centre.x, Z = centre.z };
@@ -185,7 +185,7 @@ internal static class TownSquare
         foreach ((Vector3 box, float w, float d) in new[]
         {
             (centre, HalfSize, HalfSize),
-            (centre + Vector3.back * (LaneHalf + LaneDepth), LaneHalf, LaneHalf)
+            (centre + Vector3.back * (HalfSize + LaneDepth / 2f), LaneHalf, LaneHalf)
         })
         {
             foreach (var area in UnityEngine.Object.FindObjectsByType<PrivateArea>(FindObjectsSortMode.None))

@@ -28,19 +28,19 @@ namespace FenraTro
                 if (plan != null) return plan;
                 using var stream = typeof(Plugin).Assembly.GetManifestResourceStream("FenraTro.B03.json");
                 using var reader = new StreamReader(stream);
-                plan = JsonConvert.DeserializeObject<ConstructionPlan>(reader.ReadToEnd());
+                var loaded = JsonConvert.DeserializeObject<ConstructionPlan>(reader.ReadToEnd());
                 // Existing keys pieces by id and Counter takes the first counter_top, so ids must
                 // be unique and counter_top must exist exactly once.
-                if (plan?.pieces?.Count != 130
-                    || plan.pieces.Select(p => p.id).Distinct().Count() != 130
-                    || plan.pieces.Count(p => p.id == "counter_top") != 1)
+                if (loaded?.pieces?.Count != 130
+                    || loaded.pieces.Select(p => p.id).Distinct().Count() != 130
+                    || loaded.pieces.Count(p => p.id == "counter_top") != 1)
                     throw new InvalidDataException("trading post blueprint identity validation failed.");
                 // Piece costs must add up to the funding requirement for each resource, so being
                 // fully funded means every piece is funded.
                 foreach (string resource in ConstructionRules.Resources)
-                    if (plan.pieces.Sum(p => p.Cost(resource)) != ChapterRules.Required(Project, resource))
+                    if (loaded.pieces.Sum(p => p.Cost(resource)) != ChapterRules.Required(Project, resource))
                         throw new InvalidDataException("trading post blueprint and funding requirements disagree.");
-                return plan;
+                return plan = loaded;
             }
         }
 

@@ -112,7 +112,7 @@ namespace FenraTro {
 		if (receipt.player!=Player.m_localPlayer.GetPlayerID()) throw new InvalidOperationException("Fixture inventory belongs to another character.");
 		// The receipt is restored only to the character that wrote it. The rename lets Start's
 		// receipt guard pass again and stops a second restore.
-		Player.m_localPlayer.GetInventory().Load(new ZPackage(Convert.FromBase64String(receipt.bytes))); File.Move(file,file+".restored");
+		Player.m_localPlayer.GetInventory().Load(new ZPackage(Convert.FromBase64String(receipt.bytes))); File.Move(file,file+".restored",true);
 		StoryService.Save(); Game.instance.SavePlayerProfile(true,false); ZNet.instance.Save(true,false,false);
 		return new{fixtureOnly=true,passed,originalLabInventoryRestored=true,normalPlayTest=false};
 	}
@@ -141,12 +141,13 @@ namespace FenraTro {
 		return new{fixtureOnly=true,prototypeOnly=true,changes=fixedParts};
 	}
 	static IEnumerator AccessRun() {
-		var chapter=Lab(); var player=Player.m_localPlayer; var original=player.transform.position; var found=TradingPostConstruction.Existing(); var passed=new List<string>();
-		var doors=new[]{"front_door","delivery_door"}.Select(id=>ZNetScene.instance.FindInstance(found[id].m_uid).GetComponent<Door>()).ToArray();
-		// The starting door states are recorded so the finally block toggles back only the doors
-		// whose state changed.
-		var states=doors.Select(d=>d.GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_state)).ToArray();
+		var chapter=Lab(); var player=Player.m_localPlayer; var original=player.transform.position; var found=TradingPostConstruction.Existing(); var passed=new List<string>(); var started=access;
+		Door[] doors={}; int[] states={};
 		try {
+			doors=new[]{"front_door","delivery_door"}.Select(id=>ZNetScene.instance.FindInstance(found[id].m_uid).GetComponent<Door>()).ToArray();
+			// The starting door states are recorded so the finally block toggles back only the doors
+			// whose state changed.
+			states=doors.Select(d=>d.GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_state)).ToArray();
 			for (int i=0;i<doors.Length;i++) if (states[i]==0) { player.transform.position=doors[i].transform.position+Vector3.up*.1f; doors[i].Interact(player,false,false); }
 			// The wait gives the doors time to move, and the transforms are synced so the overlap
 			// tests see the current colliders.
@@ -178,6 +179,8 @@ namespace FenraTro {
 			InventoryGui.instance.Hide(); player.transform.position=original;
 			for (int i=0;i<doors.Length;i++) if (doors[i]!=null && doors[i].GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_state)!=states[i]) doors[i].Interact(player,false,false);
 			accessBusy=false;
+			// A throw leaves the running status in place, so it is replaced with a failure.
+			if (access==started) access=new{running=false,ok=false,error="The access check stopped on an error; see the log."};
 		}
 	}
 	internal static object Policy(bool greenward=false) {

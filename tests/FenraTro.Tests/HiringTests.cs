@@ -64,6 +64,12 @@ public class HiringTests
         host.Run("goto Greenward Woodcutter");
         Assert.Contains("HUD: Bring 750 Coins to hire.", host.Run("interact Greenward Woodcutter"));
         Assert.False(worker.IsHired());
+        // Ulla joins beside the worker. The server sees her bad standing, while her client's request claims none.
+        host.Run("join Ulla");
+        long ulla = ZNet.instance.GetPeers().Single().m_uid;
+        TravsServerNPCs.Server.ServerHost.Resolve(ulla).Data.Factions.Add("rb_greenward_apprentice");
+        Player.GetPlayer(ulla + 1).m_customData["vnpc_reputation"] = "-1";
+        Assert.Contains("\"Message\":\"Resolve your outstanding reputation problems before recruiting.\"", Reserve(host, worker));
         Plugin.SetCoins(me, 750);
         host.Run("interact Greenward Woodcutter");
         host.Run("wait 2");
@@ -72,11 +78,15 @@ public class HiringTests
         Assert.Contains("HUD: Greenward specialists can woodcut or take a work break", host.Run("jobs Greenward Woodcutter Mining") + host.Run("wait 0.1"));
         Assert.True(worker.HasJob(VikingJob.Woodcutting) && !worker.HasJob(VikingJob.Mining));
 
-        // Ulla joins beside the worker and her client asks the server to reserve it (the request package of her hire).
-        host.Run("join Ulla");
+        Assert.Contains("\"Message\":\"This worker has already been hired.\"", Reserve(host, worker));
+        Assert.Equal(me.GetPlayerID(), worker.GetOwnerId());
+    }
+
+    // Ulla's client asks the server to reserve the worker (the request package of her hire).
+    private static string Reserve(GameHost host, VikingNpc worker)
+    {
         var request = new ZPackage();
         request.Write($"{{\"World\":{ZNet.instance.GetWorldUID()},\"Worker\":{worker.NetView.GetZDO().GetLong("vnpc_uid")},\"Id\":\"{System.Guid.NewGuid():N}\",\"Op\":\"reserve\"}}");
-        Assert.Contains("\"Message\":\"This worker has already been hired.\"", host.Run("peer Ulla RB_Hiring_v1 " + System.Convert.ToHexString(request.GetArray())));
-        Assert.Equal(me.GetPlayerID(), worker.GetOwnerId());
+        return host.Run("peer Ulla RB_Hiring_v1 " + System.Convert.ToHexString(request.GetArray()));
     }
 }

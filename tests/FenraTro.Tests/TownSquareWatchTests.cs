@@ -25,9 +25,10 @@ public class TownSquareWatchTests
         var host = game.Start();
         Arrivals(host);
         Assert.Contains("Edda: Clear us a square", Play(host, "rb_guild town", "press Town square", "press Ask Edda for the survey", "wait 4"));
-        Assert.Contains("Clear 1 obstruction(s). First at 153, 42.", Play(host, "spawn Beech_small1 153 42", "goto 150 40", "press Survey here", "wait 4"));
-        Assert.Contains("Clear 1 obstruction(s). First at 153, 42.", host.Run("press Inspect and open"));
-        Play(host, "goto 153 41", "strike Beech_small1", "wait 1", "goto 150 40");
+        // One beech in the square, one in the far half of the cart lane (z 30 to 34).
+        Assert.Contains("Clear 2 obstruction(s). First at 150, 31.", Play(host, "spawn Beech_small1 153 42", "spawn Beech_small1 150 31", "goto 150 40", "press Survey here", "wait 4"));
+        Assert.Contains("Clear 2 obstruction(s). First at 150, 31.", host.Run("press Inspect and open"));
+        Play(host, "goto 153 41", "strike Beech_small1", "wait 1", "goto 150 32", "strike Beech_small1", "wait 1", "goto 150 40");
         Assert.Contains("Boughhaven town square is open.", Play(host, "press Inspect and open", "wait 4"));
         var state = FenraTro.ChapterRuntime.Current.State;
         Assert.True(state.Square.Open);

@@ -36,6 +36,11 @@ public class TradingPostTests
         Assert.Equal(0.11f, (float)scales["position"][1], 0.001f);
         var trade = Run(host, "brokk-trade-selftest");
         Assert.Equal(11, ((JArray)trade["passed"]).Count);
+        // An earlier cycle's restored receipt is still on disk; this Finish restores and sets its receipt aside as well.
+        string receipt = game.Config("B04Prototype", "b03-original-inventory.json");
+        File.WriteAllText(receipt + ".restored", "{}");
+        Assert.True((bool)Run(host, "b03-finish")["originalLabInventoryRestored"]);
+        Assert.False(File.Exists(receipt));
         Assert.Empty(host.Errors);
     }
 }
