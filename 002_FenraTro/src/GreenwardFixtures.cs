@@ -157,7 +157,7 @@ namespace FenraTro
    Check(VikingNpc.All.Where(n=>n!=null&&n.NetView.IsValid()&&n.IsHired()).All(n=>!n.GetSettlementId().IsNone()&&ZDOMan.instance.GetZDO((ZDOID)ChapterRuntime.Call(n,"GetBedId"))!=null),"native worker bed and settlement references resolve after reload");
    // Restores the receipt inventory, then renames the receipt so a later Start is no longer
    // blocked by it.
-   Player.m_localPlayer.GetInventory().Load(new ZPackage(Convert.FromBase64String(stored.bytes)));File.Move(Receipt,Receipt+".restored");
+   Player.m_localPlayer.GetInventory().Load(new ZPackage(Convert.FromBase64String(stored.bytes)));File.Move(Receipt,Receipt+".restored",true);
    StoryService.Save();Game.instance.SavePlayerProfile(true);ZNet.instance.Save(true,false);return new{fixtureOnly=true,passed,originalLabInventoryRestored=true,normalPlayTest=false};
   }
   internal static object Snapshot()

@@ -43,7 +43,10 @@ public class LodgeTests
         Assert.Equal((placed, placed, 50), ((int)status["pieces"], (int)status["placed"] + (int)status["pending"], (int)status["paid"]["Wood"]));
         for (int round = 0; round < 10 && !(bool)status["completed"]; round++) foreach (string gift in Gifts) status = Guild(host, "b05-" + gift);
         Assert.Equal(200, (int)status["pieces"]);
+        // An earlier cycle's restored receipt is still on disk.
+        File.WriteAllText(game.Config("B04Prototype", "b05-original-inventory.json.restored"), "{}");
         Assert.Equal(16, ((JArray)Guild(host, "b05-finish")["passed"]).Count);
+        Assert.False(File.Exists(game.Config("B04Prototype", "b05-original-inventory.json")));
         Guild(host, "b05-access"); host.Wait(4f);
         Assert.True((bool)Guild(host, "b05-access-status")["ok"]);
         Assert.True((bool)Guild(host, "b05-recruit")["reviewed"]);
