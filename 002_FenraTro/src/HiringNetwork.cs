@@ -27,7 +27,7 @@ namespace FenraTro
         const string OwnerKey = "rb_hire_character";
         const string ReceiptKey = "rb_hire_receipt";
 
-        sealed class Request { public long World; public long Worker; public string Epoch; public string Id; public string Op; public int Trust; }
+        sealed class Request { public long World; public long Worker; public string Epoch; public string Id; public string Op; }
 
         sealed class Answer
         {
@@ -54,7 +54,6 @@ namespace FenraTro
             public string Phase;
             public string Failure;
             public int Price;
-            public int Trust;
         }
 
         static long ServerPeer => (long)AccessTools.Method(typeof(ZRoutedRpc), "GetServerPeerID").Invoke(ZRoutedRpc.instance, null);
@@ -130,7 +129,7 @@ namespace FenraTro
             string rejection = CheckLocal(npc, player, promise);
             if (rejection != null) { Say(rejection); return; }
             var r = new Receipt
-            { World = ZNet.instance.GetWorldUID(), Character = player.GetPlayerID(), Worker = Uid(npc), Id = Guid.NewGuid().ToString("N"), Phase = "requested", Price = 750, Trust = Trust(player) };
+            { World = ZNet.instance.GetWorldUID(), Character = player.GetPlayerID(), Worker = Uid(npc), Id = Guid.NewGuid().ToString("N"), Phase = "requested", Price = 750 };
             Store(r);
             if (!ContributionNetwork.SaveCharacter()) { Say("Character save failed. No Coins have been spent; hiring will resume after saving works."); return; }
             Say("Checking the Greenward hire…");
@@ -176,7 +175,6 @@ namespace FenraTro
             Worker = receipt.Worker,
             Epoch = receipt.Epoch,
             Id = receipt.Id,
-            Trust = receipt.Trust,
             Op = receipt.Phase == "debited" ? "commit" : receipt.Phase == "cancel" ? "cancel" : "reserve"
         });
 
