@@ -175,7 +175,7 @@ namespace FenraTro
             if (!SettlementPresence.Loaded(chapter.Camp)) { state.Problem = SettlementPresence.LoadingAt(chapter.Camp, 0, 0, "the landing"); return false; }
             if (!SettlementPresence.Near(chapter.Camp, 120f)) { state.Problem = "Visit Boughhaven to survey the bunkhouse plot before contributing."; return false; }
             var survey = new SettlementPresence.SurveyScene();
-            Vector3? simple = null, graded = null; int clearings = int.MaxValue; float variation = float.MaxValue;
+            Vector3? wooded = null, graded = null; int fewestTrees = int.MaxValue; float variation = float.MaxValue;
             float gradeTarget = 0f;
             // Candidates lie on rings from 25 to 110 m in 5 m steps, each sampled every 5 degrees
             // (72 steps of π/36). A clear flat candidate returns at once, so nearer rings win.
@@ -184,15 +184,15 @@ namespace FenraTro
                 float angle = step * Mathf.PI / 36f;
                 var candidate = chapter.Camp + new Vector3(Mathf.Cos(angle) * distance, 0f, Mathf.Sin(angle) * distance);
                 if (Vector3.Distance(candidate, chapter.Yard) < 16f || Vector3.Distance(candidate, chapter.Site) < 16f || (chapter.State.B03?.HasPlot == true && Vector3.Distance(candidate, TradingPostConstruction.Anchor(chapter.State.B03)) < 22f) || (chapter.State.B05?.HasPlot == true && Vector3.Distance(candidate, GreenwardConstruction.Anchor(chapter.State.B05)) < 24f) || Protected(candidate, locations) || TownSquare.Overlaps(chapter.State.Square, candidate, 5f, 9f)) continue;
-                float min = float.MaxValue, max = float.MinValue; bool survivable = true;
+                float min = float.MaxValue, max = float.MinValue; bool usable = true;
                 // Every sample across the 10 m width and the survey depths must be loaded and at
                 // least 31 m high. A single failure rejects the candidate.
-                for (int across = -5; across <= 5 && survivable; across += 2) foreach (int depthOffset in TerrainPreparationRules.SurveyDepths)
+                for (int across = -5; across <= 5 && usable; across += 2) foreach (int depthOffset in TerrainPreparationRules.SurveyDepths)
                     if (ZoneSystem.instance.GetGroundHeight(candidate + new Vector3(across, 0f, depthOffset), out float height) && height >= 31f) { min = Mathf.Min(min, height); max = Mathf.Max(max, height); }
-                    else { survivable = false; break; }
+                    else { usable = false; break; }
                 // A spread over 4 m rejects the site, and a spread over 1.8 m can only become a
                 // graded plot. The anchor sits 0.15 m above the highest sample.
-                if (!survivable || max - min > 4f) continue;
+                if (!usable || max - min > 4f) continue;
                 candidate.y = max + .15f;
                 if (max - min > 1.8f)
                 {
@@ -218,20 +218,20 @@ namespace FenraTro
                         // Obstructed flat plots are kept only when trees are the cause (a positive
                         // count), and the fewest trees wins. Preference is a clear flat plot, then
                         // a tree-covered flat plot, then a graded one.
-                        if (cleared > 0 && cleared < clearings) { clearings = cleared; simple = candidate; }
+                        if (cleared > 0 && cleared < fewestTrees) { fewestTrees = cleared; wooded = candidate; }
                         continue;
                     }
-                    return Augment(candidate, null, false);
+                    return SavePlot(candidate, null, false);
                 }
             }
-            if (simple.HasValue) return Augment(simple.Value, "Clear the trees and fallen logs from the marked bunkhouse plot.");
+            if (wooded.HasValue) return SavePlot(wooded.Value, "Clear the trees and fallen logs from the marked bunkhouse plot.");
             if (graded.HasValue)
             {
                 var anchor = graded.Value;
                 // A graded anchor sits 0.15 m above the rounded grade target rather than above the
                 // highest sample.
                 anchor.y = gradeTarget + .15f;
-                return Augment(anchor, "Prepare a 10 × 18 m plot with a hoe and pickaxe at ground level " + gradeTarget.ToString("0") + " m before contributing.", true);
+                return SavePlot(anchor, "Prepare a 10 × 18 m plot with a hoe and pickaxe at ground level " + gradeTarget.ToString("0") + " m before contributing.", true);
             }
             state.Problem = replacing
                 ? "The old bunkhouse survey reaches a protected location. Visit the landing to look for a dry unprotected plot. Your materials are still yours."
@@ -240,7 +240,7 @@ namespace FenraTro
 
             // Uses the enclosing state, replacing flag and gradeTarget, and saves the plot before
             // returning.
-            bool Augment(Vector3 at, string work, bool grade = false)
+            bool SavePlot(Vector3 at, string work, bool grade = false)
             {
                 state.X = at.x; state.Y = at.y; state.Z = at.z; state.HasPlot = true;
                 state.NeedsGrading = grade; state.GradeTarget = grade ? gradeTarget : 0f;
@@ -326,8 +326,8 @@ namespace FenraTro
                 // was placed. Without that, the loss is not treated as a sunken footing and
                 // nothing is rebuilt for free.
                 var cladding = Plan.pieces.Single(p => p.prefab == part.prefab && p.x == part.x && p.z == part.z && p.y == part.y + 1f);
-                if (!existing.TryGetValue(cladding.id, out var missingCladding) || missingCladding.GetPrefab() != StringExtensionMethods.GetStableHashCode(part.prefab) ||
-                    Vector3.Distance(missingCladding.GetPosition(), Position(state, cladding)) > .1f) return false;
+                if (!existing.TryGetValue(cladding.id, out var standingCladding) || standingCladding.GetPrefab() != StringExtensionMethods.GetStableHashCode(part.prefab) ||
+                    Vector3.Distance(standingCladding.GetPosition(), Position(state, cladding)) > .1f) return false;
                 var probe = SurveyFooting(state, part);
                 if (!probe.AtRear) return false;
                 probe.RepairPending = true;
@@ -361,8 +361,8 @@ namespace FenraTro
             var state = chapter.State.B04;
             // Falls back to the local player's position. With neither position available,
             // contribution is refused.
-            var replacement = contributor ?? Player.m_localPlayer?.transform.position;
-            if (!replacement.HasValue || Vector3.Distance(replacement.Value, Anchor(state)) > 60f)
+            var reference = contributor ?? Player.m_localPlayer?.transform.position;
+            if (!reference.HasValue || Vector3.Distance(reference.Value, Anchor(state)) > 60f)
             { state.Problem = "Move within 60 m of the bunkhouse plot before contributing."; return false; }
             if (!SettlementPresence.PlotLoaded(Anchor(state), 5, 9))
             { state.Problem = SettlementPresence.LoadingAt(Anchor(state), 5, 9, "bunkhouse"); return false; }
@@ -563,7 +563,7 @@ namespace FenraTro
                 return "A piece disagrees with the saved bunkhouse project. Review the matched save before recording repairs.";
             var nearby = new List<ZDO>();
             ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(anchor), new SimulationDistance(1, 0, true), nearby, null);
-            var recordedIds = new List<string>(); int added = 0;
+            var missing = new List<string>(); int added = 0;
             var entrance = RecordEntrance(house, existing, nearby, builder, ref added);
             foreach (var part in wanted)
             {
@@ -575,14 +575,14 @@ namespace FenraTro
                 // A piece is recorded only when exactly one candidate lies within 0.4 m and 10°
                 // and the builder may record it. Otherwise the piece is listed as still missing,
                 // with underscores shown as spaces.
-                if (candidates.Length != 1 || Quaternion.Angle(candidates[0].GetRotation(), rotation) > 10f || !CanRecordRepair(candidates[0], builder)) { recordedIds.Add(part.id.Replace("_", " ")); continue; }
+                if (candidates.Length != 1 || Quaternion.Angle(candidates[0].GetRotation(), rotation) > 10f || !CanRecordRepair(candidates[0], builder)) { missing.Add(part.id.Replace("_", " ")); continue; }
                 RecordRepair(part.id, candidates[0], existing); ++added;
             }
             // The state is saved only when the check changed the problem text.
             var before = house.Problem; bool complete = VerifyCompletedPieces(house, existing); if (before != house.Problem) chapter.Save();
             var prefix = added == 0 ? "" : $"Recorded {added} of your replacement pieces. ";
             if (entrance != null) prefix += entrance + " ";
-            if (recordedIds.Count > 0) return prefix + "Still missing " + string.Join(", ", recordedIds) + ". Match the original position and facing with your hammer, then check here.";
+            if (missing.Count > 0) return prefix + "Still missing " + string.Join(", ", missing) + ". Match the original position and facing with your hammer, then check here.";
             if (entrance != null) return prefix.TrimEnd();
             return prefix + (complete ? "All 200 bunkhouse pieces are recorded." : "Other bunkhouse structural pieces still need repair.");
         }
@@ -604,10 +604,10 @@ namespace FenraTro
             var matches = taggedSigns.ToArray();
             if (matches.Length != 1) return;
             var zdo = matches[0];
-            int oldUpgrade = zdo.GetInt("rb_b04_version", 0);
+            int version = zdo.GetInt("rb_b04_version", 0);
             // Only signs stamped with versions 1 to 3 and facing yaw 180 are considered, and only
             // at one of two earlier offsets.
-            if (oldUpgrade < 1 || oldUpgrade >= 4 || zdo.GetPrefab() != StringExtensionMethods.GetStableHashCode("sign") || Quaternion.Angle(zdo.GetRotation(), Quaternion.Euler(0f, 180f, 0f)) > 1f) return;
+            if (version < 1 || version >= 4 || zdo.GetPrefab() != StringExtensionMethods.GetStableHashCode("sign") || Quaternion.Angle(zdo.GetRotation(), Quaternion.Euler(0f, 180f, 0f)) > 1f) return;
             var origin = Anchor(house);
             var relative = zdo.GetPosition() - origin;
             bool knownOldSign = Vector3.Distance(relative, new Vector3(-2f, 1.5f, -4.18f)) <= .05f ||
@@ -645,7 +645,7 @@ namespace FenraTro
                 zdo.Set("rb_b04_version", Plan.version);
                 Jotunn.Logger.LogInfo("Updated bunkhouse part " + old.part);
             }
-            var align = System.Environment.GetCommandLineArgs(); int alignAt = System.Array.IndexOf(align, "-rb-align-b04-banner");
+            var args = System.Environment.GetCommandLineArgs(); int alignAt = System.Array.IndexOf(args, "-rb-align-b04-banner");
             var target = origin + new Vector3(4.26f, 2.95f, 1.0f); var rotation = Quaternion.Euler(0f, 180f, 0f);
             var original = origin + new Vector3(4.5122f, 1.4861f, .3889f);
             var originalRotation = Quaternion.Euler(0f, 157.5f, 0f);
@@ -653,10 +653,10 @@ namespace FenraTro
             // Banner alignment runs only when -rb-align-b04-banner is followed by this world's id,
             // on a non-dedicated host, for a completed bunkhouse, and only if no banner is already
             // aligned.
-            bool align2 = alignAt >= 0 && alignAt + 1 < align.Length && long.TryParse(align[alignAt + 1], out long targeted) &&
+            bool alignRequested = alignAt >= 0 && alignAt + 1 < args.Length && long.TryParse(args[alignAt + 1], out long targeted) &&
                 targeted == world && !ZNet.instance.IsDedicated() && house.Completed;
             var aligned = banners.Where(z => z.GetBool("rb_b04_mounted_banner", false) && Vector3.Distance(z.GetPosition(), target) < .06f && Quaternion.Angle(z.GetRotation(), rotation) < 1f).ToArray();
-            bool apply = aligned.Length == 0 && align2;
+            bool apply = aligned.Length == 0 && alignRequested;
             // Only a player-built banner at the earlier mount is moved, and only when exactly one
             // matches.
             if (apply) aligned = banners.Where(z => z.GetLong(ZDOVars.s_creator, 0L) != 0L && Vector3.Distance(z.GetPosition(), original) < .06f && Quaternion.Angle(z.GetRotation(), originalRotation) < 1f).ToArray();
@@ -669,17 +669,17 @@ namespace FenraTro
             }
             // Residents are based 1.5 m in front of the banner. Yaw 180 faces -z, so the point is
             // anchor + (4.26, 2.95, -0.5).
-            var bannerNormal = target + rotation * Vector3.forward * 1.5f;
-            var oldBannerNormal = original + originalRotation * Vector3.forward * 1.5f;
+            var basePoint = target + rotation * Vector3.forward * 1.5f;
+            var oldBasePoint = original + originalRotation * Vector3.forward * 1.5f;
             foreach (var resident in All("VNPC_Viking"))
             {
                 if (!resident.GetBool("vnpc_has_base", false)) continue;
-                var resident_base = resident.GetVec3("vnpc_base", Vector3.zero);
+                var residentBase = resident.GetVec3("vnpc_base", Vector3.zero);
                 // Residents already on the new point are always re-linked to the banner. Residents
                 // on the old point move only when the banner is moved now.
-                if (Vector3.Distance(resident_base, bannerNormal) <= .06f || (apply && Vector3.Distance(resident_base, oldBannerNormal) <= .06f))
+                if (Vector3.Distance(residentBase, basePoint) <= .06f || (apply && Vector3.Distance(residentBase, oldBasePoint) <= .06f))
                 {
-                    resident.Set("vnpc_base", bannerNormal);
+                    resident.Set("vnpc_base", basePoint);
                     resident.Set("vnpc_base_user", banner.m_uid.UserID);
                     resident.Set("vnpc_base_id", (long)banner.m_uid.ID);
                 }

@@ -153,7 +153,7 @@ namespace FenraTro
                     {
                         // Each player and character may have only one pending transfer, and the
                         // ledger holds at most 4096 records.
-                        if(book.Transfers.Count>=4096 || book.Transfers.Values.Any(t=>ContributionRules.Pending(t)&&t.Player==player&&t.Character==owner)) throw new InvalidOperationException("Finish the pending contribution or review the full ledger first.");
+                        if(book.Transfers.Count>=ContributionRules.ReceiptLimit || book.Transfers.Values.Any(t=>ContributionRules.Pending(t)&&t.Player==player&&t.Character==owner)) throw new InvalidOperationException("Finish the pending contribution or review the full ledger first.");
                         CheckProject(ctx,where,owner,request.Target,request.Resource);
                         Container treasury=request.Target=="treasury"?Treasury(owner,where):null;
                         if(treasury!=null)
@@ -197,8 +197,8 @@ namespace FenraTro
                     if(ContributionRules.Commit(state,transfer,ZNet.instance.GetTime().Ticks))
                     {
                         if(transfer.Target=="trading_post" && string.IsNullOrEmpty(state.B03.SignAuthor)) state.B03.SignAuthor=TradingPostConstruction.ContributorPlatformId(state);
-                        string role=transfer.Target=="bunkhouse"?"rb_02_roof":transfer.Target=="timber_yard"?"rb_08_hearth":transfer.Target=="treasury"?"rb_05_share_burden":null;
-                        if(role!=null) StoryRules.Credit(state.Story,role,player);
+                        string quest=transfer.Target=="bunkhouse"?"rb_02_roof":transfer.Target=="timber_yard"?"rb_08_hearth":transfer.Target=="treasury"?"rb_05_share_burden":null;
+                        if(quest!=null) StoryRules.Credit(state.Story,quest,player);
                     }
                 }
                 chapter.Save();

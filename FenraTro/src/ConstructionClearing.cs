@@ -15,9 +15,9 @@ internal static class ConstructionClearing
     /// </summary>
     internal static Destructible WildBeech(Collider collider)
     {
-        var treeEnemy = collider.GetComponentInParent<Destructible>(); if (!treeEnemy) return null;
-        var prefab = Utils.GetPrefabName(treeEnemy.gameObject);
-        return prefab == "Beech_small1" || prefab == "Beech_small2" ? treeEnemy : null;
+        var destructible = collider.GetComponentInParent<Destructible>(); if (!destructible) return null;
+        var prefab = Utils.GetPrefabName(destructible.gameObject);
+        return prefab == "Beech_small1" || prefab == "Beech_small2" ? destructible : null;
     }
     internal static int Trees(Vector3 centre, Vector3 half, string projectTag, bool includeWildBeech = false)
     {

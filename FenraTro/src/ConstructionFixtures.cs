@@ -85,9 +85,9 @@ internal static class ConstructionFixtures
         Add("Wood", 385); Add("Stone", 63); Add("Coal", 1);
         // The last slot is the out parameter; reflection writes the failure reason back into the
         // array, which the exception message reads.
-        object[] result = { TravBridge.Context(), ChapterRuntime.GetQuest("rb_02_roof"), Effects(), null };
-        if (!(bool)AccessTools.Method(Service, "AcceptInternal")!.Invoke(null, result))
-            throw new InvalidOperationException($"Fixture accept failed: {result[3]}");
+        object[] args = { TravBridge.Context(), ChapterRuntime.GetQuest("rb_02_roof"), Effects(), null };
+        if (!(bool)AccessTools.Method(Service, "AcceptInternal")!.Invoke(null, args))
+            throw new InvalidOperationException($"Fixture accept failed: {args[3]}");
         if (!BunkhouseConstruction.Prepare(c)) throw new InvalidOperationException(state.B04.Problem);
         // Spawn point is 7 m west and 10 m south of the plot anchor, snapped to ground height plus
         // one metre so the player does not fall through.
@@ -194,12 +194,12 @@ internal static class ConstructionFixtures
     {
         ChapterRuntime c = Lab();
         ConstructionState b = c.State.B04;
-        string logged = b.Placed.First();
-        b.Placed.Remove(logged);
-        b.Pending = new() { logged };
+        string interrupted = b.Placed.First();
+        b.Placed.Remove(interrupted);
+        b.Pending = new() { interrupted };
         b.Completed = false;
         c.Save(); Game.instance.SavePlayerProfile(true, false); ZNet.instance.Save(true, false, false);
-        object proof = new { fixtureOnly = true, pending = logged, placed = b.Placed.Count, nativePieces = BunkhouseConstruction.Existing().Count };
+        object proof = new { fixtureOnly = true, pending = interrupted, placed = b.Placed.Count, nativePieces = BunkhouseConstruction.Existing().Count };
         Application.Quit();
         return proof;
     }
@@ -207,16 +207,16 @@ internal static class ConstructionFixtures
     internal static object TurnIn()
     {
         ChapterRuntime c = Lab();
-        NpcComponent q = UnityEngine.Object.FindObjectsByType<NpcComponent>(FindObjectsSortMode.None)
+        NpcComponent quartermaster = UnityEngine.Object.FindObjectsByType<NpcComponent>(FindObjectsSortMode.None)
             .First(n => n.GetComponent<ZNetView>().GetZDO().GetString("tsn_profile", "") == "rpg_quartermaster");
-        Player.m_localPlayer.transform.position = q.transform.position + Vector3.forward * 2;
-        object e = Effects();
-        object[] rewards = { TravBridge.Context(), ChapterRuntime.GetQuest("rb_02_roof"), new List<ItemRecord>(), e, null };
-        bool ok = (bool)AccessTools.Method(Service, "TurnInInternal")!.Invoke(null, rewards);
+        Player.m_localPlayer.transform.position = quartermaster.transform.position + Vector3.forward * 2;
+        object effects = Effects();
+        object[] args = { TravBridge.Context(), ChapterRuntime.GetQuest("rb_02_roof"), new List<ItemRecord>(), effects, null };
+        bool ok = (bool)AccessTools.Method(Service, "TurnInInternal")!.Invoke(null, args);
         // The effects object only collects rewards in its Give list; the fixture grants them to
         // the inventory itself.
-        List<ItemRecord> give = (List<ItemRecord>)AccessTools.Field(e.GetType(), "Give").GetValue(e);
-        if (!ok) throw new InvalidOperationException($"Turn-in refused: {rewards[4]}");
+        List<ItemRecord> give = (List<ItemRecord>)AccessTools.Field(effects.GetType(), "Give").GetValue(effects);
+        if (!ok) throw new InvalidOperationException($"Turn-in refused: {args[4]}");
         int coins = give.Where(r => r.Prefab == "Coins").Sum(r => r.Stack);
         foreach (ItemRecord item in give) Add(item.Prefab, item.Stack);
         // A second turn-in with fresh effects must be refused, and the first must have paid
@@ -234,9 +234,9 @@ internal static class ConstructionFixtures
         Lab();
         GameObject hearth = ZNetScene.instance.FindInstance(BunkhouseConstruction.Existing()["hearth"].m_uid);
         Fireplace fire = hearth.GetComponent<Fireplace>();
-        float warm = fire.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_fuel);
+        float fuel = fire.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_fuel);
         // A hearth that already has fuel is left alone and nothing is consumed.
-        if (warm > 0) return new { fixtureOnly = true, existingFuel = warm, fixtureFirewoodConsumed = 0 };
+        if (fuel > 0) return new { fixtureOnly = true, existingFuel = fuel, fixtureFirewoodConsumed = 0 };
         Add("Wood", 3);
         int before = Player.m_localPlayer.GetInventory().CountItems("$item_wood");
         // Three interactions are expected to take one fixture wood each.
@@ -244,7 +244,7 @@ internal static class ConstructionFixtures
         int consumed = before - Player.m_localPlayer.GetInventory().CountItems("$item_wood");
         if (consumed != 3) throw new InvalidOperationException("Native hearth interaction did not consume three fixture firewood.");
         Game.instance.SavePlayerProfile(true, false); ZNet.instance.Save(true, false, false);
-        return new { fixtureOnly = true, existingFuel = warm, fixtureFirewoodConsumed = consumed };
+        return new { fixtureOnly = true, existingFuel = fuel, fixtureFirewoodConsumed = consumed };
     }
 
     internal static object Snapshot()

@@ -45,9 +45,9 @@ internal static class ConstructionGround
         // for 160 cells.
         int west = Mathf.RoundToInt(centre.x);
         int south = Mathf.RoundToInt(centre.z);
-        for (int z = -10; z < 6; z++)
-            for (int x = -6; x < 6; x++)
-                if (z >= -6 || x >= -2 && x < 2) yield return new(west + x, south + z);
+        for (int z = -(TownSquare.HalfSize + TownSquare.LaneDepth); z < TownSquare.HalfSize; z++)
+            for (int x = -TownSquare.HalfSize; x < TownSquare.HalfSize; x++)
+                if (z >= -TownSquare.HalfSize || x >= -TownSquare.LaneHalf && x < TownSquare.LaneHalf) yield return new(west + x, south + z);
     }
 
     /// <summary>
@@ -102,7 +102,7 @@ internal static class ConstructionGround
         }
         // Existing native grass may already be instantiated. Limit the refresh
         // to the cleared footprint so ordinary grass outside it is preserved.
-        if (areas.Count > 0 && (bool)ClutterSystem.instance) ClutterSystem.instance.ResetGrass(anchor, 12f);
+        if (areas.Count > 0 && ClutterSystem.instance) ClutterSystem.instance.ResetGrass(anchor, 12f);
     }
 }
 

@@ -124,8 +124,8 @@ namespace FenraTro {
             if (section == "town_square") {
                 // This is a 12 × 12 gold square with a 4-metre gap in its south side. The blue
                 // entrance runs 4 metres out from that gap, to z = -10.
-                int h = 6, t = 2;
-                int tip = -h - 4;
+                int h = TownSquare.HalfSize, t = TownSquare.LaneHalf;
+                int tip = -h - TownSquare.LaneDepth;
                 Edge(-h,-h,-h,h,Gold); Edge(-h,h,h,h,Gold); Edge(h,h,h,-h,Gold);
                 Edge(h,-h,t,-h,Gold); Edge(-t,-h,-h,-h,Gold);
                 Edge(t,-h,t,tip,Blue); Edge(t,tip,-t,tip,Blue); Edge(-t,tip,-t,-h,Blue);
@@ -235,16 +235,16 @@ namespace FenraTro {
             // vocabulary are never checked or deducted.
             var remaining = resourceVocabulary.ToDictionary(r => r, r =>
                 town.Contributions.TryGetValue(project + ":" + r, out int v) ? v : 0);
-            var placed = new List<ConstructionPart>();
+            var funded = new List<ConstructionPart>();
             foreach (ConstructionPart part in parts) {
                 // Funding stops at the first part the remaining stock can't cover, so parts are
                 // paid strictly in the given order and a cheaper later part is never funded past a
                 // gap. With 10 Wood and parts costing 6, 6 and 2, only the first is returned.
                 if (resourceVocabulary.Any(r => remaining[r] < part.Cost(r))) break;
                 foreach (string r in resourceVocabulary) remaining[r] -= part.Cost(r);
-                placed.Add(part);
+                funded.Add(part);
             }
-            return placed;
+            return funded;
         }
         public static int Paid(ChapterState town, string resource) {
             return town.Contributions.TryGetValue("bunkhouse:" + resource, out int v) ? v : 0;

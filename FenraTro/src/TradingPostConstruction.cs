@@ -82,10 +82,10 @@ namespace FenraTro
             Vector3 anchor = Anchor(shop);
             var all = new List<ZDO>();
             ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(anchor), new SimulationDistance(1, 0, true), all);
-            var by = all.ToLookup(z => z.GetString(Tag));
+            var byTag = all.ToLookup(z => z.GetString(Tag));
             if (shop.Placed.Contains("sign") || shop.Pending.Contains("sign"))
             {
-                var sign = by["sign"].ToArray();
+                var sign = byTag["sign"].ToArray();
                 if (sign.Length == 1 && sign[0].GetPrefab() == "sign".GetStableHashCode())
                 {
                     string text = sign[0].GetString(ZDOVars.s_text).Replace("\r\n", "\n");
@@ -99,7 +99,7 @@ namespace FenraTro
             foreach (var part in Plan.pieces.Where(p => p.id == "front_ramp" || p.id == "loading_ramp" || p.id == "delivery_door"))
             {
                 if (!shop.Placed.Contains(part.id) && !shop.Pending.Contains(part.id)) continue;
-                var existing = by[part.id].ToArray();
+                var existing = byTag[part.id].ToArray();
                 if (existing.Length != 1) continue;
                 var piece = existing[0];
                 int version = piece.GetInt("rb_b03_version");
@@ -164,19 +164,19 @@ namespace FenraTro
             {
                 if (hit.isTrigger) continue;
                 var piece = hit.GetComponentInParent<Piece>();
-                var piecePart = piece == null ? null : piece.GetComponent<ZNetView>();
+                var pieceView = piece == null ? null : piece.GetComponent<ZNetView>();
                 // Accept exactly the campaign supplier standing at its counter;
                 // unknown pieces, walls, doors, chests, terrain and world solids
                 // still block construction below.
                 if (ChapterRuntime.Current?.State?.B03?.Completed == true
-                    && piecePart != null && piecePart.IsValid()
-                    && piecePart.GetZDO().GetString("tsn_profile") == "rpg_supply"
-                    && Vector3.Distance(piecePart.GetZDO().GetPosition(), at + new Vector3(0f, 0.1f, 0.8f)) < 0.3f)
+                    && pieceView != null && pieceView.IsValid()
+                    && pieceView.GetZDO().GetString("tsn_profile") == "rpg_supply"
+                    && Vector3.Distance(pieceView.GetZDO().GetPosition(), at + new Vector3(0f, 0.1f, 0.8f)) < 0.3f)
                     continue;
                 if (piece != null)
                 {
-                    var part = piece.GetComponent<ZNetView>();
-                    if (part == null || !part.IsValid() || part.GetZDO().GetString(Tag) == "") return "Another building piece occupies the trading-post plot. Nothing was overwritten.";
+                    var view = piece.GetComponent<ZNetView>();
+                    if (view == null || !view.IsValid() || view.GetZDO().GetString(Tag) == "") return "Another building piece occupies the trading-post plot. Nothing was overwritten.";
                 }
                 // Tagged trading-post pieces, terrain, characters and item drops do not block.
                 // Colliders on layers other than those listed below also pass.
@@ -438,18 +438,18 @@ namespace FenraTro
                 var suppliers = All("TSN_NPC").Where(z => z.GetString("tsn_profile") == "rpg_supply").ToArray();
                 // Several suppliers are ambiguous; none means there is nobody to move.
                 if (suppliers.Length != 1) throw new InvalidDataException("Expected exactly one existing Brokk. No supplier was spawned or replaced.");
-                var existing = suppliers[0];
+                var supplier = suppliers[0];
                 Vector3 destination = Anchor(shop) + new Vector3(0f, 0.1f, 0.8f);
                 Quaternion rotation = Quaternion.Euler(0f, 180f, 0f);
                 // The server takes ownership before writing position and rotation. A loaded
                 // instance is moved directly as well.
-                existing.SetOwner(ZDOMan.GetSessionID());
-                existing.SetPosition(destination);
-                existing.SetRotation(rotation);
-                var loaded = ZNetScene.instance.FindInstance(existing.m_uid);
+                supplier.SetOwner(ZDOMan.GetSessionID());
+                supplier.SetPosition(destination);
+                supplier.SetRotation(rotation);
+                var loaded = ZNetScene.instance.FindInstance(supplier.m_uid);
                 if (loaded != null) loaded.transform.SetPositionAndRotation(destination, rotation);
                 object registry = AccessTools.Property(TravBridge.Host, "Registry").GetValue(null, null);
-                AccessTools.Method(registry.GetType(), "Refresh").Invoke(registry, new object[] { existing });
+                AccessTools.Method(registry.GetType(), "Refresh").Invoke(registry, new object[] { supplier });
                 TravBridge.Call(TravBridge.Host, "BroadcastNpcs");
                 TownSquare.RefreshTrades(chapter);
                 if (!Diagnostics.Testing) ContributionNetwork.SaveWorld();
