@@ -226,7 +226,7 @@ internal sealed class AssignmentChest : MonoBehaviour
             // The alt-use is consumed even when refused, so the chest does not open instead.
             __result = true;
             if (rack.MayEdit(Player.m_localPlayer)) rack.Edit(0);
-            else ((Character)character).Message(MessageHud.MessageType.Center,
+            else character.Message(MessageHud.MessageType.Center,
                 "The chest is busy or access is restricted.");
             return false;
         }

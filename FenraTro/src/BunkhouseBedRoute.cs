@@ -66,13 +66,13 @@ internal static class BunkhouseRestOrder
     private static bool Prefix(ValheimNpc.VikingNpc __instance, ref float ___m_tavernUntil)
     {
         // Applies only to the owning client, for a resting worker in Inn mode in the test world.
-        if (!Plugin.VersionsValid || !Plugin.TestWorld || !(bool)__instance.NetView ||
+        if (!Plugin.VersionsValid || !Plugin.TestWorld || !__instance.NetView ||
             !__instance.NetView.IsOwner() || !__instance.IsResting() ||
             __instance.GetMode() != ValheimNpc.VikingMode.Inn) return true;
-        var joinUntil = __instance.NetView.GetZDO().GetLong("vnpc_join_after_rest", 0L);
+        var joinMarker = __instance.NetView.GetZDO().GetLong("vnpc_join_after_rest", 0L);
         // The join marker must equal the worker's owner id, and the worker must hold a constructed
         // bunk.
-        if (joinUntil == 0L || joinUntil != __instance.GetOwnerId() ||
+        if (joinMarker == 0L || joinMarker != __instance.GetOwnerId() ||
             BunkhouseBedRoute.ClaimedBunk(__instance) == null) return true;
         // The tavern timer is cleared and the original schedule update is skipped.
         ___m_tavernUntil = 0f;

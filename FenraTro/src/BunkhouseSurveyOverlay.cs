@@ -48,9 +48,9 @@ internal sealed class BunkhouseSurveyOverlay
         StorySite site = view.Sites?.FirstOrDefault(s => s.Id == "b04");
         if (site == null || !TerrainPreparationRules.IsPrepared(target, target)) return;
         anchor = new Vector3(site.X, site.Y, site.Z);
-        Vector3 head = player.transform.position;
+        Vector3 feet = player.transform.position;
         // Squared 3D distance, so height difference also counts toward the 18 m limit.
-        if ((anchor - head).sqrMagnitude > 18f * 18f) return;
+        if ((anchor - feet).sqrMagnitude > 18f * 18f) return;
         // A hoe is practical and visibly situational; binding is reevaluated
         // every frame, so stowing it or unequipping by any means hides the map.
         tool = player.GetInventory().GetAllItems().FirstOrDefault(item =>
@@ -58,7 +58,7 @@ internal sealed class BunkhouseSurveyOverlay
             || item.m_dropPrefab != null && item.m_dropPrefab.name == "Hoe"));
         // Any failed height sample or missing ground under the player abandons the whole grid.
         if (tool == null || !TerrainPreparation.Measure(anchor, heights)
-            || !ZoneSystem.instance.GetGroundHeight(head, out float underfoot)) return;
+            || !ZoneSystem.instance.GetGroundHeight(feet, out float underfoot)) return;
         overview = "Bunkhouse   Target " + Metres(target)
             + " m   ·   Ground underfoot " + Metres(underfoot) + " m";
         for (int i = 0; i < points.Length; i++)

@@ -233,16 +233,16 @@ namespace FenraTro
                 if (s.Placed.Any(id => !existing.ContainsKey(id))) throw new System.IO.InvalidDataException("A committed lodge piece is missing; it will not be regenerated for free.");
                 // The journal may never hold a piece the paid materials do not cover.
                 if (s.Pending.Any(id => !funded.Any(p => p.id == id))) throw new System.IO.InvalidDataException("Greenward lodge placement journal exceeds paid ingredients.");
-                var begin = funded.Where(p => !s.Placed.Contains(p.id)).ToArray(); if (begin.Length == 0) return;
-                foreach (ConstructionPart p in begin) if (ZNetScene.instance.GetPrefab(p.prefab) == null) throw new System.IO.InvalidDataException("Missing lodge prefab: " + p.prefab);
+                var batch = funded.Where(p => !s.Placed.Contains(p.id)).ToArray(); if (batch.Length == 0) return;
+                foreach (ConstructionPart p in batch) if (ZNetScene.instance.GetPrefab(p.prefab) == null) throw new System.IO.InvalidDataException("Missing lodge prefab: " + p.prefab);
                 // The pending ids are journalled and saved before anything spawns. If the game
                 // stops mid-batch, the next Tick finds those pieces in Existing and skips them
                 // instead of spawning twice.
-                s.Pending = begin.Select(p => p.id).ToList(); chapter.Save();
+                s.Pending = batch.Select(p => p.id).ToList(); chapter.Save();
                 // Ground is cleared only before the first batch, so it never runs under pieces
                 // already standing.
                 if (s.Placed.Count == 0) ConstructionGround.Clear(site, ConstructionGround.HouseCells(site, Plan));
-                foreach (ConstructionPart p in begin)
+                foreach (ConstructionPart p in batch)
                 {
                     Vector3 at = site + new Vector3(p.x, p.y, p.z);
                     // A piece from an interrupted batch is reused only if it is still within 0.1 m

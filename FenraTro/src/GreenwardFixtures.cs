@@ -69,10 +69,10 @@ namespace FenraTro
   // Native chop/mine damage is the same administrative event a real tool produces on this testbed.
   internal static object ClearPlot()
   {
-   var v=Lab(); if(!v.State.B05.HasPlot)throw new InvalidOperationException("Survey a plot first.");
+   var chapter=Lab(); if(!chapter.State.B05.HasPlot)throw new InvalidOperationException("Survey a plot first.");
    Visit();
    var removed=new List<string>();
-   foreach(var o in GreenwardConstruction.NaturalObstacles(GreenwardConstruction.Anchor(v.State.B05))){
+   foreach(var o in GreenwardConstruction.NaturalObstacles(GreenwardConstruction.Anchor(chapter.State.B05))){
     if(o==null)continue;
     var d=o.GetComponent<IDestructible>();
     if(d==null)throw new InvalidOperationException("No native damage interface: "+o.name);
@@ -87,15 +87,15 @@ namespace FenraTro
   }
   internal static object Contribute(string resource)
   {
-   var c=Lab();if(!GreenwardConstruction.Resources.Contains(resource))throw new InvalidOperationException("Unknown B05 resource.");
+   var chapter=Lab();if(!GreenwardConstruction.Resources.Contains(resource))throw new InvalidOperationException("Unknown B05 resource.");
    Visit();
    var item=ObjectDB.instance.GetItemPrefab(resource).GetComponent<ItemDrop>();
    var inv=Player.m_localPlayer.GetInventory();
    var before=inv.CountItems(item.m_itemData.m_shared.m_name);const string LedgerKey="greenward_station:";
    // A missing ledger key reads as 0, so a first contribution compares against zero.
-   c.State.Contributions.TryGetValue(LedgerKey+resource,out var ledgerBefore);
-   c.Contribute("greenward_station",resource);
-   c.State.Contributions.TryGetValue(LedgerKey+resource,out var ledgerAfter);
+   chapter.State.Contributions.TryGetValue(LedgerKey+resource,out var ledgerBefore);
+   chapter.Contribute("greenward_station",resource);
+   chapter.State.Contributions.TryGetValue(LedgerKey+resource,out var ledgerAfter);
    // The inventory decrease must equal the ledger increase exactly. A contribution that takes
    // nothing passes when both are zero.
    if(before-inv.CountItems(item.m_itemData.m_shared.m_name)!=ledgerAfter-ledgerBefore)throw new InvalidOperationException("Contribution debit and ledger disagree.");
@@ -104,8 +104,8 @@ namespace FenraTro
   // A physical blocker is checked before any material transaction.
   internal static object Blocked()
   {
-   var v=Lab();
-   var block=UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("wood_floor"),GreenwardConstruction.Anchor(v.State.B05),Quaternion.identity);
+   var chapter=Lab();
+   var block=UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("wood_floor"),GreenwardConstruction.Anchor(chapter.State.B05),Quaternion.identity);
    try
    {
     // Syncs transforms so physics queries see the spawned floor at once, without waiting for a
@@ -113,9 +113,9 @@ namespace FenraTro
     Physics.SyncTransforms();
     var inv=Player.m_localPlayer.GetInventory();
     var before=inv.CountItems("$item_wood");
-    v.Contribute("greenward_station","Wood");
+    chapter.Contribute("greenward_station","Wood");
     // Both checks are needed: no wood may leave the inventory, and a problem must be recorded.
-    if(inv.CountItems("$item_wood")!=before||v.State.B05.Problem==null)throw new InvalidOperationException("Occupied plot failed to reject before debit.");
+    if(inv.CountItems("$item_wood")!=before||chapter.State.B05.Problem==null)throw new InvalidOperationException("Occupied plot failed to reject before debit.");
     return new{fixtureOnly=true,occupiedPlotRejectedBeforeDebit=true};
    }
    finally{ZNetScene.instance.Destroy(block);}
@@ -123,12 +123,12 @@ namespace FenraTro
   // Persists the partial state, exits normally, and lets unchanged normal startup load it.
   internal static object Interrupt()
   {
-   var c=Lab();var b=c.State.B05;
+   var chapter=Lab();var b=chapter.State.B05;
    if(b.Completed||b.Placed.Count==0)throw new InvalidOperationException("Interrupt a partially built lodge.");
    // Moves the first placed marker into a new pending list, replacing any existing one, to mimic a
    // piece interrupted mid-build.
    var marker=b.Placed.First();b.Placed.Remove(marker);b.Pending=new List<string>{marker};
-   c.Save();Game.instance.SavePlayerProfile(true);ZNet.instance.Save(true,false);
+   chapter.Save();Game.instance.SavePlayerProfile(true);ZNet.instance.Save(true,false);
    var result=new{fixtureOnly=true,pending=marker,placed=b.Placed.Count,native=GreenwardConstruction.Existing().Count};
    // The result is captured before Quit is requested.
    Application.Quit();return result;
@@ -166,7 +166,7 @@ namespace FenraTro
    var live=GreenwardConstruction.Existing().Values.Select(z=>ZNetScene.instance.FindInstance(z.m_uid)).Where(g=>g!=null).ToArray();
    // Support on a piece depends on its neighbours, so it is recomputed six times before
    // HaveSupport is read for the unsupported list.
-   foreach(var g in live.Select(g=>g.GetComponent<WearNTear>()).Where(w=>w!=null))for(var i=0;i<6;i++)AccessTools.Method(typeof(WearNTear),"UpdateSupport").Invoke(g,null);
+   foreach(var wear in live.Select(g=>g.GetComponent<WearNTear>()).Where(w=>w!=null))for(var i=0;i<6;i++)AccessTools.Method(typeof(WearNTear),"UpdateSupport").Invoke(wear,null);
    var headroom=new List<object>();
    // Cover is only sampled once the lodge is complete, at three interior points 1.5 m above the
    // anchor.
@@ -223,12 +223,12 @@ namespace FenraTro
     for(var i = 0; i < doors.Length; i++) if(doorState[i] == 0) { p.transform.position = doors[i].transform.position + Vector3.up * .1f; doors[i].Interact(p, false, false); }
     // Waits for the doors to swing, then syncs colliders before the clearance tests.
     yield return new WaitForSeconds(2f);Physics.SyncTransforms();
-    var a=GreenwardConstruction.Anchor(chapter.State.B05);
+    var anchor=GreenwardConstruction.Anchor(chapter.State.B05);
     foreach(var point in new[]{("front entry",new Vector3(0,.15f,-4)),("charter customer",new Vector3(2.5f,.15f,-4.3f)),("left map aisle",new Vector3(-2.8f,.15f,0)),("right map aisle",new Vector3(2.8f,.15f,0)),("repair bench",new Vector3(1.5f,.15f,2.5f)),("grove bench",new Vector3(-2f,.15f,1.6f)),("yard entry",new Vector3(0,.15f,4)),("hiring apron",new Vector3(-5f,.15f,-3f)),("hiring desk",GreenwardConstruction.HiringDeskOffset)}){
-     var base2=a+point.Item2;
+     var spot=anchor+point.Item2;
      // A capsule 0.28 m in radius, from 0.3 to 1.5 m above the floor, stands in for a standing
      // player. Only solid piece colliders count as blockers.
-     var blockers=Physics.OverlapCapsule(base2+Vector3.up*.3f,base2+Vector3.up*1.5f,.28f).Where(c=>!c.isTrigger&&c.GetComponentInParent<Piece>()!=null).Select(c=>new{name=c.name,part=c.GetComponentInParent<Piece>().GetComponent<ZNetView>()?.GetZDO()?.GetString("rb_b05_construction","")}).ToArray();
+     var blockers=Physics.OverlapCapsule(spot+Vector3.up*.3f,spot+Vector3.up*1.5f,.28f).Where(c=>!c.isTrigger&&c.GetComponentInParent<Piece>()!=null).Select(c=>new{name=c.name,part=c.GetComponentInParent<Piece>().GetComponent<ZNetView>()?.GetZDO()?.GetString("rb_b05_construction","")}).ToArray();
      // Leaving early with yield break still runs the finally, which restores the doors, the player
      // position and the busy flag.
      if(blockers.Length>0){access=new{running=false,ok=false,point=point.Item1,blocked=blockers};yield break;}
@@ -237,11 +237,11 @@ namespace FenraTro
     // The player is moved 1 m beside each chest so the interaction is in range, and the GUI is
     // closed after each one.
     foreach(var id in new[]{"supply_chest","seed_chest"}){var c=lodge.Part(id).GetComponent<Container>();p.transform.position=c.transform.position+Vector3.right;if(!c.Interact(p,false,false)){access=new{running=false,ok=false,container=id};yield break;}review.Add(id+" native interaction opens");InventoryGui.instance.Hide();}
-    var bench=lodge.Part("repair_bench").GetComponent<CraftingStation>();p.transform.position=a+new Vector3(1.5f,.15f,2.5f);
+    var bench=lodge.Part("repair_bench").GetComponent<CraftingStation>();p.transform.position=anchor+new Vector3(1.5f,.15f,2.5f);
     if(!bench.InUseDistance(p)||!bench.CheckUsable(p,false)){access=new{running=false,ok=false,station="repair_bench",inRange=bench.InUseDistance(p),usable=bench.CheckUsable(p,false)};yield break;}
     bench.Interact(p,false,false);if(!InventoryGui.IsVisible()){access=new{running=false,ok=false,station="repair_bench",opened=false};yield break;}
     review.Add("sheltered native workbench opens crafting and repairs");InventoryGui.instance.Hide();
-    var map=lodge.Part("map_table").GetComponent<MapTable>();p.transform.position=a+new Vector3(0,.15f,-2f);
+    var map=lodge.Part("map_table").GetComponent<MapTable>();p.transform.position=anchor+new Vector3(0,.15f,-2f);
     // A successful write must also leave a map data array on the table's ZDO.
     if(!map.m_writeSwitch.Interact(p,false,false)||lodge.Part("map_table").GetComponent<ZNetView>().GetZDO().GetByteArray(ZDOVars.s_data)==null){access=new{running=false,ok=false,station="map_table"};yield break;}
     map.m_readSwitch.Interact(p,false,false);review.Add("native map table writes shared map data and accepts reading");

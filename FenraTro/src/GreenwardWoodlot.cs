@@ -223,14 +223,14 @@ internal static class GreenwardWoodlot
             long employer = __instance.GetOwnerId();
             // A chest qualifies only if it is in the plot, built by the employer, assigned to Woodcutting,
             // accepts the item and has room for it.
-            var plot = chests.FindAll(c => c && InPlot(depositPlot.Value, c.transform.position) &&
+            var plotChests = chests.FindAll(c => c && InPlot(depositPlot.Value, c.transform.position) &&
                 c.GetComponent<Piece>()?.GetCreator() == employer &&
                 ChestJobs(c)?.Contains(VikingJob.Woodcutting) == true && AcceptsItem(c, item) &&
                 c.GetInventory().CanAddItem(item));
             // If no chest in the plot qualifies, the original list is kept so timber can still be
             // delivered.
-            if (plot.Count > 0)
-                chests = plot;
+            if (plotChests.Count > 0)
+                chests = plotChests;
         }
     }
 

@@ -21,7 +21,7 @@ namespace FenraTro
         private const string DropOrder = "rb_timber_order";
         private const string DropId = "rb_timber_receipt";
         private const string DropUnits = "rb_timber_units";
-        private static float next;
+        private static float nextScan;
         /// <summary>
         /// Read from the WageCoins config entry on every access, so config changes apply at once.
         /// </summary>
@@ -134,8 +134,8 @@ namespace FenraTro
         internal static void Tick()
         {
             // Unscaled time keeps the 2 s scan interval independent of time scale.
-            if (Time.unscaledTime < next) return;
-            next = Time.unscaledTime + 2f;
+            if (Time.unscaledTime < nextScan) return;
+            nextScan = Time.unscaledTime + 2f;
             if (!Plugin.VersionsValid || !Plugin.TestWorld) return;
             foreach (VikingNpc worker in VikingNpc.All)
             {
@@ -148,8 +148,8 @@ namespace FenraTro
                 WorkJournal journal = Open(worker, order);
                 if (journal.Harvested >= 10) continue;
                 bool captured = false;
-                int hazards = LayerMask.GetMask("item");
-                foreach (Collider hit in Physics.OverlapSphere(worker.transform.position, 24f, hazards))
+                int itemMask = LayerMask.GetMask("item");
+                foreach (Collider hit in Physics.OverlapSphere(worker.transform.position, 24f, itemMask))
                 {
                     ItemDrop item = hit.attachedRigidbody?.GetComponent<ItemDrop>();
                     ZDO drop = item ? item.GetComponent<ZNetView>()?.GetZDO() : null;
@@ -304,7 +304,7 @@ namespace FenraTro
             // fall short.
             if (funding < requested && worker.IsCompanion() && employer && employer.GetPlayerID() == worker.GetOwnerId()
                 && Vector3.Distance(employer.transform.position, worker.transform.position) <= 30f)
-                funding += ((Humanoid)employer).GetInventory().CountItems("$item_coins");
+                funding += employer.GetInventory().CountItems("$item_coins");
 
             int affordable = (int)Math.Min(funding, requested);
             return affordable - affordable % dailyRate;
