@@ -106,7 +106,7 @@ internal static class Diagnostics
             // Strip every Greenward rank so the first check fails on rank alone.
             data.Factions.RemoveAll(f => f.StartsWith("rb_greenward_", StringComparison.Ordinal));
             // At least 750 Coins, so this denial cannot come from lack of funds.
-            Plugin.SetCoins(player, Math.Max(coins, 750));
+            Plugin.SetCoins(player, Math.Max(coins, HiringPolicy.Price));
             var beforeMissingRank = player.GetInventory().CountItems("$item_coins");
             Check(!Plugin.TryHire(npc, player, false, out _) && !npc.IsHired() &&
                 player.GetInventory().CountItems("$item_coins") == beforeMissingRank, "missing rank denies before charge");
@@ -231,15 +231,15 @@ internal static class Diagnostics
             object[] args = { context, quest, fx, null };
             Check((bool)AccessTools.Method(questService, "AcceptInternal").Invoke(null, args), "native commission accepted");
             // 19 Wood is one short of the 20 that succeeds below.
-            var short20 = new List<TravsServerNPCs.Shared.ItemRecord> { TravsServerNPCs.Shared.ItemRecord.Plain("Wood", 19) };
-            args = new object[] { context, quest, short20, fx, null };
+            var shortDelivery = new List<TravsServerNPCs.Shared.ItemRecord> { TravsServerNPCs.Shared.ItemRecord.Plain("Wood", 19) };
+            args = new object[] { context, quest, shortDelivery, fx, null };
             Check(!(bool)AccessTools.Method(questService, "TurnInInternal").Invoke(null, args) && !clone.Factions.Contains("rb_greenward_apprentice"),
                 "short delivery cannot grant membership");
-            var good = new List<TravsServerNPCs.Shared.ItemRecord> { TravsServerNPCs.Shared.ItemRecord.Plain("Wood", 20) };
+            var exactDelivery = new List<TravsServerNPCs.Shared.ItemRecord> { TravsServerNPCs.Shared.ItemRecord.Plain("Wood", 20) };
             // A fresh Effects instance, so the reward check sees only what the successful turn-in
             // produced.
             fx = Activator.CreateInstance(effectsType, true);
-            args = new object[] { context, quest, good, fx, null };
+            args = new object[] { context, quest, exactDelivery, fx, null };
             Check((bool)AccessTools.Method(questService, "TurnInInternal").Invoke(null, args), "native commission completes with the exact delivery");
             Check(clone.Factions.Contains("rb_greenward_apprentice"), "native onComplete grants authoritative Apprentice membership");
             var rewards = (List<TravsServerNPCs.Shared.ItemRecord>)AccessTools.Field(effectsType, "Give").GetValue(fx);

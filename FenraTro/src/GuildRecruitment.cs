@@ -57,9 +57,9 @@ namespace FenraTro
             // ownership back before any nearest-player search.
             if (previous != 0 && previous != ZDOMan.GetSessionID() && ZNet.instance.GetPeer(previous)?.IsReady() == true)
             {
-                var previousZdo = npc.NetView.GetZDO();
-                previousZdo.SetOwner(previous);
-                ZDOMan.instance.ForceSendZDO(previous, previousZdo.m_uid);
+                var zdo = npc.NetView.GetZDO();
+                zdo.SetOwner(previous);
+                ZDOMan.instance.ForceSendZDO(previous, zdo.m_uid);
                 return;
             }
             // Only ready peers whose own player record they own, with a nonzero player id and not
@@ -98,7 +98,7 @@ namespace FenraTro
             // Any Greenward record that is not exactly one loaded, free, unowned, non-resident
             // worker stops placement, so no second starter is created.
             if (starters.Length != 0 && loaded == null) return;
-            var hiring = GreenwardConstruction.CheckHiringDesk(point); if (hiring != null) throw new InvalidOperationException(hiring);
+            var problem = GreenwardConstruction.CheckHiringDesk(point); if (problem != null) throw new InvalidOperationException(problem);
             if (loaded == null) { CreateApplicant(point, true); return; }
             // Ownership is taken before the move and field writes. ReleaseSimulation may then pass
             // it to a nearby player.
@@ -133,7 +133,7 @@ namespace FenraTro
             var runtime = ChapterRuntime.Current; var construction = runtime.State.B05;
             if (construction?.Completed != true || !construction.ServiceMoved || !construction.RecruitReviewed)
                 return "Complete Where the Axes Gather and wait for Yrsa to open the lodge.";
-            if (!HiringNetwork.Rank(StoryService.Data(ctx).Factions)) return "Earn your Greenward Apprentice charter from Yrsa first.";
+            if (!HiringNetwork.HasRank(StoryService.Data(ctx).Factions)) return "Earn your Greenward Apprentice charter from Yrsa first.";
             var front = GreenwardConstruction.HiringApron(construction);
             if (Vector3.Distance(position, front) > 12f) return "Visit the Greenward lodge to request a woodcutter.";
             if (!VikingModules.Settlement || !VikingModules.CanHire) return "Settlement hiring is disabled.";
@@ -141,31 +141,31 @@ namespace FenraTro
             if (book.Transfers.Values.Any(t => t.Character == owner && HireRules.Pending(t))) return "Finish your current hiring payment before requesting another applicant.";
             var workers = HiringNetwork.PersistentVikings();
             if (!HiringNetwork.Capacity(book, owner, 0L, workers)) return "Your hired-worker limit has been reached.";
-            var local = workers.Where(z => z.GetString("rb_specialist_guild", "") == "greenward" && z.GetLong("vnpc_owner_id", 0) == 0 && !z.GetBool("vnpc_leave_now") && !z.GetBool("vnpc_trader") && z.GetLong("vnpc_hostile_to", 0) == 0)
+            var unowned = workers.Where(z => z.GetString("rb_specialist_guild", "") == "greenward" && z.GetLong("vnpc_owner_id", 0) == 0 && !z.GetBool("vnpc_leave_now") && !z.GetBool("vnpc_trader") && z.GetLong("vnpc_hostile_to", 0) == 0)
                 .OrderBy(z => (z.GetPosition() - front).sqrMagnitude).ToArray();
-            if (local.FirstOrDefault(z => !z.GetBool("vnpc_downed")) is { } applicant)
+            if (unowned.FirstOrDefault(z => !z.GetBool("vnpc_downed")) is { } applicant)
             {
                 if (book.Transfers.Values.Any(t => HireRules.Pending(t) && t.Worker == applicant.GetLong("vnpc_uid"))) return "A hire is in progress. Ask again after the payment settles.";
                 var where = applicant.GetPosition(); string place = null;
                 if (Vector3.Distance(where, GreenwardConstruction.HiringDesk(construction)) <= 2.5f) place = "beside the repair bench inside the lodge";
                 else if (Vector3.Distance(where, front) <= 3f) place = "on the hiring apron";
-                if (place != null) return "A Greenward Woodcutter is " + place + ". Speak with them to hire for " + 750 + " Coins.";
+                if (place != null) return "A Greenward Woodcutter is " + place + ". Speak with them to hire for " + HiringPolicy.Price + " Coins.";
                 return "A Greenward Woodcutter is already available at map X " + Mathf.RoundToInt(where.x) + ", Z " + Mathf.RoundToInt(where.z) + ".";
             }
             // Only downed Greenward workers remain here. One within 12 m of the apron blocks a new
             // spawn until it is revived.
-            if (local.Any(z => (z.GetPosition() - front).sqrMagnitude <= 12f * 12f)) return "The woodcutter at the lodge needs reviving. Interact with them before hiring.";
+            if (unowned.Any(z => (z.GetPosition() - front).sqrMagnitude <= 12f * 12f)) return "The woodcutter at the lodge needs reviving. Interact with them before hiring.";
             var day = EnvMan.instance.GetDay();
             var lastEmployed = workers.Any(z => z.GetLong("vnpc_uid") == book.LastApplicant && z.GetLong("vnpc_owner_id") != 0);
             // With LastApplicantDay 5, a request on day 5 is refused unless that applicant was
             // hired or committed. On day 6 it is allowed.
             if (!HireRules.ReplacementDue(book, day, lastEmployed)) return "The last applicant is missing. The guild can send a replacement next game day.";
             var point = GreenwardConstruction.HiringDesk(construction);
-            var clear = GreenwardConstruction.CheckHiringDesk(point); if (clear != null) return clear;
+            var problem = GreenwardConstruction.CheckHiringDesk(point); if (problem != null) return problem;
             // The applicant id and day are saved right after spawning so the replacement timer
             // survives a restart.
             book.LastApplicant = CreateApplicant(point, false); book.LastApplicantDay = day; runtime.Save(); ZNet.instance.Save(true, false, false);
-            return "A Greenward Woodcutter is waiting beside the repair bench inside the lodge. Speak with them to hire for " + 750 + " Coins.";
+            return "A Greenward Woodcutter is waiting beside the repair bench inside the lodge. Speak with them to hire for " + HiringPolicy.Price + " Coins.";
         }
     }
 
@@ -180,7 +180,7 @@ namespace FenraTro
     {
         public string Id, Player, Name;
         public long Character, Worker;
-        public int Price = 300;
+        public int Price = HiringPolicy.LegacyPrice;
         /// <summary>
         /// Lifecycle: reserved, then applying, then committed; only a reserved receipt can become
         /// cancelled. Pending means reserved or applying.
@@ -222,7 +222,7 @@ namespace FenraTro
             if (book.Transfers.Count >= ReceiptLimit) throw new InvalidOperationException("The hiring ledger needs archival review.");
             // At most one pending receipt per worker and one per character.
             if (book.Transfers.Values.Any(t => Pending(t) && (t.Worker == worker || t.Character == character))) throw new InvalidOperationException("This worker or character already has a pending hire.");
-            book.Transfers.Add(id, new HireTransfer { Id = id, Player = player, Character = character, Worker = worker, Price = 750, Name = name });
+            book.Transfers.Add(id, new HireTransfer { Id = id, Player = player, Character = character, Worker = worker, Price = HiringPolicy.Price, Name = name });
             return book.Transfers[id];
         }
         public static HireTransfer Cancel(HireBook book, string id, string player, long character, long worker)
@@ -234,7 +234,7 @@ namespace FenraTro
             if (book.Transfers.Count >= ReceiptLimit) throw new InvalidOperationException("The hiring ledger needs archival review.");
             // An unknown id is stored as a cancelled receipt, so a later Reserve with the same id
             // finds it and returns it instead of opening a new hire.
-            book.Transfers.Add(id, new HireTransfer { Id = id, Player = player, Character = character, Worker = worker, Price = 750, Status = "cancelled" }); return book.Transfers[id];
+            book.Transfers.Add(id, new HireTransfer { Id = id, Player = player, Character = character, Worker = worker, Price = HiringPolicy.Price, Status = "cancelled" }); return book.Transfers[id];
         }
         public static void Applying(HireBook book, HireTransfer transfer)
         {

@@ -84,7 +84,7 @@ namespace FenraTro
             return (int)TravBridge.Call(AccessTools.TypeByName("ValheimNpc.Reputation"), "Get", player);
         }
 
-        internal static bool Rank(IEnumerable<string> factions)
+        internal static bool HasRank(IEnumerable<string> factions)
         {
             return factions != null && factions.Any(f =>
                 f == "rb_greenward_apprentice" || f == "rb_greenward_journeyman" || f == "rb_greenward_master");
@@ -101,8 +101,8 @@ namespace FenraTro
         {
             if (player == null || player != Player.m_localPlayer || player.IsDead())
                 return "Use your current living character to hire a specialist.";
-            bool leader = ZNet.instance != null ? ZNet.instance.IsServer() ? StoryService.Ready : StoryNetwork.View?.HiringProtocol == 1 : false;
-            if (!leader)
+            bool serviceReady = ZNet.instance != null ? ZNet.instance.IsServer() ? StoryService.Ready : StoryNetwork.View?.HiringProtocol == 1 : false;
+            if (!serviceReady)
                 return "Waiting for the server's guild hiring service. Both sides need the updated companion.";
             if (Current() != null) return "Your previous hire is still being completed. " + Message;
             PlayerStateView view = (PlayerStateView)AccessTools.Property(AccessTools.TypeByName("TravsServerNPCs.Client.QuestClient"), "State").GetValue(null);
@@ -115,7 +115,7 @@ namespace FenraTro
                 Eligible = Eligible(npc),
                 Hired = npc != null && npc.IsHired(),
                 Distance = npc == null ? float.PositiveInfinity : Vector3.Distance(player.transform.position, npc.transform.position),
-                Rank = ZNet.instance.IsServer() ? TravBridge.HasRank() : Rank(view?.Factions),
+                Rank = ZNet.instance.IsServer() ? TravBridge.HasRank() : HasRank(view?.Factions),
                 HasCapacity = ValheimNpc.VikingNpc.CountHired(player) < Maximum(),
                 Trusted = Trust(player) >= 0,
                 Promise = promise,
@@ -129,7 +129,7 @@ namespace FenraTro
             string rejection = CheckLocal(npc, player, promise);
             if (rejection != null) { Say(rejection); return; }
             var r = new Receipt
-            { World = ZNet.instance.GetWorldUID(), Character = player.GetPlayerID(), Worker = Uid(npc), Id = Guid.NewGuid().ToString("N"), Phase = "requested", Price = 750 };
+            { World = ZNet.instance.GetWorldUID(), Character = player.GetPlayerID(), Worker = Uid(npc), Id = Guid.NewGuid().ToString("N"), Phase = "requested", Price = HiringPolicy.Price };
             Store(r);
             if (!ContributionNetwork.SaveCharacter()) { Say("Character save failed. No Coins have been spent; hiring will resume after saving works."); return; }
             Say("Checking the Greenward hire…");
@@ -272,10 +272,10 @@ namespace FenraTro
                 Eligible = eligible,
                 Hired = !recovering && owned,
                 Distance = Vector3.Distance(position, recruit.GetPosition()),
-                Rank = Rank(StoryService.Data(ctx).Factions),
+                Rank = HasRank(StoryService.Data(ctx).Factions),
                 HasCapacity = recovering || Capacity(ChapterRuntime.Current.State.Hires, owner, request.Worker),
                 Trusted = Trust(Player.GetPlayer(owner)) >= 0,
-                Coins = 750
+                Coins = HiringPolicy.Price
             });
             if (rejection != null) throw new InvalidOperationException(rejection);
         }
@@ -299,7 +299,7 @@ namespace FenraTro
             var chapter = ChapterRuntime.Current;
             HireBook book = chapter.State.Hires;
             string employer = StoryService.Key(ctx);
-            var answer = new Answer { World = request.World, Character = owner, Worker = request.Worker, Epoch = book.Epoch, Id = request.Id, Price = 750, Status = "rejected" };
+            var answer = new Answer { World = request.World, Character = owner, Worker = request.Worker, Epoch = book.Epoch, Id = request.Id, Price = HiringPolicy.Price, Status = "rejected" };
             try
             {
                 if (request.Op != "reserve" && request.Op != "commit" && request.Op != "cancel") throw new InvalidOperationException("Unknown hiring operation.");

@@ -31,12 +31,11 @@ internal static class HireRpcPatch {
 [HarmonyPatch(typeof(ValheimNpc.VikingNpc), "GetHireCostFor")]
 internal static class QuotePatch {
   /// <summary>
-  /// Tagged NPCs cost a fixed 750; GetHireCost and the hover text repeat the same number, so change
-  /// all three together.
+  /// Tagged NPCs cost the fixed guild price; GetHireCost and the hover text quote the same price.
   /// </summary>
   static bool Prefix(ValheimNpc.VikingNpc __instance, ref int __result) {
     if (!Plugin.Tagged(__instance)) return true;
-    __result = 750;
+    __result = HiringPolicy.Price;
     return false;
   }
 }
@@ -48,7 +47,7 @@ internal static class BaseQuotePatch {
 
   internal static bool Quote(ValheimNpc.VikingNpc npc, ref int result) {
     if (!Plugin.Tagged(npc)) return true;
-    result = 750;
+    result = HiringPolicy.Price;
     return false;
   }
 }
@@ -83,7 +82,7 @@ internal static class HoverPatch {
   static void Postfix(ValheimNpc.VikingNpc __instance, ref string __result) {
     if (Plugin.Tagged(__instance))
       __result += string.Format("\n<color=#9ad77b>Greenward specialist — Apprentice required; {0} Coins</color>",
-        750);
+        HiringPolicy.Price);
   }
 }
 
@@ -107,10 +106,10 @@ internal static class JobRpcPatch {
     bool owns = __instance.GetOwnerId() == playerId;
     // The call goes through only when the player owns the ZDO, raw is "" or "1", and the sender is
     // authorised or is the employer.
-    bool request = raw == "" || raw == "1";
+    bool supported = raw == "" || raw == "1";
     return (Plugin.AuthorizedRpc(__instance, sender, playerId) ||
             HiringNetwork.Employer(__instance, sender, playerId)) &&
-      owns && request;
+      owns && supported;
   }
 }
 

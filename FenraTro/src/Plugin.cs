@@ -306,10 +306,10 @@ namespace FenraTro {
    npc.NetView.ClaimOwnership(); if(!npc.NetView.IsOwner()){message="Waiting for the host to own this recruit; try again.";Say(player,message);return false;}
    Inventory inventory=player.GetInventory();int before=inventory.CountItems("$item_coins");
    try{
-    inventory.RemoveItem("$item_coins",750);
+    inventory.RemoveItem("$item_coins",HiringPolicy.Price);
     // RemoveItem is not trusted to take the full fee. Any other result throws, and the catch
     // restores the count to `before`. For example, 1000 Coins must leave exactly 250.
-    if(inventory.CountItems("$item_coins")!=before-750)throw new System.InvalidOperationException("Coin debit was not exact; recruit not hired.");
+    if(inventory.CountItems("$item_coins")!=before-HiringPolicy.Price)throw new System.InvalidOperationException("Coin debit was not exact; recruit not hired.");
     // The entry exists only while the reflected hire calls below run, and the finally block always
     // removes it. Dictionary.Add throws if this recruit already has an entry, which lands in the
     // catch before RPC_Hire is invoked.
@@ -321,9 +321,9 @@ namespace FenraTro {
     // The job set is not decoded here. Success is judged only by HasJob(Woodcutting) below.
     AccessTools.Method(typeof(ValheimNpc.VikingNpc),"RPC_SetJobs").Invoke(npc,new object[]{ZDOMan.GetSessionID(),player.GetPlayerID(),"1"});
     if(!npc.HasJob(ValheimNpc.VikingJob.Woodcutting))throw new System.InvalidOperationException("Worker assignment failed; contact the guildmaster before retrying.");
-    Audit("hire",new{worker=npc.NetView.GetZDO().m_uid.ToString(),player=player.GetPlayerID(),price=750});
+    Audit("hire",new{worker=npc.NetView.GetZDO().m_uid.ToString(),player=player.GetPlayerID(),price=HiringPolicy.Price});
     // The price named here and in the audit entry must match the 750 debited above.
-    message="Greenward woodcutter hired for "+(750)+" Coins. Assign a home, give them an axe, and fund wages at the treasury.";Say(player,message);return true;
+    message="Greenward woodcutter hired for "+HiringPolicy.Price+" Coins. Assign a home, give them an axe, and fund wages at the treasury.";Say(player,message);return true;
    }catch(System.Exception ex){
     // "Committed" means the recruit is hired and owned by this player. In that case the fee is
     // kept and true is returned even though setup failed, so the caller does not charge again.

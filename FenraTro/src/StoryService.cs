@@ -549,8 +549,7 @@ namespace FenraTro
     {
         static MethodBase TargetMethod()
         {
-            Type views = AccessTools.TypeByName("TravsServerNPCs.UI.Views");
-            return AccessTools.Method(views, "RewardText");
+            return AccessTools.Method(AccessTools.TypeByName("TravsServerNPCs.UI.Views"), "RewardText");
         }
 
         /// <summary>
@@ -563,8 +562,7 @@ namespace FenraTro
             StoryPage[] pages = StoryNetwork.View == null ? null : StoryNetwork.View.Pages;
             if (pages != null && Array.Exists(pages, p => p.Id == "rb_04_honest_work" && p.Done)) { return true; }
             if (!ChapterRuntime.Host || TravBridge.Data()?.CompletedQuests.ContainsKey("rb_hiring_greenward_trial") != true) { return true; }
-            object config = AccessTools.Property(AccessTools.TypeByName("TravsServerNPCs.Client.ClientState"), "Config").GetValue(null, null);
-            ConfigBundle bundle = (ConfigBundle)config;
+            ConfigBundle bundle = (ConfigBundle)AccessTools.Property(AccessTools.TypeByName("TravsServerNPCs.Client.ClientState"), "Config").GetValue(null, null);
             if (bundle?.GetQuest("rb_04_honest_work")?.Rewards != rw) { return true; }
             __result = "30 coins";
             return false;
