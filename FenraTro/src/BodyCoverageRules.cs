@@ -19,15 +19,15 @@ public static class BodyCoverageRules
         if (float.IsNaN(x) || float.IsNaN(y) || float.IsNaN(z) ||
             System.Math.Abs(x) > 0.26f || System.Math.Abs(z) > 0.2f ||
             y < 0.32f || y > 1.4f) return false;
-        var strongest = 0f;
+        var total = 0f;
         foreach (var item in influences)
         {
             if (item.Value <= 0f) continue;
             // Any positive weight on an uncovered bone fails at once. Covered weights must sum
             // above 0.98, so empty influences fail.
             if (!CoveredBones.Contains(item.Key)) return false;
-            strongest += item.Value;
+            total += item.Value;
         }
-        return strongest > 0.98f;
+        return total > 0.98f;
     }
 }

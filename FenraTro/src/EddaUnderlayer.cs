@@ -65,10 +65,10 @@ internal sealed class EddaUnderlayer : IDisposable
         for (int i = 0; i < vertices.Length; i++)
         {
             BoneWeight weight = weights[i];
-            int[] names = { weight.boneIndex0, weight.boneIndex1, weight.boneIndex2, weight.boneIndex3 };
+            int[] boneIndices = { weight.boneIndex0, weight.boneIndex1, weight.boneIndex2, weight.boneIndex3 };
             float[] values = { weight.weight0, weight.weight1, weight.weight2, weight.weight3 };
             var influences = Enumerable.Range(0, 4).Select(
-                j => new KeyValuePair<string, float>(body.bones[names[j]].name, values[j])
+                j => new KeyValuePair<string, float>(body.bones[boneIndices[j]].name, values[j])
             ).ToArray();
             Vector3 vertex = map.MultiplyPoint3x4(vertices[i]);
             covered[i] = coverage == null
@@ -139,16 +139,16 @@ internal sealed class EddaUnderlayer : IDisposable
             }
             ownedMaterials = materials.ToArray();
             var material = ownedMaterials[0];
-            foreach (var (shader, field) in new[] {
+            foreach (var (property, field) in new[] {
                 ("_ChestTex", "m_emptyBodyTexture"), ("_ChestBumpMap", "m_emptyBodyBumpTexture"),
                 ("_LegsTex", "m_emptyLegsTexture"), ("_LegsBumpMap", "m_emptyLegsBumpTexture")
             })
             {
-                if (material.HasProperty(shader))
+                if (material.HasProperty(property))
                 {
                     // Puts the equipment's empty body textures on the chest and leg slots, so
                     // armour painted onto the skin is not drawn.
-                    material.SetTexture(shader, (Texture)AccessTools.Field(typeof(VisEquipment), field).GetValue(equipment));
+                    material.SetTexture(property, (Texture)AccessTools.Field(typeof(VisEquipment), field).GetValue(equipment));
                 }
             }
             foreach (string metalProperty in new[] { "_ChestMetal", "_LegsMetal" })

@@ -57,8 +57,7 @@ internal static class EddaWardrobe
                     throw new InvalidDataException("Invalid Edda wardrobe delivery.");
                 foreach (var item in data.garments) GarmentMeshFactory.Validate(item);
             }
-            var npcs = LoadedNpcs.All.Where(n => n && n.isActiveAndEnabled && n.GetComponent<ZNetView>()?.GetZDO()?.GetString("tsn_profile") == "rpg_quartermaster").ToArray();
-            foreach (var npc in npcs)
+            foreach (var npc in LoadedNpcs.All.Where(n => n && n.isActiveAndEnabled && n.GetComponent<ZNetView>()?.GetZDO()?.GetString("tsn_profile") == "rpg_quartermaster").ToArray())
             {
                 var visual = NpcVisuals.Visual(npc);
                 if (visual == null) continue;

@@ -39,7 +39,7 @@ namespace FenraTro
         /// <summary>
         /// Reads a private int field of VisEquipment by name through reflection.
         /// </summary>
-        private static int Int(VisEquipment v, string name) { return (int)AccessTools.Field(typeof(VisEquipment), name).GetValue(v); }
+        private static int IntField(VisEquipment v, string name) { return (int)AccessTools.Field(typeof(VisEquipment), name).GetValue(v); }
         internal static object Compare(bool candidate)
         {
             Lab();
@@ -185,8 +185,8 @@ namespace FenraTro
                     animator.Play(state.fullPathHash, 0, 0f); animator.Update(0f);
                     // Clears every state-changing flag the controller has, so only the flags set
                     // below choose the clip.
-                    foreach (string travel in new[] { "attach_chair", "crouching", "inWater", "intro", "lying_down", "attach_bed", "dead" })
-                        if (bools.ContainsKey(travel)) animator.SetBool(travel, false);
+                    foreach (string flag in new[] { "attach_chair", "crouching", "inWater", "intro", "lying_down", "attach_bed", "dead" })
+                        if (bools.ContainsKey(flag)) animator.SetBool(flag, false);
                     if (bools.ContainsKey("onGround")) animator.SetBool("onGround", true);
                     if (pose == "crouch" && bools.ContainsKey("crouching")) animator.SetBool("crouching", true);
                     if (pose == "sit" && bools.ContainsKey("attach_chair")) animator.SetBool("attach_chair", true);
@@ -217,17 +217,17 @@ namespace FenraTro
                         g.Skin.BakeMesh(baked, false); baked.RecalculateBounds(); Vector3[] v = baked.vertices;
                         // Any NaN or infinite x, or any vertex more than 4 m from the skin origin,
                         // counts as broken skinning.
-                        if (v.Any(x => float.IsNaN(x.x) || float.IsInfinity(x.x) || x.magnitude > 4)) throw new InvalidOperationException("Invalid skin output: " + g.Data.name + " / " + pose);
+                        if (v.Any(p => float.IsNaN(p.x) || float.IsInfinity(p.x) || p.magnitude > 4)) throw new InvalidOperationException("Invalid skin output: " + g.Data.name + " / " + pose);
                         // Idle has no earlier sample, so it reports 0. Walk must move some vertex
                         // by at least 1 mm from idle.
-                        float motionDistance = idle.TryGetValue(g.Data.name, out Vector3[] previous) ? v.Select((x, i) => Vector3.Distance(x, previous[i])).Max() : 0;
+                        float motionDistance = idle.TryGetValue(g.Data.name, out Vector3[] previous) ? v.Select((p, i) => Vector3.Distance(p, previous[i])).Max() : 0;
                         if (pose == "idle") idle[g.Data.name] = v;
                         if (pose == "moving walk" && motionDistance < .001f) { result = new { running = false, ok = false, kind = "poses", stage = pose, garment = g.Data.name, delta = motionDistance }; yield break; }
                         // Lists the 16 most-moved vertices among those whose rest position is high
                         // (y > 1.3), wide (|x| > 0.3) or low (y < 0.6). The label checks height
                         // first, so a vertex at x 0.4, y 1.4 is labelled shoulder/collar.
                         var probes = pose == "idle" ? null : Enumerable.Range(0, v.Length).OrderByDescending(i => Vector3.Distance(v[i], idle[g.Data.name][i])).Where(i => g.Data.positions[i * 3 + 1] > 1.3f || g.Data.positions[i * 3 + 1] < .6f || Mathf.Abs(g.Data.positions[i * 3]) > .3f).Take(16).Select(i => new { vertex = i, region = g.Data.positions[i * 3 + 1] > 1.3f ? "shoulder/collar" : Mathf.Abs(g.Data.positions[i * 3]) > .3f ? "arm/cuff" : "skirt/hem", restMetres = new[] { g.Data.positions[i * 3], g.Data.positions[i * 3 + 1], g.Data.positions[i * 3 + 2] }, posedMetres = V(v[i]), motionFromIdle = Vector3.Distance(v[i], idle[g.Data.name][i]) }).ToArray();
-                        var landmarks = EddaWardrobeFixtures.landmarks.Select(point =>
+                        var landmarks = Landmarks.Select(point =>
                         {
                             // Nearest rest vertex to each landmark, found by a full scan of the
                             // mesh for every landmark, garment and pose.
@@ -282,7 +282,7 @@ namespace FenraTro
             if (view != null && view.GetZDO() != null) { busy = false; throw new InvalidOperationException("Refuse to change network-backed equipment during visual-only testing."); }
             // Saved item hashes, variant and qualities are written back in the finally block, on
             // both success and failure.
-            int left = Int(vis, "m_leftItem"), right = Int(vis, "m_rightItem"), variant = Int(vis, "m_leftItemVariant"), lq = Int(vis, "m_leftItemQuality"), rq = Int(vis, "m_rightItemQuality"), chest = Int(vis, "m_chestItem"), legs = Int(vis, "m_legItem");
+            int left = IntField(vis, "m_leftItem"), right = IntField(vis, "m_rightItem"), variant = IntField(vis, "m_leftItemVariant"), leftQuality = IntField(vis, "m_leftItemQuality"), rightQuality = IntField(vis, "m_rightItemQuality"), chest = IntField(vis, "m_chestItem"), legs = IntField(vis, "m_legItem");
             var passed = new List<string>();
             try
             {
@@ -294,7 +294,7 @@ namespace FenraTro
                 passed.Add("actual native Torch occupies left-hand socket and hides the cosmetic ledger");
                 // The left hand gets its saved item back before the axe goes into the right, so
                 // the ledger check sees a free left hand.
-                vis.SetLeftItem(left, variant, lq); vis.SetRightItem("AxeFlint".GetStableHashCode(), 1); AccessTools.Method(typeof(VisEquipment), "UpdateEquipmentVisuals").Invoke(vis, null);
+                vis.SetLeftItem(left, variant, leftQuality); vis.SetRightItem("AxeFlint".GetStableHashCode(), 1); AccessTools.Method(typeof(VisEquipment), "UpdateEquipmentVisuals").Invoke(vis, null);
                 yield return null; yield return null;
                 GameObject held = (GameObject)AccessTools.Field(typeof(VisEquipment), "m_rightItemInstance").GetValue(vis);
                 if (held == null || !ledger.Ledger.activeSelf) { result = new { running = false, ok = false, kind = "equipment", stage = "native AxeFlint and returned ledger", axe = held != null, ledger = ledger.Ledger.activeSelf }; yield break; }
@@ -303,11 +303,11 @@ namespace FenraTro
                 { result = new { running = true, holding = "native AxeFlint and ledger" }; float end = Time.realtimeSinceStartup + 45; while (!release && Time.realtimeSinceStartup < end) yield return null; }
                 // Chest and leg hashes must match what was read before the test, showing the
                 // wardrobe never wrote them.
-                if (Int(vis, "m_chestItem") != chest || Int(vis, "m_legItem") != legs) throw new InvalidOperationException("Wardrobe altered native equipment state.");
+                if (IntField(vis, "m_chestItem") != chest || IntField(vis, "m_legItem") != legs) throw new InvalidOperationException("Wardrobe altered native equipment state.");
                 passed.Add("native chest/leg equipment hashes retained under the reversible visual override");
                 result = new { running = false, ok = true, fixtureOnly = true, kind = "equipment", passed, note = "Real native item graphics/socket occupancy on a stripped NPC visual; not earned inventory, combat/tool use or completed grip/clipping approval." };
             }
-            finally { vis.SetLeftItem(left, variant, lq); vis.SetRightItem(right, rq); AccessTools.Method(typeof(VisEquipment), "UpdateEquipmentVisuals").Invoke(vis, null); busy = false; hold = null; }
+            finally { vis.SetLeftItem(left, variant, leftQuality); vis.SetRightItem(right, rightQuality); AccessTools.Method(typeof(VisEquipment), "UpdateEquipmentVisuals").Invoke(vis, null); busy = false; hold = null; }
         }
 
         private static IEnumerator Lifecycle()
@@ -325,7 +325,7 @@ namespace FenraTro
                 EddaWardrobe.Layers = 4; outfit.SetLayers(4);
                 Mesh original = body.sharedMesh;
                 Material[] materials = body.sharedMaterials;
-                int originals = body.sharedMesh.triangles.Length;
+                int originalIndexCount = body.sharedMesh.triangles.Length;
                 if (body.sharedMesh.name == "RB_EddaCoveredBody" || !outfit.Underlayer.Restored)
                     throw new InvalidOperationException("Wrap-only did not restore the original native body/attachment visibility.");
                 passed.Add("wrap-only restores native body/materials and leather underlayer");
@@ -341,7 +341,7 @@ namespace FenraTro
                 EddaWardrobe.Enabled.Value = false; EddaWardrobe.Clear(); yield return null; yield return null;
                 // Compares references, not copies. The body must get back the exact mesh and
                 // material objects captured above.
-                if (body.sharedMesh != original || !body.sharedMaterials.SequenceEqual(materials) || body.sharedMesh.triangles.Length != originals || visual.GetComponentInChildren<EddaWardrobeMarker>(true) != null)
+                if (body.sharedMesh != original || !body.sharedMaterials.SequenceEqual(materials) || body.sharedMesh.triangles.Length != originalIndexCount || visual.GetComponentInChildren<EddaWardrobeMarker>(true) != null)
                     throw new InvalidOperationException("Native body/material references were not restored on disable.");
                 passed.Add("disable removes every wardrobe renderer and restores exact native body/material references");
                 EddaWardrobe.Layers = 7; EddaWardrobe.Enabled.Value = true; EddaWardrobe.Tick(); yield return null;
@@ -364,10 +364,10 @@ namespace FenraTro
         internal static object Review(float angle)
         {
             Lab(); NpcComponent e = NpcVisuals.Edda();
-            Transform skeleton = NpcVisuals.Visual(e).GetComponentInChildren<Animator>(true).GetBoneTransform(HumanBodyBones.Hips);
+            Transform hips = NpcVisuals.Visual(e).GetComponentInChildren<Animator>(true).GetBoneTransform(HumanBodyBones.Hips);
             // Yaw follows the hips bone, not the root, so angle 0 puts the camera in front of the
             // body as currently posed.
-            Quaternion facing = Quaternion.Euler(0, skeleton.eulerAngles.y + angle, 0);
+            Quaternion facing = Quaternion.Euler(0, hips.eulerAngles.y + angle, 0);
             // 3.7 m out along the rotated forward axis, 1.05 m up, aiming at a point 0.95 m above
             // the root.
             Vector3 position = e.transform.position + facing * new Vector3(0, 1.05f, 3.7f);
@@ -383,7 +383,7 @@ namespace FenraTro
             AccessTools.Field(typeof(GameCamera), "m_freeFlyPitch").SetValue(cam, rotation.eulerAngles.x);
             return new { angle, at = V(position) };
         }
-        private static readonly (string, Vector3)[] landmarks = {
+        private static readonly (string, Vector3)[] Landmarks = {
             ("left shoulder", new Vector3(-.20f, 1.52f, -.06f)), ("right shoulder", new Vector3(.20f, 1.52f, -.06f)),
             ("front collar", new Vector3(0, 1.55f, .08f)), ("back collar", new Vector3(0, 1.57f, -.08f)),
             ("left cuff", new Vector3(-.52f, 1.07f, -.058f)), ("right cuff", new Vector3(.52f, 1.07f, -.058f)),

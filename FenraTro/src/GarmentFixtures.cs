@@ -291,9 +291,9 @@ namespace FenraTro
         internal static object Review(bool back = false)
         {
             var npc = Yrsa(); var cam = GameCamera.instance;
-            var body = NpcVisuals.Visual(npc).GetComponentInChildren<UnityEngine.Animator>(true).GetBoneTransform(UnityEngine.HumanBodyBones.Hips);
+            var hips = NpcVisuals.Visual(npc).GetComponentInChildren<UnityEngine.Animator>(true).GetBoneTransform(UnityEngine.HumanBodyBones.Hips);
             // Uses only the hips' yaw, so the camera stays level when the body leans.
-            var aligned = UnityEngine.Quaternion.Euler(0, body.eulerAngles.y, 0);
+            var aligned = UnityEngine.Quaternion.Euler(0, hips.eulerAngles.y, 0);
             // Front view is (0.5, 1.5, 2.6) and back view is (0.4, 1.5, -2.6), both in the
             // hips-yaw frame around the NPC root.
             var pos = npc.transform.position + aligned * new UnityEngine.Vector3(back ? .4f : .5f, 1.5f, back ? -2.6f : 2.6f);

@@ -206,9 +206,9 @@ namespace FenraTro
         {
             // Cached per file name. Cached textures are shared between garments and freed only by
             // Dispose, not by BoundGarment.
-            if (textures.TryGetValue(file, out Texture2D txt)) return txt;
+            if (textures.TryGetValue(file, out Texture2D texture)) return texture;
             // The 2x2 size is a placeholder. LoadImage replaces it with the decoded size.
-            txt = new Texture2D(2, 2, TextureFormat.RGBA32, false, false)
+            texture = new Texture2D(2, 2, TextureFormat.RGBA32, false, false)
             {
                 name = file,
                 filterMode = FilterMode.Point,
@@ -225,19 +225,19 @@ namespace FenraTro
                     // upload.
                     if (!(bool)AccessTools.Method(typeof(ImageConversion), "LoadImage",
                         new Type[] { typeof(Texture2D), typeof(byte[]), typeof(bool) })
-                        .Invoke(null, new object[] { txt, m.ToArray(), false }))
+                        .Invoke(null, new object[] { texture, m.ToArray(), false }))
                     {
                         throw new System.IO.InvalidDataException("Albedo decode failed.");
                     }
                 }
                 // A texture is cached only after a successful decode. A failure leaves no entry,
                 // so a later call tries again.
-                textures.Add(file, txt);
-                return txt;
+                textures.Add(file, texture);
+                return texture;
             }
             catch
             {
-                UnityEngine.Object.Destroy(txt);
+                UnityEngine.Object.Destroy(texture);
                 throw;
             }
         }

@@ -88,9 +88,9 @@ internal static class SkinnedGarments {
   if(YrsaEnabled?.Value!=true||!Plugin.TestWorld){Clear();return;}
   if(failed||ZNetScene.instance==null)return;
   try{
-   foreach(var n in LoadedNpcs.All.Where(n=>n && n.isActiveAndEnabled && n.GetComponent<ZNetView>()?.GetZDO()?.GetString("tsn_profile","")=="rb_yrsa")){
+   foreach(var npc in LoadedNpcs.All.Where(n=>n && n.isActiveAndEnabled && n.GetComponent<ZNetView>()?.GetZDO()?.GetString("tsn_profile","")=="rb_yrsa")){
     // A marker, even an inactive one, means this visual already has a mantle.
-    var visual=NpcVisuals.Visual(n); if(visual==null||visual.GetComponentInChildren<YrsaMantleMarker>(true)!=null)continue;
+    var visual=NpcVisuals.Visual(npc); if(visual==null||visual.GetComponentInChildren<YrsaMantleMarker>(true)!=null)continue;
     // SingleOrDefault throws if several renderers are named "body", and the catch below then
     // disables the mantle.
     var body=visual.GetComponentsInChildren<SkinnedMeshRenderer>(true).SingleOrDefault(r=>r.name=="body"&&r.sharedMesh!=null&&r.bones.Length==r.sharedMesh.bindposes.Length); if(body==null)continue;

@@ -2,7 +2,6 @@ using BepInEx.Bootstrap;
 using HarmonyLib;
 using System;
 using System.Linq;
-using System.Reflection;
 using TravsServerNPCs.Npc;
 using TravsServerNPCs.Server;
 using UnityEngine;
@@ -19,8 +18,7 @@ internal static class TravBridge
 
     internal static object Call(Type type, string name, params object[] args)
     {
-        MethodInfo target = AccessTools.Method(type, name);
-        return target.Invoke(null, args);
+        return AccessTools.Method(type, name).Invoke(null, args);
     }
 
     internal static object Context()

@@ -133,16 +133,16 @@ namespace FenraTro.Wardrobes
                 totals.TryGetValue(bone, out float old);
                 totals[bone] = old + value;
             }
-            void Add3(BoneWeight weight, float portion)
+            void AddCorner(BoneWeight weight, float portion)
             {
                 Add(weight.boneIndex0, weight.weight0 * portion);
                 Add(weight.boneIndex1, weight.weight1 * portion);
                 Add(weight.boneIndex2, weight.weight2 * portion);
                 Add(weight.boneIndex3, weight.weight3 * portion);
             }
-            Add3(source[triangle.A], bary.x);
-            Add3(source[triangle.B], bary.y);
-            Add3(source[triangle.C], bary.z);
+            AddCorner(source[triangle.A], bary.x);
+            AddCorner(source[triangle.B], bary.y);
+            AddCorner(source[triangle.C], bary.z);
             // Only the four heaviest bones survive, renormalised. For totals 0.4, 0.3, 0.2, 0.05,
             // 0.05, the kept four sum to 0.95, so the first becomes about 0.42.
             var best = totals.OrderByDescending(bone => bone.Value).Take(4).ToList();
