@@ -65,7 +65,7 @@ internal static class CampaignOffers
         PlayerStateView player = Player;
         if (configValue == null || player == null) return Array.Empty<int>();
         ConditionContext conditions = (ConditionContext)Conditions.Invoke(null, null);
-        var ids = new List<int>();
+        var indices = new List<int>();
         // Returns indices into view.Pages, not quest ids.
         for (int i = 0; i < view.Pages.Length; i++)
         {
@@ -76,9 +76,9 @@ internal static class CampaignOffers
             if (player.IsActive(page.Id) || player.IsDone(page.Id)
                 || def != null && WorldAllows(view, page.Id)
                 && QuestRules.Availability(def, player, conditions.HasKey, DateTime.UtcNow) == null)
-                ids.Add(i);
+                indices.Add(i);
         }
-        return ids.ToArray();
+        return indices.ToArray();
     }
 
     // The public client already owns these reflection-backed views; Campaign

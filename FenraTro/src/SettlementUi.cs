@@ -81,7 +81,7 @@ namespace FenraTro
         private int tab, page, selected = 0;
         private int[] visiblePages = Array.Empty<int>();
         private string selectedCrew;
-        private string key, pendingGrove;
+        private string notesKey, pendingGrove;
         private Player noteOwner;
         private bool wasInventoryOpen, loadingNotes;
         private float refreshAt;
@@ -118,7 +118,7 @@ namespace FenraTro
             // dies or changes, or the world changes, so that notes are never written under another
             // world's key.
             if (Opened &&
-                (player.IsDead() || player != noteOwner || key != NotebookModel.NotesKey(ZNet.instance.GetWorldUID())))
+                (player.IsDead() || player != noteOwner || notesKey != NotebookModel.NotesKey(ZNet.instance.GetWorldUID())))
                 Close();
 
             // The shortcut is ignored while chat, the console or a text box has focus, so typing
@@ -214,7 +214,7 @@ namespace FenraTro
                 return;
             }
             noteOwner = Player.m_localPlayer;
-            key = NotebookModel.NotesKey(ZNet.instance.GetWorldUID());
+            notesKey = NotebookModel.NotesKey(ZNet.instance.GetWorldUID());
             // Records whether the inventory was already open, so Close can restore that state.
             wasInventoryOpen = InventoryGui.IsVisible();
             InventoryGui.instance.Show(null, 1);
@@ -286,13 +286,13 @@ namespace FenraTro
                 // This guard stops the loading of saved text from counting as an edit. Edits go
                 // into the character's custom data at once but reach disk only through SaveNotes.
                 if (loadingNotes || noteOwner == null) return;
-                noteOwner.m_customData[key] = NotebookModel.LimitNotes(value);
+                noteOwner.m_customData[notesKey] = NotebookModel.LimitNotes(value);
                 notesStatus.text = "Notes updated — Save or close the notebook to keep them.";
             });
             notesStatus = Label(book, "", 17, new Vector2(170, -205), 575, 45, Muted);
             // The flag is set around the assignment so onValueChanged ignores it.
             loadingNotes = true;
-            notes.text = noteOwner.m_customData.TryGetValue(key, out string notesText) ?
+            notes.text = noteOwner.m_customData.TryGetValue(notesKey, out string notesText) ?
                 NotebookModel.LimitNotes(notesText) : "";
             loadingNotes = false;
             Button(book, "Save notes", new Vector2(170, -270), 175, 36, SaveNotes).gameObject.name = "RB Save notes";
@@ -337,7 +337,7 @@ namespace FenraTro
             Button(book, "Operating stores", new Vector2(315, -283), 220, 40, delegate { page = 4; Refresh(); })
                 .gameObject.name = "RB Stores shortcut";
             Button(book, "Record bunkhouse repairs", new Vector2(-330, 165), 305, 44,
-                delegate { TownSquareNetwork.Request(4); Refresh(); }).gameObject.name = "RB B04 furnishings";
+                delegate { TownSquareNetwork.Request(BunkhouseConstruction.RegisterFurnishingsAction); Refresh(); }).gameObject.name = "RB B04 furnishings";
             Button(book, "Show square boundary", new Vector2(-330, 111), 305, 44, delegate
             {
                 outline.ToggleSquare();
@@ -376,7 +376,7 @@ namespace FenraTro
             {
                 loadingNotes = true;
                 // Notes are reloaded on each visit to the tab, under the load guard.
-                notes.text = noteOwner.m_customData.TryGetValue(key, out string text) ?
+                notes.text = noteOwner.m_customData.TryGetValue(notesKey, out string text) ?
                     NotebookModel.LimitNotes(text) : "";
                 loadingNotes = false;
                 notesStatus.text = "Private notes for this character in this world.";
@@ -406,11 +406,11 @@ namespace FenraTro
             Vector3 position = Player.m_localPlayer.transform.position;
             // Camera yaw is null when there is no game camera, and the hint helpers receive it
             // that way.
-            float? camera = GameCamera.instance != null ?
+            float? heading = GameCamera.instance != null ?
                 GameCamera.instance.transform.eulerAngles.y : (float?)null;
-            string hint = guideSpeaker ? arrivalGuide.Hint(position, camera) : "";
+            string hint = guideSpeaker ? arrivalGuide.Hint(position, heading) : "";
             if (hint.Length == 0)
-                hint = NotebookModel.LandingBearing(camp.X - position.x, camp.Z - position.z, camera);
+                hint = NotebookModel.LandingBearing(camp.X - position.x, camp.Z - position.z, heading);
             // Returns either an empty string or the hint after a blank line, so callers can append
             // the result directly.
             return hint.Length == 0 ? "" : "\n\n" + hint;
@@ -423,10 +423,10 @@ namespace FenraTro
             if (bunkhouse == null)
                 return "Bring Wood, Stone or Coal to the landing. In Town, choose a bunkhouse contribution to survey the plot.";
             Vector3 position = Player.m_localPlayer.transform.position;
-            float? camera = GameCamera.instance != null ?
+            float? heading = GameCamera.instance != null ?
                 GameCamera.instance.transform.eulerAngles.y : (float?)null;
             return NotebookModel.BunkhouseBearing(
-                bunkhouse.X - position.x, bunkhouse.Z - position.z, camera);
+                bunkhouse.X - position.x, bunkhouse.Z - position.z, heading);
         }
 
         private void Refresh()
@@ -525,7 +525,7 @@ namespace FenraTro
                                 "\n\nGold dashes mark the 12 × 12 m square. Blue dashes mark the 4 × 4 m cart entrance to the south. Stand at the centre within 100 m of the landing or 60 m of the bunkhouse. Choose Survey here to stake this site." :
                                 "\n\nGold dashes mark the 12 × 12 m square. Blue dashes mark the 4 × 4 m cart entrance to the south. Ask Edda for the survey. Then stand at the centre of your chosen site and select Survey here.";
                 }
-                if (page == 0 && TownSquareNetwork.RequestedAction == 4 &&
+                if (page == 0 && TownSquareNetwork.RequestedAction == BunkhouseConstruction.RegisterFurnishingsAction &&
                     !string.IsNullOrEmpty(TownSquareNetwork.Message))
                     details.text += "\n\n" + TownSquareNetwork.Message;
                 if (page == 0 && !string.IsNullOrEmpty(ClearingWatchNetwork.Message))
@@ -543,7 +543,7 @@ namespace FenraTro
                 if (page == 2 && StoryNetwork.View?.LodgeOpen == true)
                 {
                     details.text = "Visit the hiring apron beside Yrsa's lodge. Request a woodcutter here. New applicants meet you beside the repair bench inside. Speak to the applicant to pay " +
-                        750 + " Coins and hire.";
+                        HiringPolicy.Price + " Coins and hire.";
                     if (!string.IsNullOrEmpty(HiringNetwork.ReferralMessage))
                         details.text += "\n\n" + HiringNetwork.ReferralMessage;
                     footer.text = "Greenward guild lodge · Town projects 3 / 5";
@@ -562,8 +562,8 @@ namespace FenraTro
         {
             // While the lodge is open, its page shows only the referral button and no contribution
             // buttons.
-            bool thirdPage = tab == 2 && page == 2 && StoryNetwork.View?.LodgeOpen == true;
-            body.transform.Find("RB Lodge referral").gameObject.SetActive(thirdPage);
+            bool lodgeHiring = tab == 2 && page == 2 && StoryNetwork.View?.LodgeOpen == true;
+            body.transform.Find("RB Lodge referral").gameObject.SetActive(lodgeHiring);
             body.transform.Find("RB Stores shortcut").gameObject.SetActive(tab == 2 && page != 4);
             body.transform.Find("RB Square shortcut").gameObject.SetActive(tab == 2 && page != 3);
             var view = StoryNetwork.View;
@@ -587,12 +587,12 @@ namespace FenraTro
                 int actionIndex = n < TownActionOrder.Length ? TownActionOrder[n] : n;
                 // The action index decides the page: 0–8 on page 0, 9–10 on page 1, and Greenward
                 // actions on page 2.
-                int column = actionIndex < 9 ? 0 : actionIndex < 11 ? 1 : 2;
-                string item = TownPayment(actionIndex).Item1;
+                int actionPage = actionIndex < 9 ? 0 : actionIndex < 11 ? 1 : 2;
+                string project = TownPayment(actionIndex).Item1;
                 // A contribution button disappears once its project is built.
-                bool used = item != null && (view?.BuiltProjects?.Contains(item) ?? false);
+                bool built = project != null && (view?.BuiltProjects?.Contains(project) ?? false);
                 RectTransform button = (RectTransform)body.transform.Find("RB Town action " + (actionIndex));
-                bool visible = tab == 2 && page == column && !used && !thirdPage &&
+                bool visible = tab == 2 && page == actionPage && !built && !lodgeHiring &&
                     ActionAvailable(actionIndex, view);
                 button.gameObject.SetActive(visible);
                 // Visible buttons are packed from the top in display order, 51 apart. The repairs
@@ -754,8 +754,8 @@ namespace FenraTro
             // Saves only for the character and world the book was opened with, so no other profile
             // or world key is written.
             if (noteOwner == null || noteOwner != Player.m_localPlayer ||
-                ZNet.instance == null || key != NotebookModel.NotesKey(ZNet.instance.GetWorldUID())) return;
-            noteOwner.m_customData[key] = NotebookModel.LimitNotes(notes.text);
+                ZNet.instance == null || notesKey != NotebookModel.NotesKey(ZNet.instance.GetWorldUID())) return;
+            noteOwner.m_customData[notesKey] = NotebookModel.LimitNotes(notes.text);
             // The profile is written to disk, except while Diagnostics.Testing is set.
             if (Game.instance != null && !Diagnostics.Testing) Game.instance.SavePlayerProfile(false, false);
             notesStatus.text = "Notes saved.";

@@ -29,7 +29,7 @@ internal static class TownSquare
         // by the other object's half extents. With halfZ 3 the lane test spans dz −13 to −3.
         float dx = Mathf.Abs(at.x - square.X), dz = at.z - square.Z;
         return dx <= HalfSize + halfX && Mathf.Abs(dz) <= HalfSize + halfZ ||
-               dx <= LaneHalf + halfX && dz >= -(6f + LaneDepth) - halfZ && dz <= -6f + halfZ;
+               dx <= LaneHalf + halfX && dz >= -(HalfSize + LaneDepth) - halfZ && dz <= -HalfSize + halfZ;
     }
     /// <summary>
     /// Lazy candidate points. First come 42 points on a grid 8–20 m east of the square (west unless
@@ -53,25 +53,25 @@ internal static class TownSquare
 
     internal static string Status(ChapterRuntime chapter)
     {
-        var s = chapter.State.Square;
+        var square = chapter.State.Square;
         if (!StoryRules.Done(chapter.State.Story, "rb_01_arrivals")) return "Record the first arrival accounts with Edda.";
-        if (!s.Offered) return "Visit Edda and ask for the town square survey here. Any settler can help clear it.";
-        if (!s.Surveyed) return "Stand at the centre of a dry 12 × 12 m plot near the village. Leave four metres open on the south for carts, then select Survey here.";
-        if (s.Open) return "The square is open. Meet Edda at the north board, Sigrid to the west and Torvald to the east. The directory points to Brokk and Yrsa. The south lane is reserved for carts.";
-        return s.Inspection ?? "Walk to the square pin. Clear the marked site with axes, hoes and pickaxes, then inspect it.";
+        if (!square.Offered) return "Visit Edda and ask for the town square survey here. Any settler can help clear it.";
+        if (!square.Surveyed) return "Stand at the centre of a dry 12 × 12 m plot near the village. Leave four metres open on the south for carts, then select Survey here.";
+        if (square.Open) return "The square is open. Meet Edda at the north board, Sigrid to the west and Torvald to the east. The directory points to Brokk and Yrsa. The south lane is reserved for carts.";
+        return square.Inspection ?? "Walk to the square pin. Clear the marked site with axes, hoes and pickaxes, then inspect it.";
     }
 
     internal static string Act(object ctx, int action)
     {
         var chapter = ChapterRuntime.Current;
-        if (!StoryService.Position(ctx, out var player, out var peer) || chapter?.Ready != true) return "Wait for the settlement record.";
+        if (!StoryService.Position(ctx, out var position, out var peer) || chapter?.Ready != true) return "Wait for the settlement record.";
         // Furnishings are handled before the arrivals check.
-        if (action == 4) return BunkhouseConstruction.RegisterFurnishings(chapter, player, peer);
+        if (action == BunkhouseConstruction.RegisterFurnishingsAction) return BunkhouseConstruction.RegisterFurnishings(chapter, position, peer);
         var square = chapter.State.Square;
         if (!StoryRules.Done(chapter.State.Story, "rb_01_arrivals")) return Status(chapter);
-        if (square.Open && action == 3) return TownSquareSeating.Register(square, player, peer);
+        if (square.Open && action == TownSquareSeating.RegisterAction) return TownSquareSeating.Register(square, position, peer);
         // Once open, only seating registration acts. Before that, action 3 only reports status.
-        if (square.Open || action == 3) return Status(chapter);
+        if (square.Open || action == TownSquareSeating.RegisterAction) return Status(chapter);
         if (action == 0)
         {
             if (square.Offered) return Status(chapter);
@@ -82,7 +82,7 @@ internal static class TownSquare
         if (!square.Offered) return Status(chapter);
         if (action == 1 && !square.Surveyed)
         {
-            Vector3 centre = ConstructionOutline.Snap(player);
+            Vector3 centre = ConstructionOutline.Snap(position);
             // The site must lie within 100 m of the camp, or within 60 m of a surveyed bunkhouse.
             if (Utils.DistanceXZ(centre, chapter.Camp) > 100f &&
                 (chapter.State.B04?.HasPlot != true || Utils.DistanceXZ(centre, BunkhouseConstruction.Anchor(chapter.State.B04)) > 60f))
@@ -100,7 +100,7 @@ internal static class TownSquare
         if (!square.Surveyed) return Status(chapter);
         if (action == 1) return "The town has a surveyed site. Follow the town square pin.";
         // Inspection needs the player within 9 m horizontally of the centre.
-        if (action != 2 || Utils.DistanceXZ(player, Centre(square)) > 9f) return "Inspect the site from inside the square.";
+        if (action != 2 || Utils.DistanceXZ(position, Centre(square)) > 9f) return "Inspect the site from inside the square.";
         string refused = Inspect(chapter, Centre(square), true, out var remaining);
         if (refused != null || remaining.Count > 0)
         {
@@ -151,8 +151,8 @@ internal static class TownSquare
                         occupied = true;
                     continue;
                 }
-                Component owner = (Component)collider.GetComponentInParent<TreeBase>() ?? (Component)collider.GetComponentInParent<TreeLog>()
-                    ?? (Component)collider.GetComponentInParent<MineRock5>() ?? (Component)collider.GetComponentInParent<MineRock>()
+                Component owner = collider.GetComponentInParent<TreeBase>() ?? collider.GetComponentInParent<TreeLog>()
+                    ?? collider.GetComponentInParent<MineRock5>() ?? (Component)collider.GetComponentInParent<MineRock>()
                     ?? collider.GetComponentInParent<Destructible>();
                 // Only natural objects without a creator become marks for clearing. A player-built
                 // destructible falls through to the layer check.
@@ -272,8 +272,8 @@ internal static class TownSquare
         Vector3 delta = to - from;
         // Atan2(x, z) is measured clockwise from north. Rounding to 45° steps gives −4..4, and +8
         // mod 8 maps both ±4 to S. Delta (1, 0, −1) gives 135°, step 3, "SE".
-        int way = Mathf.RoundToInt(Mathf.Atan2(delta.x, delta.z) * Mathf.Rad2Deg / 45f);
-        return new[] { "N", "NE", "E", "SE", "S", "SW", "W", "NW" }[(way + 8) % 8] + " " + Mathf.RoundToInt(Utils.DistanceXZ(from, to)) + " m";
+        int step = Mathf.RoundToInt(Mathf.Atan2(delta.x, delta.z) * Mathf.Rad2Deg / 45f);
+        return new[] { "N", "NE", "E", "SE", "S", "SW", "W", "NW" }[(step + 8) % 8] + " " + Mathf.RoundToInt(Utils.DistanceXZ(from, to)) + " m";
     }
 
     private static string Finish(ChapterRuntime chapter, object ctx)
@@ -311,19 +311,19 @@ internal static class TownSquare
         // the trades sign.
         for (int i = 0; i < Meetings.Length; i++)
         {
-            var meeting = cast[Roles[i]];
+            var host = cast[Roles[i]];
             Vector2 place = Meetings[i];
             var point = Ground(centre + new Vector3(place.x, 0f, place.y));
             // The actor faces the centre at its own height, so it does not tilt.
             var yaw = Quaternion.LookRotation(new Vector3(centre.x, point.y, centre.z) - point);
             // The record is owned by this session before its position and rotation change.
-            meeting.SetOwner(ZDOMan.GetSessionID());
-            meeting.SetPosition(point); meeting.SetRotation(yaw);
+            host.SetOwner(ZDOMan.GetSessionID());
+            host.SetPosition(point); host.SetRotation(yaw);
             // A loaded actor is moved as well as its saved record.
-            if (ZNetScene.instance.FindInstance(meeting.m_uid) is { } visible) visible.transform.SetPositionAndRotation(point, yaw);
+            if (ZNetScene.instance.FindInstance(host.m_uid) is { } visible) visible.transform.SetPositionAndRotation(point, yaw);
             chapter.State.LandingPositions ??= new();
             chapter.State.LandingPositions[Roles[i]] = new[] { point.x, point.y, point.z };
-            AccessTools.Method(registry.GetType(), "Refresh").Invoke(registry, new object[] { meeting });
+            AccessTools.Method(registry.GetType(), "Refresh").Invoke(registry, new object[] { host });
         }
         TravBridge.Call(TravBridge.Host, "BroadcastNpcs");
         ContributionNetwork.SaveWorld();
@@ -345,23 +345,23 @@ internal static class TownSquare
         // Two trades signs make SingleOrDefault throw.
         var sign = saved.SingleOrDefault(z => z.GetString(Tag, "") == "trades_sign");
         if (sign == null) return;
-        var current = sign.GetString("rb_square_lettering", "");
+        var stored = sign.GetString("rb_square_lettering", "");
         // The trades sign is rewritten only while its text still equals the lettering this code
         // last stored.
-        if (sign.GetString(ZDOVars.s_text, "") != current) return; // A player's edit stays with its owner until restored.
-        var wood = "<color=white>" + TradeText(centre, Cast());
+        if (sign.GetString(ZDOVars.s_text, "") != stored) return; // A player's edit stays with its owner until restored.
+        var lettering = "<color=white>" + TradeText(centre, Cast());
         sign.SetOwner(ZDOMan.GetSessionID());
-        sign.Set(ZDOVars.s_text, wood);
-        sign.Set("rb_square_lettering", wood);
+        sign.Set(ZDOVars.s_text, lettering);
+        sign.Set("rb_square_lettering", lettering);
     }
 
     private static void PlaceBoard(Dictionary<string, ZDO> saved, Vector3 centre, string id, float x, float z, float yaw, string text, string author)
     {
         var point = Ground(centre + new Vector3(x, 0f, z));
-        var way = Quaternion.Euler(0f, yaw, 0f);
+        var facing = Quaternion.Euler(0f, yaw, 0f);
         // The post sits 0.94 m up. The sign sits 1.35 m up, 0.15 m in front along the facing.
-        PlacePart(saved, id + "_post", "wood_pole2", point + Vector3.up * 0.94f, way);
-        PlacePart(saved, id + "_sign", "sign", point + Vector3.up * 1.35f + way * Vector3.forward * 0.15f, way, text, author);
+        PlacePart(saved, id + "_post", "wood_pole2", point + Vector3.up * 0.94f, facing);
+        PlacePart(saved, id + "_sign", "sign", point + Vector3.up * 1.35f + facing * Vector3.forward * 0.15f, facing, text, author);
     }
 
     private static void PlacePart(Dictionary<string, ZDO> saved, string key, string prefab, Vector3 at, Quaternion rotation, string text = null, string author = null)

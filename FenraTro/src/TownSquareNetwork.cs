@@ -48,8 +48,8 @@ namespace FenraTro
             Dictionary<Vector3, string> current = new Dictionary<Vector3, string>();
             foreach (Vector3 place in TownSquare.Obstructions(position, out _).Take(12)) current[place] = "Square · clear obstruction";
             // x and z take only -6 and 6, the four corners of a 12 m square.
-            for (int x = -6; x <= 6; x += 12)
-                for (int z = -6; z <= 6; z += 12) current[position + new Vector3(x, 0f, z)] = "Square corner";
+            for (int x = -TownSquare.HalfSize; x <= TownSquare.HalfSize; x += 12)
+                for (int z = -TownSquare.HalfSize; z <= TownSquare.HalfSize; z += 12) current[position + new Vector3(x, 0f, z)] = "Square corner";
             // Vector3.back is -Z, so this marks 10 m south of the centre.
             current[position + Vector3.back * 10f] = "4 m cart approach";
             // Pins are keyed by exact position; a moved obstruction gets a new pin and the old one
@@ -71,7 +71,7 @@ namespace FenraTro
         /// <summary>
         /// Action 3 is bench registration, the same value as TownSquareSeating.RegisterAction.
         /// </summary>
-        internal static bool CheckingSeats => RequestedAction == 3;
+        internal static bool CheckingSeats => RequestedAction == TownSquareSeating.RegisterAction;
         internal static string Message;
         private static long ServerPeer => (long)AccessTools.Method(typeof(ZRoutedRpc), "GetServerPeerID").Invoke(ZRoutedRpc.instance, null);
         internal static void Register() => rpc = NetworkManager.Instance.AddRPC("RB_TownSquare_v1", Receive, Reply);
@@ -251,16 +251,16 @@ namespace FenraTro
                 float grade = Mathf.RoundToInt(centreHeight);
                 if (grade < 31f) continue; // never invite a heightmap change at or below the water line
                 float score = 0f;
-                bool wide = true;
+                bool withinGrade = true;
                 foreach (Vector3 s in Samples(origin, lodge))
                 {
-                    if (!ZoneSystem.instance.GetGroundHeight(s, out float h) || h < 31f || Mathf.Abs(h - grade) > 2.5f) { wide = false; break; }
+                    if (!ZoneSystem.instance.GetGroundHeight(s, out float h) || h < 31f || Mathf.Abs(h - grade) > 2.5f) { withinGrade = false; break; }
                     // Only height beyond 0.5 m from grade adds work; a sample 1.2 m off adds 0.7.
                     score += Mathf.Max(0f, Mathf.Abs(h - grade) - 0.5f);
                 }
                 // Plots no better than the current best skip the collider check; ties keep the
                 // earlier plot.
-                if (!wide || score >= bestScore) continue;
+                if (!withinGrade || score >= bestScore) continue;
                 Vector3 candidateEntry = centre;
                 candidateEntry.y = grade + 1.5f;
                 if (!CanClear(candidateEntry, lodge, out int clearWork)) continue;
@@ -286,21 +286,21 @@ namespace FenraTro
             // A set, so a tree or rock with several colliders counts once.
             HashSet<Component> objects = new HashSet<Component>();
             count = 0;
-            Vector3 entrance = new Vector3(lodge ? 7 : 5, 5f, lodge ? 8 : 7);
-            foreach (Collider nearby in ConstructionClearing.Overlap(centre, entrance))
+            Vector3 half = new Vector3(lodge ? 7 : 5, 5f, lodge ? 8 : 7);
+            foreach (Collider collider in ConstructionClearing.Overlap(centre, half))
             {
-                if (nearby.GetComponentInParent<Heightmap>() || nearby.GetComponentInParent<Character>() || nearby.GetComponentInParent<ItemDrop>()) continue;
+                if (collider.GetComponentInParent<Heightmap>() || collider.GetComponentInParent<Character>() || collider.GetComponentInParent<ItemDrop>()) continue;
                 // Any building piece, or any networked object with a recorded creator, rejects the
                 // plot rather than being cleared.
-                if (nearby.GetComponentInParent<Piece>()) return false;
-                ZNetView view = nearby.GetComponentInParent<ZNetView>();
+                if (collider.GetComponentInParent<Piece>()) return false;
+                ZNetView view = collider.GetComponentInParent<ZNetView>();
                 if (view && (view.GetZDO()?.GetLong(ZDOVars.s_creator, 0L) ?? 0L) != 0L) return false;
-                Component resource = (Component)nearby.GetComponentInParent<TreeBase>() ?? nearby.GetComponentInParent<TreeLog>() ?? nearby.GetComponentInParent<MineRock>() ?? (Component)nearby.GetComponentInParent<MineRock5>() ?? nearby.GetComponentInParent<Destructible>();
+                Component resource = collider.GetComponentInParent<TreeBase>() ?? collider.GetComponentInParent<TreeLog>() ?? collider.GetComponentInParent<MineRock>() ?? (Component)collider.GetComponentInParent<MineRock5>() ?? collider.GetComponentInParent<Destructible>();
                 if (resource) objects.Add(resource);
                 // Never remove an enclosing cave/settlement/terrain component to make space.
                 else
                 {
-                    string layer = LayerMask.LayerToName(nearby.gameObject.layer);
+                    string layer = LayerMask.LayerToName(collider.gameObject.layer);
                     // Colliders on these layers that are not removable resources block the plot.
                     if (layer == "Default" || layer == "static_solid" || layer == "Default_small" || layer == "blocker") return false;
                 }
@@ -334,10 +334,10 @@ namespace FenraTro
                 highest = Mathf.Max(highest, h);
             }
             if (prepared < total) { state.Problem = $"Level the footprint to {state.GradeTarget:0} m. {prepared}/{total} points ready. {(worstSigned > 0f ? "Lower" : "Raise")} the soil at X {worstPoint.x:0}, Z {worstPoint.z:0}."; return false; }
-            Vector3 entrance = lodge ? origin : origin + Vector3.right, visitor = entrance;
-            visitor.y = state.GradeTarget + 1.5f;
+            Vector3 centre = lodge ? origin : origin + Vector3.right, entry = centre;
+            entry.y = state.GradeTarget + 1.5f;
             // Unlike Reserve, which only costs resources, this demands that none remain.
-            if (!CanClear(visitor, lodge, out int work) || work > 0)
+            if (!CanClear(entry, lodge, out int work) || work > 0)
             {
                 state.Problem = "Clear the natural obstructions and keep the complete footprint and entrance free before donating.";
                 return false;
