@@ -112,8 +112,8 @@ internal static class ChapterFixtures
 		Player player = Player.m_localPlayer;
 		object ctx = TravBridge.Context()!;
 		string playerId = (string)AccessTools.Field(ctx.GetType(), "PlayerId").GetValue(ctx)!;
-		object stateHost = AccessTools.Property(TravBridge.Host!, "Store").GetValue(null, null)!;
-		object storeData = AccessTools.Property(stateHost.GetType(), "Data").GetValue(stateHost, null)!;
+		object store = AccessTools.Property(TravBridge.Host!, "Store").GetValue(null, null)!;
+		object storeData = AccessTools.Property(store.GetType(), "Data").GetValue(store, null)!;
 		// Both the store and the context are pointed at a copy of the player's data; the original
 		// is put back at cleanup.
 		System.Collections.IDictionary playersByName = (System.Collections.IDictionary)AccessTools.Field(storeData.GetType(), "Players").GetValue(storeData)!;
@@ -207,23 +207,23 @@ internal static class ChapterFixtures
 			foreach (string witness in new[] { "rb_sigrid", "rb_torvald" }) { NpcComponent npc = WitnessNpc(witness); player.transform.position = npc.transform.position + Vector3.forward * 2f; TravBridge.Call(Service, "Event", new object[] { ctx, new TravsServerNPCs.Shared.QuestEventRequest { Kind = "talk", Target = witness, Amount = 1 } }); }
 			Check(Progress("rb_01_arrivals"), "both arrival accounts unlock chapter");
 			Accept("rb_02_roof");
-			int beforeFuzz = player.GetInventory().CountItems("$item_wood", -1, true);
+			int woodBefore = player.GetInventory().CountItems("$item_wood", -1, true);
 			if (!continuation)
 			{
 				Check(!Progress("rb_02_roof"), "unfunded project blocks reward");
 				for (int i = 0; i < 8; i++) chapter.Contribute("bunkhouse", "Wood");
 				for (int i = 0; i < 7; i++) chapter.Contribute("bunkhouse", "Stone");
 				chapter.Contribute("bunkhouse", "Coal"); Settle();
-				Check(beforeFuzz - player.GetInventory().CountItems("$item_wood", -1, true) == 385 && ChapterRules.Complete(chapter.State, "bunkhouse"), "B04 debits exact native materials and builds before quest completion");
+				Check(woodBefore - player.GetInventory().CountItems("$item_wood", -1, true) == 385 && ChapterRules.Complete(chapter.State, "bunkhouse"), "B04 debits exact native materials and builds before quest completion");
 			}
 			else
 			{
 				Check(BunkhouseConstruction.Objective(chapter.State), "completed B04 remains available for the rest of Chapter I");
 			}
-			beforeFuzz = player.GetInventory().CountItems("$item_wood", -1, true);
+			woodBefore = player.GetInventory().CountItems("$item_wood", -1, true);
 			chapter.Contribute("bunkhouse", "Wood");
 			// Contributing to a funded project must leave the Wood count unchanged.
-			Check(beforeFuzz == player.GetInventory().CountItems("$item_wood", -1, true), "funded project cannot charge again");
+			Check(woodBefore == player.GetInventory().CountItems("$item_wood", -1, true), "funded project cannot charge again");
 			Check(Progress("rb_02_roof"), "bunkhouse quest completes");
 			Accept("rb_03_charter");
 			NpcComponent yrsa = UnityEngine.Object.FindObjectsByType<NpcComponent>(FindObjectsSortMode.None).First(n => n.GetComponent<ZNetView>().GetZDO().GetString("tsn_profile", "") == "rb_yrsa");
@@ -259,8 +259,8 @@ internal static class ChapterFixtures
 			Check(Plugin.TryHire(worker, player, false, out _), "charter, commission and veteran purse hire a specialist");
 			// The banner nearest the camp becomes the worker's base.
 			Component banner = UnityEngine.Object.FindObjectsByType(AccessTools.TypeByName("ValheimNpc.SettlementBanner")!, FindObjectsSortMode.None).OfType<Component>().OrderBy(Away).First();
-			ZNetView bannerZ = banner.GetComponent<ZNetView>();
-			ChapterRuntime.Call(worker, "RPC_SetBase", ZDOMan.GetSessionID(), player.GetPlayerID(), bannerZ.GetZDO().m_uid, banner.transform.position, "Boughhaven fixture");
+			ZNetView bannerView = banner.GetComponent<ZNetView>();
+			ChapterRuntime.Call(worker, "RPC_SetBase", ZDOMan.GetSessionID(), player.GetPlayerID(), bannerView.GetZDO().m_uid, banner.transform.position, "Boughhaven fixture");
 			Bed bed;
 			if (continuation)
 			{
@@ -296,9 +296,9 @@ internal static class ChapterFixtures
 			Check(actors.Count == 1 && Utils.GetPrefabName(actors[0].gameObject) == "Greydwarf", "watch advances to greydwarf only after deaths"); Defeat(ref actors);
 			Check(chapter.Objective("rb_06_marks") && Progress("rb_06_marks"), "completed watch unlocks grove story");
 			Accept("rb_07_grove"); chapter.ChooseGrove("preserve"); Check(chapter.Objective("rb_07_grove"), "protecting grove is a complete early-game branch");
-			beforeFuzz = player.GetInventory().CountItems("$item_wood", -1, true);
+			woodBefore = player.GetInventory().CountItems("$item_wood", -1, true);
 			chapter.ChooseGrove("replant");
-			Check(beforeFuzz == player.GetInventory().CountItems("$item_wood", -1, true), "resolved grove cannot charge for second branch");
+			Check(woodBefore == player.GetInventory().CountItems("$item_wood", -1, true), "resolved grove cannot charge for second branch");
 			// The grove fields are cleared so replanting is tested from an unresolved grove.
 			chapter.State.Grove.Remove(player.GetPlayerID()); chapter.State.Story.GroveBranch = null; chapter.State.Story.GrovePlants.Clear(); chapter.ChooseGrove("replant");
 			Check(!chapter.Objective("rb_07_grove"), "replanting requires actual new saplings");
@@ -312,9 +312,9 @@ internal static class ChapterFixtures
 			Check(!Progress("rb_08_hearth"), "finale blocks incomplete production and payroll");
 			// Drive the worker's actual assignment logic with a native log drop and native chest transfer on the fixture clock.
 			WorkerEvidence evidence = chapter.Evidence(worker); Check(evidence.Qualified, "qualified worker evidence retained");
-			TreeLog record = UnityEngine.Object.Instantiate(ZNetScene.instance.m_prefabs.First(p => string.Equals(p.name, "beech_log_half", StringComparison.OrdinalIgnoreCase)), chapter.Site + Vector3.forward * 4, Quaternion.identity).GetComponent<TreeLog>();
+			TreeLog treeLog = UnityEngine.Object.Instantiate(ZNetScene.instance.m_prefabs.First(p => string.Equals(p.name, "beech_log_half", StringComparison.OrdinalIgnoreCase)), chapter.Site + Vector3.forward * 4, Quaternion.identity).GetComponent<TreeLog>();
 			// The worker is set as attacker so the produced Wood is attributed to it.
-			HitData hit = new(); hit.SetAttacker(worker.Character); AccessTools.Method(typeof(TreeLog), "Destroy").Invoke(record, new object[] { hit, false });
+			HitData hit = new(); hit.SetAttacker(worker.Character); AccessTools.Method(typeof(TreeLog), "Destroy").Invoke(treeLog, new object[] { hit, false });
 			Check(evidence.ProducedBudget >= 10, "native log destruction attributes new Wood to the woodcutter");
 			Container chest = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), banner.transform.position + Vector3.forward * 3f, Quaternion.identity).GetComponent<Container>();
 			chest.GetComponent<Piece>().SetCreator(player.GetPlayerID(), default);
@@ -324,9 +324,9 @@ internal static class ChapterFixtures
 			Check(evidence.DepositedWood >= 10 && chest.GetInventory().CountItems("$item_wood", -1, true) >= 10, "native chest transfer credits only verified production");
 			// The paid day is set to the day before this one, so Today must exceed 1; for example,
 			// Today 5 records 4 as last paid and leaves one day owing.
-			int priorDay = (int)AccessTools.Method(typeof(VikingNpc), "Today").Invoke(null, null)!; Check(priorDay > 1, "test world has a payable prior day");
+			int today = (int)AccessTools.Method(typeof(VikingNpc), "Today").Invoke(null, null)!; Check(today > 1, "test world has a payable prior day");
 			int paidKey = (int)AccessTools.Field(typeof(VikingNpc), "PaidDayKey").GetValue(null)!;
-			worker.NetView.GetZDO().Set(paidKey, priorDay - 1);
+			worker.NetView.GetZDO().Set(paidKey, today - 1);
 			// Zeroing m_wageAt lets UpdateWages act on this call.
 			AccessTools.Field(typeof(VikingNpc), "m_wageAt").SetValue(worker, 0f);
 			int before = ((List<Container>)ChapterRuntime.Call(worker, "MyTreasury")).Sum(c => c.GetInventory().CountItems("$item_coins", -1, true));

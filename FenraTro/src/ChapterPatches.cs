@@ -42,10 +42,10 @@ namespace FenraTro
             }
             else if (!StoryService.Objective(ctx, q.Id)) { why = q.Id == "rb_08_hearth" ? "The town story is shared; Journeyman still requires your own qualified woodcutter to deposit 10 new Wood and receive wages." : "The shared objective is not finished. Check Notebook > Campaign / Town."; __result = false; return false; }
             if (q.Id == "rb_03_charter") StoryService.Credit(q.Id, StoryService.Key(ctx));
-            Vector3 pos; long zone;
-            // Personal credit is given only if the player's position resolves and the zone has
+            Vector3 pos; long owner;
+            // Personal credit is given only if the player's position resolves and the owner has
             // qualifying personal work.
-            if (q.Id == "rb_08_hearth" && StoryService.Position(ctx, out pos, out zone) && StoryRules.PersonalWork(runtime.State.Workers.Values, zone)) StoryService.Credit(q.Id, StoryService.Key(ctx));
+            if (q.Id == "rb_08_hearth" && StoryService.Position(ctx, out pos, out owner) && StoryRules.PersonalWork(runtime.State.Workers.Values, owner)) StoryService.Credit(q.Id, StoryService.Key(ctx));
             StoryService.UpdateProgress(ctx);
             // The original method receives the quest returned by ForTurnIn, not the one the caller
             // passed, because q is by ref.

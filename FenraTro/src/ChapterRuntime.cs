@@ -32,7 +32,7 @@ namespace FenraTro
         internal static object Call(ValheimNpc.VikingNpc npc, string name, params object[] args) =>
             AccessTools.Method(typeof(ValheimNpc.VikingNpc), name).Invoke(npc, args);
         internal static Inventory Bag(ValheimNpc.VikingNpc npc) =>
-            (Inventory)(((Container)AccessTools.Field(typeof(ValheimNpc.VikingNpc), "m_backpack").GetValue(npc)).GetInventory());
+            ((Container)AccessTools.Field(typeof(ValheimNpc.VikingNpc), "m_backpack").GetValue(npc)).GetInventory();
         internal static bool Active(string id) => TravBridge.Data()?.ActiveQuests.ContainsKey(id) ?? false;
         internal static bool Done(string id) => TravBridge.Data()?.CompletedQuests.ContainsKey(id) ?? false;
 
@@ -138,7 +138,7 @@ namespace FenraTro
                 // Rejects ledgers with an unknown schema or from another world. Any exception
                 // leaves State loaded with Error set. Tick then keeps it because the world id
                 // still matches, so recovery needs a reload.
-                if (State == null || State.Schema < 1 || State.Schema > 10 ||
+                if (State == null || State.Schema < 1 || State.Schema > ChapterState.CurrentSchema ||
                     State.World != identifier)
                     throw new InvalidDataException("Chapter state does not match this world.");
                 // Older ledgers may lack these sections; they are filled in before anything reads
@@ -163,9 +163,9 @@ namespace FenraTro
                 }
                 // The ledger is rewritten at the current schema at once, so the one-time
                 // migrations above do not repeat.
-                if (State.Schema < 10)
+                if (State.Schema < ChapterState.CurrentSchema)
                 {
-                    State.Schema = 10;
+                    State.Schema = ChapterState.CurrentSchema;
                     Save();
                 }
                 if (State.Setup)
@@ -305,9 +305,9 @@ namespace FenraTro
                     ? null : ((List<Container>)Call(worker, "MyTreasury")).FirstOrDefault();
                 if (treasury == null) throw new InvalidOperationException(
                     "The worker's settlement treasury is not available; restore the matched save.");
-                var wage = ObjectDB.instance.GetItemPrefab("Coins");
-                var coins = wage.GetComponent<ItemDrop>().m_itemData.Clone();
-                coins.m_dropPrefab = wage; coins.m_stack = transaction.Amount;
+                var coinPrefab = ObjectDB.instance.GetItemPrefab("Coins");
+                var coins = coinPrefab.GetComponent<ItemDrop>().m_itemData.Clone();
+                coins.m_dropPrefab = coinPrefab; coins.m_stack = transaction.Amount;
                 if (!treasury.GetInventory().AddItem(coins))
                     throw new InvalidOperationException("Treasury has no room; restore the matched save.");
                 State.TreasuryFunding.TryGetValue(transaction.Player, out var current);
@@ -426,10 +426,10 @@ namespace FenraTro
             if (treasuries == null || treasuries.Count == 0)
             { Plugin.Say(Player.m_localPlayer,
                 "Assign your woodcutter to a settlement with a treasury first."); return; }
-            var wage = ObjectDB.instance.GetItemPrefab("Coins");
+            var coinPrefab = ObjectDB.instance.GetItemPrefab("Coins");
             // Room is checked before coins leave the player, because Apply's own room check runs
             // only after the removal.
-            if (!treasuries[0].GetInventory().CanAddItem(wage.GetComponent<ItemDrop>().m_itemData, WorkerWorkplace.DailyWage))
+            if (!treasuries[0].GetInventory().CanAddItem(coinPrefab.GetComponent<ItemDrop>().m_itemData, WorkerWorkplace.DailyWage))
             { Plugin.Say(Player.m_localPlayer, "Make room in the treasury first."); return; }
             Spend("fund:treasury", "Coins", WorkerWorkplace.DailyWage);
         }
@@ -586,24 +586,24 @@ namespace FenraTro
                 {
                     var beast = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), a,
                         Quaternion.identity).GetComponent<Character>();
-                    var id = beast.GetComponent<ZNetView>().GetZDO();
+                    var zdo = beast.GetComponent<ZNetView>().GetZDO();
                     // Marked non-persistent so the creatures are not saved with the world. The
                     // rb_clearing_enemy tag lets CancelEncounter and the schema-8 purge in Load
                     // find them.
-                    id.Persistent = false; encounter.Add(beast); encounterIds.Add(id.m_uid);
-                    deaths[id.m_uid] = new WatchDeath();
-                    id.Set("rb_clearing_enemy", true);
-                    id.Set("rb_watch_run", watchId);
+                    zdo.Persistent = false; encounter.Add(beast); encounterIds.Add(zdo.m_uid);
+                    deaths[zdo.m_uid] = new WatchDeath();
+                    zdo.Set("rb_clearing_enemy", true);
+                    zdo.Set("rb_watch_run", watchId);
                     beast.SetLevel(1);
                     // Ownership passes to the simulating peer unless that peer is this server.
-                    if (StoryService.Field<long>(simulator, "Peer") != ZNet.GetUID()) id.SetOwner(StoryService.Field<long>(simulator, "Peer"));
+                    if (StoryService.Field<long>(simulator, "Peer") != ZNet.GetUID()) zdo.SetOwner(StoryService.Field<long>(simulator, "Peer"));
                     foreach (var peer in ZNet.instance.GetPeers())
                     {
                         // Peers within 32 m get the ZDO pushed at once. This is the same radius
                         // VisibleWave uses.
-                        var position = peer.IsReady() ? ZDOMan.instance.GetZDO(peer.m_characterID) : null;
-                        if (position != null && Vector3.Distance(position.GetPosition(), a) <= 32f)
-                            ZDOMan.instance.ForceSendZDO(peer.m_uid, id.m_uid);
+                        var peerCharacter = peer.IsReady() ? ZDOMan.instance.GetZDO(peer.m_characterID) : null;
+                        if (peerCharacter != null && Vector3.Distance(peerCharacter.GetPosition(), a) <= 32f)
+                            ZDOMan.instance.ForceSendZDO(peer.m_uid, zdo.m_uid);
                     }
                 }
                 return true;
@@ -662,17 +662,17 @@ namespace FenraTro
                 // The second wave is simulated by the first participant. If it cannot spawn,
                 // SpawnWave has already cancelled, so phase goes back to 0 even though 2 was just
                 // set.
-                string spawned = SpawnWave("Greydwarf", 1, participants[0]) ?
+                string message = SpawnWave("Greydwarf", 1, participants[0]) ?
                     "A larger shape moves beyond the grove." : "The watch was interrupted while loading the clearing.";
                 foreach (var ctx in participants)
-                    ClearingWatchNetwork.Notify(ctx, spawned);
+                    ClearingWatchNetwork.Notify(ctx, message);
                 return;
             }
             foreach (var ctx in participants)
             {
                 // ClearingCompleted is written only for participants whose position and owner
                 // resolve. Story credit goes to every participant still within 50 m of the site.
-                if (StoryService.Position(ctx, out var completion, out var owner)) State.ClearingCompleted[owner] = true;
+                if (StoryService.Position(ctx, out _, out var owner)) State.ClearingCompleted[owner] = true;
                 StoryRules.Credit(State.Story, "rb_06_marks", StoryService.Key(ctx));
             }
             Save();
@@ -974,13 +974,13 @@ namespace FenraTro
                     if (!State.LandingPositions.TryGetValue(id, out float[] target) ||
                         target == null || target.Length != 3)
                         throw new InvalidOperationException("Landing journal is missing " + id + ".");
-                    var position0 = new Vector3(target[0], target[1], target[2]);
+                    var position = new Vector3(target[0], target[1], target[2]);
                     // Reserved ground must still be clear and within 0.5 m of the journalled
                     // height, otherwise commissioning stops instead of placing an actor elsewhere.
-                    if (!ClearFootprint(position0, 1, out var observed) || Mathf.Abs(position0.y - observed.y) > 0.5f)
+                    if (!ClearFootprint(position, 1, out var observed) || Mathf.Abs(position.y - observed.y) > 0.5f)
                         throw new InvalidOperationException("Clear or restore the reserved ground for " + id + ".");
                     int prefab = "TSN_NPC".GetStableHashCode();
-                    actor = ZDOMan.instance.CreateNewZDO(position0, prefab);
+                    actor = ZDOMan.instance.CreateNewZDO(position, prefab);
                     actor.SetPrefab(prefab); actor.Persistent = true; actor.SetRotation(Quaternion.Euler(0f, 180f, 0f));
                     actor.Set("tsn_profile", id); actor.Set("tsn_name", ""); actor.Set("tsn_rev", 1);
                 }

@@ -102,7 +102,7 @@ internal static class StoryNetwork
             "Build the shared bunkhouse with 385 Wood, 63 Stone and 1 Coal through Town. Foundations, frame, roof and furnishings appear as materials arrive. Edda also offers a shared town square survey in Notebook > Town > Town square. Supply hearth firewood and assign beds afterward. Completed older cabin repairs keep their story credit; the bunkhouse is an optional expansion for those worlds.",
             "Meet Yrsa and turn in the charter personally. The world's charter milestone is shared; membership is earned by each person speaking with her.",
             "The world needs one delivery of 20 Wood to Brokk. That contributor earns 30 Coins. A chartered new member can separately receive a once-only 270-Coin hiring grant and flint axe, including through a later recap. Legacy grants are preserved.",
-            $"Hire a Greenward Woodcutter for {750} Coins. If none is available, build the lodge through Yrsa's Where the Axes Gather. Give the worker an axe, assign a settlement and a warm bunkhouse bed, and fund its tagged treasury through Town. Budget {WorkerWorkplace.DailyWage} Coins per payable game day for each hire.",
+            $"Hire a Greenward Woodcutter for {HiringPolicy.Price} Coins. If none is available, build the lodge through Yrsa's Where the Axes Gather. Give the worker an axe, assign a settlement and a warm bunkhouse bed, and fund its tagged treasury through Town. Budget {WorkerWorkplace.DailyWage} Coins per payable game day for each hire.",
             "Begin the voluntary clearing watch through Town at its marker. One completed watch advances the world. Accepted participants present for its completion can claim their reward.",
             "One settlement resolution: protect for 30 Wood, or replant for 20 Wood plus three new beech saplings. The first committed choice binds the world and is shown on Town. Other guilds remain available.",
             "Shared goal: funded timber yard, new timber production and a paid wage day. Your personal Journeyman promotion additionally requires your own qualified worker to deposit 10 newly produced Wood and receive wages. Old world projects never charge twice."
@@ -124,12 +124,12 @@ internal static class StoryNetwork
         // first, capped at the remaining count.
         StoryRecruit[] patrol = (valid && remaining > 0) ? zdos.Where(z => z.GetPrefab() == neck && !z.GetBool(ZDOVars.s_tamed, false) && z.GetFloat(ZDOVars.s_health, 1) > 0 && (nearby - z.GetPosition()).sqrMagnitude <= 1024).OrderBy(z => (nearby - z.GetPosition()).sqrMagnitude).Take(remaining).Select(z => new StoryRecruit { ZdoUser = z.m_uid.UserID, ZdoId = z.m_uid.ID, X = z.GetPosition().x, Y = z.GetPosition().y, Z = z.GetPosition().z }).ToArray() : Array.Empty<StoryRecruit>();
         // At most 16 Greenward specialists within 32 m are listed.
-        var text = locals.Where(z => z.GetString("rb_specialist_guild", "") == "greenward" && (nearby - z.GetPosition()).sqrMagnitude <= 1024).Take(16).Select(z => new StoryRecruit { ZdoUser = z.m_uid.UserID, ZdoId = z.m_uid.ID, X = z.GetPosition().x, Y = z.GetPosition().y, Z = z.GetPosition().z }).ToArray();
+        var recruits = locals.Where(z => z.GetString("rb_specialist_guild", "") == "greenward" && (nearby - z.GetPosition()).sqrMagnitude <= 1024).Take(16).Select(z => new StoryRecruit { ZdoUser = z.m_uid.UserID, ZdoId = z.m_uid.ID, X = z.GetPosition().x, Y = z.GetPosition().y, Z = z.GetPosition().z }).ToArray();
         var wave = valid ? ChapterRuntime.Current.VisibleWave(nearby) : Array.Empty<StoryRecruit>();
         var arrivalSpeakers = NotebookModel.ArrivalSpeakers(StoryRules.Done(state, "rb_01_arrivals"), data.CompletedQuests.ContainsKey("rb_01_arrivals") || StoryRules.Mission(state, "rb_01_arrivals").Claims.Contains(key), data.ActiveQuests.ContainsKey("rb_01_arrivals"), state.Witnesses.Contains("rb_sigrid"), state.Witnesses.Contains("rb_torvald"));
         bool workingOnRoof = NotebookModel.NeedsRoofWork(data.ActiveQuests.ContainsKey("rb_02_roof"), StoryRules.Done(state, "rb_02_roof"), town.B04?.Completed == true, town.B04?.LegacyCompleted == true);
         // The grade target is offered only before any bunkhouse piece is placed or pending.
-        float? bed = town.B04?.HasPlot == true && town.B04.NeedsGrading && !town.B04.Completed && town.B04.Placed.Count == 0 && town.B04.Pending.Count == 0 ? town.B04.GradeTarget : null;
+        float? grade = town.B04?.HasPlot == true && town.B04.NeedsGrading && !town.B04.Completed && town.B04.Placed.Count == 0 && town.B04.Pending.Count == 0 ? town.B04.GradeTarget : null;
         var built = new[] { "bunkhouse", "timber_yard", "trading_post", "greenward_station" }.Where(project => ChapterRules.BuiltProject(town, project) is not null).ToArray();
         return new StorySnapshot {
             BuiltProjects = built,
@@ -138,7 +138,7 @@ internal static class StoryNetwork
             SquareSurveyed = town.Square?.Surveyed == true,
             SquareOpen = town.Square?.Open == true,
             Square = TownSquare.Status(ChapterRuntime.Current),
-            BunkhouseGrade = bed,
+            BunkhouseGrade = grade,
             WorkingOnRoof = workingOnRoof,
             ArrivalSpeakers = arrivalSpeakers,
             LodgeOpen = town.B05?.Completed == true && town.B05.ServiceMoved && town.B05.RecruitReviewed,
@@ -153,7 +153,7 @@ internal static class StoryNetwork
             ContributionProtocol = 1,
             HiringProtocol = 1,
             WatchProtocol = 1,
-            Recruits = text,
+            Recruits = recruits,
             Sites = sites.ToArray(),
             TradingPost = TradingPostConstruction.Summary(ChapterRuntime.Current.State),
             Greenward = GreenwardConstruction.Summary(ChapterRuntime.Current.State),

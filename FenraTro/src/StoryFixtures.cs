@@ -33,7 +33,7 @@ internal static class StoryFixtures {
         // throws if none is loaded.
         void At(string profile) {
             var target = UnityEngine.Object.FindObjectsByType<NpcComponent>(FindObjectsSortMode.None)
-                .First(ex => ex.GetComponent<ZNetView>().GetZDO().GetString("tsn_profile", "") == profile);
+                .First(n => n.GetComponent<ZNetView>().GetZDO().GetString("tsn_profile", "") == profile);
             player.transform.position = target.transform.position + Vector3.forward * 2;
         }
         Diagnostics.Testing = true;
@@ -81,17 +81,16 @@ internal static class StoryFixtures {
             // Holds the Give list from the most recent Turn call.
             List<ItemRecord> last = null;
             bool Accept(string quest) {
-                object[] pending = { localContext, ChapterRuntime.GetQuest(quest), Activator.CreateInstance(effects, true), null };
-                var ok = (bool)AccessTools.Method(service, "AcceptInternal").Invoke(null, pending);
-                return ok;
+                object[] args = { localContext, ChapterRuntime.GetQuest(quest), Activator.CreateInstance(effects, true), null };
+                return (bool)AccessTools.Method(service, "AcceptInternal").Invoke(null, args);
             }
             bool Turn(string quest) {
                 // Turn-in happens beside the quest's turn-in NPC.
                 At(ChapterRuntime.GetQuest(quest).TurnInProfile);
-                var eff = Activator.CreateInstance(effects, true);
-                object[] turn = { localContext, ChapterRuntime.GetQuest(quest), new List<ItemRecord>(), eff, null };
-                bool ok = (bool)AccessTools.Method(service, "TurnInInternal").Invoke(null, turn);
-                last = (List<ItemRecord>)AccessTools.Field(effects, "Give").GetValue(eff);
+                var gift = Activator.CreateInstance(effects, true);
+                object[] args = { localContext, ChapterRuntime.GetQuest(quest), new List<ItemRecord>(), gift, null };
+                bool ok = (bool)AccessTools.Method(service, "TurnInInternal").Invoke(null, args);
+                last = (List<ItemRecord>)AccessTools.Field(effects, "Give").GetValue(gift);
                 return ok;
             }
             Check(Accept("rb_01_arrivals") && Turn("rb_01_arrivals") && last.Count == 0,
