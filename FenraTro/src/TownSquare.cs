@@ -11,6 +11,8 @@ internal static class TownSquare
     internal const int HalfSize = 6, LaneHalf = 2, LaneDepth = 4;
     internal const string Tag = "rb_square_part", Title = "Boughhaven town square";
     internal static readonly Vector2Int DirectoryOffset = new(-5, -2);
+    // The cart lane's middle, 8 m south of the square's centre; its checks use LaneHalf half extents.
+    private static Vector3 LaneCentre(Vector3 centre) => centre + Vector3.back * (HalfSize + LaneDepth / 2f);
     /// <summary>
     /// Order matters. The first three roles match Meetings by index, index 0 must be near for the
     /// offer, and indexes 3 and 4 feed the trades sign.
@@ -129,7 +131,7 @@ internal static class TownSquare
         foreach ((Vector3 origin, Vector3 half) in new[]
         {
             (centre, new Vector3(HalfSize, 4f, HalfSize)),
-            (centre + Vector3.back * (HalfSize + LaneDepth / 2f), new Vector3(LaneHalf, 4f, LaneHalf))
+            (LaneCentre(centre), new Vector3(LaneHalf, 4f, LaneHalf))
         })
             foreach (var collider in ConstructionClearing.Overlap(Ground(origin) + Vector3.up, half))
             {
@@ -168,7 +170,7 @@ internal static class TownSquare
     {
         marks = new List<Vector3>();
         if (!CampaignBuildingSite.Allowed(centre, HalfSize, HalfSize) ||
-            !CampaignBuildingSite.Allowed(centre + Vector3.back * (HalfSize + LaneDepth / 2f), LaneHalf, LaneHalf))
+            !CampaignBuildingSite.Allowed(LaneCentre(centre), LaneHalf, LaneHalf))
             return "Campaign buildings need a clear plot at least 100 m from the sacrificial stones. No new materials were spent.";
         // Overlaps ignores unsurveyed squares, so the candidate is marked surveyed.
         var proposed = new TownSquareState { Surveyed = true, X = centre.x, Z = centre.z };
@@ -185,7 +187,7 @@ internal static class TownSquare
         foreach ((Vector3 box, float w, float d) in new[]
         {
             (centre, HalfSize, HalfSize),
-            (centre + Vector3.back * (HalfSize + LaneDepth / 2f), LaneHalf, LaneHalf)
+            (LaneCentre(centre), LaneHalf, LaneHalf)
         })
         {
             foreach (var area in UnityEngine.Object.FindObjectsByType<PrivateArea>(FindObjectsSortMode.None))
